@@ -1,0 +1,26 @@
+using System;
+
+using TouchController;
+using Shared;
+
+namespace ConfigurationControl
+{
+    public class ConfigGenericViewModel : ConfigViewModel
+    {
+
+        // this is a generic viewmodel
+        // with basic configuration
+        public ConfigGenericViewModel()
+        {
+            // Builds the base parts directly, with no chip configuration set and no ConfigChanged
+            // subscription. The two lookup tables differ only by TableType.
+            TouchConfig = new TouchConfigBase();
+            CalibrationTable = new CalibrationTableBase();
+            PrivateConfig = new PrivateConfigBase();
+            LookupTableX = new LinearizationLookUpTableBase();
+            LookupTableX.TableType = (Int16)LookUpTableUse.LINEARIZATION_TABLE_X;
+            LookupTableY = new LinearizationLookUpTableBase();
+            LookupTableY.TableType = (Int16)LookUpTableUse.LINEARIZATION_TABLE_Y;
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ConfigurationControl
+{
+#pragma warning disable 0108, 0114
+    public partial class PrivateConfigHI01AView : UserControl
+#pragma warning restore 0108, 0114
+    {
+        /// <summary>
+        /// Layout only: a values box and a smoothing filter mode list.
+        /// </summary>
+        public PrivateConfigHI01AView()
+        {
+            InitializeComponent();
+        }
+    }
+}

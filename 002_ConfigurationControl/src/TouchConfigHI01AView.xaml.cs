@@ -1,0 +1,30 @@
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace ConfigurationControl
+{
+#pragma warning disable 0108, 0114
+    public partial class TouchConfigHI01AView : UserControl
+#pragma warning restore 0108, 0114
+    {
+        public TouchConfigHI01AView()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Runs before the key changes the text, so it checks the text as it stood.
+        /// </summary>
+        void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            TextBox textBox = sender as TextBox;
+            if (textBox == null) return;
+            int i;
+            // Any key is swallowed while that text is not hex fitting an int, e.g. "G1" or nine
+            // digits.
+            e.Handled = !int.TryParse(textBox.Text, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out i);
+        }
+    }
+}
