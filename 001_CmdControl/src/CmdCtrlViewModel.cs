@@ -23,9 +23,8 @@ namespace CmdControl
 
         TouchController.Device _touchDevice;
         /// <summary>
-        /// Setting a device rebuilds the list right away. The setter calls SetCmdList before the
-        /// null check, and SetCmdList reads TouchDevice, so assigning null fails there. Each
-        /// assignment also adds another ChipStateChanged handler, and no handler is ever removed.
+        /// Setting a device rebuilds the list right away. Each assignment also adds another
+        /// ChipStateChanged handler, and no handler is ever removed.
         /// </summary>
         public TouchController.Device TouchDevice
         {
@@ -34,10 +33,9 @@ namespace CmdControl
             {
                 _touchDevice = value;
 
-                this.SetCmdList();
-
                 if (_touchDevice != null)
                 {
+                    this.SetCmdList();
                     _touchDevice.ChipStateChanged += ChipStateChanged;
                 }
                 this.OnPropertyChanged("TouchDevice");
@@ -60,7 +58,7 @@ namespace CmdControl
         {
             if (TouchDevice.IsInProductionMode)
                 return;
-            if (e.State == STATE.DisplayResult)
+            if (e.State == STATE.Ready)
             {
                 this.SetCmdList();
             }
@@ -90,19 +88,19 @@ namespace CmdControl
             {
                 if (TouchDevice.ChipID == ChipID.MAX11871)
                 {
-                    if (TouchDevice.ProtocolVersion == ProtocolVersion.P04)
+                    if (TouchDevice.ProtocolVersion == ProtocolVersion.P4)
                         fileName = "RuntimeCmdMax11871P4.xml";
-                    else if (TouchDevice.ProtocolVersion == ProtocolVersion.P05)
+                    else if (TouchDevice.ProtocolVersion == ProtocolVersion.P5)
                         fileName = "RuntimeCmdMax11871P5.xml";
-                    else if (TouchDevice.ProtocolVersion == ProtocolVersion.P06)
+                    else if (TouchDevice.ProtocolVersion == ProtocolVersion.P6)
                         fileName = "RuntimeCmdMax11871P6.xml";
-                    else if (TouchDevice.ProtocolVersion == ProtocolVersion.P07)
+                    else if (TouchDevice.ProtocolVersion == ProtocolVersion.P7)
                         fileName = "RuntimeCmdMax11871P7.xml";
 
                 }
-                else if (TouchDevice.ChipID == ChipID.MAX11874 && TouchDevice.ProtocolVersion == ProtocolVersion.P08)
+                else if (TouchDevice.ChipID == ChipID.MAX11874 && TouchDevice.ProtocolVersion == ProtocolVersion.P8)
                     fileName = "RuntimeCmdMax11874P8.xml";
-                else if (TouchDevice.ChipID == ChipID.MAX11876 && TouchDevice.ProtocolVersion == ProtocolVersion.P08)
+                else if (TouchDevice.ChipID == ChipID.MAX11876 && TouchDevice.ProtocolVersion == ProtocolVersion.P8)
                     fileName = "RuntimeCmdMax11876P8.xml";
                 else if (TouchDevice.IsNORVAVANProtocol)
                 {
@@ -117,7 +115,7 @@ namespace CmdControl
                     }
                     else
                         fileName = "RuntimeCmdMTP.xml";
-                }else if (Support.IsImagerID(TouchDevice.ChipID) && TouchDevice.ProtocolVersion >= ProtocolVersion.P10)
+                }else if (Support.IsImagerID(TouchDevice.ChipID) && TouchDevice.ProtocolVersion >= ProtocolVersion.TouchImager)
                 {
                     fileName = "RuntimeCmdHI01A.xml";
                 }

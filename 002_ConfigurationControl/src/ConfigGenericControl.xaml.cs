@@ -1,6 +1,5 @@
 using TouchController;
 using Shared;
-using GenericProtocol;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -29,12 +28,12 @@ namespace ConfigurationControl
         /// </summary>
         public ProtocolVersion Protocol
         {
-            get { return ProtocolVersion.PROTOCOL_VERSION_GENERIC; }
+            get { return ProtocolVersion.Unknown; }
         }
 
         public ChipID ChipID
         {
-            get { return ChipID.GENERIC; }
+            get { return ChipID.Unknown; }
         }
 
         public String ConfigName

@@ -18,9 +18,9 @@ namespace ConfigurationControl
             CalibrationTable = new CalibrationTableBase();
             PrivateConfig = new PrivateConfigBase();
             LookupTableX = new LinearizationLookUpTableBase();
-            LookupTableX.TableType = (Int16)LookUpTableUse.LINEARIZATION_TABLE_X;
+            LookupTableX.TableType = LinearizationLookUpTableBase.X_EDGE_CORRECTION_TABLE;
             LookupTableY = new LinearizationLookUpTableBase();
-            LookupTableY.TableType = (Int16)LookUpTableUse.LINEARIZATION_TABLE_Y;
+            LookupTableY.TableType = LinearizationLookUpTableBase.Y_EDGE_CORRECTION_TABLE;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace ConfigurationControl
         /// <summary>
         /// Get the protocol version of the active configuration.
         /// </summary>
-        public ProtocolVersion Protocol { get { return ProtocolVersion.HI01SimulatedFrom; } }
+        public ProtocolVersion Protocol { get { return ProtocolVersion.TouchImager; } }
 
         /// <summary>
         /// Get the chip ID of the active configuration.

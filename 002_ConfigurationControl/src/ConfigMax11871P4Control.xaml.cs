@@ -31,7 +31,7 @@ namespace ConfigurationControl
         /// </summary>
         public ProtocolVersion Protocol
         {
-            get { return ProtocolVersion.PROTOCOL_VERSION_P4; }
+            get { return ProtocolVersion.P4; }
         }
 
         public ChipID ChipID

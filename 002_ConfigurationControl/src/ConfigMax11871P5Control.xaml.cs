@@ -32,7 +32,7 @@ namespace ConfigurationControl
         /// </summary>
         public ProtocolVersion Protocol
         {
-            get { return ProtocolVersion.PROTOCOL_VERSION_P5; }
+            get { return ProtocolVersion.P5; }
         }
 
         public ChipID ChipID

@@ -32,7 +32,7 @@ namespace ConfigurationControl
         /// </summary>
         public ProtocolVersion Protocol
         {
-            get { return ProtocolVersion.PROTOCOL_VERSION_P6; }
+            get { return ProtocolVersion.P6; }
         }
 
         public ChipID ChipID

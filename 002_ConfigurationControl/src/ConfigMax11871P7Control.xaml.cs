@@ -30,7 +30,7 @@ namespace ConfigurationControl
         /// <summary>
         /// Get the protocol version of the active configuration.
         /// </summary>
-        public ProtocolVersion Protocol { get { return ProtocolVersion.Protocol_2_74; } }
+        public ProtocolVersion Protocol { get { return ProtocolVersion.P7; } }
 
         /// <summary>
         /// Get the chip ID of the active configuration.

@@ -13,7 +13,7 @@ namespace ConfigurationControl
         /// <summary>
         /// ChipID throws if the view model is null; the other members guard against that.
         /// </summary>
-        public ProtocolVersion Protocol { get { return ProtocolVersion.NORVAVAN; } }
+        public ProtocolVersion Protocol { get { return ProtocolVersion.SDTTP1; } }
         public ChipID ChipID { get { return _viewModel.TouchDevice.ChipID; } }
         public string ConfigName { get { return _version; } }
         public TouchController.IConfiguration Configuration { get { return _viewModel == null ? null : _viewModel.Configuration; } }

@@ -590,10 +590,10 @@ namespace ConfigurationControl
             string diff = String.Empty;
             if (TouchDevice != null && TouchDevice.IsDeviceReady)
             {
-                // A ProtocolVersion of 0xFFFF skips the device comparison. ConfigDiff is emptied
+                // An Unknown ProtocolVersion skips the device comparison. ConfigDiff is emptied
                 // but CompareResult keeps its previous text, so the label can show an earlier
                 // result next to the new CRCValue.
-                if(TouchDevice.ProtocolVersion == 0xFFFF)
+                if(TouchDevice.ProtocolVersion == ProtocolVersion.Unknown)
                 {
                     ConfigDiff = String.Empty;
                 }
@@ -1166,7 +1166,7 @@ namespace ConfigurationControl
             TouchConfig.RxCount = 12;
             TouchConfig.Range.X = 1080;
             TouchConfig.Range.Y = 1920;
-            TouchConfig.ColMappingSequence = ColMappingSeq._0;
+            TouchConfig.ColMappingSequence = ColMappingSeq.Increase;
 
             TouchDevice.SetGenericParams(TouchConfig);
         }

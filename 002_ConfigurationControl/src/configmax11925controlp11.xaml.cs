@@ -23,7 +23,7 @@ namespace ConfigurationControl
         #region ≡≡≡ IConfigControl ≡≡≡
 
         // Get the protocol
-        public ProtocolVersion Protocol { get { return ProtocolVersion.PROTOCOL_1_0_P11; } }
+        public ProtocolVersion Protocol { get { return ProtocolVersion.P11; } }
 
         // Get the chip id
         public ChipID ChipID { get { return ChipID.MAX11925; } }

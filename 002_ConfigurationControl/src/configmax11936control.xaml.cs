@@ -26,7 +26,7 @@ namespace ConfigurationControl
         #region ≡≡≡ IConfigControl ≡≡≡
 
         // Get the protocol
-        public ProtocolVersion Protocol { get { return ProtocolVersion.PROTOCOL_1_14_P11; } }
+        public ProtocolVersion Protocol { get { return ProtocolVersion.TouchImager; } }
 
         // Get the chip id
         public ChipID ChipID { get { return ChipID.MAX11936; } }

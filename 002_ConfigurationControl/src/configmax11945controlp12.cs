@@ -23,7 +23,7 @@ namespace ConfigurationControl
 
         public ProtocolVersion Protocol
         {
-            get { return ProtocolVersion.P2xx_Max11945; }
+            get { return ProtocolVersion.P12; }
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace ConfigurationControl
         {
             get
             {
-                return ChipID.QMATRIX_ASTRA;
+                return ChipID.QTC800T;
             }
         }
 

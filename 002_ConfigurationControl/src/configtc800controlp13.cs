@@ -23,7 +23,7 @@ namespace ConfigurationControl
 
         public ProtocolVersion Protocol
         {
-            get { return ProtocolVersion.P2xx_Fusion_Board; }
+            get { return ProtocolVersion.P13; }
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace ConfigurationControl
         {
             get
             {
-                if (this.ChipID == ChipID.QMATRIX_PEARL)
+                if (this.ChipID == ChipID.QTC800S)
                 { 
                     return "QTC800S Configuration"; 
                 }

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using TouchController;
-using ConfigurationControl.DataView;
 
 namespace ConfigurationControl
 {

@@ -1,9 +1,12 @@
+using System;
+
 namespace Shared
 {
     /// <summary>
     /// Observable value of one image pixel. Setters raise change notices only when the value
     /// actually changes.
     /// </summary>
+    [Serializable]
     public class Pixel : Model
     {
         private int _value;

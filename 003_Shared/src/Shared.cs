@@ -560,7 +560,7 @@ namespace Shared
     /// <summary>
     /// Conversion class between lists of bytes and various typed values
     /// </summary>
-    public class BytesConverter
+    public static class BytesConverter
     {
         #region Methods
 
@@ -570,7 +570,7 @@ namespace Shared
         /// <param name="buffer">Buffer containing the two bytes to convert</param>
         /// <param name="index">the index in the list where the first byte is located</param>
         /// <returns>16-bit signed integer</returns>
-        public static Int16 ToInt16(List<byte> buffer, int index)
+        public static Int16 ToInt16(this List<byte> buffer, int index)
         {
             byte lsb = buffer[index];
             byte msb = buffer[index + 1];
@@ -584,7 +584,7 @@ namespace Shared
         /// <param name="buffer">Buffer containing the two bytes to convert</param>
         /// <param name="index">the index in the list where the first byte is located</param>
         /// <returns>16-bit unsigned integer</returns>
-        public static UInt16 ToUInt16(List<byte> buffer, int index)
+        public static UInt16 ToUInt16(this List<byte> buffer, int index)
         {
             byte lsb = buffer[index];
             byte msb = buffer[index + 1];
@@ -631,7 +631,7 @@ namespace Shared
         /// </summary>
         /// <param name="data">16-bit signed integer</param>
         /// <returns>new list of bytes containing the 16-bit integer</returns>
-        public static List<byte> ToByteList(short data)
+        public static List<byte> ToByteList(this short data)
         {
             var lst = new List<byte>(2) 
             {
@@ -661,7 +661,7 @@ namespace Shared
         /// </summary>
         /// <param name="data">16-bit signed integer list</param>
         /// <returns>new list of bytes containing the 16-bit integers</returns>
-        public static List<byte> ToByteList(List<Int16> data)
+        public static List<byte> ToByteList(this List<Int16> data)
         {
             // A null input yields null, not an empty list.
             if ( data == null )
@@ -681,7 +681,7 @@ namespace Shared
         /// </summary>
         /// <param name="data">list of bytes</param>
         /// <returns>new list containing the 16-bit integers</returns>
-        public static List<Int16> ToInt16List(List<byte> data)
+        public static List<Int16> ToInt16List(this List<byte> data)
         {
             if (data == null)
                 return null;
@@ -1010,6 +1010,22 @@ namespace Shared
         
         public string Description;
 
+        /// <summary>
+        /// A command with no data and no expected report.
+        /// </summary>
+        public Command(MTPCommandID Id, string description)
+            : this(Id, description, 0)
+        {
+        }
+
+        /// <summary>
+        /// A command that expects no report (NoReport, 0), so its sender does not wait for one.
+        /// </summary>
+        public Command(MTPCommandID Id, string description, int commandDataSizeInBytes)
+            : this(Id, description, commandDataSizeInBytes, MTPReportID.NoReport)
+        {
+        }
+
         public Command(MTPCommandID Id, string description, int commandDataSizeInBytes, MTPReportID expectedReportID)
         {
             ID = Id;
@@ -1331,12 +1347,12 @@ namespace Shared
         #region Methods
         public static bool IsOffsetValueValid(short offset)
         {
-            return offset >= 0 && offset < 16;
+            return offset >= 0 && offset < 32;
         }
 
         public static bool IsGainValueValid(short gain)
         {
-            return gain >= 0 && gain < 32;
+            return gain >= 0 && gain < 16;
         }
 
         /// <summary>

@@ -137,7 +137,47 @@ namespace Shared
         /// </summary>
         QTC801S = 0x09,
         /// <summary>
-        /// MTP is 0x64 (100), well above the 0x01 to 0x09 range of real chip identifiers, so a
+        /// FP3.4 / FP3.3 Chip ID
+        /// </summary>
+        FP3_4__FP3_3 = 0x0A,
+        /// <summary>
+        /// MAX11947 Chip ID
+        /// </summary>
+        Max11947 = 0x0B,
+        /// <summary>
+        /// MAX11871 on protocol 8 Chip ID
+        /// </summary>
+        Max11871P8 = 0x0C,
+        /// <summary>
+        /// MAX11875 P9 M8 Chip ID
+        /// </summary>
+        Max11875P9M8 = 0x0D,
+        /// <summary>
+        /// MAX11879 P9 M4 MK Chip ID
+        /// </summary>
+        Max11879P9M4MK = 0x0E,
+        /// <summary>
+        /// Mediatek A4V Chip ID
+        /// </summary>
+        Mediatek_A4V = 0x0F,
+        /// <summary>
+        /// Mediatek F04 Chip ID
+        /// </summary>
+        Mediatek_F04 = 0x10,
+        /// <summary>
+        /// Mediatek Hi04 Chip ID
+        /// </summary>
+        Mediatek_Hi04 = 0x11,
+        /// <summary>
+        /// Mediatek Hi05 Chip ID
+        /// </summary>
+        Mediatek_Hi05 = 0x12,
+        /// <summary>
+        /// Mediatek Hi06 Chip ID
+        /// </summary>
+        Mediatek_Hi06 = 0x13,
+        /// <summary>
+        /// MTP is 0x64 (100), well above the 0x01 to 0x13 range of real chip identifiers, so a
         /// range check over chip values must exclude it.
         /// </summary>
         MTP = 0x0064,
@@ -462,6 +502,11 @@ namespace Shared
         GSMTestReport = 0x017F,
 
         TCPStageReport = 0x1F00,
+        /// <summary>
+        /// Replies to SendTCPCmd carry an offset from this base in their first byte; offset 0 is
+        /// TCPStageReport, which shares the value 0x1F00.
+        /// </summary>
+        CustomerReportIdStart = 0x1F00,
         SetBridgeConfigAck = 0x1F5,
         BridgeConfigReport = 0x1F6,
         RuntimeReport = 0x1F7,
@@ -531,7 +576,8 @@ namespace Shared
     public enum DataMode
     {
         Raw = 0x00,
-        Tracking = 0x01
+        Tracking = 0x01,
+        Diagnostic = 0x02
     }
     /// <summary>
     /// Touch Report Mode
@@ -626,18 +672,31 @@ namespace Shared
         IdleBaseline = 0x28,
         IdleBaselineUpdate = 0x32,
 
-        MultipleFrames = 0x1000
+        MultipleFrames = 0x1000,
+
+        /// <summary>
+        /// 0x2000 to 0x2007 lie above the stage bits and MultipleFrames; EnableFrameType never
+        /// selects them.
+        /// </summary>
+        FRAME_TYPE_TOUCH = 0x2000,
+        FRAME_TYPE_RAW_INFO = 0x2001,
+        FRAME_TYPE_TRANSITIVE_NOISE_INFO = 0x2002,
+        FRAME_TYPE_REPORT_INFO = 0x2003,
+        FRAME_TYPE_CONTACT_COUNT = 0x2004,
+        FLAG_PEN = 0x2005,
+        FRAME_TYPE_HOVER_TOUCH = 0x2006,
+        Logging = 0x2007
     }
     /// <summary>Intel Hex Record Types</summary>
     public enum IntelHexRecordTypes : byte
     {
         /// <summary>
-        /// Values follow the Intel HEX record type byte; 0x03 is skipped, so StartLinearAddress is
-        /// 0x05.
+        /// Values follow the Intel HEX record type byte, 0x00 to 0x05.
         /// </summary>
         Data = 0x00,
         EndOfFile,
         ExtendedSegmentAddress,
+        StartSegmentAddress = 0x03,
         ExtendedLinearAddress = 0x04,
         StartLinearAddress
     }
@@ -667,6 +726,7 @@ namespace Shared
         NoiseScanWindow,
         SensorTuningWindow,
         GainScanWindow,
+        ButtonGraphWindow,
     }
     /// <summary>Attention Line Type</summary>
     public enum AttentionLine : byte
@@ -785,7 +845,8 @@ namespace Shared
         Points = 0x00,
         Lines,
         Trace,
-        Gesture
+        Gesture,
+        Clear
     }
 
     /// <summary>

@@ -125,7 +125,7 @@ namespace Shared
 		/// </summary>
 		public static bool IsImagerID(ChipID id)
 		{
-			return id >= ChipID.V2A3P008 && id != ChipID.MTP && id != ChipID.Unknown;
+			return id >= ChipID.MAX11925 && id != ChipID.MTP && id != ChipID.Unknown;
 		}
 
 		public static bool IsImagerOrMTPID(ChipID id)
@@ -138,13 +138,13 @@ namespace Shared
 		/// </summary>
 		public static bool IsFp3xID(ChipID id)
 		{
-			return id < ChipID.V2A3P008;
+			return id < ChipID.MAX11925;
 		}
 
 		public static bool IsNORVAVANProtocol(ProtocolVersion ver)
 		{
 			// The same ordering rule applies to ProtocolVersion, with Unknown excluded.
-			return ver >= ProtocolVersion.v1_0 && ver != ProtocolVersion.Unknown;
+			return ver >= ProtocolVersion.SDTTP1 && ver != ProtocolVersion.Unknown;
 		}
 
 		public static bool IsNORVAVANCfgFile(string path)

@@ -184,12 +184,12 @@ namespace Test
                 // ForceFlash marks both parts as wrong so the firmware branch below always
                 // reflashes. Combined with VerifyOnly this can never happen, as the options are
                 // exclusive values.
-                if (Criteria.Options == FlashingOptions.ForceFlash)
+                if (Criteria.Options == FlashingOptions.ForceFlashing)
                 {
                     bFWVersionCorrect = false;
                     bConfigCorrect = false;
                 }
-                else if (TouchDevice.AlravikProject.ProtocolVersion >= ProtocolVersion.ProtocolV10)
+                else if (TouchDevice.AlravikProject.ProtocolVersion >= ProtocolVersion.TouchImager)
                 {
                     // From protocol V10 the configuration is embedded in the hex image, so one CRC
                     // over the 64 KiB image covers both firmware and configuration, and the
@@ -208,7 +208,7 @@ namespace Test
                 {
                     // Older protocols compare version and configuration separately; APP_ID_100
                     // skips the version check.
-                    if (TouchDevice.ChipID == ChipID.APP_ID_100)
+                    if (TouchDevice.ChipID == ChipID.QTC800H)
                     {
                         bFWVersionCorrect = true;   // skip, because APP_ID_100=8 is firmware boot
                     }
@@ -221,7 +221,7 @@ namespace Test
 
                 // Verify-only never writes; checks go in priority order firmware, chip
                 // information, configuration, and only the first failure is binned.
-                if (Criteria.Options == FlashingOptions.VerifyOnly)
+                if (Criteria.Options == FlashingOptions.CheckOnly)
                 {
                     if (!bFWVersionCorrect)
                     {

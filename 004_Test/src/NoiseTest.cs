@@ -307,7 +307,7 @@ namespace Test
         {
             // Protocol 10 and above uses the newer baseline mode and sets a scan frequency. Older
             // protocols use frame rate, force-active mode and frequency hopping instead.
-            if (this.TouchDevice.ProtocolVersion >= 10)
+            if (this.TouchDevice.ProtocolVersion >= ProtocolVersion.TouchImager)
             {
                 if (NeedResetChipForTest)
                 {
@@ -317,14 +317,14 @@ namespace Test
                     }
                 }              
 
-                if (TouchDevice.ChipID == ChipID.Max11945P12)
+                if (TouchDevice.ChipID == ChipID.QTC800T)
                 {
                     // The `as` cast gives null if the touch configuration is of another type, and
                     // reading ManTestFrequency then throws.
                     TouchConfigMax11945P12 config = TouchDevice.Configuration.TouchConfig as TouchConfigMax11945P12;
                     this.TouchDevice.SetScanFreq(config.ManTestFrequency);
                 }
-                else if (TouchDevice.ChipID == ChipID.MaxTC800P13 || TouchDevice.ChipID == ChipID.MaxTC950P13)
+                else if (TouchDevice.ChipID == ChipID.QTC800S || TouchDevice.ChipID == ChipID.QTC801S)
                 {
                     TouchConfigTC800P13 config = TouchDevice.Configuration.TouchConfig as TouchConfigTC800P13;
                     this.TouchDevice.SetScanFreq(config.ManTestFrequency);
@@ -332,7 +332,7 @@ namespace Test
 
                 // Baseline is disabled so the frames carry raw counts, and the spread of those
                 // counts is what the test measures.
-                this.TouchDevice.SetBaselineMode(BaselineMode.None_0B00);
+                this.TouchDevice.SetBaselineMode(BaselineMode.Off);
                 this.TouchDevice.DataMode = DataMode.Raw;
             }
             else
@@ -348,7 +348,7 @@ namespace Test
                     this.TouchDevice.EnableFrequencyHopping(false);
                 }
                 
-                this.TouchDevice.SetBaselineMode(BaselineMode.None);
+                this.TouchDevice.SetBaselineMode(BaselineMode.Off);
                 this.TouchDevice.EnterForceActiveMode();
                 this.TouchDevice.SetFrameRate(25);
                 this.TouchDevice.DataMode = DataMode.Raw;

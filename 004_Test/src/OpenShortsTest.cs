@@ -381,7 +381,7 @@ namespace Test
             this.TouchDevice.SystemReadyEvent.Reset();
             this.TouchDevice.UsbUnexpectedDisconnectedEvent.Reset();
             // FlexP chips run the sense-only shorts test; all other chips run drive and sense.
-            if (this.TouchDevice.ChipID != Shared.ChipID.FlexP)
+            if (this.TouchDevice.ChipID != Shared.ChipID.MTP)
             {
                 this._worker = new Thread(new ThreadStart(this.RunOpenShortsTest));
             }
@@ -463,16 +463,16 @@ namespace Test
 
             // On FlexP the drive result counts as passed and is left out of the message, matching
             // RunShortsTest.
-            if (this.TouchDevice.ChipID != ChipID.FlexP)
+            if (this.TouchDevice.ChipID != ChipID.MTP)
             {
-                result1 = GetTestResult(Shared.PowerMode.DriveMode, driveMatrix, out driveResult);
-                result2 = GetTestResult(Shared.PowerMode.SenseMode, senseMatrix, out senseResult);
+                result1 = GetTestResult(Shared.PowerMode.Drive, driveMatrix, out driveResult);
+                result2 = GetTestResult(Shared.PowerMode.Sense, senseMatrix, out senseResult);
                 this.TestResult = string.Format("{0} {1}", driveResult, senseResult);
             }
             else
             {
                 result1 = TestState.Passed;
-                result2 = GetTestResult(Shared.PowerMode.SenseMode, senseMatrix, out senseResult);
+                result2 = GetTestResult(Shared.PowerMode.Sense, senseMatrix, out senseResult);
                 this.TestResult = string.Format("{0}", senseResult);
             }
 
@@ -513,7 +513,7 @@ namespace Test
 
                 List<List<double>> thresholdList;
 
-                if (this.TouchDevice.ChipID != ChipID.FlexP)
+                if (this.TouchDevice.ChipID != ChipID.MTP)
                 {
                     // Drive button sections depend on Count, so the drive lists must not be null
                     // here, while the sense sections below test for null.
@@ -534,7 +534,7 @@ namespace Test
                             sb.AppendLine(string.Format("Golden drive uniformity matrix [{0} {1}] {2}", txCount, rxCount, stringButton));
                         }
                     }
-                    thresholdList = XMatrix.GetThresholdMatrix<Threshold>(this.Criteria.Thresholds.Drive.UniformityMatrix);
+                    thresholdList = XMatrix.GetThresholdMatrix(this.Criteria.Thresholds.Drive.UniformityMatrix);
                     this.GenerateMatrixLog(thresholdList, sb);
                     sb.AppendLine();
 
@@ -555,7 +555,7 @@ namespace Test
                             sb.AppendLine(string.Format("Drive tolerance matrix [{0} {1}] {2}", txCount, rxCount, stringButton));
                         }
                     }
-                    thresholdList = XMatrix.GetThresholdMatrix<Threshold>(this.Criteria.Thresholds.Drive.ToleranceMatrix);
+                    thresholdList = XMatrix.GetThresholdMatrix(this.Criteria.Thresholds.Drive.ToleranceMatrix);
                     this.GenerateMatrixLog(thresholdList, sb);
                     sb.AppendLine();
 
@@ -651,7 +651,7 @@ namespace Test
                         sb.AppendLine(string.Format("Golden sense uniformity matrix [{0} {1}] {2}", txCount, rxCount, stringButton));
                     }
                 }
-                thresholdList = XMatrix.GetThresholdMatrix<Threshold>(this.Criteria.Thresholds.Sense.UniformityMatrix);
+                thresholdList = XMatrix.GetThresholdMatrix(this.Criteria.Thresholds.Sense.UniformityMatrix);
                 this.GenerateMatrixLog(thresholdList, sb);
                 sb.AppendLine();
 
@@ -672,7 +672,7 @@ namespace Test
                         sb.AppendLine(string.Format("Sense tolerance matrix [{0} {1}] {2}", txCount, rxCount, stringButton));
                     }
                 }
-                thresholdList = XMatrix.GetThresholdMatrix<Threshold>(this.Criteria.Thresholds.Sense.ToleranceMatrix);
+                thresholdList = XMatrix.GetThresholdMatrix(this.Criteria.Thresholds.Sense.ToleranceMatrix);
                 this.GenerateMatrixLog(thresholdList, sb);
                 sb.AppendLine();
 
@@ -826,16 +826,16 @@ namespace Test
         {
             try
             {
-                if (this.TouchDevice.ProtocolVersion >= 10)
+                if (this.TouchDevice.ProtocolVersion >= ProtocolVersion.TouchImager)
                 {
                     if (!this.TouchDevice.ResetDevice())
                     {
                         throw new Exception("failed to reset device");
                     }
 
-                    if (this.TouchDevice.DataMode != DataMode.Normal)
+                    if (this.TouchDevice.DataMode != DataMode.Raw)
                     {
-                        this.TouchDevice.DataMode = DataMode.Normal;
+                        this.TouchDevice.DataMode = DataMode.Raw;
                     }
 
                     this.TouchDevice.EnterDriveSenseModeImager(true, 0x00);
@@ -843,7 +843,7 @@ namespace Test
                 else
                 {
                     this.InitChipState();
-                    this.TouchDevice.EnterDriveSenseMode(PowerMode.DriveMode, 0, 0);
+                    this.TouchDevice.EnterDriveSenseMode(PowerMode.Drive, 0, 0);
                 }
 
                 // Holds the device in the mode until StopTest sets the stop event; an exception is
@@ -868,15 +868,15 @@ namespace Test
                 // mask of 0x05550555.
                 uint pattern = (uint)(this.GetSensePattern() & 0x0fff0fff);
                 uint mask = ~pattern & (uint)0x0fff0fff;
-                if (this.TouchDevice.ProtocolVersion >= 10)
+                if (this.TouchDevice.ProtocolVersion >= ProtocolVersion.TouchImager)
                 {
                     if (!this.TouchDevice.ResetDevice())
                     {
                         throw new Exception("failed to reset device");
                     }
-                    if (this.TouchDevice.DataMode != DataMode.Normal)
+                    if (this.TouchDevice.DataMode != DataMode.Raw)
                     {
-                        this.TouchDevice.DataMode = DataMode.Normal;
+                        this.TouchDevice.DataMode = DataMode.Raw;
                     }
 
                     this.TouchDevice.EnterDriveSenseModeImager(false, pattern);
@@ -884,7 +884,7 @@ namespace Test
                 else
                 {
                     this.InitChipState();
-                    this.TouchDevice.EnterDriveSenseMode(PowerMode.SenseMode, pattern, mask);
+                    this.TouchDevice.EnterDriveSenseMode(PowerMode.Sense, pattern, mask);
                 }
                 this._stopEvent.WaitOne();
             }
@@ -916,16 +916,16 @@ namespace Test
             }
             // Frequency hopping, forced active mode and the frame rate are set only on non-FlexP
             // chips; FlexP only gets the normal baseline mode.
-            if (this.TouchDevice.ChipID != ChipID.FlexP)
+            if (this.TouchDevice.ChipID != ChipID.MTP)
             {
                 this.TouchDevice.EnableFrequencyHopping(false, 0);
-                this.TouchDevice.SetBaselineMode(BaselineMode.Normal);
+                this.TouchDevice.SetBaselineMode(BaselineMode.Off);
                 this.TouchDevice.EnterForceActiveMode();
                 this.TouchDevice.SetFrameRate(25);
             }
             else
             {
-                this.TouchDevice.SetBaselineMode(BaselineMode.Normal);
+                this.TouchDevice.SetBaselineMode(BaselineMode.Off);
             }
         }
 
@@ -968,7 +968,7 @@ namespace Test
                     {
                         this.InitChipState();
                         uint timeStamp;
-                        if (this.TouchDevice.ChipID != ChipID.FlexP)
+                        if (this.TouchDevice.ChipID != ChipID.MTP)
                         {
                             Action enterOffsetMode = () => { this.TouchDevice.SetOffsetMode(); };
                             timeStamp = collector.ExecuteCommand(enterOffsetMode, "Openshorts test enter offset mode", 4000, 3);
@@ -981,11 +981,11 @@ namespace Test
                             Action enterOffsetMode = () => { this.TouchDevice.SetSenseOffsetMode(); };
                             timeStamp = collector.ExecuteCommand(enterOffsetMode, "Openshorts test enter offset mode", 4000, 3);
                         }
-                        if (mode == PowerMode.DriveMode)
+                        if (mode == PowerMode.Drive)
                         {
                             this.DriveOffsetMatrix = collector.GetAverageMatrix(this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, timeStamp, this.DriveOffsetButtonList);
                         }
-                        else if (mode == PowerMode.SenseMode)
+                        else if (mode == PowerMode.Sense)
                         {
                             this.SenseOffsetMatrix = collector.GetAverageMatrix(this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, timeStamp, this.SenseOffsetButtonList);
                         }
@@ -1006,7 +1006,7 @@ namespace Test
                     else
                     {
                         Shared.Logger.AddError("{0} Retry...", ex.Message);
-                        if (this.TouchDevice.ProtocolVersion >= 10)
+                        if (this.TouchDevice.ProtocolVersion >= ProtocolVersion.TouchImager)
                         {
                             this.TouchDevice.ResetDevice();
                         }
@@ -1032,11 +1032,11 @@ namespace Test
                 {
                     this.InitChipState();
                     //Collect noise in drive mode
-                    if (mode == PowerMode.DriveMode || this.TouchDevice.ChipID == ChipID.FlexP)
+                    if (mode == PowerMode.Drive || this.TouchDevice.ChipID == ChipID.MTP)
                     {
-                        if (this.TouchDevice.DataMode != DataMode.Normal)
+                        if (this.TouchDevice.DataMode != DataMode.Raw)
                         {
-                            this.TouchDevice.DataMode = DataMode.Normal;
+                            this.TouchDevice.DataMode = DataMode.Raw;
                         }
 
                         List<List<List<int>>> matrix = collector.GetSampleMatrix(this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, 300, null);
@@ -1055,7 +1055,7 @@ namespace Test
                     uint mask = ~pattern & (uint)0x0fff0fff;
                     uint timeStamp = this.TouchDevice.EnterDriveSenseMode(mode, pattern, mask);
 
-                    if (mode == PowerMode.DriveMode)
+                    if (mode == PowerMode.Drive)
                     {
                         m = collector.GetAverageMatrix(this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, timeStamp, this.DriveRawButtonList);
                     }
@@ -1079,7 +1079,7 @@ namespace Test
                     else
                     {
                         Shared.Logger.AddError("{0} Retry...", ex.Message);
-                        if (this.TouchDevice.ProtocolVersion >= 10)
+                        if (this.TouchDevice.ProtocolVersion >= ProtocolVersion.TouchImager)
                         {
                             this.TouchDevice.ResetDevice();
                         }
@@ -1099,13 +1099,13 @@ namespace Test
         {
             if (this.Criteria.UseOffset)
             {
-                if (mode == PowerMode.SenseMode)
+                if (mode == PowerMode.Sense)
                 {
-                    this.SenseOffsetMatrix = TouchDevice.GetTouchFusionTestMatrix(MTPCommandID.DriveSenseOffsetSense, this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, this.GetSensePattern());
+                    this.SenseOffsetMatrix = TouchDevice.GetTouchFusionTestMatrix(MTPCommandID.SenseOffsetTest, this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, this.GetSensePattern());
                 }
                 else
                 {
-                    this.DriveOffsetMatrix = TouchDevice.GetTouchFusionTestMatrix(MTPCommandID.DriveSenseOffsetDrive, this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, 0);
+                    this.DriveOffsetMatrix = TouchDevice.GetTouchFusionTestMatrix(MTPCommandID.DriveOffsetTest, this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, 0);
                 }
             }
             return true;
@@ -1116,7 +1116,7 @@ namespace Test
             if (this.Criteria.UseOffset)
             {
                 string cmd;
-                if (mode == PowerMode.SenseMode)
+                if (mode == PowerMode.Sense)
                 {
                     cmd = string.Format("productionTest 0x04 {0}", this.Criteria.SampleCount);
                     this.SenseOffsetMatrix = TouchDevice.ITBBProductionTest(cmd, this.Criteria.TimeoutPeriod, this.SenseOffsetButtonList);
@@ -1132,13 +1132,13 @@ namespace Test
 
         private bool TouchFusionDataMatrixCollection(PowerMode mode, ref List<List<TestPixel>> m)
         {
-            if (mode == PowerMode.SenseMode)
+            if (mode == PowerMode.Sense)
             {
-                m = TouchDevice.GetTouchFusionTestMatrix(MTPCommandID.DriveSenseOpenShortSense, this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, this.GetSensePattern());
+                m = TouchDevice.GetTouchFusionTestMatrix(MTPCommandID.SenseTest, this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, this.GetSensePattern());
             }
             else
             {
-                m = TouchDevice.GetTouchFusionTestMatrix(MTPCommandID.DriveSenseOpenShortDrive, this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, 0);
+                m = TouchDevice.GetTouchFusionTestMatrix(MTPCommandID.DriveTest, this.Criteria.SampleCount, this.Criteria.TimeoutPeriod, 0);
             }
             return true;
         }
@@ -1146,7 +1146,7 @@ namespace Test
         private bool ITBBDataMatrixCollection(PowerMode mode, ref List<List<TestPixel>> m)
         {
             string cmd;
-            if (mode == PowerMode.SenseMode)
+            if (mode == PowerMode.Sense)
             {
                 cmd = string.Format("productionTest 0x08 {0}", this.Criteria.SampleCount);
                 m = TouchDevice.ITBBProductionTest(cmd, this.Criteria.TimeoutPeriod, this.SenseRawButtonList);
@@ -1175,7 +1175,7 @@ namespace Test
 
             // Only the button lists of the current mode are recreated, so the other mode's results
             // from an earlier DoTest call are kept.
-            if (mode == PowerMode.DriveMode)
+            if (mode == PowerMode.Drive)
             {
                 this.DriveRawButtonList = new List<Shared.TestPixel>();
                 this.DriveAvgButtonList = new List<Shared.TestPixel>();
@@ -1201,7 +1201,7 @@ namespace Test
             // Protocol 10 and later collects through ITBB production test commands or TouchFusion
             // calls with up to 3 attempts. Older protocols use the Fp3x path, where a failed
             // offset collection returns at once.
-            if (this.TouchDevice.ProtocolVersion >= 10)
+            if (this.TouchDevice.ProtocolVersion >= ProtocolVersion.TouchImager)
             {
                 int retry = 3;
                 while (retry-- > 0)
@@ -1238,11 +1238,11 @@ namespace Test
                                     }
                                 }
 
-                                if (this.TouchDevice.DataMode != DataMode.Normal)
+                                if (this.TouchDevice.DataMode != DataMode.Raw)
                                 {
-                                    this.TouchDevice.DataMode = DataMode.Normal;
+                                    this.TouchDevice.DataMode = DataMode.Raw;
                                 }
-                                this.TouchDevice.SetBaselineMode(BaselineMode.Normal);
+                                this.TouchDevice.SetBaselineMode(BaselineMode.Off);
 
 
                                 List<List<List<int>>> matrix = null;
@@ -1264,7 +1264,7 @@ namespace Test
                         // The device is reset and returned to Normal data mode on every failure,
                         // including an abort, before the retry or exit.
                         this.TouchDevice.ResetDevice();
-                        this.TouchDevice.DataMode = DataMode.Normal;
+                        this.TouchDevice.DataMode = DataMode.Raw;
 
                         if (ex is ThreadAbortException)
                         {
@@ -1283,7 +1283,7 @@ namespace Test
             {
                 if (!this.Fp3xOffsetMatrixCollection(mode, collector))
                 {
-                    if (mode == PowerMode.DriveMode)
+                    if (mode == PowerMode.Drive)
                     {
                         ret = Test.TestState.Failed;
                         result = string.Format("Drive mode Failed. Unable to collect offset matrix.");
@@ -1302,7 +1302,7 @@ namespace Test
             // failed collection for the mode.
             if (!isCommandExecSucc)
             {
-                if (mode == PowerMode.DriveMode)
+                if (mode == PowerMode.Drive)
                 {
                     ret = Test.TestState.Failed;
                     result = string.Format("Drive mode Failed. Unable to complete data collection.");
@@ -1341,11 +1341,11 @@ namespace Test
                     if (!this.IsGoldenPanelCollection)
                         p.Hightlight = (int)CellState.IGNORE;
                     rawMatrixRow.Add(p);
-                    if ((mode == PowerMode.DriveMode) && (this.DriveOffsetMatrix != null))
+                    if ((mode == PowerMode.Drive) && (this.DriveOffsetMatrix != null))
                     {
                         m[r][c].Value -= this.DriveOffsetMatrix[r][c].Value;
                     }
-                    if ((mode == PowerMode.SenseMode) && (this.SenseOffsetMatrix != null))
+                    if ((mode == PowerMode.Sense) && (this.SenseOffsetMatrix != null))
                     {
                         m[r][c].Value -= this.SenseOffsetMatrix[r][c].Value;
                     }
@@ -1358,7 +1358,7 @@ namespace Test
                 rawMatrix.Add(rawMatrixRow);
             }
 
-            if (mode == PowerMode.DriveMode)
+            if (mode == PowerMode.Drive)
             {
                 this.DriveAvgMatrix = m;
                 this.DriveRawMatrix = rawMatrix;
@@ -1503,7 +1503,7 @@ namespace Test
                     result = string.Format("Drive mode passed. {0}", buttons);
                 }
             }
-            else //PowerMode.SenseMode
+            else //PowerMode.Sense
             {
                 this.SenseAvgMatrix = m;
                 this.SenseRawMatrix = rawMatrix;
@@ -1661,8 +1661,8 @@ namespace Test
                 string driveResult;
                 string senseResult;
                 //Scan for open\shorts at the Tx column level
-                TestState result1 = DoTest(Shared.PowerMode.DriveMode, true, out driveResult);
-                TestState result2 = DoTest(Shared.PowerMode.SenseMode, false, out senseResult);
+                TestState result1 = DoTest(Shared.PowerMode.Drive, true, out driveResult);
+                TestState result2 = DoTest(Shared.PowerMode.Sense, false, out senseResult);
                 this.TestResult = string.Format("{0} {1}", driveResult, senseResult);
                 if ((result1 == TestState.Failed) || (result2 == TestState.Failed))
                 {
@@ -1706,7 +1706,7 @@ namespace Test
                 this.State = TestState.InProgress;
                 string senseResult;
                 // FlexP runs only the sense pass, so noise is sampled in sense mode.
-                TestState result2 = DoTest(Shared.PowerMode.SenseMode, true, out senseResult);
+                TestState result2 = DoTest(Shared.PowerMode.Sense, true, out senseResult);
                 this.TestResult = string.Format("{0}", senseResult);
                 if (result2 == TestState.Failed)
                 {
@@ -1777,7 +1777,7 @@ namespace Test
             this.ClearMatrix();
             if (this.DriveMinMaxInfo != null)
             {
-                this.DriveMinMaxInfo.Clear();
+                this.DriveMinMaxInfo.clear();
             }
             else
             {
@@ -1785,7 +1785,7 @@ namespace Test
             }
             if (this.SenseMinMaxInfo != null)
             {
-                this.SenseMinMaxInfo.Clear();
+                this.SenseMinMaxInfo.clear();
             }
             else
             {

@@ -45,38 +45,39 @@ namespace Test
         public TouchController.Device TouchDevice { get; set; }
 
         /// <summary>
-        /// Maps view model data events to the Save buttons. A *_DATA event means that matrix can be
-        /// saved, a *_RESET event means it is gone; ALL_MATRIX_RESET disables all three together.
+        /// Maps view model data events to the Save buttons. Drive, Sense or Pixel means that matrix
+        /// can be saved, NoDrive, NoSense or NoPixel means it is gone; None disables all three
+        /// together.
         /// </summary>
         private void DataChangedHandler(object sender, PanelAnalysisEventArg e)
         {
             switch (e.ID)
             {
-                case PanelAnalysisDataID.DRIVE_MATRIX_DATA:
+                case PanelAnalysisDataID.Drive:
                     SaveDriveButton.IsEnabled = true;
                     break;
 
-                case PanelAnalysisDataID.SENSE_MATRIX_DATA:
+                case PanelAnalysisDataID.Sense:
                     SaveSenseButton.IsEnabled = true;
                     break;
 
-                case PanelAnalysisDataID.PIXEL_MATRIX_DATA:
+                case PanelAnalysisDataID.Pixel:
                     SavePixelButton.IsEnabled = true;
                     break;
 
-                case PanelAnalysisDataID.DRIVE_MATRIX_RESET:
+                case PanelAnalysisDataID.NoDrive:
                     SaveDriveButton.IsEnabled = false;
                     break;
 
-                case PanelAnalysisDataID.SENSE_MATRIX_RESET:
+                case PanelAnalysisDataID.NoSense:
                     SaveSenseButton.IsEnabled = false;
                     break;
 
-                case PanelAnalysisDataID.PIXEL_MATRIX_RESET:
+                case PanelAnalysisDataID.NoPixel:
                     SavePixelButton.IsEnabled = false;
                     break;
 
-                case PanelAnalysisDataID.ALL_MATRIX_RESET:
+                case PanelAnalysisDataID.None:
                     SaveDriveButton.IsEnabled = false;
                     SaveSenseButton.IsEnabled = false;
                     SavePixelButton.IsEnabled = false;
@@ -154,25 +155,25 @@ namespace Test
 
             switch (TouchDevice.AlravikProject.ProtocolVersion)
             {
-                case ProtocolVersion.PROTOCOL_P4:
+                case ProtocolVersion.P4:
                     TouchDevice.Protocol = new TouchController.ProtocolMax11871P4(TouchDevice);
                     break;
 
-                case ProtocolVersion.PROTOCOL_P5:
+                case ProtocolVersion.P5:
                     TouchDevice.Protocol = new TouchController.ProtocolMax11871P5(TouchDevice);
                     break;
 
-                case ProtocolVersion.PROTOCOL_P6:
+                case ProtocolVersion.P6:
                     TouchDevice.Protocol = new TouchController.ProtocolMax11871P6(TouchDevice);
                     break;
 
-                case ProtocolVersion.PROTOCOL_P7:
+                case ProtocolVersion.P7:
                     TouchDevice.Protocol = new TouchController.ProtocolMax11871P7(TouchDevice);
                     break;
 
                 // P8 is shared by two chips: MAX11874 gets its own protocol class, and every other
                 // chip ID falls to the MAX11876 class.
-                case ProtocolVersion.PROTOCOL_P8:
+                case ProtocolVersion.P8:
                     if (TouchDevice.AlravikProject.ChipID == ChipID.MAX11874)
                     {
                         TouchDevice.Protocol = new TouchController.ProtocolMax11874P8(TouchDevice);
@@ -183,21 +184,21 @@ namespace Test
                     }
                     break;
 
-                case ProtocolVersion.PROTOCOL_P11:
+                case ProtocolVersion.P11:
                     TouchDevice.Protocol = new TouchController.ProtocolMax11925P11(TouchDevice);
                     break;
 
-                case ProtocolVersion.PROTOCOL_P12:
+                case ProtocolVersion.P12:
                     TouchDevice.Protocol = new TouchController.ProtocolMax11945P12(TouchDevice);
                     break;
 
-                case ProtocolVersion.PROTOCOL_P13:
+                case ProtocolVersion.P13:
                     TouchDevice.Protocol = new TouchController.ProtocolTC800P13(TouchDevice);
                     break;
 
                 // NORVAVAN and SDTTP2 projects both use the SDTTP2 protocol.
-                case ProtocolVersion.PROTOCOL_NORVAVAN:
-                case ProtocolVersion.PROTOCOL_SDTTP2:
+                case ProtocolVersion.SDTTP1:
+                case ProtocolVersion.SDTTP2:
                     TouchDevice.Protocol = new TouchController.ProtocolSDTTP2(TouchDevice);
                     break;
 
@@ -235,7 +236,7 @@ namespace Test
             this.TouchDevice.RestoreFrameEvent(ref FrameReceived);
             if (!TouchDevice.IsDeviceReady)
             {
-                TouchDevice.ChipID = ChipID.UNDEFINED;
+                TouchDevice.ChipID = ChipID.Unknown;
                 TouchDevice.RxSeq = null;
                 TouchDevice.TxSeq = null;
                 TouchDevice.Protocol = new TouchController.ProtocolBase(TouchDevice);
@@ -759,7 +760,7 @@ namespace Test
         private void ExitButton_Click(object sender, ExecuteRoutedEventArgs e)
         {
             if (this.TouchDevice != null)
-                this.TouchDevice.CloseToggleWindow(ToggleWindowID.PANEL_ANALYSIS);
+                this.TouchDevice.CloseToggleWindow(ToggleWindowID.GoldenPanelSynthesisWindow);
         }
 
         /// <summary>

@@ -135,13 +135,13 @@ namespace Test
         }
 
         /// <summary>
-        /// Any change to the test settings is reported to listeners as an ALRAVIK file change.
+        /// Any change to the test settings is reported to listeners as a ProductionConfig change.
         /// </summary>
         private void ProductionConfig_TestSettingChanged(object sender, EventArgs e)
         {
             if (DataChangedEvent != null)
             {
-                DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.AlravikFile });
+                DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.ProductionConfig });
             }
         }
       
@@ -1109,8 +1109,8 @@ namespace Test
 
         /// <summary>
         /// Reading this text is what raises DataChangedEvent, and only when the text differs from
-        /// the last text read. A non-empty result reports the data ID, and an empty result reports
-        /// the ...Str ID.
+        /// the last text read. A non-empty result reports the data ID (Drive), and an empty result
+        /// reports the No... ID (NoDrive).
         /// </summary>
         public string DriveUniformityString
         {
@@ -1124,11 +1124,11 @@ namespace Test
                     {
                         if (!string.IsNullOrEmpty(_driveUniformityString))
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.DriveUniformity });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.Drive });
                         }
                         else
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.DriveUniformityStr });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.NoDrive });
                         }
                     }
                 }
@@ -1164,11 +1164,11 @@ namespace Test
                     {
                         if (!string.IsNullOrEmpty(_driveButtonString))
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.DriveUniformity });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.Drive });
                         }
                         else
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.DriveUniformityStr });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.NoDrive });
                         }
                     }
                 }
@@ -1188,11 +1188,11 @@ namespace Test
                     {
                         if (!string.IsNullOrEmpty(_senseUniformityString))
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.SenseUniformity });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.Sense });
                         }
                         else
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.SenseUniformityStr });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.NoSense });
                         }
                     }
                 }
@@ -1221,11 +1221,11 @@ namespace Test
                     {
                         if (!string.IsNullOrEmpty(_senseButtonString))
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.SenseUniformity });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.Sense });
                         }
                         else
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.SenseUniformityStr });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.NoSense });
                         }
                     }
                 }
@@ -1245,11 +1245,11 @@ namespace Test
                     {
                         if (!string.IsNullOrEmpty(_pixelDiffString))
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.PixelUniformity });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.Pixel });
                         }
                         else
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.PixelUniformityStr });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.NoPixel });
                         }
                     }
                 }
@@ -1279,11 +1279,11 @@ namespace Test
                     {
                         if (!string.IsNullOrEmpty(_pixelButtonString))
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.PixelUniformity });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.Pixel });
                         }
                         else
                         {
-                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.PixelUniformityStr });
+                            DataChangedEvent(this, new PanelAnalysisEventArg() { ID = PanelAnalysisDataID.NoPixel });
                         }
                     }
                 }

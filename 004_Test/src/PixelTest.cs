@@ -794,7 +794,7 @@ namespace Test
         /// </summary>
         private void InitChipState(DataCollector collector)
         {
-            if (TouchDevice.ProtocolVersion >= ProtocolVersion.NorvavanVersion)
+            if (TouchDevice.ProtocolVersion >= ProtocolVersion.SDTTP1)
             {
                 if (!TouchDevice.ResetDevice())
                     throw new Exception("failed to reset device");
@@ -802,7 +802,7 @@ namespace Test
                 // Force Active Mode
                 TouchDevice.EnterForceActiveMode();
 
-                TouchDevice.SetBaselineMode(BaselineMode.Default);
+                TouchDevice.SetBaselineMode(BaselineMode.Off);
             }
             else
             {
@@ -818,7 +818,7 @@ namespace Test
                     TouchDevice.EnableFrequencyHopping(false, 0);
 
                     // Disable baseline
-                    TouchDevice.SetBaselineMode(BaselineMode.Default);
+                    TouchDevice.SetBaselineMode(BaselineMode.Off);
 
                     // Force Active Mode
                     TouchDevice.EnterForceActiveMode();
@@ -827,7 +827,7 @@ namespace Test
                 else
                 {
                     // Disable baseline
-                    TouchDevice.SetBaselineMode(BaselineMode.Default);
+                    TouchDevice.SetBaselineMode(BaselineMode.Off);
                 }
             }
         }
@@ -850,8 +850,8 @@ namespace Test
                             dummy = collector.ExecuteCommand(() => TouchDevice.SetOffsetMode(), "Pixel test enter offset mode", 1000, 3);
                             dummy = collector.ExecuteCommand(() => TouchDevice.SetChannelOffset(0), "Pixel test set channel offset", 1000, 3);
                             // Offset samples must be collected as raw data on this chip path.
-                            if (TouchDevice.DataMode != DataMode.Raw_Data)
-                                TouchDevice.DataMode = DataMode.Raw_Data;
+                            if (TouchDevice.DataMode != DataMode.Raw)
+                                TouchDevice.DataMode = DataMode.Raw;
                         }
                         else
                         {
@@ -873,7 +873,7 @@ namespace Test
                         Logger.AddError("{0} Retry...", ex.Message);
 
                         // Recover Chip
-                        if (TouchDevice.ProtocolVersion >= ProtocolVersion.NorvavanVersion)
+                        if (TouchDevice.ProtocolVersion >= ProtocolVersion.SDTTP1)
                         {
                             // Only reset, already init_state and SABI in the beginning of loop
                             TouchDevice.ResetDevice();
@@ -938,7 +938,7 @@ namespace Test
                 RawButtonList = new List<TestPixel>();
                 AvgButtonList = new List<TestPixel>();
 
-                if (TouchDevice.ProtocolVersion >= ProtocolVersion.NorvavanVersion)
+                if (TouchDevice.ProtocolVersion >= ProtocolVersion.SDTTP1)
                 {
                     int retry = 3;
                     bool test_complete = false;
@@ -957,11 +957,11 @@ namespace Test
                             }
                             else
                             {
-                                if (TouchDevice.DataMode != DataMode.Raw_Data)
-                                    TouchDevice.DataMode = DataMode.Raw_Data;
+                                if (TouchDevice.DataMode != DataMode.Raw)
+                                    TouchDevice.DataMode = DataMode.Raw;
 
                                 // Disable baseline
-                                TouchDevice.SetBaselineMode(BaselineMode.Default);
+                                TouchDevice.SetBaselineMode(BaselineMode.Off);
 
                                 TouchFusionPixelTestDataCollection();
                             }
@@ -971,7 +971,7 @@ namespace Test
                         catch (Exception ex)
                         {
                             TouchDevice.ResetDevice();
-                            TouchDevice.DataMode = DataMode.Raw_Data;
+                            TouchDevice.DataMode = DataMode.Raw;
                             if (!(ex is ThreadAbortException))
                             {
                                 Logger.AddError("{0}. Retry...", ex.Message);
@@ -1380,8 +1380,8 @@ namespace Test
                     // Chip state is reinitialised on each attempt, since a failed attempt may have
                     // reset the chip.
                     InitChipState(collector);
-                    if (TouchDevice.DataMode != DataMode.Raw_Data)
-                        TouchDevice.DataMode = DataMode.Raw_Data;
+                    if (TouchDevice.DataMode != DataMode.Raw)
+                        TouchDevice.DataMode = DataMode.Raw;
 
                     matrixList = collector.GetSampleMatrix(Criteria.SampleCount,
                                         Criteria.TimeoutPeriod,
@@ -1395,7 +1395,7 @@ namespace Test
                         Logger.AddError("{0} Retry...", ex.Message);
 
                         // Recover Chip
-                        if (TouchDevice.ProtocolVersion >= ProtocolVersion.NorvavanVersion)
+                        if (TouchDevice.ProtocolVersion >= ProtocolVersion.SDTTP1)
                         {
                             // Only reset, already init_state and SABI in the beginning of loop
                             TouchDevice.ResetDevice();
@@ -1475,7 +1475,7 @@ namespace Test
             {
                 // ENABLE_MNT is sent before the offset frames and DISABLE_MNT before the raw
                 // frames. Swapping them would swap the two matrices.
-                TouchDevice.TouchFusionPixelTest(MTPCommandID.ENABLE_MNT, Criteria.SampleCount,
+                TouchDevice.TouchFusionPixelTest(MTPCommandID.PixelOffsetTest, Criteria.SampleCount,
                             Criteria.TimeoutPeriod, 0L);
                 matrixList = collector.GetSampleMatrix(Criteria.SampleCount,
                             Criteria.TimeoutPeriod, 300, null);
@@ -1500,7 +1500,7 @@ namespace Test
             }
 
             // The noise test below uses only these raw samples, not the offset samples.
-            TouchDevice.TouchFusionPixelTest(MTPCommandID.DISABLE_MNT, Criteria.SampleCount, Criteria.TimeoutPeriod, 0L);
+            TouchDevice.TouchFusionPixelTest(MTPCommandID.PixelTest, Criteria.SampleCount, Criteria.TimeoutPeriod, 0L);
             matrixList = collector.GetSampleMatrix(Criteria.SampleCount,
                         Criteria.TimeoutPeriod, 300, null);
             PixelRawMatrix = GetAverageMatrix(matrixList);

@@ -96,7 +96,7 @@ namespace Test
                 {
                     // Before protocol V10 the chip status report must also carry the reset bit; a
                     // ready signal without it counts as a failure, via the catch.
-                    if ((TouchDevice.ProtocolVersion < ProtocolVersion.ProtocolV10) && ((TouchDevice.ChipStatusReport & (byte)ChipStatusReportCode.CSR_RESET) == 0))
+                    if ((TouchDevice.ProtocolVersion < ProtocolVersion.TouchImager) && ((TouchDevice.ChipStatusReport & (byte)ChipStatusReportCode.CSR_RESET) == 0))
                     {
                         string message = string.Format("Incorrect reset bit");
                         throw new Exception(message);

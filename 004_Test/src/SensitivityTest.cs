@@ -114,7 +114,7 @@ namespace Test
                         {
                         }
                     }
-                    else if (chipID.IsImagerID())
+                    else if (Support.IsImagerID(chipID))
                     {
                         CalibrationTableMax11925P11 tableP11 = config.CalibrationTableList[CurrentOperatingMode] as CalibrationTableMax11925P11;
                         _tfSignalPeakTable = tableP11.SignalPeakTable;
@@ -322,7 +322,7 @@ namespace Test
                         _mtpSignalPeakTable = null;
                     }
                 }
-                else if (chipID.IsImagerID())
+                else if (Support.IsImagerID(chipID))
                 { 
                     if (config.CalibrationTableList.Count > 0)
                     {
@@ -622,9 +622,9 @@ namespace Test
                 TouchDevice.EnableFrequencyHopping(false);
             }
 
-            if (TouchDevice.DataMode != DataMode.TouchDataOnly)
+            if (TouchDevice.DataMode != DataMode.Raw)
             {
-                TouchDevice.DataMode = DataMode.TouchDataOnly;
+                TouchDevice.DataMode = DataMode.Raw;
             }
         }
 
@@ -810,7 +810,7 @@ namespace Test
                         throw new Exception("resetBaseline command failed");
                     }
                 }
-                else if (TouchDevice.ChipID.IsImagerID())
+                else if (Support.IsImagerID(TouchDevice.ChipID))
                 {
                     if (!TouchDevice.SetupGainScan(CurrentOperatingMode))
                     {
@@ -824,7 +824,7 @@ namespace Test
                     return;
                 }
 
-                var dc = new DataCollector(TouchDevice);
+                var dc = new DataCollector(TouchDevice, false, 0);
                 // Collects one batch of samples before frames are hooked. The call's return value
                 // is not used.
                 dc.GetSampleMatrix(50, -1, 300, null);
@@ -875,7 +875,7 @@ namespace Test
 
         void TouchDevice_FrameProcessed(object sender, DataFrame e)
         {
-            if (e.FrameType == DataFrame.Type.FingersData)
+            if (e.FrameType == DataFrame.Type.Raw)
             {
                 lock (_sampleList)
                 {

@@ -1802,7 +1802,7 @@ namespace TalvoTo
 
             // The editor is brought forward only on the DEVICE tab with no toggle window open.
             // Otherwise the graphics view is activated, but only when no LCD tuning or sensor
-            // mapping window is open and the algorithm tuning window exists and is closed.
+            // mapping window is open and the algorithm tuning window is not open.
             if ((_currentTabName == "DEVICE") && (ToggleWindowID == ToggleWindowID.None))
             {
                 ShowConfigControlWindow();
@@ -1811,7 +1811,7 @@ namespace TalvoTo
             {
                 if((_lcdTuningWindow == null || !_lcdTuningWindow.IsOpen) &&
                     (_sensorSetupWindow == null || !_sensorSetupWindow.IsOpen) &&
-                    (_algorithmTuningWindow != null && !_algorithmTuningWindow.IsOpen))
+                    (_algorithmTuningWindow == null || !_algorithmTuningWindow.IsOpen))
                 {
                     _touchGraphicsWindow.Activate();
                 }
@@ -2039,7 +2039,7 @@ namespace TalvoTo
             // The bridge check applies only when opening; an open view can always be closed.
             if (_panelAnalysisWindow == null || !_panelAnalysisWindow.IsOpen)
             {
-                if (TouchDevice.BridgeType != BridgeType.USB034 && TouchDevice.BridgeType != BridgeType.DataBridge)
+                if (TouchDevice.BridgeType != (int)BridgeID.MAXBRIDGE && !TouchDevice.IsDataBridge)
                 {
                     Support.ShowMessageBox("tormeVan Studio does not support this feature under current bridge connection.");
                     return isOpen;
@@ -2150,7 +2150,7 @@ namespace TalvoTo
 
             if (_testStepSeqWindow == null || !_testStepSeqWindow.IsOpen)
             {
-                if (TouchDevice.BridgeType != BridgeType.USB034 && TouchDevice.BridgeType != BridgeType.DataBridge)
+                if (TouchDevice.BridgeType != (int)BridgeID.MAXBRIDGE && !TouchDevice.IsDataBridge)
                 {
                     Support.ShowMessageBox("tormeVan Studio does not support this feature under current bridge connection.");
                     return isOpen;
@@ -2303,7 +2303,7 @@ namespace TalvoTo
 
             if (_setupWizardWindow == null || !_setupWizardWindow.IsOpen)
             {
-                if (TouchDevice.BridgeType != BridgeType.USB034 && TouchDevice.BridgeType != BridgeType.DataBridge)
+                if (TouchDevice.BridgeType != (int)BridgeID.MAXBRIDGE && !TouchDevice.IsDataBridge)
                 {
                     Support.ShowMessageBox("tormeVan Studio does not support this feature under current bridge connection.");
                     return isOpen;
@@ -2377,7 +2377,7 @@ namespace TalvoTo
             // The bridge and test-limit checks apply only when opening.
             if (_noiseTestWindow == null || !_noiseTestWindow.IsOpen)
             {
-                if (TouchDevice.BridgeType != BridgeType.USB034 && TouchDevice.BridgeType != BridgeType.DataBridge)
+                if (TouchDevice.BridgeType != (int)BridgeID.MAXBRIDGE && !TouchDevice.IsDataBridge)
                 {
                     Support.ShowMessageBox("tormeVan Studio does not support this feature under current bridge connection.");
                     return false;
@@ -2447,7 +2447,7 @@ namespace TalvoTo
         {
             if (_sensitivityTestWindow == null || !_sensitivityTestWindow.IsOpen)
             {
-                if (TouchDevice.BridgeType != BridgeType.USB034 && TouchDevice.BridgeType != BridgeType.DataBridge)
+                if (TouchDevice.BridgeType != (int)BridgeID.MAXBRIDGE && !TouchDevice.IsDataBridge)
                 {
                     Support.ShowMessageBox("tormeVan Studio does not support this feature under current bridge connection.");
                     return false;
@@ -2597,7 +2597,7 @@ namespace TalvoTo
                 }
                 else
                 {
-                    _gainScanControl.SetDevice(TouchDevice, false);
+                    _gainScanControl.SetDevice(TouchDevice, true);
                     CloseWindow(_configControlWindow);
                     DockRight(_gainScanWindow);
                     ShowTouchGraphicsControl();
@@ -2611,7 +2611,7 @@ namespace TalvoTo
         {
             if (_pixelTestWindow == null || !_pixelTestWindow.IsOpen)
             {
-                if (TouchDevice.BridgeType != BridgeType.USB034 && TouchDevice.BridgeType != BridgeType.DataBridge)
+                if (TouchDevice.BridgeType != (int)BridgeID.MAXBRIDGE && !TouchDevice.IsDataBridge)
                 {
                     Support.ShowMessageBox("tormeVan Studio does not support this feature under current bridge connection.");
                     return false;
@@ -2680,7 +2680,7 @@ namespace TalvoTo
         {
             if (_openShortsTestWindow == null || !_openShortsTestWindow.IsOpen)
             {
-                if (TouchDevice.BridgeType != BridgeType.USB034 && TouchDevice.BridgeType != BridgeType.DataBridge)
+                if (TouchDevice.BridgeType != (int)BridgeID.MAXBRIDGE && !TouchDevice.IsDataBridge)
                 {
                     Support.ShowMessageBox("tormeVan Studio does not support this feature under current bridge connection.");
                     return false;
@@ -2818,7 +2818,7 @@ namespace TalvoTo
         {
             if (_productionTestWindow == null || !_productionTestWindow.IsOpen)
             {
-                if (TouchDevice.BridgeType != BridgeType.USB034 && TouchDevice.BridgeType != BridgeType.DataBridge)
+                if (TouchDevice.BridgeType != (int)BridgeID.MAXBRIDGE && !TouchDevice.IsDataBridge)
                 {
                     Support.ShowMessageBox("tormeVan Studio does not support this feature under current bridge connection.");
                     return false;
@@ -2901,7 +2901,7 @@ namespace TalvoTo
         {
             if (_dataCollectionWindow == null || !_dataCollectionWindow.IsOpen)
             {
-                if (TouchDevice.BridgeType != BridgeType.USB034 && TouchDevice.BridgeType != BridgeType.DataBridge)
+                if (TouchDevice.BridgeType != (int)BridgeID.MAXBRIDGE && !TouchDevice.IsDataBridge)
                 {
                     Support.ShowMessageBox("tormeVan Studio does not support this feature under current bridge connection.");
                     return false;
@@ -3000,6 +3000,8 @@ namespace TalvoTo
         {
             if (_sensorTuningWindow == null)
             {
+                Control c;
+
                 try
                 {
                     _sensorTuningControl = new SensorTuningCtrl(TouchDevice);
@@ -3008,14 +3010,17 @@ namespace TalvoTo
                     // log.
                     ShowCmdLogControl(false);
                     model.LogEvent += _commandLogControl.PostMessage;
+                    model.StateChanged += SensorTuningStateChange;
+                    ShowSensorTuningLogWindow(model);
+                    c = _sensorTuningControl;
                 }
                 catch (Exception e)
                 {
                     Logger.AddError(string.Format("Failed to create sensor tuning control: {0}", e.Message));
-                    Control c = CreateMsgTextBox(e.Message);
+                    c = CreateMsgTextBox(e.Message);
                 }
 
-                _sensorTuningWindow = CreateToolWindow(_sensorTuningControl, "SensorTuningWnd", "Sensor Tuning", new Size(520, 300));
+                _sensorTuningWindow = CreateToolWindow(c, "SensorTuningWnd", "Sensor Tuning", new Size(520, 300));
                 DockRight(_sensorTuningWindow);
                 CloseWindow(_configControlWindow);
                 ShowTouchGraphicsControl();
@@ -3082,7 +3087,7 @@ namespace TalvoTo
             if (_algorithmTuningWindow == null || !_algorithmTuningWindow.IsOpen)
             {
                 // This view is offered only over the bridge type tested here.
-                if (TouchDevice.BridgeType != BridgeType.TormeVanBridge)
+                if (TouchDevice.BridgeType != (int)BridgeID.TormeVan)
                 {
                     Support.ShowMessageBox("tormeVan Studio does not support this feature under current bridge connection.");
                     return false;
@@ -3541,7 +3546,7 @@ namespace TalvoTo
         #region Production Window
         public void ShowProductionWindow(bool isGoldenPanelCollection=false)
         {
-            if (TouchDevice.BridgeType != BridgeType.USB034 && TouchDevice.BridgeType != BridgeType.DataBridge)
+            if (TouchDevice.BridgeType != (int)BridgeID.MAXBRIDGE && !TouchDevice.IsDataBridge)
             {
                 MessageBox.Show("tormeVan Studio does not run production under current bridge connection.", "tormeVan Studio", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -3718,6 +3723,12 @@ namespace TalvoTo
         {
             try
             {
+                // Made on first use, after the licence check at start has set the device's user.
+                if (_userLogonViewModel == null)
+                {
+                    _userLogonViewModel = new UserLogonViewModel(TouchDevice);
+                }
+
                 _userLogonWindow = new UserLogonWindow();
                 _userLogonWindow.SetViewModel(_userLogonViewModel);
                 _userLogonWindow.Owner = Application.Current.MainWindow;
@@ -3755,6 +3766,11 @@ namespace TalvoTo
 
         void UserLogout()
         {
+            if (_userLogonViewModel == null)
+            {
+                _userLogonViewModel = new UserLogonViewModel(TouchDevice);
+            }
+
             _userLogonViewModel.LogOutCommand.Execute(null);
         }
 
@@ -4681,7 +4697,7 @@ namespace TalvoTo
 
                     // Raw data restores the matrix window and other data the touch info window,
                     // each only if it was visible when TOUCH was left.
-                    if (TouchDevice.DataType == DataType.Raw)
+                    if (TouchDevice.DataType == DataMode.Raw)
                     {
                         if (_isMatrixWndPreviouslyOpen)
                         {
@@ -4742,7 +4758,7 @@ namespace TalvoTo
                     }
 
                     // Floating info windows stay; docked ones are hidden.
-                    if (TouchDevice.DataType == DataType.Raw)
+                    if (TouchDevice.DataType == DataMode.Raw)
                     {
                         if (_matrixInfoWindow == null || _matrixInfoWindow.State != DockingWindowState.Floating)
                         {
@@ -5077,7 +5093,7 @@ namespace TalvoTo
         {
             Support.BeginInvoke(() =>
             {
-                if (TouchDevice.DataType == DataType.Raw)
+                if (TouchDevice.DataType == DataMode.Raw)
                 {
                     if (!TouchDevice.IsNORVAVANProtocol || (_touchInfoWindow != null && _touchInfoWindow.State != DockingWindowState.Floating))
                     {
@@ -5179,7 +5195,7 @@ namespace TalvoTo
 
             if (_gainScanControl != null && _gainScanWindow.IsOpen)
             {
-                _gainScanControl.SetDevice(TouchDevice, false);
+                _gainScanControl.SetDevice(TouchDevice, true);
             }
 
             if (_noiseScanControl != null && _noiseScanWindow.IsOpen)

@@ -126,15 +126,15 @@ namespace TalvoTo
                         (!string.IsNullOrEmpty(App.Argument) && App.Argument.ToUpper() == "/PRODUCTION"))
                 {
                     // Operator users and /PRODUCTION launches open the project that sits next to
-                    // the executable. The folder must hold exactly one .alravik file for MPC2538N or
-                    // one .dat file for QT9294_FW60_0XXX. Zero or several files close the splash
+                    // the executable. The folder must hold exactly one .alravik file for the Max bridge
+                    // or one .dat file for the tormeVan bridge. Zero or several files close the splash
                     // and shut the application down. Other bridge types leave mxms null, so
                     // nothing is opened.
                     string exeFilePath = System.Windows.Forms.Application.ExecutablePath;
                     string exeFolder = System.IO.Path.GetDirectoryName(exeFilePath);
                     IEnumerable<string> mxms = null;
 
-                    if (dataContext.TouchDevice.BridgeType == DeviceType.MPC2538N)
+                    if (dataContext.TouchDevice.BridgeType == (int)TouchController.BridgeID.MAXBRIDGE)
                     {
                         // EnumerateFiles is lazy. The Count() here, the Count() at the later check
                         // and First() each scan the folder again.
@@ -147,7 +147,7 @@ namespace TalvoTo
                             return;
                         }
                     }
-                    else if (dataContext.TouchDevice.BridgeType == DeviceType.QT9294_FW60_0XXX)
+                    else if (dataContext.TouchDevice.BridgeType == (int)TouchController.BridgeID.TormeVan)
                     {
                         mxms = Directory.EnumerateFiles(exeFolder, "*.dat");
                         if (mxms.Count() != 1)
@@ -308,12 +308,12 @@ namespace TalvoTo
                 }
 
                 // IsShuttingDown is set before the production window and project are closed. An
-                // MPC2538N bridge is reset only while it is still connected. The project is closed
+                // Max bridge device is reset only while it is still connected. The project is closed
                 // before the board stops, and the server connection and IPC server are stopped
                 // last.
                 dataContext.IsShuttingDown = true;
                 dataContext.CloseProductionWindow();
-                if (dataContext.TouchDevice.BridgeType == DeviceType.MPC2538N && dataContext.TouchDevice.IsBridgeConnected)
+                if (dataContext.TouchDevice.BridgeType == (int)TouchController.BridgeID.MAXBRIDGE && dataContext.TouchDevice.IsBridgeConnected)
                 {
                     dataContext.TouchDevice.ResetDevice();
                 }
@@ -1540,12 +1540,12 @@ namespace TalvoTo
             if (dataContext != null)
             {
                 dataContext.SaveAsAlravikFile();
-            }
 
-            // Any project that is loaded once Save As returns is recorded in the recent list.
-            if (dataContext.TouchDevice.AlravikProject != null)
-            {
-                AddRecentDocument(dataContext.TouchDevice.AlravikProject.FileName);
+                // Any project that is loaded once Save As returns is recorded in the recent list.
+                if (dataContext.TouchDevice.AlravikProject != null)
+                {
+                    AddRecentDocument(dataContext.TouchDevice.AlravikProject.FileName);
+                }
             }
         }
 

@@ -32,7 +32,7 @@ namespace TalvoTo
             // reaches the sender.
             try
             {
-                if (e.Level == LogLevel.Log)
+                if (e.Level == LogLevel.Notification)
                 {
                     AddMessage(e.Message, "/Images/Bulb.png");
                 }

@@ -63,7 +63,7 @@ namespace TalvoTo
                         switch (stage)
                         {
                             case 0x00:
-                                mainViewModel.TouchDevice.SetBaselineMode(BaselineMode.Baseline_Ex);
+                                mainViewModel.TouchDevice.SetBaselineMode(BaselineMode.Off);
                                 mainViewModel.TouchDevice.DataBridgeFrameIndex = -1;
                                 break;
                             case 0x01:
@@ -71,7 +71,7 @@ namespace TalvoTo
                                 mainViewModel.TouchDevice.DataBridgeFrameIndex = -1;
                                 break;
                             case 0x02:
-                                mainViewModel.TouchDevice.SetBaselineMode(BaselineMode.Baseline);
+                                mainViewModel.TouchDevice.SetBaselineMode(BaselineMode.Automatic);
                                 mainViewModel.TouchDevice.DataBridgeFrameIndex = -1;
                                 break;
                             case 0x04:

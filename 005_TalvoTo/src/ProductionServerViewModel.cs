@@ -58,7 +58,7 @@ namespace TalvoTo
 
         #region Constructor/Destructor
 
-        public ProductionServerViewModel(ProductionServerWindow wnd, Device touchDevice, bool isGoldenPanelCollection)
+        public ProductionServerViewModel(ProductionServerWindow wnd, Device touchDevice, bool isGoldenPanelCollection, IPAddress serverAddress = null)
         {
             if (touchDevice == null || (touchDevice.AlravikProject == null && touchDevice.BridgeType != BridgeType.BRIDGE_PRO))
             {
@@ -66,6 +66,7 @@ namespace TalvoTo
             }
 
             _serverWindow = wnd;
+            ServerAddress = serverAddress;
             PixelSize = 9;
             _canStart = true;
             ServerTouchDevice = touchDevice;
@@ -250,7 +251,7 @@ namespace TalvoTo
             {
                 Settings.Default.ProductionMachineID = value.Trim();
                 Settings.Default.Save();
-                this.OnPropertyChanged("ProductionMachineID");
+                this.OnPropertyChanged("MachineID");
             }
         }
 
@@ -289,6 +290,12 @@ namespace TalvoTo
         }
 
         public Device ServerTouchDevice { get; set; }
+
+        /// <summary>
+        /// Address the server listens on and hands to the clients it starts; null means the host's
+        /// first IPv4 address.
+        /// </summary>
+        public IPAddress ServerAddress { get; private set; }
 
         private AlravikProject AlravikProject { get; set; }
 
@@ -618,8 +625,7 @@ namespace TalvoTo
 
                 BuildProductionNodeList();
                 SetupBridgeMonitor();
-                IPAddress[] nameEntry = Dns.GetHostAddresses(Dns.GetHostName());
-                IPAddress localAddr = nameEntry.FirstOrDefault(i => i.AddressFamily == AddressFamily.InterNetwork);
+                IPAddress localAddr = GetServerAddress();
                 IPEndPoint localEndPoint = new IPEndPoint(localAddr, 1818);
                 using (Socket socketServer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
                 {
@@ -639,9 +645,23 @@ namespace TalvoTo
             }
             finally
             {
-                _usbMonitor.BridgeAttachEventHandler -= new EventHandler<BridgeInfoEventArgs>(this.AddBridge);
-                _usbMonitor.BridgeRemoveEventHandler -= new EventHandler<BridgeInfoEventArgs>(this.RemoveBridge);
+                if (_usbMonitor != null)
+                {
+                    _usbMonitor.BridgeAttachEventHandler -= new EventHandler<BridgeInfoEventArgs>(this.AddBridge);
+                    _usbMonitor.BridgeRemoveEventHandler -= new EventHandler<BridgeInfoEventArgs>(this.RemoveBridge);
+                }
             }
+        }
+
+        private IPAddress GetServerAddress()
+        {
+            if (ServerAddress != null)
+            {
+                return ServerAddress;
+            }
+
+            IPAddress[] nameEntry = Dns.GetHostAddresses(Dns.GetHostName());
+            return nameEntry.FirstOrDefault(i => i.AddressFamily == AddressFamily.InterNetwork);
         }
 
 
@@ -879,8 +899,7 @@ namespace TalvoTo
                             // if it's an exscitness bridge, start a new process., since the new process will be create by script, expect exscitnes bridge here
                             if (bridgeInfo.Contains(currentUsb))
                             {
-                                IPAddress[] nameEntry = Dns.GetHostAddresses(Dns.GetHostName());
-                                IPAddress localAddr = nameEntry.FirstOrDefault(i => i.AddressFamily == AddressFamily.InterNetwork);
+                                IPAddress localAddr = GetServerAddress();
                                 node.ProductionProcess = new Process();
                                 node.ProductionProcess.StartInfo.UseShellExecute = false;
                                 node.ProductionProcess.StartInfo.FileName = "Production.exe";  //we have finally decided to merge the production client together as one module

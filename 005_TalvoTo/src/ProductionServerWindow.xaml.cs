@@ -15,7 +15,7 @@ namespace TalvoTo
     /// </summary>
     public partial class ProductionServerWindow : Window
     {
-        public ProductionServerWindow(TouchController.Device touchDevice, bool isGoldenPanelCollection)
+        public ProductionServerWindow(TouchController.Device touchDevice, bool isGoldenPanelCollection, System.Net.IPAddress serverAddress = null)
         {
             InitializeComponent();
 
@@ -23,7 +23,7 @@ namespace TalvoTo
             // reconnects it only when EnableIPCServer is set.
             touchDevice.DisconnectServer();
 
-            _viewModel = new ProductionServerViewModel(this, touchDevice, isGoldenPanelCollection);
+            _viewModel = new ProductionServerViewModel(this, touchDevice, isGoldenPanelCollection, serverAddress);
             this.DataContext = _viewModel;
 
             _viewModel.FoucsBarCode += new EventHandler(OnFoucsBarCode);

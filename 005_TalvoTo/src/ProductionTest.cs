@@ -370,7 +370,7 @@ namespace TalvoTo
                             {
                                 TestResultInfo goldenInfo = new TestResultInfo();
                                 goldenInfo.ProductionLogFolder = _log.ProductionLogFolder;
-                                if (this.OpenShortsStep.State == TalvoTo.Test.TestState.Passed)
+                                if (this.OpenShortsStep.State == Test.TestState.Passed)
                                 {
                                     // File names combine MachineID, Serial and TotalChipsProduced,
                                     // for example Machine[M1]-[S9]-Drive-5.csv, and are set only
@@ -379,7 +379,7 @@ namespace TalvoTo
                                     goldenInfo.SenseLogFile = string.Format(@"Machine[{0}]-[{1}]-Sense-{2}.csv", MachineID, Serial, this.TotalChipsProduced);
                                 }
 
-                                if (this.PixelTestStep.State == TalvoTo.Test.TestState.Passed)
+                                if (this.PixelTestStep.State == Test.TestState.Passed)
                                 {
                                     goldenInfo.PixelLogFile = string.Format(@"Machine[{0}]-[{1}]-Pixel-{2}.csv", MachineID, Serial, this.TotalChipsProduced);
                                 }
@@ -527,7 +527,7 @@ namespace TalvoTo
 
         public event EventHandler TestStepStageChanged;
         public event EventHandler<TestCompleteEventArg> TestCompleted;
-        public event EventHandler<ProductionLogArg> ServerLogHandler;
+        public EventHandler<ProductionLogArg> ServerLogHandler;
         #endregion
     }
 }

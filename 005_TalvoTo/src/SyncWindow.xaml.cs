@@ -179,7 +179,7 @@ namespace TalvoTo
                     // The first two pages start with the button disabled until an option is
                     // checked; later pages follow the internal-user rule used by the Continue
                     // options.
-                    if (vm.SyncPage == MainViewModel.SyncGuidePage.WelcomePage || vm.SyncPage == MainViewModel.SyncGuidePage.ProtocolPage)
+                    if (vm.SyncPage == MainViewModel.SyncGuidePage.ChipPage || vm.SyncPage == MainViewModel.SyncGuidePage.ProtocolPage)
                     {
                         OptionButton2.IsEnabled = false;
                     }

@@ -136,7 +136,7 @@ namespace TalvoTo
                 viewModel.TouchDevice.UpdateBridge();
             }
 
-            if (viewModel != null && viewModel.TouchDevice.DataMode == Shared.DataType.DataTypeMatrix)
+            if (viewModel != null && viewModel.TouchDevice.DataMode == Shared.DataMode.Raw)
             {
                 viewModel.ShowMatrixInfoWindow(true);
             }

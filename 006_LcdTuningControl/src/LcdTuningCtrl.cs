@@ -293,7 +293,7 @@ namespace LcdTuningControl
         {
             if (_touchDevice != null)
             {
-                _touchDevice.CloseToggleWindow(ToggleWindowID.ToggleWindowID_LcdAreaTuning);
+                _touchDevice.CloseToggleWindow(ToggleWindowID.LcdTuningWindow);
             }
         }
 

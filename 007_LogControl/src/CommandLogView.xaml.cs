@@ -32,7 +32,7 @@ namespace LogControl
                     SolidColorBrush foreground = null;
                     switch (e.MessageColor)
                     {
-                        case LogColors.Back:
+                        case LogColors.Black:
                             foreground = new SolidColorBrush(Colors.Black);
                             break;
                         case LogColors.Blue:
@@ -45,7 +45,7 @@ namespace LogControl
                     TextRange tr = new TextRange(richTextBox.Document.ContentEnd, richTextBox.Document.ContentEnd);
                     // Info lines are not indented; other levels get (value - 1) * 3 spaces, so a
                     // value of 3 gives 6.
-                    string space = (e.Level == LogLevels.Info) ? "" : new string(' ', ((int)e.Level - 1) * 3);
+                    string space = (e.Level == LogLevels.One) ? "" : new string(' ', ((int)e.Level - 1) * 3);
                     string message = space + e.Message;
                     // The report receives the indented text without the line break.
                     if (e.DetailedReport != null) {

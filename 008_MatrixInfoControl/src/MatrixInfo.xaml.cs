@@ -165,8 +165,8 @@ namespace MatrixInfoControl
                     // below, which would process it a second time as raw data.
                     return;
                 }
-                else if (_viewModel.ID == -1 || frame.ReportID == 2051 + _viewModel.ID ||
-                    (frame.ReportID == 2048 && _viewModel.ID == _viewModel.TouchDevice.RawStage))
+                else if (_viewModel.ID == -1 || (int)frame.ReportID == 2051 + _viewModel.ID ||
+                    ((int)frame.ReportID == 2048 && _viewModel.ID == _viewModel.TouchDevice.RawStage))
                 {
                     _viewModel.ProcessFrame(
                         frame.RawData,

@@ -756,7 +756,7 @@ namespace MatrixInfoControl
 
         private void ChipStateChanged(object sender, StateChangeEventArg e)
         {
-            if (e.State == STATE.HANDSHAKED)
+            if (e.State == STATE.Init)
             {
                 // After a new handshake, the chip's configuration may differ, so all buffers and
                 // sizes are rebuilt from it.

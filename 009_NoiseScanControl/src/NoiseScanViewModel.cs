@@ -383,7 +383,7 @@ namespace NoiseScanControl
             {
                 if (_exitCommand == null)
                 {
-                    _exitCommand = new RelayCommand(param => TouchDevice.CloseToggleWindow(ToggleWindowID.NoiseScan), param => true);
+                    _exitCommand = new RelayCommand(param => TouchDevice.CloseToggleWindow(ToggleWindowID.NoiseScanWindow), param => true);
                 }
                 return _exitCommand;
             }
@@ -626,7 +626,7 @@ namespace NoiseScanControl
                 // Each setup step must succeed, otherwise the scan stops with that step's message.
                 // The order is reset, normal data mode, force active, 10 fps, then baseline off.
                 TouchDevice.ResetDevice();
-                TouchDevice.DataMode = DataMode.Normal;
+                TouchDevice.DataMode = DataMode.Raw;
                 if (!TouchDevice.EnterForceActiveMode())
                 {
                     throw new Exception("failed to enter force active");
@@ -701,7 +701,7 @@ namespace NoiseScanControl
                 if (TouchDevice.IsDeviceReady)
                 {
                     TouchDevice.ResetDevice();
-                    TouchDevice.DataMode = DataMode.Normal;
+                    TouchDevice.DataMode = DataMode.Raw;
                 }
             }
         }
@@ -812,7 +812,7 @@ namespace NoiseScanControl
         /// </summary>
         private void ChipStateChanged(object sender, StateChangeEventArg e)
         {
-            if (e.State == STATE.RecoverableError && IsRunning)
+            if (e.State == STATE.Init && IsRunning)
             {
                 if (_worker != null)
                 {
@@ -820,7 +820,7 @@ namespace NoiseScanControl
                     _worker.Abort();
                 }
             }
-            else if (e.State == STATE.Attached && IsRunning)
+            else if (e.State == STATE.Disconnected && IsRunning)
             {
                 if (_worker != null)
                 {

@@ -563,7 +563,7 @@ namespace SensorSetupGraphicsControl
 
         private void ExitButton_Click(object sender, ExecuteRoutedEventArgs e)
         {
-            _touchDevice.CloseToggleWindow(ToggleWindowID.SensorSetup);
+            _touchDevice.CloseToggleWindow(ToggleWindowID.SensorMappingWindow);
         }
 
         /// <summary>

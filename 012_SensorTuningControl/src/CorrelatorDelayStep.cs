@@ -40,7 +40,7 @@ namespace SensorTuningControl
             int progress = 0;
             uint count = 300;
 
-            PostInBlue(LogLevels.Highlighted, "Finding Correlator Delay ...");
+            PostInBlue(LogLevels.One, "Finding Correlator Delay ...");
             this.State = StepState.Running;
 
             // The other analog settings are written before the sweep so that only the correlator
@@ -119,7 +119,7 @@ namespace SensorTuningControl
                 }
 
                 Result = Params.CorrelatorDelay.ToString();
-                List<List<int>> matrix = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, count));
+                List<List<int>> matrix = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, count, null));
                 short wav1Average = (short)XMatrix.FindColAverageForConnectedChannels(matrix, rxValidChannels, 0, wav1Col);
                 short wav2Average = (short)XMatrix.FindColAverageForConnectedChannels(matrix, rxValidChannels, wav1Col + 1, wav2Col);
                 short wav3Average = (short)XMatrix.FindColAverageForConnectedChannels(matrix, rxValidChannels, wav2Col + 1, wav3Col);
@@ -138,7 +138,7 @@ namespace SensorTuningControl
                     wav2Col + 1, wav3Col, wav3Average,
                     wav3Col + 1, wav4Col, wav4Average);
 
-                PostInBlack(LogLevels.Debug, info);
+                PostInBlack(LogLevels.Two, info);
             }
 
             byte wav1KeyMinum = XList.FindMinumKey(wav1Sense);
@@ -151,7 +151,7 @@ namespace SensorTuningControl
                     | (wav2KeyMinum << 2) | (wav1KeyMinum << 0)));
 
             Result = Params.CorrelatorDelay.ToString();
-            PostInBlue(LogLevels.Debug, "Found Best CGD = {0}, {1}, {2}, {3}", 
+            PostInBlue(LogLevels.Two, "Found Best CGD = {0}, {1}, {2}, {3}", 
                 wav1KeyMinum, wav2KeyMinum, wav3KeyMinum, wav4KeyMinum);
 
             this.State = StepState.Passed;

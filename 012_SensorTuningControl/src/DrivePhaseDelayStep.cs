@@ -42,7 +42,7 @@ namespace SensorTuningControl
 
         public override void Tune(bool isAuto)
         {
-            PostInBlue(LogLevels.Highlighted, "Finding Drive Phase Delay ...");
+            PostInBlue(LogLevels.One, "Finding Drive Phase Delay ...");
             this.State = StepState.Running;
 
             InitChipState();
@@ -151,7 +151,7 @@ namespace SensorTuningControl
                     return;
                 }
 
-                List<List<int>> matrix = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, count));
+                List<List<int>> matrix = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, count, null));
                 short wav1 = (short)XMatrix.FindRowAverageForConnectedChannels(matrix, TouchDevice.Configuration.TouchConfig.TxArray, 0, wav1Row);
                 short wav2 = (short)XMatrix.FindRowAverageForConnectedChannels(matrix, TouchDevice.Configuration.TouchConfig.TxArray, wav1Row + 1, wav2Row);
                 short wav3 = (short)XMatrix.FindRowAverageForConnectedChannels(matrix, TouchDevice.Configuration.TouchConfig.TxArray, wav2Row + 1, wav3Row);
@@ -171,11 +171,11 @@ namespace SensorTuningControl
 
                 if(IsHI01)
                 {
-                    PostInBlack(LogLevels.Debug, "SetDrivePhaseDelay({0}): Wav1={1}, Wav2={2}, Wav3={3}, Wav4={4}", val, wav1, wav2, wav3, wav4);
+                    PostInBlack(LogLevels.Two, "SetDrivePhaseDelay({0}): Wav1={1}, Wav2={2}, Wav3={3}, Wav4={4}", val, wav1, wav2, wav3, wav4);
                 }
                 else
                 {
-                    PostInBlack(LogLevels.Debug, "SetDrivePhaseDelay({0}): Wav1={1}, Wav2={2}, Wav3={3}", val, wav1, wav2, wav3);
+                    PostInBlack(LogLevels.Two, "SetDrivePhaseDelay({0}): Wav1={1}, Wav2={2}, Wav3={3}", val, wav1, wav2, wav3);
                 }
                 
             }
@@ -193,12 +193,12 @@ namespace SensorTuningControl
             
             if( IsHI01)
             {
-                PostInBlue(LogLevels.Debug, "Found Best Drive Phase Delay = {0}, {1}, {2}, {3}", Params.DrivePhaseDelay1, Params.DrivePhaseDelay2, Params.DrivePhaseDelay3, Params.DrivePhaseDelay4);
+                PostInBlue(LogLevels.Two, "Found Best Drive Phase Delay = {0}, {1}, {2}, {3}", Params.DrivePhaseDelay1, Params.DrivePhaseDelay2, Params.DrivePhaseDelay3, Params.DrivePhaseDelay4);
                 Result = string.Format("{0}, {1}, {2}, {3}", Params.DrivePhaseDelay1, Params.DrivePhaseDelay2, Params.DrivePhaseDelay3, Params.DrivePhaseDelay4);
             }
             else
             {
-                PostInBlue(LogLevels.Debug, "Found Best Drive Phase Delay = {0}, {1}, {2}", Params.DrivePhaseDelay1, Params.DrivePhaseDelay2, Params.DrivePhaseDelay3);
+                PostInBlue(LogLevels.Two, "Found Best Drive Phase Delay = {0}, {1}, {2}", Params.DrivePhaseDelay1, Params.DrivePhaseDelay2, Params.DrivePhaseDelay3);
                 Result = string.Format("{0}, {1}, {2}", Params.DrivePhaseDelay1, Params.DrivePhaseDelay2, Params.DrivePhaseDelay3);
             }
             
@@ -226,10 +226,10 @@ namespace SensorTuningControl
                     return;
                 }
 
-                List<List<TestPixel>> matrix = DataCollector.GetAverageMatrix(SampleCount, 10000, count);
+                List<List<TestPixel>> matrix = DataCollector.GetAverageMatrix(SampleCount, 10000, count, null);
                 short averageValue = (short)XMatrix.FindAverage(matrix);
                 avgValue.Add(val, averageValue);
-                PostInBlack(LogLevels.Debug, "SetPhaseDelay({0,3}, {1,3}, {2,3}, {3,3}), AverageValue={4}",
+                PostInBlack(LogLevels.Two, "SetPhaseDelay({0,3}, {1,3}, {2,3}, {3,3}), AverageValue={4}",
                                     Params.DrivePhaseDelay, Params.OffsetPhaseDelay, Params.OffsetAmplitude, Params.GSelect,
                                     averageValue);
             }
@@ -237,7 +237,7 @@ namespace SensorTuningControl
             Params.DrivePhaseDelay = XList.FindMinumKey(avgValue);
 
             Result = Params.DrivePhaseDelay.ToString();
-            PostInBlue(LogLevels.Debug, "Found Best Drive Phase Delay = {0}", Params.DrivePhaseDelay);
+            PostInBlue(LogLevels.Two, "Found Best Drive Phase Delay = {0}", Params.DrivePhaseDelay);
         }
     }
 }

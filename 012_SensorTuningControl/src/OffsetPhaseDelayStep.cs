@@ -36,7 +36,7 @@ namespace SensorTuningControl
 
         public override void Tune(bool isAuto)
         {
-            PostInBlue(LogLevels.Highlighted, "Finding Offset Phase Delay ...");
+            PostInBlue(LogLevels.One, "Finding Offset Phase Delay ...");
             this.State = StepState.Running;
 
             InitChipState();
@@ -126,7 +126,7 @@ namespace SensorTuningControl
                     this.State = StepState.Failed;
                     return;
                 }
-                List<List<int>> matrix = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, count));
+                List<List<int>> matrix = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, count, null));
 
                 short wav12 = (short)XMatrix.FindColAverageForConnectedChannels(matrix, rxValidChannels, 0, wav1Col);
                 short wav34 = (short)XMatrix.FindColAverageForConnectedChannels(matrix, rxValidChannels, wav1Col + 1, wav2Col);
@@ -146,7 +146,7 @@ namespace SensorTuningControl
                 string info = string.Format("SetOffsetPhaseDealy({0}), Sense(0-{1})={2}, Sense({3}-{4})={5} ",
                     val, wav1Col, wav12, wav1Col + 1, wav2Col, wav34);
 
-                PostInBlack(LogLevels.Debug, info);
+                PostInBlack(LogLevels.Two, info);
             }
 
             // The maximum is used here, while the drive phase and correlator steps use the
@@ -155,7 +155,7 @@ namespace SensorTuningControl
             Params.OffsetPhaseDelay2 = XList.FindMaximKey(wav34Average);
 
             Result = string.Format("{0}, {1}", Params.OffsetPhaseDelay1, Params.OffsetPhaseDelay2);
-            PostInBlue(LogLevels.Debug, "Found Best Offset Phase Delay = {0}, {1}", Params.OffsetPhaseDelay1, Params.OffsetPhaseDelay2);
+            PostInBlue(LogLevels.Two, "Found Best Offset Phase Delay = {0}, {1}", Params.OffsetPhaseDelay1, Params.OffsetPhaseDelay2);
         }
 
         /// <summary>
@@ -180,17 +180,17 @@ namespace SensorTuningControl
                     return;
                 }
 
-                List<List<TestPixel>> matrix = DataCollector.GetAverageMatrix(SampleCount, 10000, count);
+                List<List<TestPixel>> matrix = DataCollector.GetAverageMatrix(SampleCount, 10000, count, null);
                 short averageValue = (short)XMatrix.FindAverage(matrix);
                 avgValue.Add(val, averageValue);
-                PostInBlack(LogLevels.Debug, "SetPhaseDelay({0,3}, {1,3}, {2,3}, {3,3}), AverageValue ={4}",
+                PostInBlack(LogLevels.Two, "SetPhaseDelay({0,3}, {1,3}, {2,3}, {3,3}), AverageValue ={4}",
                                     Params.DrivePhaseDelay, Params.OffsetPhaseDelay, Params.OffsetAmplitude, Params.GSelect,
                                     averageValue);
             }
 
             Params.OffsetPhaseDelay = XList.FindMaximKey(avgValue);
             Result = Params.OffsetPhaseDelay.ToString();
-            PostInBlue(LogLevels.Debug, "Found Best Offset Phase Delay = {0}", Params.OffsetPhaseDelay);
+            PostInBlue(LogLevels.Two, "Found Best Offset Phase Delay = {0}", Params.OffsetPhaseDelay);
         }
     }
 }

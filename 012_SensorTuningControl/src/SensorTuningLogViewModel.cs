@@ -30,7 +30,7 @@ namespace SensorTuningControl
         /// </summary>
         private void LogEventHandler(object sender, CommandLogEventArg e)
         {
-            string indent = (e.Level == LogLevels.Success) ? "" : new string(' ', (int)(e.Level - LogLevels.Success) * 3);
+            string indent = (e.Level == LogLevels.One) ? "" : new string(' ', (int)(e.Level - LogLevels.One) * 3);
             string message = indent + e.Message;
 
             // Assumes DetailedReport is not null. The indented text is also recorded in the

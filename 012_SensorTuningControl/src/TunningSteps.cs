@@ -69,9 +69,9 @@ namespace SensorTuningControl
 
         public override void Tune(bool isAuto)
         {
-            PostInBlue(LogLevels.MainShow, "Finding Correlator Delay ...");
+            PostInBlue(LogLevels.One, "Finding Correlator Delay ...");
 
-            TuningFunc(isAuto, MTPCommandID.SENSOR_TUNING_CORRELATOR_DELAY_IMAGER_CMD);
+            TuningFunc(isAuto, MTPCommandID.TuneCorrelationPhaseDelay);
 
             // A4V has a second correlator group (B). It is swept in a separate run after the first
             // one finishes.
@@ -79,16 +79,16 @@ namespace SensorTuningControl
             {
                 // A short pause separates the A run from the B run on the device.
                 Thread.Sleep(100);
-                PostInBlue(LogLevels.MainShow, "Finding Correlator Delay B ...");
-                TuningFunc(isAuto, MTPCommandID.SENSOR_TUNING_CGD_B_IMG_MTK_A4V_CMD);
+                PostInBlue(LogLevels.One, "Finding Correlator Delay B ...");
+                TuningFunc(isAuto, MTPCommandID.TuneCorrelationPhaseDelayB);
             }
         }
 
         protected override void ProcessSensorTuningReport(object sender, DataFrame frame)
         {
             MTPReportID reportID = TouchDevice.GetReportID(frame.Bytes);
-            if (reportID == MTPReportID.SENSOR_TUNING_BEST_CORRELATOR_DELAY_IMAGER_RESULTS_REPORT_ID
-                || reportID == MTPReportID.SENSOR_TUNING_CORRELATOR_DELAY_IMAGER_RESULTS_REPORT_ID)
+            if (reportID == MTPReportID.CorrelationPhaseDelayReportB
+                || reportID == MTPReportID.CorrelationPhaseDelayReport)
             {
                 // The first short after the header is the delay currently being tried, and it is
                 // shown for all four groups.
@@ -111,9 +111,9 @@ namespace SensorTuningControl
 
                 var msg = string.Format("SetCorrelatorDelay({0,3}, {1,3}, {2,3}, {3,3}): {4,5}, {5,5}, {6,5}, {7,5}",
                     delay, delay, delay, delay, res0, res1, res2, res3);
-                PostInBlack(LogLevels.Debug, msg);
+                PostInBlack(LogLevels.Two, msg);
             }
-            else if (reportID == MTPReportID.SENSOR_TUNING_BEST_CORRELATOR_DELAY_IMAGER_RESULTS_RESPONSE_REPORT_ID)
+            else if (reportID == MTPReportID.CorrelationPhaseDelayResult)
             {
                 // A best-result report ends that sweep, so progress is forced to 100 whatever the
                 // last sweep report showed.
@@ -122,7 +122,7 @@ namespace SensorTuningControl
                 Params.CorrelatorDelay2 = BytesConverter.ToInt16(frame.Bytes, 8);
                 Params.CorrelatorDelay3 = BytesConverter.ToInt16(frame.Bytes, 10);
                 Params.CorrelatorDelay4 = BytesConverter.ToInt16(frame.Bytes, 12);
-                PostInBlue(LogLevels.Debug, "Found Best CGD = {0}, {1}, {2}, {3}",
+                PostInBlue(LogLevels.Two, "Found Best CGD = {0}, {1}, {2}, {3}",
                     Params.CorrelatorDelay1, Params.CorrelatorDelay2, Params.CorrelatorDelay3, Params.CorrelatorDelay4);
                 // On A4V, Result is left alone here because the B response, which arrives later,
                 // fills in both groups together.
@@ -137,14 +137,14 @@ namespace SensorTuningControl
                 // and again for the B run.
                 _resultEvent.Set();
             }
-            else if (reportID == MTPReportID.SENSOR_TUNING_BEST_CORRELATOR_DELAY_IMAGER_RESULTS_RESPONSE_B_REPORT_ID)
+            else if (reportID == MTPReportID.CorrelationPhaseDelayResultB)
             {
                 ProgressValue = 100;
                 Params.CorrelatorDelayB1 = BytesConverter.ToInt16(frame.Bytes, 6);
                 Params.CorrelatorDelayB2 = BytesConverter.ToInt16(frame.Bytes, 8);
                 Params.CorrelatorDelayB3 = BytesConverter.ToInt16(frame.Bytes, 10);
                 Params.CorrelatorDelayB4 = BytesConverter.ToInt16(frame.Bytes, 12);
-                PostInBlue(LogLevels.Debug, "Found Best CGD (B) = {0}, {1}, {2}, {3}",
+                PostInBlue(LogLevels.Two, "Found Best CGD (B) = {0}, {1}, {2}, {3}",
                     Params.CorrelatorDelayB1, Params.CorrelatorDelayB2, Params.CorrelatorDelayB3, Params.CorrelatorDelayB4);
                 if (TouchDevice.ChipID == ChipID.Mediatek_A4V)
                 {
@@ -156,7 +156,7 @@ namespace SensorTuningControl
                 }
                 _resultEvent.Set();
             }
-            else if (reportID == MTPReportID.SENSOR_TUNING_SET_PARAMS_REPORT_ID)
+            else if (reportID == MTPReportID.SetTuningParamsDone)
             {
                 // This releases the wait in InitTuning after the scan configuration is accepted.
                 _setParamsDoneEvent.Set();
@@ -172,7 +172,7 @@ namespace SensorTuningControl
             // one-value group 2. That gives 21 + RxCount. Adding or removing any field below means
             // changing the 21.
             cmdArgs.Add((short)(21 + RxCount));
-            cmdArgs.Add((short)MTPCommandID.SENSOR_TUNING_SCAN_CONFIG_CMD);
+            cmdArgs.Add((short)MTPCommandID.TuneSetParams);
             // The scan frequency is sent scaled by ten and truncated to a short, so the device
             // gets a whole number.
             cmdArgs.Add((short)(Params.ScanFrequency * 10));
@@ -242,7 +242,7 @@ namespace SensorTuningControl
                 cmdArgs.Add(Params.MutualOffsetSplitPhaseDelay);
             }
 
-            if (TouchDevice.SendSensorTuningCmd(MTPCommandID.SENSOR_TUNING_SCAN_CONFIG_CMD, cmdArgs))
+            if (TouchDevice.SendSensorTuningCmd(MTPCommandID.TuneSetParams, cmdArgs))
             {
                 // InitTuning only succeeds once the device answers with the set-params report
                 // within 5 seconds. A timeout returns false just as a send failure does.
@@ -293,15 +293,15 @@ namespace SensorTuningControl
 
         public override void Tune(bool isAuto)
         {
-            PostInBlue(LogLevels.MainShow, "Finding Drive Phase Delay ...");
+            PostInBlue(LogLevels.One, "Finding Drive Phase Delay ...");
 
-            TuningFunc(isAuto, MTPCommandID.SENSOR_TUNING_DRIVE_PHASE_DELAY_IMAGER_CMD);
+            TuningFunc(isAuto, MTPCommandID.TuneDrivePhaseDelay);
         }
 
         protected override void ProcessSensorTuningReport(object sender, DataFrame frame)
         {
             MTPReportID reportID = TouchDevice.GetReportID(frame.Bytes);
-            if (reportID == MTPReportID.SENSOR_TUNING_DRIVE_PHASE_DELAY_IMAGER_RESULTS_REPORT_ID)
+            if (reportID == MTPReportID.DrivePhaseDelayReport)
             {
                 short delay = BytesConverter.ToInt16(frame.Bytes, 8);
                 Result = string.Format("{0}, {1}, {2}, {3}", delay, delay, delay, delay);
@@ -320,23 +320,23 @@ namespace SensorTuningControl
 
                 var msg = string.Format("SetDrivePhaseDelay({0,3}): Wav1={1,6}, Wav2={2,6}, Wav3={3,6}, Wav4={4,6}",
                     delay, res0, res1, res2, res3);
-                PostInBlack(LogLevels.Debug, msg);
+                PostInBlack(LogLevels.Two, msg);
             }
-            else if (reportID == MTPReportID.SENSOR_TUNING_BEST_DRIVE_PHASE_DELAY_IMAGER_RESULTS_RESPONSE_REPORT_ID)
+            else if (reportID == MTPReportID.DrivePhaseDelayResult)
             {
                 ProgressValue = 100;
                 Params.DrivePhaseDelay1 = BytesConverter.ToInt16(frame.Bytes, 6);
                 Params.DrivePhaseDelay2 = BytesConverter.ToInt16(frame.Bytes, 8);
                 Params.DrivePhaseDelay3 = BytesConverter.ToInt16(frame.Bytes, 10);
                 Params.DrivePhaseDelay4 = BytesConverter.ToInt16(frame.Bytes, 12);
-                PostInBlue(LogLevels.Debug, "Found Best Drive Phase Delay = {0}, {1}, {2}, {3}",
+                PostInBlue(LogLevels.Two, "Found Best Drive Phase Delay = {0}, {1}, {2}, {3}",
                     Params.DrivePhaseDelay1, Params.DrivePhaseDelay2, Params.DrivePhaseDelay3, Params.DrivePhaseDelay4);
                 Result = string.Format("{0}, {1}, {2}, {3}", Params.DrivePhaseDelay1,
                     Params.DrivePhaseDelay2, Params.DrivePhaseDelay3, Params.DrivePhaseDelay4);
                 ResultsTip = "Scan results";
                 _resultEvent.Set();
             }
-            else if (reportID == MTPReportID.SENSOR_TUNING_SET_PARAMS_REPORT_ID)
+            else if (reportID == MTPReportID.SetTuningParamsDone)
             {
                 _setParamsDoneEvent.Set();
             }
@@ -346,7 +346,7 @@ namespace SensorTuningControl
         {
             List<short> cmdArgs = new List<short>();
             cmdArgs.Add((short)(21 + RxCount));
-            cmdArgs.Add((short)MTPCommandID.SENSOR_TUNING_SCAN_CONFIG_CMD);
+            cmdArgs.Add((short)MTPCommandID.TuneSetParams);
             cmdArgs.Add((short)(Params.ScanFrequency * 10));
             cmdArgs.Add(Params.ScanCycle);
             cmdArgs.Add(Params.GSelect);
@@ -416,7 +416,7 @@ namespace SensorTuningControl
                 cmdArgs.Add(Params.MutualOffsetSplitPhaseDelay);
             }
 
-            if (TouchDevice.SendSensorTuningCmd(MTPCommandID.SENSOR_TUNING_SCAN_CONFIG_CMD, cmdArgs))
+            if (TouchDevice.SendSensorTuningCmd(MTPCommandID.TuneSetParams, cmdArgs))
             {
                 return _setParamsDoneEvent.WaitOne(5000);
             }
@@ -452,7 +452,7 @@ namespace SensorTuningControl
 
         public override void Tune(bool isAuto)
         {
-            PostInBlue(LogLevels.MainShow, "Finding Offset Phase Delay ...");
+            PostInBlue(LogLevels.One, "Finding Offset Phase Delay ...");
             State = StepState.Running;
 
             // In manual mode the other timing settings are sent to the device again before the
@@ -538,7 +538,7 @@ namespace SensorTuningControl
                 }
                 // Each setting is scored on an averaged matrix of SampleCount frames. The 10000 is
                 // passed through unchanged.
-                List<List<int>> scanData = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, txOption));
+                List<List<int>> scanData = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, txOption, null));
                 short sumRxQ1 = (short)Math.Round(XMatrix.FindColAverageForConnectedChannels(scanData, channels, 0, rxQuarter1));
                 short sumRxQ2 = (short)Math.Round(XMatrix.FindColAverageForConnectedChannels(scanData, channels, rxQuarter1 + 1, rxQuarter2));
                 short sumRxQ3 = (short)Math.Round(XMatrix.FindColAverageForConnectedChannels(scanData, channels, rxQuarter2 + 1, rxQuarter3));
@@ -557,7 +557,7 @@ namespace SensorTuningControl
                 var message = string.Format("SetOffsetPhaseDealy({0}), " +
                     "Sense(0-{1})={2}, Sense({3}-{4})={5} ",
                     index, rxQuarter1, sumRxQ1, rxQuarter1 + 1, rxQuarter2, sumRxQ2);
-                PostInBlack(LogLevels.Debug, message);
+                PostInBlack(LogLevels.Two, message);
             }
 
             // For the offset phase the largest averaged response wins. The drive and correlator
@@ -566,7 +566,7 @@ namespace SensorTuningControl
             Params.OffsetPhaseDelay2 = XList.FindMaximKey(diffH);
 
             Result = string.Format("{0}, {1}", Params.OffsetPhaseDelay1, Params.OffsetPhaseDelay2);
-            PostInBlue(LogLevels.Debug, "Found Best Offset Phase Delay = {0}, {1}",
+            PostInBlue(LogLevels.Two, "Found Best Offset Phase Delay = {0}, {1}",
                 Params.OffsetPhaseDelay1, Params.OffsetPhaseDelay2);
         }
     }
@@ -599,7 +599,7 @@ namespace SensorTuningControl
 
         public override void Tune(bool isAuto)
         {
-            PostInBlue(LogLevels.MainShow, "Finding Drive Phase Delay ...");
+            PostInBlue(LogLevels.One, "Finding Drive Phase Delay ...");
             State = StepState.Running;
 
             if (!isAuto)
@@ -680,7 +680,7 @@ namespace SensorTuningControl
                     State = StepState.Failed;
                     return;
                 }
-                List<List<int>> scanData = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, txOption));
+                List<List<int>> scanData = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, txOption, null));
                 short sumTxQ1 = (short)Math.Round(XMatrix.FindRowAverageForConnectedChannels(scanData,
                     TouchDevice.Configuration.TouchConfig.TxArray, 0, txQuarter1));
                 short sumTxQ2 = (short)Math.Round(XMatrix.FindRowAverageForConnectedChannels(scanData,
@@ -697,7 +697,7 @@ namespace SensorTuningControl
 
                 var message = string.Format("SetDrivePhaseDelay({0}): Wav1={1}, Wav2={2}, Wav3={3}, Wav4={4}", index,
                     sumTxQ1, sumTxQ2, sumTxQ3, sumTxQ4);
-                PostInBlack(LogLevels.Debug, message);
+                PostInBlack(LogLevels.Two, message);
             }
 
             // Each quarter independently takes the delay with the lowest averaged response. Its Tx
@@ -706,7 +706,7 @@ namespace SensorTuningControl
             Params.DrivePhaseDelay2 = XList.FindMinumKey(diff1);
             Params.DrivePhaseDelay3 = XList.FindMinumKey(diff2);
             Params.DrivePhaseDelay4 = XList.FindMinumKey(diff3);
-            PostInBlue(LogLevels.Debug, "Found Best Drive Phase Delay = {0}, {1}, {2}, {3}",
+            PostInBlue(LogLevels.Two, "Found Best Drive Phase Delay = {0}, {1}, {2}, {3}",
                 Params.DrivePhaseDelay1, Params.DrivePhaseDelay2, Params.DrivePhaseDelay3, Params.DrivePhaseDelay4);
             Result = string.Format("{0}, {1}, {2}, {3}", Params.DrivePhaseDelay1, Params.DrivePhaseDelay2,
                 Params.DrivePhaseDelay3, Params.DrivePhaseDelay4);
@@ -743,7 +743,7 @@ namespace SensorTuningControl
         {
             var numberOfSteps = 0;
             uint txOption = 300;
-            PostInBlue(LogLevels.MainShow, "Finding Correlator Delay ...");
+            PostInBlue(LogLevels.One, "Finding Correlator Delay ...");
             State = StepState.Running;
             if (!isAuto)
             {
@@ -807,7 +807,7 @@ namespace SensorTuningControl
                     return;
                 }
                 Result = string.Format("{0}, {1}, {2}, {3}", index, index, index, index);
-                List<List<int>> scanData = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, txOption));
+                List<List<int>> scanData = XMatrix.GetValueMatrix(DataCollector.GetAverageMatrix(SampleCount, 10000, txOption, null));
                 short sumRxQ1 = (short)Math.Round(XMatrix.FindColAverageForConnectedChannels(scanData, channels, 0, rxQuarter1));
                 short sumRxQ2 = (short)Math.Round(XMatrix.FindColAverageForConnectedChannels
                     (scanData, channels, rxQuarter1 + 1, rxQuarter2));
@@ -828,7 +828,7 @@ namespace SensorTuningControl
                     rxQuarter1, sumRxQ1, rxQuarter1 + 1, rxQuarter2, sumRxQ2, rxQuarter2 + 1, rxQuarter3,
                     sumRxQ3, rxQuarter3 + 1, rxQuarter4, sumRxQ4);
 
-                PostInBlack(LogLevels.Debug, message);
+                PostInBlack(LogLevels.Two, message);
             }
             // The lowest averaged response in each quarter picks that group's delay.
             byte fCGDL1 = XList.FindMinumKey(diff0L);
@@ -840,7 +840,7 @@ namespace SensorTuningControl
             Params.CorrelatorDelay3 = fCGDL2;
             Params.CorrelatorDelay4 = fCGDH2;
             Result = string.Format("{0}, {1}, {2}, {3}", fCGDL1, fCGDH1, fCGDL2, fCGDH2);
-            PostInBlue(LogLevels.Debug, "Found Best CGD = {0}", Result);
+            PostInBlue(LogLevels.Two, "Found Best CGD = {0}", Result);
 
             // This writes the chosen delays to the device, which otherwise keeps the last swept
             // value of 127.

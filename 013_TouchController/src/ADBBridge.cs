@@ -98,7 +98,7 @@ namespace TouchController
                 this.IsWiFi = false;
             }
 
-            this._boardState = STATE.UNKNOWN;
+            this._boardState = STATE.Unknown;
             this._device = string.Empty;
             this._waitForReportEvent = new AutoResetEvent(false);
             this._waitedReportID = -1;
@@ -187,8 +187,8 @@ namespace TouchController
         {
             get
             {
-                return this.BoardState == STATE.CONNECTED_AND_BUSY ||
-                       this.BoardState == STATE.CONNECTED_AND_IDLE;
+                return this.BoardState == STATE.Init ||
+                       this.BoardState == STATE.Ready;
             }
         }
 
@@ -405,9 +405,9 @@ namespace TouchController
 
             lock (this)
             {
-                if (this.BoardState == STATE.CONNECTED ||
-                    this.BoardState == STATE.CONNECTED_AND_BUSY ||
-                    this.BoardState == STATE.CONNECTED_AND_IDLE)
+                if (this.BoardState == STATE.BridgeOK ||
+                    this.BoardState == STATE.Init ||
+                    this.BoardState == STATE.Ready)
                 {
                     if (this.IsWiFi)
                     {
@@ -498,7 +498,7 @@ namespace TouchController
                 index = WaitHandle.WaitAny(this._waitHandles, 500);
                 if (index == 0)
                 {
-                    this.BoardState = STATE.NOT_AVAILABLE;
+                    this.BoardState = STATE.Disconnected;
                     break;
                 }
 
@@ -506,7 +506,7 @@ namespace TouchController
                 {
                     /// Lost connection to hub
                     this.DisconnectDevice();
-                    this.BoardState = STATE.NOT_AVAILABLE;
+                    this.BoardState = STATE.Disconnected;
                     this.ConnectDevice();
                 }
                 else if (index == 2)
@@ -514,20 +514,20 @@ namespace TouchController
                     // The flag is set just before it is tested, so the reload event always leads
                     // to CONNECTED_AND_IDLE and clears any pending lost and reload signals.
                     this._bIsInitSuccess = true;
-                    this.BoardState = STATE.CONNECTED_AND_BUSY;
+                    this.BoardState = STATE.Init;
                     if (this._bIsInitSuccess)
                     {
                         this._lostConnectionEvent.Reset();
                         this._reloadDeviceEvent.Reset();
-                        this.BoardState = STATE.CONNECTED_AND_IDLE;
+                        this.BoardState = STATE.Ready;
                     }
                     else
                     {
                         this.DisconnectDevice();
-                        this.BoardState = STATE.NOT_AVAILABLE;
+                        this.BoardState = STATE.Disconnected;
                     }
                 }
-                else if (this._boardState != STATE.CONNECTED_AND_IDLE)
+                else if (this._boardState != STATE.Ready)
                 {
                     this.ConnectDevice();
                 }
@@ -540,7 +540,7 @@ namespace TouchController
                         // restarted adbd.
                         this._bRootCmd = true;
                         Logger.AddError("USB lost connection");
-                        this.BoardState = STATE.NOT_AVAILABLE;
+                        this.BoardState = STATE.Disconnected;
                         this.ConnectDevice();
                     }
                 }
@@ -641,20 +641,20 @@ namespace TouchController
                             // A TF_PARSERREADY report fills any pending wait, whatever ID was
                             // requested. Replies that go to a waiter are not raised as
                             // FrameReceived.
-                            if ((id == (int)ReportID.TF_PARSERREADY || id == this._waitedReportID) && this._waitedReport != null)
+                            if ((id == (int)MTPReportID.Ack || id == this._waitedReportID) && this._waitedReport != null)
                             {
                                 this._waitedReport.Clear();
                                 this._waitedReport.AddRange(this._frameData.Bytes);
                                 this._waitForReportEvent.Set();
                             }
-                            else if (this._boardState == STATE.CONNECTED_AND_IDLE)
+                            else if (this._boardState == STATE.Ready)
                             {
                                 OnFrameReceived();
                             }
 
                             // A device-detected report sets the reload event only when no command
                             // is waiting. The connection thread then moves the state back to idle.
-                            if (Report.Int2ReportID(id) == ReportID.TF_DEVICEDETECTED && this._waitedReport == null)
+                            if (Report.Int2ReportID(id) == MTPReportID.SystemStatus && this._waitedReport == null)
                             {
                                 this._reloadDeviceEvent.Set();
                             }
@@ -837,7 +837,7 @@ namespace TouchController
                     /// Step 1. Find adb device
                     if (this.AdbConnect(adb))
                     {
-                        this.BoardState = STATE.CONNECTED;
+                        this.BoardState = STATE.BridgeOK;
                     }
                     else
                     {
@@ -877,17 +877,17 @@ namespace TouchController
                         _bIsInitSuccess = true;
 
                         /// Step 2. Check connected device
-                        this.BoardState = STATE.CONNECTED_AND_BUSY;
+                        this.BoardState = STATE.Init;
                         if (this._bIsInitSuccess)
                         {
                             this._reloadDeviceEvent.Reset();
                             this._lostConnectionEvent.Reset();
-                            this.BoardState = STATE.CONNECTED_AND_IDLE;
+                            this.BoardState = STATE.Ready;
                         }
                         else
                         {
                             this.DisconnectDevice();
-                            this.BoardState = STATE.NOT_AVAILABLE;
+                            this.BoardState = STATE.Disconnected;
                         }
                     }
                 }
@@ -1110,7 +1110,7 @@ namespace TouchController
                 List<byte> cmd = new List<byte> { 0x84, 0x00, 0x00, 0x00 };
                 // The reply is the full frame from the read thread, so the 6 bytes dropped are the
                 // 2 header bytes, the 2-byte ID, and 2 further bytes.
-                if (this.SendCmd(cmd, (int)ReportID.TF_CONFIGFILE, answer) == 0 && answer.Count > 6)
+                if (this.SendCmd(cmd, (int)MTPReportID.CfgFilePath, answer) == 0 && answer.Count > 6)
                 {
                     answer.RemoveRange(0, 6);
                     path = Encoding.UTF8.GetString(answer.ToArray());
@@ -1156,9 +1156,9 @@ namespace TouchController
                 process.StandardInput.WriteLine(string.Format("adb pull {0} {1}", this._deviceCfgPath, this._cfgPath));
             }
 
-            // The file is polled every 500 ms. If it appears before retry reaches 0, the method
-            // returns true after another 200 ms so the writer can finish. When found on the last
-            // poll, retry is 0, so the method returns false.
+            // The file is polled every 500 ms. If it appears on any poll, the method returns true
+            // after another 200 ms so the writer can finish; only after the last poll fails does
+            // retry go below 0.
             int retry = 5;
             do
             {
@@ -1170,7 +1170,7 @@ namespace TouchController
             }
             while (retry-- > 0);
 
-            if (retry > 0)
+            if (retry >= 0)
             {
                 Thread.Sleep(200);
                 return true;

@@ -31,7 +31,7 @@ namespace TouchController
             get
             {
                 // Drive mode is reported for every chip except MAX11879, including UNKNOWN.
-                return this.ChipID != ChipID.MAX11879 ? true : false;
+                return this.ChipID != ChipID.QTC800H ? true : false;
             }
         }
         public bool IsFake { get; set; }
@@ -239,8 +239,8 @@ namespace TouchController
         /// </summary>
         public AlravikProject()
         {
-            this.ChipID = ChipID.UNKNOWN;
-            this.ProtocolVersion = ProtocolVersion.UNKNOWN;
+            this.ChipID = ChipID.Unknown;
+            this.ProtocolVersion = ProtocolVersion.Unknown;
 
             CreateEditableSectionlist();
         }
@@ -301,22 +301,22 @@ namespace TouchController
             {
                 Configuration = new ConfigSetMax11925P11();
             }
-            if (protocol == ProtocolVersion.P12 && chipID == ChipID.MAX11945)
+            if (protocol == ProtocolVersion.P12 && chipID == ChipID.QTC800T)
             {
                 Configuration = new ConfigSetMax11945P12();
             }
             // P13 covers both TC800 and TC801 with one configuration type.
             if (protocol == ProtocolVersion.P13)
             {
-                if (chipID == ChipID.TC800 || chipID == ChipID.TC801)
+                if (chipID == ChipID.QTC800S || chipID == ChipID.QTC801S)
                 {
                     Configuration = new ConfigSetTC800P13();
                 }
             }
 
-            if (protocol == ProtocolVersion.P8 && chipID == ChipID.MAX11879)
+            if (protocol == ProtocolVersion.P8 && chipID == ChipID.QTC800H)
             {
-                Configuration = new ConfigSetMax11876P8(ChipID.MAX11879);
+                Configuration = new ConfigSetMax11876P8(ChipID.QTC800H);
             }
 
             // NORVAVAN protocols pick their configuration by protocol alone, whatever the chip.
@@ -471,7 +471,7 @@ namespace TouchController
                 }
             }
 
-            if (this.ChipID == ChipID.MAX11945 && this._protocolVersion == ProtocolVersion.P12)
+            if (this.ChipID == ChipID.QTC800T && this._protocolVersion == ProtocolVersion.P12)
             {
                 CalibrationTableMax11945P12 table = this.Configuration.CalibrationTable as CalibrationTableMax11945P12;
                 if (table != null)
@@ -509,7 +509,7 @@ namespace TouchController
                 }
             }
 
-            if (this.ChipID == ChipID.TC800 || this.ChipID == ChipID.TC801)
+            if (this.ChipID == ChipID.QTC800S || this.ChipID == ChipID.QTC801S)
             {
                 if (this.ProtocolVersion == ProtocolVersion.P13)
                 {
@@ -552,7 +552,7 @@ namespace TouchController
 
             // MAX11879 shares the MAX11876 P8 private configuration type, so the same field
             // mapping applies.
-            if (this.ChipID == ChipID.MAX11879 && this._protocolVersion == ProtocolVersion.P8)
+            if (this.ChipID == ChipID.QTC800H && this._protocolVersion == ProtocolVersion.P8)
             {
                 this._configuration.TouchConfig.Frequency.DefaultScanDiv10 = result.ScanFrequency;
                 PrivateConfigMax11876P8 privateConfig = this._configuration.PrivateConfig as PrivateConfigMax11876P8;
@@ -629,11 +629,11 @@ namespace TouchController
                     {
                         table_11925 = this.Configuration.CalibrationTableList[index] as CalibrationTableMax11925P11;
                     }
-                    else if (this.ChipID == ChipID.MAX11945 && this._protocolVersion == ProtocolVersion.P12)
+                    else if (this.ChipID == ChipID.QTC800T && this._protocolVersion == ProtocolVersion.P12)
                     {
                         table_11925 = this.Configuration.CalibrationTableList[index] as CalibrationTableMax11945P12;
                     }
-                    else if (this.ChipID == ChipID.TC800 || this.ChipID == ChipID.TC801)
+                    else if (this.ChipID == ChipID.QTC800S || this.ChipID == ChipID.QTC801S)
                     {
                         if (this.ProtocolVersion == ProtocolVersion.P13)
                         {
@@ -816,7 +816,7 @@ namespace TouchController
             }
             else if(this.ChipID == ChipID.MAX11936)
             {
-                if (this.ProtocolVersion == ProtocolVersion.P10)
+                if (this.ProtocolVersion == ProtocolVersion.TouchImager)
                 {
                     // MAX11936 on P10 is read and written with the MAX11925 P11 configuration
                     // type.
@@ -830,7 +830,7 @@ namespace TouchController
                     this.Configuration.CalibrationTable.MaxChannelCount = 24;
                 }
             }
-            else if (this.ChipID == ChipID.MAX11945)
+            else if (this.ChipID == ChipID.QTC800T)
             {
                 if (this.ProtocolVersion == ProtocolVersion.P12)
                 {
@@ -844,7 +844,7 @@ namespace TouchController
                     this.Configuration.CalibrationTable.MaxChannelCount = 36;
                 }
             }
-            else if (this.ChipID == ChipID.TC800 || this.ChipID == ChipID.TC801)
+            else if (this.ChipID == ChipID.QTC800S || this.ChipID == ChipID.QTC801S)
             {
                 if (this.ProtocolVersion == ProtocolVersion.P13)
                 {
@@ -858,7 +858,7 @@ namespace TouchController
                     this.Configuration.CalibrationTable.MaxChannelCount = 22;
                 }
             }
-            else if (this.ChipID == ChipID.MAX11879)
+            else if (this.ChipID == ChipID.QTC800H)
             {
                 if (this.ProtocolVersion == ProtocolVersion.P8)
                 {
@@ -934,15 +934,15 @@ namespace TouchController
             {
                 this.ConfigurationXml = XFile.SaveToXmlString<ConfigSetMax11925P11>(this.Configuration as ConfigSetMax11925P11);
             }
-            if (this.ChipID == ChipID.MAX11936 && this.ProtocolVersion == ProtocolVersion.P10)
+            if (this.ChipID == ChipID.MAX11936 && this.ProtocolVersion == ProtocolVersion.TouchImager)
             {
                 this.ConfigurationXml = XFile.SaveToXmlString<ConfigSetMax11925P11>(this.Configuration as ConfigSetMax11925P11);
             }
-            if (this.ChipID == ChipID.MAX11945 && this.ProtocolVersion == ProtocolVersion.P12)
+            if (this.ChipID == ChipID.QTC800T && this.ProtocolVersion == ProtocolVersion.P12)
             {
                 this.ConfigurationXml = XFile.SaveToXmlString<ConfigSetMax11945P12>(this.Configuration as ConfigSetMax11945P12);
             }
-            if (this.ChipID == ChipID.TC800 || this.ChipID == ChipID.TC801)
+            if (this.ChipID == ChipID.QTC800S || this.ChipID == ChipID.QTC801S)
             {
                 if (this.ProtocolVersion == ProtocolVersion.P13)
                 {
@@ -950,7 +950,7 @@ namespace TouchController
                 }
             }
 
-            if (this.ChipID == ChipID.MAX11879 && this.ProtocolVersion == ProtocolVersion.P8)
+            if (this.ChipID == ChipID.QTC800H && this.ProtocolVersion == ProtocolVersion.P8)
             {
                 this.ConfigurationXml = XFile.SaveToXmlString<ConfigSetMax11876P8>(this.Configuration as ConfigSetMax11876P8);
             }
@@ -988,20 +988,20 @@ namespace TouchController
                     break;
                 case "MAX11945":
                 case "QTC800T":
-                    this.ChipID = ChipID.MAX11945;
+                    this.ChipID = ChipID.QTC800T;
                     break;
                 case "TC800":
                 case "QTC800S":
-                    this.ChipID = ChipID.TC800;
+                    this.ChipID = ChipID.QTC800S;
                     break;
                 case "QTC801S":
-                    this.ChipID = ChipID.TC801;
+                    this.ChipID = ChipID.QTC801S;
                     break;
                 case "QTC800H":
-                    this.ChipID = ChipID.MAX11879;
+                    this.ChipID = ChipID.QTC800H;
                     break;
                 default:
-                    this.ChipID = ChipID.UNKNOWN;
+                    this.ChipID = ChipID.Unknown;
                     break;
             }
 
@@ -1039,11 +1039,11 @@ namespace TouchController
             }
             else if (protocol == "TOUCHIMAGER" || protocol == "HI01A")
             {
-                this.ProtocolVersion = ProtocolVersion.P10;
+                this.ProtocolVersion = ProtocolVersion.TouchImager;
             }
             else
             {
-                this.ProtocolVersion = ProtocolVersion.UNKNOWN;
+                this.ProtocolVersion = ProtocolVersion.Unknown;
             }
         }
         public void ProductionChangedHandler(object sender, EventArgs e)
@@ -2266,8 +2266,8 @@ namespace TouchController
             this.FileName = string.Empty;
             this.SensorTuningXml = string.Empty;
 
-            this.ChipID = ChipID.UNKNOWN;
-            this.ProtocolVersion = ProtocolVersion.UNKNOWN;
+            this.ChipID = ChipID.Unknown;
+            this.ProtocolVersion = ProtocolVersion.Unknown;
             this.Kit = null;
             this.Flh = null;
             this.Configuration = null;

@@ -149,7 +149,7 @@ namespace TouchController
 				ServerCommandArg args = new ServerCommandArg { CommandID = controlType };
 				// Only panel switches carry a payload: panelID is Base64-encoded UTF-8 text, so
 				// "QUI=" becomes "AB".
-				if (controlType == CommJSONType.PanelSwitch)
+				if (controlType == CommJSONType.StartProduction)
 					args.CommandContents = Encoding.UTF8.GetString(Convert.FromBase64String((string)messageObj["panelID"]));
 
 				if (ServerCommandHandler != null)

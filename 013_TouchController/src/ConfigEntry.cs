@@ -635,4 +635,39 @@ namespace TouchController
             }
         }
     }
+
+    public static class HilConstants
+    {
+        /// <summary>
+        /// Type codes held in the top byte of an entry's type-and-ID word.
+        /// </summary>
+        public enum DataType
+        {
+            TY_BINARY = 0,
+            TY_UINT32 = 1,
+            TY_INT32 = 2,
+            TY_UINT16 = 3,
+            TY_INT16 = 4,
+            TY_FLOAT = 5,
+            TY_BOOLEAN = 6,
+            TY_STRING = 7,
+            TY_MAP = 8,
+            TY_ARRAY = 9,
+            TY_UINT8 = 10,
+            TY_INT8 = 11,
+            TY_DOUBLE = 12,
+        }
+    }
+
+    /// <summary>
+    /// Entry IDs read by ID rather than through ConfigParser's name table.
+    /// </summary>
+    public enum ConfigEntryId
+    {
+        /// <summary>
+        /// Entry after the firmware version entries 0 and 1 of the version sub-packet; its value
+        /// is decoded as the chip ID.
+        /// </summary>
+        FWFlashPageSizePacketId = 0x0002,
+    }
 }

@@ -11,12 +11,12 @@ namespace TouchController
         /// One class serves several chip IDs; simulatedChip only picks the Tx/Rx limits, and the
         /// defaults apply when it is omitted.
         /// </summary>
-        public ConfigSetMax11876P8(ChipID simulatedChip = ChipID.Max11871P7)
+        public ConfigSetMax11876P8(ChipID simulatedChip = ChipID.MAX11876)
         {
             _touchConfigMax11876P8 = new TouchConfigMax11876P8();
             _calibrationTableMax11876P8 = new CalibrationTableMax11876P8();
             // These three chips get 30 Tx and 22 Rx lines.
-            if( simulatedChip == ChipID.Max11879P8 || simulatedChip == ChipID.Max11875P9M8 || simulatedChip == ChipID.Max11879P9M4MK)
+            if( simulatedChip == ChipID.QTC800H || simulatedChip == ChipID.Max11875P9M8 || simulatedChip == ChipID.Max11879P9M4MK)
             {
                 _touchConfigMax11876P8.MaxTxCount = 30;
                 _touchConfigMax11876P8.MaxRxCount = 22;

@@ -76,4 +76,15 @@ namespace TouchController
             return p;
         }
     }
+
+    /// <summary>
+    /// Sub-packet IDs read by ID.
+    /// </summary>
+    public enum ConfigSubpacketId : uint
+    {
+        /// <summary>
+        /// The Algorithm sub-packet, whose entries 0 and 1 hold the firmware version.
+        /// </summary>
+        VersionPacketId = 0xC100,
+    }
 }

@@ -369,7 +369,7 @@ namespace TouchController
         {
             get
             {
-                return (BoardState == STATE.STATE_STARTED);
+                return (BoardState == STATE.Ready);
             }
         }
 
@@ -464,23 +464,23 @@ namespace TouchController
                     // The connection flag is set just before it is tested, so a replay always
                     // reaches STATE_STARTED unless sending the first frame throws.
                     _bIsDeviecConnectSuccess = true;
-                    BoardState = STATE.STATE_DETECTED;
+                    BoardState = STATE.Init;
                     if (this._bIsDeviecConnectSuccess)
                     {
-                        BoardState = STATE.STATE_STARTED;
+                        BoardState = STATE.Ready;
                         SendCurrentDataFrame();
                     }
                 }
                 catch (Exception)
                 {
-                    BoardState = STATE.STATE_UNINITIALIZED;
+                    BoardState = STATE.Disconnected;
                 }
                 finally
                 {
                     // Any path that did not end in STATE_STARTED falls back to uninitialized.
                     if (!IsBoardConnected)
                     {
-                        BoardState = STATE.STATE_UNINITIALIZED;
+                        BoardState = STATE.Disconnected;
                     }
                 }
             }
@@ -497,35 +497,35 @@ namespace TouchController
 
                 if (result == 0)//stop event
                 {
-                    BoardState = STATE.STATE_UNINITIALIZED;
+                    BoardState = STATE.Disconnected;
                     break;
                 }
                 else if (result == 1)// lost connection event
                 {
-                    BoardState = STATE.STATE_UNINITIALIZED;
+                    BoardState = STATE.Disconnected;
                     ConnectDevice();
                     continue;
                 }
                 else if (result == 2)// reload device event
                 {
                     _bIsDeviecConnectSuccess = true;
-                    BoardState = STATE.STATE_DETECTED;
+                    BoardState = STATE.Init;
                     if (this._bIsDeviecConnectSuccess)
                     {
                         // Clears pending connection signals so a queued lost-connection event does
                         // not reset the state just set.
                         _lostConnectionEvent.Reset();
                         _reloadDeviceEvent.Reset();
-                        BoardState = STATE.STATE_STARTED;
+                        BoardState = STATE.Ready;
                     }
                     else
                     {
-                        BoardState = STATE.STATE_UNINITIALIZED;
+                        BoardState = STATE.Disconnected;
                     }
                     continue;
                 }
                 // The -1 value is the state before any connection was made.
-                if (this._boardState == STATE.STATE_UNINITIALIZED || this._boardState == (STATE)(-1))
+                if (this._boardState == STATE.Disconnected || this._boardState == (STATE)(-1))
                 {
                     ConnectDevice();
                 }
@@ -543,7 +543,7 @@ namespace TouchController
             this._worker.DoWork += (o, e) =>
                       {
                           this._stopPlay = false;
-                          BoardState = STATE.STATE_PLAYING;
+                          BoardState = STATE.Play;
                           if (_isCsvFile)
                           {
                               using (Stream fs = File.OpenRead(this._file))
@@ -631,7 +631,7 @@ namespace TouchController
             this._worker.RunWorkerCompleted += (o, e) =>
             {
                 // Runs after playback ends whether it finished or was stopped.
-                BoardState = STATE.STATE_STOPPED;
+                BoardState = STATE.StopPlay;
             };
             this._worker.RunWorkerAsync();
         }

@@ -241,7 +241,7 @@ namespace TouchController
                 {
                     // Normal mode is forced because WatchCalibIDChanging ignores all other frame
                     // types.
-                    if (_touchDevice.DataMode != DataMode.NORMAL) _touchDevice.DataMode = DataMode.NORMAL;
+                    if (_touchDevice.DataMode != DataMode.Raw) _touchDevice.DataMode = DataMode.Raw;
                     _touchDevice.FrameProcessed += WatchCalibIDChanging;
 
                     while (retry-- > 0)
@@ -283,7 +283,7 @@ namespace TouchController
 
         void AveragingFrame(object sender, DataFrame frame)
         {
-            if (!_bCollectingData || frame.FrameType != DataFrame.Type.NORMAL) return;
+            if (!_bCollectingData || frame.FrameType != DataFrame.Type.Raw) return;
             // A waited ID of 300 accepts frames of any calibration ID; any other value drops
             // frames whose ID differs, so a stale ID waits until timeout.
             if (_waitedCalibID != 300 && frame.RawData.CalibrationID != _waitedCalibID) return;
@@ -322,7 +322,7 @@ namespace TouchController
                 {
                     _matrix[r][c] += frame.RawData.Matrix[r][c].Value;
 
-                    if (Logger.RecordType == Record_Type.STACK_TRACE)
+                    if (Logger.RecordType == Record_Type.Production)
                     {
                         builder.AppendFormat("{0},", frame.RawData.Matrix[r][c].Value);
                     }
@@ -333,13 +333,13 @@ namespace TouchController
             {
                 _buttonList[i] += frame.ButtonList[i];
 
-                if (Logger.RecordType == Record_Type.STACK_TRACE)
+                if (Logger.RecordType == Record_Type.Production)
                 {
                     builder.AppendFormat("{0},", frame.ButtonList[i]);
                 }
             }
 
-            if (Logger.RecordType == Record_Type.STACK_TRACE)
+            if (Logger.RecordType == Record_Type.Production)
             {
                 string id = frame.RawData.CalibrationID.ToString();
                 Logger.AddDataCollectorData(id, builder.ToString());
@@ -375,13 +375,13 @@ namespace TouchController
                 {
                     _buttonList[i] = _buttonList[i] / _sampleCount;
 
-                    if (Logger.RecordType == Record_Type.STACK_TRACE)
+                    if (Logger.RecordType == Record_Type.Production)
                     {
                         builder.AppendFormat("{0},", _buttonList[i]);
                     }
                 }
 
-                if (Logger.RecordType == Record_Type.STACK_TRACE)
+                if (Logger.RecordType == Record_Type.Production)
                 {
                     Logger.AddDataCollectorData("Average", builder.ToString());
                 }
@@ -394,7 +394,7 @@ namespace TouchController
 
         void CollectingFrame(object sender, DataFrame frame)
         {
-            if (!_bCollectingData || frame.FrameType != DataFrame.Type.NORMAL) return;
+            if (!_bCollectingData || frame.FrameType != DataFrame.Type.Raw) return;
             if (_waitedCalibID != 300 && frame.RawData.CalibrationID != _waitedCalibID) return;
 
             if (_discardedFrames < _discardNFrames)
@@ -432,7 +432,7 @@ namespace TouchController
                 {
                     cols_.Add(frame.RawData.Matrix[r][c].Value);
 
-                    if (Logger.RecordType == Record_Type.STACK_TRACE)
+                    if (Logger.RecordType == Record_Type.Production)
                     {
                         builder.AppendFormat("{0},", frame.RawData.Matrix[r][c].Value);
                     }
@@ -449,13 +449,13 @@ namespace TouchController
             {
                 _buttonList[i] += frame.ButtonList[i];
 
-                if (Logger.RecordType == Record_Type.STACK_TRACE)
+                if (Logger.RecordType == Record_Type.Production)
                 {
                     builder.AppendFormat("{0},", frame.ButtonList[i]);
                 }
             }
 
-            if (Logger.RecordType == Record_Type.STACK_TRACE)
+            if (Logger.RecordType == Record_Type.Production)
             {
                 string id = frame.RawData.CalibrationID.ToString();
                 Logger.AddDataCollectorData(id, builder.ToString());
@@ -483,7 +483,7 @@ namespace TouchController
         /// </summary>
         void WatchCalibIDChanging(object sender, DataFrame frame)
         {
-            if (frame.FrameType != DataFrame.Type.NORMAL) return;
+            if (frame.FrameType != DataFrame.Type.Raw) return;
 
             if (CalibrationId != frame.RawData.CalibrationID)
             {

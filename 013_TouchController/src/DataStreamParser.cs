@@ -490,23 +490,23 @@ namespace TouchController
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_02)
                         {
-                            bool bDecodeSelf = (TormeVanFrameType.Touch_RawFusion_PostRawWaterRejected == frameType || TormeVanFrameType.AfterBaseline == frameType);
+                            bool bDecodeSelf = (TormeVanFrameType.Hybrid == frameType || TormeVanFrameType.BaselineOffFrame == frameType);
                             if (!DecodeSubEntry(br, BUT_ENTRY_ID_02, nEntrySize, frame, ref tmpFrameHybrid, bDecodeSelf, detailedErr))
                                 break;
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_03)
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_03, nEntrySize, frame, ref tmpFrameNoise, TormeVanFrameType.Touch_RawFusion_PostFusionWaterRejectedSelf == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_03, nEntrySize, frame, ref tmpFrameNoise, TormeVanFrameType.Noise == frameType, detailedErr))
                                 break;
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_04)
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_04, nEntrySize, frame, ref tmpFrameIdleB, TormeVanFrameType.Touch_Raw_Idle_Baseline == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_04, nEntrySize, frame, ref tmpFrameIdleB, TormeVanFrameType.IdleBaseline == frameType, detailedErr))
                                 break;
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_06)
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_06, nEntrySize, frame, ref tmpFrameIdleBU, TormeVanFrameType.Touch_Raw_Idle_Baseline_Update == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_06, nEntrySize, frame, ref tmpFrameIdleBU, TormeVanFrameType.IdleBaselineUpdate == frameType, detailedErr))
                                 break;
                         }
                         else
@@ -518,47 +518,47 @@ namespace TouchController
                     {
                         if (dwEntryHdr == BUT_ENTRY_ID_01)     // Baseline
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_01, nEntrySize, frame, ref tmpFrame1, TormeVanFrameType.Touch_Raw_Baseline == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_01, nEntrySize, frame, ref tmpFrame1, TormeVanFrameType.BaselineFrame == frameType, detailedErr))
                                 break;
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_02)         // Rx-normalized
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_02, nEntrySize, frame, ref tmpFrame2, TormeVanFrameType.Touch_Raw_Norm_Baseline == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_02, nEntrySize, frame, ref tmpFrame2, TormeVanFrameType.AfterBaselineFrame == frameType, detailedErr))
                                 break;
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_04)        // Display noise removed
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_04, nEntrySize, frame, ref tmpFrame4, TormeVanFrameType.Touch_Raw_Display_Noise == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_04, nEntrySize, frame, ref tmpFrame4, TormeVanFrameType.AfterDisplayNoiseFilterFrame == frameType, detailedErr))
                                 break;
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_08)    // Charger noise removed
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_08, nEntrySize, frame, ref tmpFrame8, TormeVanFrameType.Touch_Raw_Charger_Noise == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_08, nEntrySize, frame, ref tmpFrame8, TormeVanFrameType.AfterChargerNoiseFilterFrame == frameType, detailedErr))
                                 break;
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_16)    // After palm rejection
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_16, nEntrySize, frame, ref tmpFrame16, TormeVanFrameType.Touch_Raw_Palm_Rejected == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_16, nEntrySize, frame, ref tmpFrame16, TormeVanFrameType.AfterPalmRejectionFrame == frameType, detailedErr))
                                 break;
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_32)    // Water Map
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_32, nEntrySize, frame, ref tmpFrame32, TormeVanFrameType.Touch_Raw_Water_Map == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_32, nEntrySize, frame, ref tmpFrame32, TormeVanFrameType.WaterMapImage == frameType, detailedErr))
                                 break;
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_64)    // Islands after water rejection process
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_64, nEntrySize, frame, ref tmpFrame64, TormeVanFrameType.Touch_Raw_Water_Rejected_Blob == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_64, nEntrySize, frame, ref tmpFrame64, TormeVanFrameType.AfterWaterRejectionBlob == frameType, detailedErr))
                                 break;
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_128)   // After water rejection process
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_128, nEntrySize, frame, ref tmpFrame128, TormeVanFrameType.Touch_Raw_Water_Rejected == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_128, nEntrySize, frame, ref tmpFrame128, TormeVanFrameType.AfterWaterRejectionFrame == frameType, detailedErr))
                                 break;
                         }
                         else if (dwEntryHdr == BUT_ENTRY_ID_256)   // Baseline 2D data
                         {
-                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_256, nEntrySize, frame, ref tmpFrame256, TormeVanFrameType.Touch_Raw_2D_Diff == frameType, detailedErr))
+                            if (!DecodeSubEntry(br, BUT_ENTRY_ID_256, nEntrySize, frame, ref tmpFrame256, TormeVanFrameType.Baseline2DDiffFrame == frameType, detailedErr))
                                 break;
                         }
                         else
@@ -664,51 +664,51 @@ namespace TouchController
                     {
                         for (int columnIndex = 0; columnIndex < width; ++columnIndex)
                         {
-                            frame.RawData[columnIndex][rowIndex].Value = 0;
+                            frame.RawData.Matrix[columnIndex][rowIndex].Value = 0;
                             frame.RawData.Matrix[columnIndex][rowIndex].NormalizedValue = 0.0;
                         }
                     }
                     break;
-                case TormeVanFrameType.AfterBaseline:
+                case TormeVanFrameType.BaselineOffFrame:
                     frame.RawData = frame.BaselineOffFrame;
                     break;
-                case TormeVanFrameType.Touch_Raw_Baseline:
+                case TormeVanFrameType.BaselineFrame:
                     frame.RawData = frame.BaselineFrame;
                     break;
-                case TormeVanFrameType.Touch_Raw_Norm_Baseline:
+                case TormeVanFrameType.AfterBaselineFrame:
                     frame.RawData = frame.AfterBaselineFrame;
                     break;
-                case TormeVanFrameType.Touch_Raw_Display_Noise:
+                case TormeVanFrameType.AfterDisplayNoiseFilterFrame:
                     frame.RawData = frame.AfterDisplayNoiseFilterFrame;
                     break;
-                case TormeVanFrameType.Touch_Raw_Charger_Noise:
+                case TormeVanFrameType.AfterChargerNoiseFilterFrame:
                     frame.RawData = frame.AfterChargerNoiseFilterFrame;
                     break;
-                case TormeVanFrameType.Touch_Raw_Palm_Rejected:
+                case TormeVanFrameType.AfterPalmRejectionFrame:
                     frame.RawData = frame.AfterPalmRejectionFrame;
                     break;
-                case TormeVanFrameType.Touch_Raw_Water_Map:
+                case TormeVanFrameType.WaterMapImage:
                     frame.RawData = frame.WaterMapImage;
                     break;
-                case TormeVanFrameType.Touch_RawFusion_PostRawWaterRejected:
+                case TormeVanFrameType.Hybrid:
                     frame.RawData = frame.HybridFrame;
                     break;
-                case TormeVanFrameType.Touch_RawFusion_PostFusionWaterRejectedSelf:
+                case TormeVanFrameType.Noise:
                     frame.RawData = frame.NoiseFrame;
                     break;
-                case TormeVanFrameType.Touch_Raw_Water_Rejected_Blob:
+                case TormeVanFrameType.AfterWaterRejectionBlob:
                     frame.RawData = frame.AfterWaterRejectionBlob;
                     break;
-                case TormeVanFrameType.Touch_Raw_Water_Rejected:
+                case TormeVanFrameType.AfterWaterRejectionFrame:
                     frame.RawData = frame.AfterWaterRejectionFrame;
                     break;
-                case TormeVanFrameType.Touch_Raw_Idle_Baseline:
+                case TormeVanFrameType.IdleBaseline:
                     frame.RawData = frame.IdleBaselineFrame;
                     break;
-                case TormeVanFrameType.Touch_Raw_Idle_Baseline_Update:
+                case TormeVanFrameType.IdleBaselineUpdate:
                     frame.RawData = frame.IdleBaselineUpdateFrame;
                     break;
-                case TormeVanFrameType.Touch_Raw_2D_Diff:
+                case TormeVanFrameType.Baseline2DDiffFrame:
                     frame.RawData = frame.Baseline2DDiffFrame;
                     break;
             }

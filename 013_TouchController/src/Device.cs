@@ -43,7 +43,7 @@ namespace TouchController
 				_currentUser = value;
 				OnPropertyChanged("CurrentUser");
 				OnPropertyChanged("ShowEncryptionChoice");
-				OnPropertyChanged("EncryptionLevelList");
+				OnPropertyChanged("ShowWizardTab");
 				OnPropertyChanged("ShowBinGeneratorButton");
 				UpdateUserPermissionItems();
 
@@ -138,7 +138,7 @@ namespace TouchController
         {
             get
             {
-                if (ChipID == ChipID.CY8CTMG200)
+                if (ChipID == ChipID.MTP)
                 {
                     return false;
                 }
@@ -150,7 +150,7 @@ namespace TouchController
         {
             get 
             {
-                if (ChipID == ChipID.CY8CTMG200 || IsNORVAVANProtocol)
+                if (ChipID == ChipID.MTP || IsNORVAVANProtocol)
                     return false;
                 return true;
             }
@@ -831,7 +831,7 @@ namespace TouchController
 
 		public bool IsLandscape
 		{
-			get { return false; }
+			get { return Properties.Settings.Default.IsLandscape; }
 			set
 			{
 				Properties.Settings.Default.IsLandscape = value;
@@ -935,7 +935,7 @@ namespace TouchController
         {
             get
             {
-                if (ProtocolVersion != ProtocolVersion.Generic)
+                if (ProtocolVersion != ProtocolVersion.Unknown)
                 {
                     List<int> _rxChannels = new List<int>();
                     foreach (Channels channel in Protocol.Configuration.TouchConfig.RxArray)
@@ -955,7 +955,7 @@ namespace TouchController
             }
             set
             {
-                if (ProtocolVersion == ProtocolVersion.Generic && _isColSeqIncrease != value)
+                if (ProtocolVersion == ProtocolVersion.Unknown && _isColSeqIncrease != value)
                 {
                     _isColSeqIncrease = value;
                 }
@@ -1045,7 +1045,7 @@ namespace TouchController
             }
         }
 
-        TormeVanFrameType _tormeVanFrameType = TormeVanFrameType.NORMAL_RAW_MAP;
+        TormeVanFrameType _tormeVanFrameType = TormeVanFrameType.BaselineOffFrame;
         public TormeVanFrameType TormeVanFrameType
         {
             get
@@ -1057,7 +1057,7 @@ namespace TouchController
                 _tormeVanFrameType = value;
                 OnPropertyChanged("TormeVanFrameTypeText");
                 
-                if (_tormeVanFrameType == TormeVanFrameType.FINGER_IDLE_BASELINE_FRAME)
+                if (_tormeVanFrameType == TormeVanFrameType.IdleBaseline)
                 {
                     OnFrameProcessed(IdleBaselineStockImage);
                 }
@@ -1074,35 +1074,35 @@ namespace TouchController
             {
                 switch (TormeVanFrameType)
                 {
-                    case TormeVanFrameType.NORMAL_RAW_MAP:
+                    case TormeVanFrameType.BaselineOffFrame:
                         return "Raw Frame";
-                    case TormeVanFrameType.FINGER_BASELINE_FRAME:
+                    case TormeVanFrameType.BaselineFrame:
                         return "Baseline Frame";
-                    case TormeVanFrameType.FINGER_HYBRID:
+                    case TormeVanFrameType.Hybrid:
                         return "Hybrid Frame";
-                    case TormeVanFrameType.FINGER_NOISE_FRAME:
+                    case TormeVanFrameType.Noise:
                         return "Noise Frame";
-                    case TormeVanFrameType.FINGER_IDLE_BASELINE_FRAME:
+                    case TormeVanFrameType.IdleBaseline:
                         return "Idle Baseline Frame";
-                    case TormeVanFrameType.FINGER_AFTER_BASELINE_RAW_MAP:
+                    case TormeVanFrameType.AfterBaselineFrame:
                         return "After Baseline Frame";
-                    case TormeVanFrameType.FINGER_AFTER_CHARGER_NOISE_FILTER_RAW_MAP:
+                    case TormeVanFrameType.AfterChargerNoiseFilterFrame:
                         return "After Charger Noise Filter Frame";
-                    case TormeVanFrameType.FINGER_AFTER_DISPLAY_NOISE_FILTER_RAW_MAP:
+                    case TormeVanFrameType.AfterDisplayNoiseFilterFrame:
                         return "After Display Noise Filter Frame";
-                    case TormeVanFrameType.FINGER_AFTER_PALM_REJECTION_RAW_MAP:
+                    case TormeVanFrameType.AfterPalmRejectionFrame:
                         return "After Palm Rejection Frame";
-                    case TormeVanFrameType.FINGER_N_FINGER_BLOB:
+                    case TormeVanFrameType.AfterWaterRejectionBlob:
                         return "After Water Rejection Blob";
-                    case TormeVanFrameType.FINGER_N_FINGER_BLOB_processed:
+                    case TormeVanFrameType.AfterWaterRejectionFrame:
                         return "After Water Rejection Frame";
-                    case TormeVanFrameType.FINGER_WATER_MAP:
+                    case TormeVanFrameType.WaterMapImage:
                         return "Water Map Image";
-                    case TormeVanFrameType.MULTIPLE_FRAMES:
+                    case TormeVanFrameType.MultipleFrames:
                         return "Multiple Frames";
-                    case TormeVanFrameType.FINGER_IDLE_BASELINE_UPDATE_FRAME:
+                    case TormeVanFrameType.IdleBaselineUpdate:
                         return "Idle Baseline Update Frame";
-                    case TormeVanFrameType.FINGER_2D_DIFF_BASELINE_MAP:
+                    case TormeVanFrameType.Baseline2DDiffFrame:
                         return "Baseline 2D Diff Frame";
                 }
                 return "";
@@ -1516,7 +1516,7 @@ namespace TouchController
                     }
                     else
                     {
-                        _bridge = new TCPBridge(TCPIP, TCPDataPort, TCPCtrlPort);
+                        _bridge = new TCPBridge(TCPIP, TCPDataPort, TCPCtrlPort, null);
                     }
 
 					StatusString = "TCP Disconnected";
@@ -1548,7 +1548,7 @@ namespace TouchController
 				SensePattern1 = 178916010;
 				SensePattern2 = 89458005;
 
-				_tormeVanFrameType = TormeVanFrameType.FINGER_AFTER_DISPLAY_NOISE_FILTER_RAW_MAP;
+				_tormeVanFrameType = TormeVanFrameType.AfterDisplayNoiseFilterFrame;
             }
 			catch (Exception exp)
 			{
@@ -1845,7 +1845,7 @@ namespace TouchController
                     }
                     else
                     {
-                        _bridge = new TCPBridge(TCPIP, TCPDataPort, TCPCtrlPort);
+                        _bridge = new TCPBridge(TCPIP, TCPDataPort, TCPCtrlPort, null);
                     }
                     _bridge.USBID = id;
                     StartBoard();
@@ -2001,14 +2001,14 @@ namespace TouchController
                                 )
                             )
                             {
-                                int txCount;
-                                int rxCount;
-                                bool flipPixel;
+                                int txCount = 0;
+                                int rxCount = 0;
+                                bool flipPixel = false;
                                 int dataMode = ((int)DataMode);
 
                                 // _validMTPFrame is written here and read by Board_FrameReceived
                                 // to count raw frames for the generic protocol.
-                                decodeOK = ProtocolNORVAVAN.DecodeMTPFrame(bytes, _frame, this, dataMode, out txCount, out rxCount, out _validMTPFrame, out flipPixel);
+                                decodeOK = ProtocolNORVAVAN.DecodeMTPFrame(bytes, _frame, this, dataMode, ref txCount, ref rxCount, ref _validMTPFrame, ref flipPixel);
 
                                 if (!decodeOK)
                                     continue;
@@ -2074,7 +2074,7 @@ namespace TouchController
                                 // While the idle-baseline-update view is selected and this NORVAVAN
                                 // frame carries no raw data, the last stock baseline image is
                                 // shown instead of an empty frame.
-                                if (IsNORVAVANProtocol && TormeVanFrameType == TormeVanFrameType.FINGER_IDLE_BASELINE_UPDATE_FRAME &&
+                                if (IsNORVAVANProtocol && TormeVanFrameType == TormeVanFrameType.IdleBaselineUpdate &&
                                     _frame.RawData.MaxRawPixelValue == int.MinValue && _frame.RawData.MinRawPixelValue == int.MaxValue)
                                 {
                                     OnFrameProcessed(IdleBaselineStockImage);
@@ -2085,14 +2085,14 @@ namespace TouchController
                                 }
                             }
 
-                            if (IsTestingHSync && _frame.ReportID == MTPReportID.REPORT_ID_HSYNC_TEST_DATA)
+                            if (IsTestingHSync && _frame.ReportID == MTPReportID.HSyncTestReport)
                             {
                                 // The flag is cleared before signalling so that only the first
                                 // matching report completes the test.
                                 IsTestingHSync = false;
                                 TestPassEvent.Set();
                             }
-                            if (IsTestingGSM && _frame.ReportID == MTPReportID.REPORT_ID_GSM_TEST_DATA)
+                            if (IsTestingGSM && _frame.ReportID == MTPReportID.GSMTestReport)
                             {
                                 // Bytes 6 and 7 hold a little-endian 16-bit count; zero means
                                 // pass. Example: bytes 0x03,0x01 give 3 + 256 = 259, which is a
@@ -2106,7 +2106,7 @@ namespace TouchController
                             }
 
                             if (IsTormeVanBridge
-                                && _frame.ReportID == MTPReportID.REPORT_ID_PANEL_REMOVED)
+                                && _frame.ReportID == MTPReportID.ITBBPanelRemoval)
                             {
                                 OnPanelRemoved();
                             }
@@ -2114,26 +2114,26 @@ namespace TouchController
                             MTPReportID rptID = _frame.ReportID;
                             switch (rptID)
                             {
-                                case MTPReportID.REPORT_ID_RAW_FRAME_MTP:
+                                case MTPReportID.TouchRawImage:
                                     Logger.AddRawData(dataTime, _frame);
                                     break;
-                                case MTPReportID.BASIC_TOUCH_INFO:
+                                case MTPReportID.TouchInfoBasic:
                                     string msg1 = string.Format("Touch Info Basic [{0} Fingers]", _frame.NumOfTouch);
                                     Logger.AddTouchData(dataTime, msg1, _frame);
                                     break;
-                                case MTPReportID.EXTENDED_TOUCH_INFO:
+                                case MTPReportID.TouchInfoExtended:
                                     string msg2 = string.Format("Touch Info Extended [{0} Fingers]", _frame.NumOfTouch);
                                     Logger.AddTouchData(dataTime, msg2, _frame);
                                     break;
                                 default:
                                     Logger.AddTraffic(dataTime, Protocol.GetReportDescription(rptID), string.Format("Rx({0} bytes)", _frame.Bytes.Count), BytesConverter.ToHexString(_frame.Bytes, 0));
 
-                                    if (rptID == MTPReportID.REPORT_ID_SCAN_FREQUENCY)
+                                    if (rptID == MTPReportID.ScanFrequency)
                                     {
                                         double freq = Protocol.DecodeScanFrequency(_frame.Bytes);
                                         FrequencyString = string.Format("Frequency: {0:0.#}kHz", freq);
                                     }
-                                    if (rptID == MTPReportID.REPORT_ID_POWER_STATE)
+                                    if (rptID == MTPReportID.PowerMode)
                                     {
                                         _powerMode = Protocol.DecodePowerMode(_frame.Bytes);
                                         PowerModeString = string.Format("Power Mode: {0}", _powerMode.ToString());
@@ -2319,7 +2319,7 @@ namespace TouchController
                 return false;
             }
             // The Tx byte count is words × 2 because each Int16 is serialized as two bytes.
-            if (ProtocolVersion >= ProtocolVersion.MTP_Max11871 && debug)
+            if (ProtocolVersion >= ProtocolVersion.TouchImager && debug)
                 Logger.AddTraffic(captureTime, Protocol.GetCommandDescription(cmdBuf[0]), string.Format("Tx({0} bytes)", cmdBuf.Count * 2), BytesConverter.ToHexString(cmdBuf2, 0));
             else
                 Logger.AddTraffic(captureTime, "Debug command", string.Format("Tx({0} bytes)", cmdBuf.Count * 2), BytesConverter.ToHexString(cmdBuf2, 0));
@@ -2391,7 +2391,7 @@ namespace TouchController
                 val.Add((short)mask);
                 val.Add((short)(mask >> 16));
 
-                SendCmd((int)MTPCommandID.SET_ALGO_STAGE_MASK, val);                
+                SendCmd((int)MTPCommandID.TCPStage, val);                
 			}
 			else
 			{
@@ -2417,41 +2417,41 @@ namespace TouchController
             {
                 SetStageMask(mask);
             }
-            if ((mask & (uint)TormeVanFrameType.FINGER_2D_DIFF_BASELINE_MAP) != 0)
+            if ((mask & (uint)TormeVanFrameType.Baseline2DDiffFrame) != 0)
             {
-                TormeVanFrameType = TormeVanFrameType.FINGER_2D_DIFF_BASELINE_MAP;
+                TormeVanFrameType = TormeVanFrameType.Baseline2DDiffFrame;
             }
-            else if ((mask & (uint)TormeVanFrameType.FINGER_N_FINGER_BLOB_processed) != 0)
+            else if ((mask & (uint)TormeVanFrameType.AfterWaterRejectionFrame) != 0)
             {
-                TormeVanFrameType = TormeVanFrameType.FINGER_N_FINGER_BLOB_processed;
+                TormeVanFrameType = TormeVanFrameType.AfterWaterRejectionFrame;
             }
-            else if ((mask & (uint)TormeVanFrameType.FINGER_N_FINGER_BLOB) != 0)
+            else if ((mask & (uint)TormeVanFrameType.AfterWaterRejectionBlob) != 0)
             {
-                TormeVanFrameType = TormeVanFrameType.FINGER_N_FINGER_BLOB;
+                TormeVanFrameType = TormeVanFrameType.AfterWaterRejectionBlob;
             }
-            else if ((mask & (uint)TormeVanFrameType.FINGER_WATER_MAP) != 0)
+            else if ((mask & (uint)TormeVanFrameType.WaterMapImage) != 0)
             {
-                TormeVanFrameType = TormeVanFrameType.FINGER_WATER_MAP;
+                TormeVanFrameType = TormeVanFrameType.WaterMapImage;
             }
-            else if ((mask & (uint)TormeVanFrameType.FINGER_AFTER_PALM_REJECTION_RAW_MAP) != 0)
+            else if ((mask & (uint)TormeVanFrameType.AfterPalmRejectionFrame) != 0)
             {
-                TormeVanFrameType = TormeVanFrameType.FINGER_AFTER_PALM_REJECTION_RAW_MAP;
+                TormeVanFrameType = TormeVanFrameType.AfterPalmRejectionFrame;
             }
-            else if ((mask & (uint)TormeVanFrameType.FINGER_AFTER_CHARGER_NOISE_FILTER_RAW_MAP) != 0)
+            else if ((mask & (uint)TormeVanFrameType.AfterChargerNoiseFilterFrame) != 0)
             {
-                TormeVanFrameType = TormeVanFrameType.FINGER_AFTER_CHARGER_NOISE_FILTER_RAW_MAP;
+                TormeVanFrameType = TormeVanFrameType.AfterChargerNoiseFilterFrame;
             }
-            else if ((mask & (uint)TormeVanFrameType.FINGER_AFTER_DISPLAY_NOISE_FILTER_RAW_MAP) != 0)
+            else if ((mask & (uint)TormeVanFrameType.AfterDisplayNoiseFilterFrame) != 0)
             {
-                TormeVanFrameType = TormeVanFrameType.FINGER_AFTER_DISPLAY_NOISE_FILTER_RAW_MAP;
+                TormeVanFrameType = TormeVanFrameType.AfterDisplayNoiseFilterFrame;
             }
-            else if ((mask & (uint)TormeVanFrameType.FINGER_AFTER_BASELINE_RAW_MAP) != 0)
+            else if ((mask & (uint)TormeVanFrameType.AfterBaselineFrame) != 0)
             {
-                TormeVanFrameType = TormeVanFrameType.FINGER_AFTER_BASELINE_RAW_MAP;
+                TormeVanFrameType = TormeVanFrameType.AfterBaselineFrame;
             }
-            else if ((mask & (uint)TormeVanFrameType.FINGER_BASELINE_FRAME) != 0)
+            else if ((mask & (uint)TormeVanFrameType.BaselineFrame) != 0)
             {
-                TormeVanFrameType = TormeVanFrameType.FINGER_BASELINE_FRAME;
+                TormeVanFrameType = TormeVanFrameType.BaselineFrame;
             }
         }
 
@@ -2499,7 +2499,7 @@ namespace TouchController
                     {
                         // The first response byte is an offset from CUSTOMER_REPORTID_START, not
                         // an absolute report ID.
-                        MTPReportID rptID = (MTPReportID)(resp[0] + (int)MTPReportID.CUSTOMER_REPORTID_START);
+                        MTPReportID rptID = (MTPReportID)(resp[0] + (int)MTPReportID.CustomerReportIdStart);
                         Logger.AddTracffic(Protocol.GetReportDescription(rptID), string.Format("Rx({0} bytes)", resp.Count), BytesConverter.ToHexString(resp, 0));
                     }
                 }
@@ -2580,7 +2580,7 @@ namespace TouchController
                         string str = string.Format("======================================================\r\n{0}: {1}\r\n======================================================",
                                                         captureTime.ToString("MM-dd-yyyy-HH:mm:ss"), cmd);
 
-                        CmdLogEventHandler(this, new CommandLogEventArg { Message = str, Level = LogLevels.INFO, MessageColor = LogColors.BLUE });
+                        CmdLogEventHandler(this, new CommandLogEventArg { Message = str, Level = LogLevels.One, MessageColor = LogColors.Blue });
                     }
                 }
 
@@ -2607,7 +2607,7 @@ namespace TouchController
                 {
                     if (CmdLogEventHandler != null)
                     {
-                        CmdLogEventHandler(this, new CommandLogEventArg { Message = response + "\r\n", Level = LogLevels.INFO, MessageColor = LogColors.BLUE });
+                        CmdLogEventHandler(this, new CommandLogEventArg { Message = response + "\r\n", Level = LogLevels.One, MessageColor = LogColors.Blue });
                     }
                 }
             }
@@ -2638,11 +2638,11 @@ namespace TouchController
                     {
                         if (cmdData[0] == 0)
                         {
-                            TormeVanFrameType = TormeVanFrameType.NORMAL_RAW_MAP;
+                            TormeVanFrameType = TormeVanFrameType.BaselineOffFrame;
                         }
                         else
                         {
-                            TormeVanFrameType = TormeVanFrameType.FINGER_AFTER_DISPLAY_NOISE_FILTER_RAW_MAP;
+                            TormeVanFrameType = TormeVanFrameType.AfterDisplayNoiseFilterFrame;
                         }
                     }
 
@@ -2823,7 +2823,7 @@ namespace TouchController
             List<byte> dummyInput = new List<byte>();
             bool success = false;
 
-            success = SendCmd((int)MTPCommandID.CMD_ID_RECALL_CHIP, dummyInput, 2000);
+            success = SendCmd((int)MTPCommandID.CloseITBB, dummyInput, 2000);
             
             _dataBuffer.Clear();
             return success;
@@ -2849,7 +2849,7 @@ namespace TouchController
         {
             List<byte> dummyInput = new List<byte>();
             bool success = false;
-            if (ProtocolVersion >= ProtocolVersion.MTP_Max11871)
+            if (ProtocolVersion >= ProtocolVersion.TouchImager)
             {
                 if (IsTormeVanBridge)
                 {
@@ -2869,7 +2869,7 @@ namespace TouchController
             }
             else
             {
-                success = SendCmd((int)MTPCommandID.CMD_ID_RESET_DEVICE, dummyInput, 2000);
+                success = SendCmd((int)MTPCommandID.Reset, dummyInput, 2000);
                 Thread.Sleep(100);
                 if (DataMode == Shared.DataMode.Raw)
                 {
@@ -2917,7 +2917,7 @@ namespace TouchController
         public bool ToggleResetPin()
         {
             ChipStatusReport = 0;
-			bool result = SendCmd((int)ContactPhoneCMDID.CONTACT_PHONE_SET_RESET_PIN_Hi_Lo_Pulse, 2000);
+			bool result = SendCmd((int)MTPCommandID.ToggleResetPin, 2000);
 			if (result == true)
 			{
 				Thread.Sleep(100);
@@ -2944,7 +2944,7 @@ namespace TouchController
             }
             ChipStatusReport = 0;
             _powerMode = mode;
-            return SendCmd((int)ContactPhoneCMDID.CONTACT_PHONE_SET_POWER_MODE, setting, 2000);
+            return SendCmd((int)MTPCommandID.SetPowerMode, setting, 2000);
         }
         public bool EnterSleepMode()
         {            
@@ -2997,12 +2997,12 @@ namespace TouchController
 
 		public bool StartScan()
 		{
-			return SendCmd((int)ContactPhoneCMDID.CONTACT_PHONE_START_SCAN, 2000);
+			return SendCmd((int)MTPCommandID.StartScan, 2000);
 		}
 
 		public bool StopScan()
 		{
-			return SendCmd((int)ContactPhoneCMDID.CONTACT_PHONE_STOP_SCAN, 2000);
+			return SendCmd((int)MTPCommandID.StopScan, 2000);
 		}
 
         /// <summary>
@@ -3053,7 +3053,7 @@ namespace TouchController
 		{
 			if (DriveMode)
 			{
-				return SendCmd((int)ImagerCommandID.CMD_ID_SET_DRIVE_MODE_CONFIG, 2000);
+				return SendCmd((int)MTPCommandID.ImagerDriveMode, 2000);
 			}
 
 			// For the imager sense mode, the same 32-bit key is sent twice as low/high 16-bit word
@@ -3064,7 +3064,7 @@ namespace TouchController
 			setting.Add((short)(key & 0xFFFF));
 			setting.Add((short)((key >> 16) & 0xFFFF));
 
-			return SendCmd((int)ImagerCommandID.CMD_ID_SET_SENSE_MODE_CONFIG, setting);
+			return SendCmd((int)MTPCommandID.ImagerSenseMode, setting);
 		}
 
         private bool SwitchToRaw()
@@ -3093,7 +3093,7 @@ namespace TouchController
 
             List<Int16> freqData = new List<Int16>();
             freqData.Add((short)frequency);
-            bool success1 = SendCmd((int)ContactPhoneCMDID.CONTACT_PHONE_SET_SCAN_FREQUENCY, freqData, 2000);
+            bool success1 = SendCmd((int)MTPCommandID.SetScanFrequency, freqData, 2000);
 
             //sleep and reset baseline, we need additional time to re init afe
             Thread.Sleep(100);
@@ -3111,7 +3111,7 @@ namespace TouchController
                 List<byte> resp = new List<byte>();
                 List<Int16> param = new List<short>();
                 param.Add((short)index);
-                success = (SendCmd((int)ContactPhoneCMDID.CONTACT_PHONE_SETUP_GAIN_SCAN, param, resp, 2000));
+                success = (SendCmd((int)MTPCommandID.SetupGainScan, param, resp, 2000));
                 if (success)
                 {
                     double freq = Protocol.DecodeScanFrequency(resp);
@@ -3155,7 +3155,7 @@ namespace TouchController
         public void GetPowerMode()
         {
             List<byte> respReport = new List<byte>();
-            if (SendCmd((int)ContactPhoneCMDID.CONTACT_PHONE_GET_POWER_MODE, null, respReport, 2000))
+            if (SendCmd((int)MTPCommandID.GetPowerMode, null, respReport, 2000))
             {
                 _powerMode = Protocol.DecodePowerMode(respReport);
                 PowerModeString = string.Format("Power Mode: {0}", _powerMode.ToString());
@@ -3171,7 +3171,7 @@ namespace TouchController
             List<byte> resp = new List<byte>();
             if (!IsNORVAVANProtocol)
             {
-                success = SendCmd((int)ContactPhoneCMDID.CONTACT_PHONE_GET_SCAN_FREQUENCY, null, resp, 2000);
+                success = SendCmd((int)MTPCommandID.GetScanFrequency, null, resp, 2000);
             }
             if (success || IsNORVAVANProtocol)
             {
@@ -3191,7 +3191,7 @@ namespace TouchController
             Int16 frame_rate = (short)((frameRate << 8) + (frameRate & 0xFF));
 
             List<Int16> frameInfo = BytesConverter.ToInt16List(frame_rate);
-            return SendCmd((int)MTPCommandID.CMD_ID_SET_FRAME_RATE, frameInfo, 2000);
+            return SendCmd((int)MTPCommandID.SetFrameRate, frameInfo, 2000);
         }
         public bool ResetBaseline()
         {
@@ -3200,7 +3200,7 @@ namespace TouchController
         public bool SetSensitivityMode(Int16 mode)
         {
             List<Int16> sensitivityInfo = BytesConverter.ToInt16List(mode);
-            return SendCmd((int)MTPCommandID.CMD_ID_SET_SENSITIVITY_MODE, sensitivityInfo, 2000);
+            return SendCmd((int)MTPCommandID.SetSensitivity, sensitivityInfo, 2000);
         }
         /// <summary>
         /// NORVAVAN protocols only change the displayed frame type here and send no baseline-mode
@@ -3210,27 +3210,27 @@ namespace TouchController
         {
             if(IsNORVAVANProtocol)
             {
-                if(mode == BaselineMode.RawData)
+                if(mode == BaselineMode.Off)
                 {
-                    TormeVanFrameType = TormeVanFrameType.NORMAL_RAW_MAP;
+                    TormeVanFrameType = TormeVanFrameType.BaselineOffFrame;
                 }
                 else
                 {
-                    EnableFrameType((uint)TormeVanFrameType.FINGER_BASELINE_FRAME, false);
+                    EnableFrameType((uint)TormeVanFrameType.BaselineFrame, false);
                 }
 
                 return true;
             }
             List<Int16> baselineInfo = new List<Int16>();
             baselineInfo.Add((short)mode);
-            bool success = SendCmd((int)MTPCommandID.CMD_ID_SET_BASELINE_MODE, baselineInfo, 2000);
+            bool success = SendCmd((int)MTPCommandID.SetBaseline, baselineInfo, 2000);
             Thread.Sleep(100);
             return success;
         }
 
         public bool SetOffsetMode()
         {
-            bool success = SendCmd((int)MTPCommandID.CMD_ID_SET_OFFSET_MODE, 2000);
+            bool success = SendCmd((int)MTPCommandID.SetOffsetMode, 2000);
             Thread.Sleep(100);
             return success;
         }
@@ -3260,18 +3260,18 @@ namespace TouchController
             {
                 offsetInfo.Add(value);
             }
-            bool success = SendCmd((int)MTPCommandID.CMD_ID_SET_CHANNEL_OFFSET, offsetInfo, 2000);
+            bool success = SendCmd((int)MTPCommandID.SetOffset, offsetInfo, 2000);
             Thread.Sleep(100);
             return success;
         }
         public bool SetFp35TestConfig()
         {
-            return SendCmd((int)MTPCommandID.CMD_ID_SET_FP35_TEST_CONFIG, 2000);
+            return SendCmd((int)MTPCommandID.SetFp35ImagerTestConfig, 2000);
         }
         public bool SetSmoothingMode(Int16 mode)
         {
             List<Int16> smoothingMode = BytesConverter.ToInt16List(mode);
-            return SendCmd((int)MTPCommandID.CMD_ID_SET_SMOOTH_MODE, smoothingMode, 2000);
+            return SendCmd((int)MTPCommandID.SetSmoothMode, smoothingMode, 2000);
         }
 
         /// <summary>
@@ -3398,7 +3398,7 @@ namespace TouchController
         void Board_StateChanged(object sender, StateChangeEventArg e)
         {
             bool validProtocol = false;
-            if (e.State == STATE.BOARD_CONNECTED)//bridge board connected
+            if (e.State == STATE.BridgeOK)//bridge board connected
             {
                 BridgeVersionString = _bridge.GetBridgeVersion();
 
@@ -3406,7 +3406,7 @@ namespace TouchController
                 StatusString = "Connecting Chip";
                 IsPowerOn = true;
             }
-            else if (e.State == STATE.DEV_CONNECTED)//chip connected
+            else if (e.State == STATE.Init)//chip connected
             {
                 Logger.AddMessage("System initialization...");
 
@@ -3426,7 +3426,7 @@ namespace TouchController
                 {
                     if (ChipID != ChipID.Unknown)
                     {
-                        if (ChipID == ChipID.CY8CTMG200)
+                        if (ChipID == ChipID.MTP)
                         {
                             ushort ii = _firmwareVersion.Protocol;
                             if (ii == 1 && (Protocol is ProtocolSDTTP1) == false)
@@ -3472,7 +3472,7 @@ namespace TouchController
 								Protocol = new ProtocolMax11876P8(this);
 							}
 						}
-                        else if (ChipID == ChipID.CY8CTT4001)
+                        else if (ChipID == ChipID.MAX11925)
                         {
                             if (_bridge.InitTouchFusion(1, 0, FirmwareVersion.Protocol, FirmwareVersion.Build, CfgPath) == 0)
                             {
@@ -3484,7 +3484,7 @@ namespace TouchController
                                 Logger.AddError("Touch Fusion initialization failed");
                             }
                         }
-                        else if (ChipID == ChipID.CY8CTT4002)
+                        else if (ChipID == ChipID.MAX11936)
                         {
                             if (_bridge.InitTouchFusion(1, 0, FirmwareVersion.Protocol, FirmwareVersion.Build, CfgPath) == 0)
                             {
@@ -3496,7 +3496,7 @@ namespace TouchController
                                 Logger.AddError("Touch Fusion initialization failed");
                             }
                         }
-                        else if (ChipID == ChipID.CY8CTT8001)
+                        else if (ChipID == ChipID.QTC800T)
                         {
                             if (_bridge.InitTouchFusion(2, 0, FirmwareVersion.Protocol, FirmwareVersion.Build, CfgPath) == 0)
                             {
@@ -3508,7 +3508,7 @@ namespace TouchController
                                 Logger.AddError("Touch Fusion 2 initialization failed");
                             }
                         }
-                        else if (ChipID == ChipID.CY8CTT124)
+                        else if (ChipID == ChipID.QTC800S)
                         {
                             if (_bridge.InitTouchFusion(4, 0, FirmwareVersion.Protocol, FirmwareVersion.Build, CfgPath) == 0)
                             {
@@ -3520,7 +3520,7 @@ namespace TouchController
                                 Logger.AddError("Touch Fusion 4 initialization failed");
                             }
                         }
-                        else if (ChipID == ChipID.CY8CTT124SLV)
+                        else if (ChipID == ChipID.QTC801S)
                         {
                             if (_bridge.InitTouchFusion(5, 0, FirmwareVersion.Protocol, FirmwareVersion.Build, CfgPath) == 0)
                             {
@@ -3568,12 +3568,12 @@ namespace TouchController
                                     }
                                     break;
                                 case 8:
-                                    if (ChipID == ChipID.CY8CTT8000)
+                                    if (ChipID == ChipID.MAX11874)
                                     {
                                         if (!(Protocol is ProtocolMax11874P8))
                                             Protocol = new ProtocolMax11874P8(this);
                                     }
-                                    else if (ChipID == ChipID.CY8CTT12000)
+                                    else if (ChipID == ChipID.MAX11876)
                                     {
                                         if (!(Protocol is ProtocolMax11876P8))
                                             Protocol = new ProtocolMax11876P8(this);
@@ -3603,7 +3603,7 @@ namespace TouchController
                     // Fallback: the generic protocol, sized from the last saved Tx/Rx counts and
                     // ranges. These are the same settings OpenDataBridge and SetGenericParams
                     // store.
-                    if (ChipID == ChipID.Unknown || Protocol.Version == ProtocolVersion.Generic)
+                    if (ChipID == ChipID.Unknown || Protocol.Version == ProtocolVersion.Unknown)
                     {
                         Protocol = new ProtocolBase(this);
                         Protocol.Configuration.TouchConfig.TxCount = Properties.Settings.Default.TxCount;
@@ -3613,11 +3613,11 @@ namespace TouchController
                         IsColSeqIncrease = Properties.Settings.Default.ColMappingSeqIncrease;
                         if (IsColSeqIncrease)
                         {
-                            Protocol.Configuration.TouchConfig.ColMappingSequence = ColMappingSeq.INCREASE;
+                            Protocol.Configuration.TouchConfig.ColMappingSequence = ColMappingSeq.Increase;
                         }
                         else
                         {
-                            Protocol.Configuration.TouchConfig.ColMappingSequence = ColMappingSeq.DECREASE;
+                            Protocol.Configuration.TouchConfig.ColMappingSequence = ColMappingSeq.Decrease;
                         }
                         Protocol.InitSeq();
                         Logger.AddMessage("Device or protocol is not supported, generic device is used");
@@ -3642,7 +3642,7 @@ namespace TouchController
 					// Older protocols take their starting power mode from the configuration.
 					// Parsing by name requires DefaultPowerMode's text to match a PowerMode
 					// member.
-					if (ProtocolVersion < ProtocolVersion.MTP_Max11871)
+					if (ProtocolVersion < ProtocolVersion.TouchImager)
 					{
 						_powerMode = (PowerMode)Enum.Parse(typeof(PowerMode), Configuration.TouchConfig.DefaultPowerMode.ToString());
 						PowerModeString = string.Format("Power Mode: {0}", _powerMode.ToString());
@@ -3657,7 +3657,7 @@ namespace TouchController
                     _bridge.NotifyDeviceConnectFail();
                 }
             }
-            else if (e.State == STATE.DEV_READY)//device ready, its safe to stat tracking
+            else if (e.State == STATE.Ready)//device ready, its safe to stat tracking
             {
                 if (IsNORVAVANProtocol == false)
                 {
@@ -3669,7 +3669,7 @@ namespace TouchController
             }
             else
             {
-                if (e.State == STATE.USB_CONNECTING)
+                if (e.State == STATE.USBOk)
                 {
                     StatusString = "Connecting Bridge";
                 }
@@ -3727,14 +3727,14 @@ namespace TouchController
 		/// </summary>
 		void DataBridge_StateChanged(object sender, StateChangeEventArg e)
 		{
-			if (e.State == STATE.CAPTURING_STARTED)
+			if (e.State == STATE.Play)
 			{
 			    if (this.DataBridgePlayStarted != null)
 			        this.DataBridgePlayStarted(this, null);
                 IsDataBridgeStopped = false;
                 Support.RefreshScreen();
 			}
-			else if (e.State == STATE.CAPTURING_STOPPED)
+			else if (e.State == STATE.StopPlay)
 			{
 				IsDataBridgeStopped = true;
 				Support.RefreshScreen();
@@ -3791,7 +3791,7 @@ namespace TouchController
         /// </summary>
         public void UpdateRowColMappingInfo()
         {
-            if (ProtocolVersion == ProtocolVersion.Generic)
+            if (ProtocolVersion == ProtocolVersion.Unknown)
             {
                 TxSeq = null;
                 RxSeq = null;
@@ -3820,7 +3820,7 @@ namespace TouchController
                     byte ccc = (byte)cc;
                     if (ccc != 255)
                     {
-                        if (ProtocolVersion >= ProtocolVersion.MTP_Max11871)
+                        if (ProtocolVersion >= ProtocolVersion.TouchImager)
                             TxSeq.Add((byte)(ccc + 1));
                         else
                             TxSeq.Add(ccc);
@@ -3850,7 +3850,7 @@ namespace TouchController
                     byte ccc = (byte)cc;
                     if (ccc != 255)
                     {
-                        if (ProtocolVersion >= ProtocolVersion.MTP_Max11871)
+                        if (ProtocolVersion >= ProtocolVersion.TouchImager)
                             RxSeq.Add((byte)(ccc + 1));
                         else
                             RxSeq.Add(ccc);
@@ -3940,7 +3940,7 @@ namespace TouchController
             {
                 // For the generic protocol in MTP mode, raw reports are counted by the last
                 // decoded frame's validity, not by Protocol.IsRawReport.
-                if (ProtocolVersion == ProtocolVersion.Generic
+                if (ProtocolVersion == ProtocolVersion.Unknown
                     && UseMTPProtocol
                     && _validMTPFrame)
                 {
@@ -4020,7 +4020,7 @@ namespace TouchController
 								}
 							}
 
-							_ipcComm.SendJSONMessage(CommJSONType.TouchData, string.Empty, sb.ToString(), string.Empty, 2000);
+							_ipcComm.SendJSONMessage(CommJSONType.TouchCoordinates, string.Empty, sb.ToString(), string.Empty, 2000);
 
 						}
 						else 
@@ -4049,7 +4049,7 @@ namespace TouchController
 									sb.AppendLine();
 								}
 							}
-                            _ipcComm.SendJSONMessage(CommJSONType.RawData, FrameCountString, sb.ToString(), string.Empty, 2000);
+                            _ipcComm.SendJSONMessage(CommJSONType.RawFrame, FrameCountString, sb.ToString(), string.Empty, 2000);
 						}
 					}
 
@@ -4566,7 +4566,7 @@ namespace TouchController
                 Protocol.Configuration.TouchConfig.Range.X = touchConfig.Range.X;
                 Protocol.Configuration.TouchConfig.Range.Y = touchConfig.Range.Y;
                 Protocol.Configuration.TouchConfig.ColMappingSequence = touchConfig.ColMappingSequence;
-                if (touchConfig.ColMappingSequence == ColMappingSeq.INCREASE)
+                if (touchConfig.ColMappingSequence == ColMappingSeq.Increase)
                 {
                     IsColSeqIncrease = true;
                 }
@@ -5149,7 +5149,7 @@ namespace TouchController
       IntelHexFile file = new IntelHexFile();
       file.LoadFromXml(flh.Data);
 
-      if (protocol < ProtocolVersion.MTP_Max11871)
+      if (protocol < ProtocolVersion.TouchImager)
       {
         List<byte> bytes;
 
@@ -5174,7 +5174,7 @@ namespace TouchController
         bytes.RemoveRange(bytes.Count - 2, 2);
         file.SetSegmentBytes(ConfigAddress.GetCalib_TAddress(chipID), bytes);
 
-        if ((protocol == ProtocolVersion.MTP_Max11871P6) || (protocol == ProtocolVersion.MTP_Max11871P7))
+        if ((protocol == ProtocolVersion.P6) || (protocol == ProtocolVersion.P7))
         {
 					List<List<UInt16>> utfIfTable = XMatrix.GetUInt16MatrixHex(
 																config.TouchConfig.TextImageFactorTableCombined.Trim(), ' ');
@@ -5194,7 +5194,7 @@ namespace TouchController
 			{
 				cmd.Add(value);
 			}
-			return SendCmd((int)MTPCommandID.CMD_ID_SET_CHANNEL_GAIN, cmd, 2000);
+			return SendCmd((int)MTPCommandID.SetGain, cmd, 2000);
 		}
 
 		public bool EnterSensorTuningMode(bool enter)
@@ -5208,7 +5208,7 @@ namespace TouchController
 			{
 				cmd.Add(0);
 			}
-			return SendCmd((int)MTPCommandID.CMD_ID_SET_SENSOR_TUNING_MODE, cmd);
+			return SendCmd((int)MTPCommandID.EnterSensorTuningMode, cmd);
 		}
 
 		public void GetSensorTuningParams(SensorTuningParams stParams)
@@ -5511,7 +5511,7 @@ namespace TouchController
 		{
 			List<Int16> cmd = new List<Int16>();
 			cmd.Add((short)index);
-			if (SendCmd((int)MTPCommandID.CMD_ID_SET_AFE_STAGE_MASK, cmd))
+			if (SendCmd((int)MTPCommandID.SetRawImageStage, cmd))
 			{
 				RawStage = index;
 			}
@@ -5521,7 +5521,7 @@ namespace TouchController
 			List<Int16> cmd = new List<Int16>();
 			cmd.Add(1);
 			cmd.Add(value);
-			return SendCmd((int)MTPCommandID.CMD_ID_SET_HOST_GPIO_B, cmd);
+			return SendCmd((int)MTPCommandID.SetGpio, cmd);
 		}
 		/// <summary>
 		/// The enter command is sent twice, and only the second send's result leads to GPIO B being
@@ -5536,9 +5536,9 @@ namespace TouchController
 			if(doTest)
 			{
 				IsTestingHSync = true;
-				success = SendCmd((int)MTPCommandID.CMD_ID_ENTER_HSYNC_SCAN, 2000);
+				success = SendCmd((int)MTPCommandID.HSyncTest, 2000);
 
-				if (SendCmd((int)MTPCommandID.CMD_ID_ENTER_HSYNC_SCAN, 2000))
+				if (SendCmd((int)MTPCommandID.HSyncTest, 2000))
 				{
 					success = SetGPIOB(0);
 				}
@@ -5546,7 +5546,7 @@ namespace TouchController
 			else
 			{
 				IsTestingHSync = false;
-				SendCmd((int)MTPCommandID.CMD_ID_EXIT_HSYNC_SCAN, 2000);
+				SendCmd((int)MTPCommandID.HSyncTestStop, 2000);
 				success = true;
 				
 			}
@@ -5570,13 +5570,13 @@ namespace TouchController
 
 				if(SetGPIOB(0))
 				{
-					success = SendCmd((int)MTPCommandID.CMD_ID_ENTER_GSM_TEST, 2000);
+					success = SendCmd((int)MTPCommandID.GSMTest, 2000);
 				}
 			}
 			else
 			{
 				IsTestingGSM = false;
-				SendCmd((int)MTPCommandID.CMD_ID_EXIT_GSM_TEST, 2000);
+				SendCmd((int)MTPCommandID.GSMTestStop, 2000);
 				success = true;
 
 			}

@@ -83,4 +83,24 @@ namespace TouchController
         void Play(UInt32 speed);
         void StopPlay();
     };
+
+    /// <summary>
+    /// Bridge types as stored in the BridgeType setting and named in bridgeType.cfg.
+    /// </summary>
+    public enum BridgeID
+    {
+        MAXBRIDGE = 0,
+        ADBUSB = 1,
+        ADBWIFI = 2,
+        TCP = 3,
+        TormeVan = 4,
+    }
+
+    /// <summary>
+    /// Result codes of bridge calls such as SetTFConfig; 0 means the call succeeded.
+    /// </summary>
+    public enum ExecutionResult
+    {
+        Success = 0,
+    }
 }

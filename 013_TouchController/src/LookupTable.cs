@@ -547,4 +547,12 @@ namespace TouchController
             base.Clear();
         }
     }
+
+    /// <summary>
+    /// Values of a lookup table's TableType: 0 marks the X (drive) table.
+    /// </summary>
+    public enum TableType
+    {
+        DRIVE_LOOKUP_TABLE_TYPE = 0,
+    }
 }

@@ -390,7 +390,7 @@ namespace TouchController
                 int reportID = _frameData.Bytes[2] + (_frameData.Bytes[3] << 8);
                 // A status report is treated as such only while no command is waiting for a reply.
                 // While a command waits, it goes through the matching logic below instead.
-                if ((Report.Int2ReportID(reportID) == Report.ReportID.ID_STATUS1) && _waitedReport == null)	// MSG ID = 0x1A0 = 416
+                if ((Report.Int2ReportID(reportID) == MTPReportID.SystemStatus) && _waitedReport == null)	// MSG ID = 0x1A0 = 416
                 {
                     if (_boardState == STATE.Ready)
                         OnFrameReceived();
@@ -402,7 +402,7 @@ namespace TouchController
                 {
                     // The config response ID is accepted in addition to the awaited ID, but only
                     // while a caller has supplied a report list to fill.
-                    if ((reportID == (int)Report.ReportID.ID_CONFIG173_RSP ||
+                    if ((reportID == (int)MTPReportID.InvalidCommand ||
                         reportID == _waitedReportID) && _waitedReport != null)		// ID_CONFIG173_RSP = 0xBADC
                     {
                         //-------- More packets follow
@@ -430,7 +430,7 @@ namespace TouchController
                     {
                         // Touch data frames are forwarded even before the board is Ready. Every
                         // other frame is forwarded only when the board is Ready.
-                        if (_boardState == STATE.Ready || reportID == (int)Report.ReportID.ID_TOUCHDATA1)
+                        if (_boardState == STATE.Ready || reportID == (int)MTPReportID.TouchInfoBasic)
                         {
                             OnFrameReceived();
                         }
@@ -531,7 +531,7 @@ namespace TouchController
                 if (ret == 3)
                 {
                     _bIsDeviecConnectSuccess = true;
-                    BoardState = STATE.Communicating;
+                    BoardState = STATE.Init;
 
                     if (_bIsDeviecConnectSuccess)
                     {
@@ -543,20 +543,20 @@ namespace TouchController
                     }
                     else
                     {
-                        BoardState = STATE.Uninit;
+                        BoardState = STATE.Disconnected;
                     }
                 }
                 else if (ret == 2)
                 {
-                    BoardState = STATE.NotFindDevice;
+                    BoardState = STATE.Disconnected;
                 }
                 else if (ret == 1)
                 {
-                    BoardState = STATE.DriverFail;
+                    BoardState = STATE.Disconnected;
                 }
                 else
                 {
-                    BoardState = STATE.Uninit;
+                    BoardState = STATE.Disconnected;
                 }
             }
         }
@@ -579,24 +579,24 @@ namespace TouchController
                 // While reconnecting is disabled, every tick forces the state back to Uninit, and
                 // ConnectDevice does nothing.
                 if (!_enableReconnect)
-                    BoardState = STATE.Uninit;
+                    BoardState = STATE.Disconnected;
 
                 if (sig == 0)           // StopEvent
                 {
-                    BoardState = STATE.Uninit;
+                    BoardState = STATE.Disconnected;
                     break;
                 }
 
                 else if (sig == 1)      // LostConnectionEvent
                 {
-                    BoardState = STATE.Uninit;
+                    BoardState = STATE.Disconnected;
                     ConnectDevice();
                 }
 
                 else if (sig == 2)      // ReloadDeviceEvent
                 {
                     _bIsDeviecConnectSuccess = true;
-                    BoardState = STATE.Communicating;
+                    BoardState = STATE.Init;
 
                     if (_bIsDeviecConnectSuccess)
                     {
@@ -608,7 +608,7 @@ namespace TouchController
                     }
                     else
                     {
-                        BoardState = STATE.Uninit;
+                        BoardState = STATE.Disconnected;
                     }
                 }
                 else
@@ -625,7 +625,7 @@ namespace TouchController
                         {
                             if (!PollingChip())
                             {
-                                BoardState = STATE.Uninit;
+                                BoardState = STATE.Disconnected;
                                 ConnectDevice();
                             }
                         }
@@ -737,14 +737,14 @@ namespace TouchController
             // command uses the backup pair.
             if (cmd.Contains("resetBaseline") || cmd.Contains("enableBaselineUpdate") || cmd.Contains("enableFrequencySearch") || cmd.Contains("disablePanelNormalization"))
             {
-                requestID = (int)Report.ReportID.ID_BASELINE_REQ;
-                reportID = (int)Report.ReportID.ID_BASELINE_RSP;
+                requestID = (int)MTPCommandID.RuntimeCmd;
+                reportID = (int)MTPReportID.RuntimeReport;
 
             }
             else
             {
-                requestID = (int)Report.ReportID.ID_BACKUP_REQ;
-                reportID = (int)Report.ReportID.ID_BACKUP_RSP;
+                requestID = (int)MTPCommandID.RuntimeCmd;
+                reportID = (int)MTPReportID.RuntimeReport;
             }
 
             byte[] cmdRaw = System.Text.ASCIIEncoding.ASCII.GetBytes(cmd);

@@ -20,7 +20,7 @@ namespace TouchController
         short _fingerEnergyMinimum = 120;
         short _deBouncingThreshold = 2000;
         short _deBouncingFrames = 8;
-        ScanCycleMode _scanCycle = ScanCycleMode.HighSpeed;
+        ScanCycleMode _scanCycle = ScanCycleMode.Cycles8;
         short _stylusPeakMinimum = 80;
         short _thresholdEdgeMaximum = 170;
         short _thresholdNoiseMaximum = 400;
@@ -318,7 +318,7 @@ namespace TouchController
             DeBouncingThreshold = (0);
             DeBouncingFrames = (0);
             GSelect = (0);
-            ScanCycle = (ScanCycleMode.Nothing);
+            ScanCycle = (ScanCycleMode.Cycles8);
             StylusPeakMinimum = (0);
             ThresholdEdgeMaximum = (0);
             ThresholdNoiseMaximum = (0);

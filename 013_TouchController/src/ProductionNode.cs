@@ -413,7 +413,7 @@ namespace TouchController
             {
                 ResetProductionData();
                 IsProductionStarted = true;
-                Communicator.SendCommand(ProductionNodeCommand.StartProduction, Barcode, false);
+                Communicator.SendCommand(ProductionNodeCommand.START_PRODUCTION, Barcode, false);
             }
         }
 
@@ -422,7 +422,7 @@ namespace TouchController
             if (Communicator != null)
             {
                 IsProductionStarted = false;
-                Communicator.SendCommand(ProductionNodeCommand.StopProduction, string.Empty, false);
+                Communicator.SendCommand(ProductionNodeCommand.STOP_PRODUCTION, string.Empty, false);
             }
         }
 
@@ -465,7 +465,7 @@ namespace TouchController
                     dataString = (string)jObject["contents"];
                 switch (type)
                 {
-                    case ProductionNodeCommand.BridgeInfo:
+                    case ProductionNodeCommand.BRIDGE_ATTACHED:
                         {
                             if (BridgeAttached != null)
                             {
@@ -476,7 +476,7 @@ namespace TouchController
                             }
                             break;
                         }
-                    case ProductionNodeCommand.BridgeRemoved:
+                    case ProductionNodeCommand.BRIDGE_REMOVED:
                         {
                             if (IsBridgeConnected && !IsProductionStarted)
                             {
@@ -495,7 +495,7 @@ namespace TouchController
                             }
                             break;
                         }
-                    case ProductionNodeCommand.StateChanged:
+                    case ProductionNodeCommand.CLIENT_STATE:
                         {
                             byte[] bytes = System.Convert.FromBase64String(dataString);
                             string state = System.Text.Encoding.UTF8.GetString(bytes);
@@ -503,18 +503,18 @@ namespace TouchController
                             OnBridgeStateChanged(bridgeState);
                             break;
                         }
-                    case ProductionNodeCommand.PixelTestProgress:
+                    case ProductionNodeCommand.TEST_STATES:
                         {
-                            Communicator.SendCommand(ProductionNodeCommand.PixelTestProgress, "SUCCESS", false);
+                            Communicator.SendCommand(ProductionNodeCommand.TEST_STATES, "SUCCESS", false);
                             byte[] progress = Convert.FromBase64String(dataString);
                             List<string> pars = (List<string>)DeserializeByteArray(progress);
 
                             SetResultList(pars);
                             break;
                         }
-                    case ProductionNodeCommand.UploadTestResult:
+                    case ProductionNodeCommand.TEST_COMPLETE:
                         {
-                            Communicator.SendCommand(ProductionNodeCommand.UploadTestResult, "SUCCESS", false);
+                            Communicator.SendCommand(ProductionNodeCommand.TEST_COMPLETE, "SUCCESS", false);
 
                             byte[] resultInfo = Convert.FromBase64String(dataString); ;
                             TestResultInfo info = (TestResultInfo)DeserializeByteArray(resultInfo);
@@ -529,9 +529,9 @@ namespace TouchController
 
                             break;
                         }
-                    case ProductionNodeCommand.prepareNewPanel:
+                    case ProductionNodeCommand.TEST_CLEAR:
                         {
-                            Communicator.SendCommand(ProductionNodeCommand.prepareNewPanel, "SUCCESS", false);
+                            Communicator.SendCommand(ProductionNodeCommand.TEST_CLEAR, "SUCCESS", false);
                             TestSummary = string.Empty;
                             for (int i = 1; i < TestResultList.Count; i++)
                             {
@@ -556,7 +556,7 @@ namespace TouchController
         {
             switch (state)
             {
-                case STATE.BridgeConfiguring:
+                case STATE.Ready:
                     {
                         if (!IsBridgeConnected)
                         {
@@ -565,21 +565,21 @@ namespace TouchController
                                 UpdateBridgeStatus("Ready");
                             else
                                 UpdateBridgeStatus("N/A");
-                            Communicator.SendCommand(ProductionNodeCommand.PowerControl, "off", false);
+                            Communicator.SendCommand(ProductionNodeCommand.POWER_ONOFF_CHIP, "off", false);
                         }
                         break;
                     }
-                case STATE.ProgrammingPages:
+                case STATE.USBOk:
                     {
                         UpdateBridgeStatus("Checking Bridge");
                         break;
                     }
-                case STATE.LaunchingApp:
+                case STATE.BridgeOK:
                     {
                         UpdateBridgeStatus("Checking chip");
                         break;
                     }
-                case STATE.RunningApp:
+                case STATE.Init:
                     {
                         break;
                     }

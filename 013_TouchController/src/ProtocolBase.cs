@@ -20,7 +20,7 @@ namespace TouchController
 
         protected Device _device;
         protected ProtocolVersion _version;
-        protected ChipID _chipID = ChipID.ChipIdUnknown;
+        protected ChipID _chipID = ChipID.Unknown;
 
         protected IConfiguration _configuration;
 
@@ -224,89 +224,89 @@ namespace TouchController
         /// <param name="chipID">the chip ID</param>
         public static void DecodeChipIDAndRev(int id, ref ChipID chipID, ref string chipRev)
         {
-            chipID = ChipID.ChipIdUnknown;
+            chipID = ChipID.Unknown;
             chipRev = "?";
 
             switch (id)
             {
                 case 0x00:      // testing...
                 case 0x55:      // ICO00
-                    chipID = ChipID.ChipIdV4;
+                    chipID = ChipID.MAX11871;
                     chipRev = "E";
                     break;
                 case 0x57:      // ICO00
-                    chipID = ChipID.ChipIdV4;
+                    chipID = ChipID.MAX11871;
                     chipRev = "G";
                     break;
 
                 case 0x72:      // 1st MCU Board, version 1
-                    chipID = ChipID.ChipIdOmega;
+                    chipID = ChipID.MAX11874;
                     chipRev = "A";
                     break;
                 case 0x73:      // 2nd MCU Board, version 2
-                    chipID = ChipID.ChipIdOmega;
+                    chipID = ChipID.MAX11874;
                     chipRev = "B";
                     break;
                 case 0x74:      // 3rd MCU Board, version 3
-                    chipID = ChipID.ChipIdYoda;
+                    chipID = ChipID.MAX11876;
                     chipRev = "A";
                     break;
                 case 0x75:      // 4th MCU Board, version 4
-                    chipID = ChipID.ChipIdYoda;
+                    chipID = ChipID.MAX11876;
                     chipRev = "B";
                     break;
                 case 0x76:      // 5th MCU Board, version 5
-                    chipID = ChipID.ChipIdOmega;
+                    chipID = ChipID.MAX11874;
                     chipRev = "C";
                     break;
                 case 0x78:      // 6th MCU Board, version 6
-                    chipID = ChipID.ChipIdYoda;
+                    chipID = ChipID.MAX11876;
                     chipRev = "C";
                     break;
                 case 0xC1:      // A4 CQ MCU Board.
-                    chipID = ChipID.ChipIdMuramasa;
+                    chipID = ChipID.MAX11925;
                     chipRev = "A";
                     break;
                 case 0x90:      // Maul v1 MCU Board.
-                    chipID = ChipID.ChipIdM3;
+                    chipID = ChipID.MAX11936;
                     chipRev = "A";
                     break;
                 case 0x91:      // Maul v2.a MCU Board with Y510.
-                    chipID = ChipID.ChipIdM1;
+                    chipID = ChipID.QTC800T;
                     chipRev = "A";
                     break;
                 case 0x92:      // Maul v2.b MCU Board with Y511.
-                    chipID = ChipID.ChipIdM1;
+                    chipID = ChipID.QTC800T;
                     chipRev = "B";
                     break;
                 case 0xa1:      // Raijin v1 MCU Board
-                    chipID = ChipID.ChipIdM6;
+                    chipID = ChipID.QTC800S;
                     chipRev = "A";
                     break;
                 case 0xa2:      // Raijin v2 MCU Board
-                    chipID = ChipID.ChipIdM6;
+                    chipID = ChipID.QTC800S;
                     chipRev = "B";
                     break;
                 case 0xa3:      // Raijin v3 MCU Board
-                    chipID = ChipID.ChipIdM6;
+                    chipID = ChipID.QTC800S;
                     chipRev = "C";
                     break;
 
                 case 0xb1:      // Takemikazuchi 240Hz MCU Board
-                    chipID = ChipID.ChipIdS7;
+                    chipID = ChipID.QTC800H;
                     chipRev = "A";
                     break;
                 case 0xb2:      // Takemikazuchi 240Hz MCU Board
-                    chipID = ChipID.ChipIdS7;
+                    chipID = ChipID.QTC800H;
                     chipRev = "B";
                     break;
                 case 0xb3:      // NUC 240Hz MCU Board
-                    chipID = ChipID.ChipIdN8;
+                    chipID = ChipID.QTC801S;
                     chipRev = "A";
                     break;
 
                 case 0x10:      // Data Bridge module with MPP touch
-                    chipID = ChipID.ChipIdSoftware;
+                    chipID = ChipID.MTP;
                     chipRev = "A";
                     return;
 
@@ -329,46 +329,46 @@ namespace TouchController
             {
                 case 0x00:  // Testing ...
                 case 0x55:
-                    return chipID == ChipID.ChipIdV4;
+                    return chipID == ChipID.MAX11871;
 
                 case 0x57:
-                    return chipID == ChipID.ChipIdV4;
+                    return chipID == ChipID.MAX11871;
 
                 case 0x72:
                 case 0x73:
-                    return chipID == ChipID.ChipIdOmega;
+                    return chipID == ChipID.MAX11874;
 
                 case 0x74:
                 case 0x75:
                 case 0x78:
-                    return chipID == ChipID.ChipIdYoda;
+                    return chipID == ChipID.MAX11876;
 
                 case 0x76:
-                    return chipID == ChipID.ChipIdOmega;
+                    return chipID == ChipID.MAX11874;
 
                 case 0x10:
                     return true;
 
                 case 0xc1:      // A4 CQ MCU Board.
-                    return chipID == ChipID.ChipIdMuramasa;
+                    return chipID == ChipID.MAX11925;
 
                 case 0x90:      // Maul v1 MCU Board.
-                    return chipID == ChipID.ChipIdM3;
+                    return chipID == ChipID.MAX11936;
 
                 case 0x91:      // Maul v2.a MCU Board with Y510.
                 case 0x92:      // Maul v2.b MCU Board with Y511.
-                    return chipID == ChipID.ChipIdM1;
+                    return chipID == ChipID.QTC800T;
 
                 case 0xa1:      // Raijin v1 MCU Board
                 case 0xa2:      // Raijin v2 MCU Board
                 case 0xa3:      // Raijin v3 MCU Board
-                    return chipID == ChipID.ChipIdM6;
+                    return chipID == ChipID.QTC800S;
 
                 case 0xb1:
                 case 0xb2:
-                    return chipID == ChipID.ChipIdS7;
+                    return chipID == ChipID.QTC800H;
                 case 0xb3:
-                     return chipID == ChipID.ChipIdN8;
+                     return chipID == ChipID.QTC801S;
 
                 default:
                     break;
@@ -410,7 +410,7 @@ namespace TouchController
             try
             {
                 MTPReportID reportID = GetReportID(report);
-                if (reportID == MTPReportID.RID_FIRMWARE_VERSION)
+                if (reportID == MTPReportID.FirmwareVersion)
                 {
                     // Firmware version layout: minor at byte 6, major at byte 7, protocol at byte
                     // 8, chip ID at byte 9, and an optional little-endian build at bytes 10-11.
@@ -452,11 +452,11 @@ namespace TouchController
         /// <returns></returns>
         public virtual PowerMode DecodePowerMode(List<byte> report)
         {
-            PowerMode retValue = PowerMode.InvalidMode;
+            PowerMode retValue = PowerMode.Unknown;
             try
             {
                 MTPReportID reportID = GetReportID(report);
-                if (reportID == MTPReportID.RID_CURRENT_POWER_MODE)
+                if (reportID == MTPReportID.PowerMode)
                 {
                     int n = report.ToInt16(6);
                     if (Enum.IsDefined(typeof(PowerMode), n))
@@ -484,7 +484,7 @@ namespace TouchController
             try
             {
                 MTPReportID reportID = GetReportID(report);
-                if (reportID == MTPReportID.RID_CURRENT_SCAN_FREQ)
+                if (reportID == MTPReportID.ScanFrequency)
                 {
                     short freq = report.ToInt16(6);
                     // The firmware sends tenths, so for example 605 becomes 60.5.
@@ -506,21 +506,21 @@ namespace TouchController
         public virtual bool IsTouchReport(List<byte> bytes)
         {
             MTPReportID reportID = GetReportID(bytes);
-            if (reportID == MTPReportID.RID_TOUCH_BASIC || reportID == MTPReportID.RID_TOUCH_EXTENDED) return true;
+            if (reportID == MTPReportID.TouchInfoBasic || reportID == MTPReportID.TouchInfoExtended) return true;
             return false;
         }
 
         public virtual bool IsStatusReport(List<byte> bytes)
         {
             MTPReportID reportID = GetReportID(bytes);
-            if (reportID == MTPReportID.RID_SYSTEM_STATUS) return true;
+            if (reportID == MTPReportID.SystemStatus) return true;
             return false;
         }
 
         public virtual bool IsRawReport(List<byte> bytes)
         {
             MTPReportID reportID = GetReportID(bytes);
-            if (reportID == MTPReportID.RID_REPORT_RAW_IMAGE) return true;
+            if (reportID == MTPReportID.TouchRawImage) return true;
             return false;
         }
 
@@ -528,7 +528,7 @@ namespace TouchController
 	    {
 		    // Only an 8-byte calibration-ID report is decoded, taking the little-endian word at
 		    // bytes 6-7. Anything else returns 300.
-		    if (frame.ReportID == MTPReportID.RID_CALIBRATION_ID && frame.Bytes.Count == 8)
+		    if (frame.ReportID == MTPReportID.CalibIDReport && frame.Bytes.Count == 8)
 		    {
 			    return ((((uint)frame.Bytes[7]) << 8) + frame.Bytes[6]);
 		    }
@@ -585,41 +585,41 @@ namespace TouchController
                     frame.TouchList[i] = touch;
                 }
                 frame.ReportID = GetReportID(buffer);
-                if (frame.ReportID == MTPReportID.RID_TOUCH_BASIC || frame.ReportID == MTPReportID.RID_TOUCH_EXTENDED)
+                if (frame.ReportID == MTPReportID.TouchInfoBasic || frame.ReportID == MTPReportID.TouchInfoExtended)
                 {
                     frame.FrameType = DataFrame.Type.Touch;
                     return DecodeTouchReport(buffer, frame);
                 }
-                else if (frame.ReportID == MTPReportID.RID_REPORT_RAW_IMAGE ||
-                         frame.ReportID == MTPReportID.RID_REPORT_RAW_STAGE0 ||
-                         frame.ReportID == MTPReportID.RID_REPORT_RAW_STAGE1 ||
-                         frame.ReportID == MTPReportID.RID_REPORT_RAW_STAGE2 ||
-                         frame.ReportID == MTPReportID.RID_REPORT_RAW_STAGE3 ||
-                         frame.ReportID == MTPReportID.RID_REPORT_RAW_STAGE4 ||
-                         frame.ReportID == MTPReportID.RID_REPORT_RAW_STAGE5 ||
-                         frame.ReportID == MTPReportID.RID_REPORT_RAW_STAGE6 ||
-                         frame.ReportID == MTPReportID.RID_REPORT_RAW_STAGE7 ||
-                         frame.ReportID == MTPReportID.RID_REPORT_RAW_STAGE8
+                else if (frame.ReportID == MTPReportID.TouchRawImage ||
+                         frame.ReportID == MTPReportID.TouchRawImageStage0 ||
+                         frame.ReportID == MTPReportID.TouchRawImageStage1 ||
+                         frame.ReportID == MTPReportID.TouchRawImageStage2 ||
+                         frame.ReportID == MTPReportID.TouchRawImageStage3 ||
+                         frame.ReportID == MTPReportID.TouchRawImageStage4 ||
+                         frame.ReportID == MTPReportID.TouchRawImageStage5 ||
+                         frame.ReportID == MTPReportID.TouchRawImageStage6 ||
+                         frame.ReportID == MTPReportID.TouchRawImageStage7 ||
+                         frame.ReportID == MTPReportID.TouchDiffRawImage
                     )
                 {
-                    frame.FrameType = DataFrame.Type.RawImage;
+                    frame.FrameType = DataFrame.Type.Raw;
                     bool isDiffMatrix = false;
                     // Only stage 8 is treated as a difference matrix, which is one row and one
                     // column smaller.
-                    if (frame.ReportID == MTPReportID.RID_REPORT_RAW_STAGE8)
+                    if (frame.ReportID == MTPReportID.TouchDiffRawImage)
                     {
                         isDiffMatrix = true;
                     }
                     return DecodeRawReport(buffer, frame, isDiffMatrix);
                 }
-                else if (frame.ReportID == MTPReportID.RID_UNKNOWN)
+                else if (frame.ReportID == MTPReportID.UnknownReport)
                 {
-                    frame.FrameType = DataFrame.Type.Enumeration;
+                    frame.FrameType = DataFrame.Type.Unknown;
                     return false;
                 }
                 else
                 {
-                    frame.FrameType = DataFrame.Type.OtherReport;
+                    frame.FrameType = DataFrame.Type.Report;
                     return true;
                 }
             }
@@ -628,7 +628,7 @@ namespace TouchController
                 Logger.AddError(ex.Message);
             }
             // Any exception leaves the frame marked unknown.
-            frame.ReportID = MTPReportID.RID_UNKNOWN;
+            frame.ReportID = MTPReportID.UnknownReport;
             return false;
         }
 
@@ -652,7 +652,7 @@ namespace TouchController
                     return Report.Int2ReportID(reportID);
                 }
             }
-            return MTPReportID.RID_UNKNOWN;
+            return MTPReportID.UnknownReport;
         }
 
         /// <summary>
@@ -673,7 +673,7 @@ namespace TouchController
                     return Report.Int2ReportID(reportID);
                 }
             }
-            return MTPReportID.RID_UNKNOWN;
+            return MTPReportID.UnknownReport;
         }
 
         public virtual int GetXResolution()
@@ -699,11 +699,11 @@ namespace TouchController
             Touch touch;
             touch = new Touch();
             
-            if (frame.ReportID == MTPReportID.RID_TOUCH_BASIC)
+            if (frame.ReportID == MTPReportID.TouchInfoBasic)
             {
                 fingerStructSize = FINGER_TOUCH_BASIC_STRUCTURE_SIZE;
             }
-            else if (frame.ReportID == MTPReportID.RID_TOUCH_EXTENDED)
+            else if (frame.ReportID == MTPReportID.TouchInfoExtended)
             {
                 fingerStructSize = FINGER_TOUCH_EXTENDED_STRUCTURE_SIZE;
             }
@@ -771,7 +771,7 @@ namespace TouchController
                 }
                 else
                 {
-                    frame.ReportID = MTPReportID.RID_UNKNOWN;
+                    frame.ReportID = MTPReportID.UnknownReport;
                 }
             }
             return false;
@@ -967,7 +967,7 @@ namespace TouchController
 					    }
 					    // In these two power modes the firmware reports values with the opposite
 					    // sign, so they are flipped here to keep the same polarity.
-					    if (TouchDevice.PowerMode == PowerMode.ConfigStaticMutualCapacitance || TouchDevice.PowerMode == PowerMode.StaticSenseChannelHostDecodeRow2ColMutual)
+					    if (TouchDevice.PowerMode == PowerMode.Drive || TouchDevice.PowerMode == PowerMode.Sense)
 					    {
 						    val = -val;
 					    }
@@ -1132,7 +1132,7 @@ namespace TouchController
 	    {
 		    // All raw-stage variants, including the diff stage, are stored under the single
 		    // raw-image report ID once decoding starts.
-		    frame.ReportID = MTPReportID.RID_REPORT_RAW_IMAGE;
+		    frame.ReportID = MTPReportID.TouchRawImage;
 		    int driverCount   = Configuration.TouchConfig.TxCount;
 		    int receiverCount = Configuration.TouchConfig.RxCount;
 		    int max = Int32.MinValue;
@@ -1213,17 +1213,17 @@ namespace TouchController
 			    }
 		    }
 
-		    if (TouchDevice.ProtocolVersion < ProtocolVersion.YodaB1DualMatrix)
+		    if (TouchDevice.ProtocolVersion < ProtocolVersion.TouchImager)
 		    {
-			    if (TouchDevice.PowerMode == PowerMode.StaticSenseChannelHostDecodeRow2ColMutual ||
-			        TouchDevice.PowerMode == PowerMode.StaticSenseChannelHostDecodeRow2ColSelf)
+			    if (TouchDevice.PowerMode == PowerMode.Sense ||
+			        TouchDevice.PowerMode == PowerMode.SenseOffset)
 			    {
 				    FillSenseMatrix(buffer, frame.RawData.Matrix, TouchDevice.SensePattern1, TouchDevice.SensePattern2, TouchDevice.Configuration.TouchConfig.TxCount, TouchDevice.Configuration.TouchConfig.RxCount, TouchDevice.Configuration.TouchConfig.RxArray, ref max, ref min);
 			    }
 			    else
 			    {
 				    // Drive rows are reordered only in static mutual-capacitance mode.
-				    FillMatrix(buffer, frame.RawData.Matrix, subRegionSensingHeight, tesselationDrivers, ref max, ref min, (TouchDevice.PowerMode == PowerMode.ConfigStaticMutualCapacitance), false);
+				    FillMatrix(buffer, frame.RawData.Matrix, subRegionSensingHeight, tesselationDrivers, ref max, ref min, (TouchDevice.PowerMode == PowerMode.Drive), false);
 			    }
 			    frame.RawData.MaxRawPixelValue = max;
 			    frame.RawData.MinRawPixelValue = min;
@@ -1331,7 +1331,7 @@ namespace TouchController
 				    {
 					    // This reads the matrix just filled above, so button extraction must run
 					    // after the raw decode.
-					    frame.ButtonList.Add(frame.RawData[driveRowInFrame][senseColumnInFrame].Value);
+					    frame.ButtonList.Add(frame.RawData.Matrix[driveRowInFrame][senseColumnInFrame].Value);
 				    }
 			    }
 		    }
@@ -1466,75 +1466,75 @@ namespace TouchController
         {
             try
             {
-                AddReport(MTPReportID.RID_TOUCH_CONFIG, 84, "Touch Configuration");
-                AddReport(MTPReportID.RID_PRIVATE_CONFIG, 46, "Private Configuration");
-                AddReport(MTPReportID.RID_CALIBRATION_TABLE, 100, "Calibration Table");
-                AddReport(MTPReportID.RID_LOOKUP_TABLE, 18, "Lookup Table");
+                AddReport(MTPReportID.TouchConfig, 84, "Touch Configuration");
+                AddReport(MTPReportID.PrivateConfig, 46, "Private Configuration");
+                AddReport(MTPReportID.CalibrationData, 100, "Calibration Table");
+                AddReport(MTPReportID.LookupTable, 18, "Lookup Table");
 			
-                AddReport(MTPReportID.RID_TOUCH_BASIC, -1, "Touch Report Basic");
-                AddReport(MTPReportID.RID_TOUCH_EXTENDED, -1, "Touch Report Extended");
-                AddReport(MTPReportID.RID_REPORT_RAW_IMAGE, -1, "Touch Raw Image");
-                AddReport(MTPReportID.RID_REPORT_RAW_STAGE0, -1, "Touch Raw Image Stage 0");
-                AddReport(MTPReportID.RID_REPORT_RAW_STAGE1, -1, "Touch Raw Image Stage 1");
-                AddReport(MTPReportID.RID_REPORT_RAW_STAGE2, -1, "Touch Raw Image Stage 2");
-                AddReport(MTPReportID.RID_REPORT_RAW_STAGE3, -1, "Touch Raw Image Stage 3");
-                AddReport(MTPReportID.RID_REPORT_RAW_STAGE4, -1, "Touch Raw Image Stage 4");
-                AddReport(MTPReportID.RID_REPORT_RAW_STAGE5, -1, "Touch Raw Image Stage 5");
-                AddReport(MTPReportID.RID_REPORT_RAW_STAGE6, -1, "Touch Raw Image Stage 6");
-                AddReport(MTPReportID.RID_REPORT_RAW_STAGE7, -1, "Touch Raw Image Stage 7");
+                AddReport(MTPReportID.TouchInfoBasic, -1, "Touch Report Basic");
+                AddReport(MTPReportID.TouchInfoExtended, -1, "Touch Report Extended");
+                AddReport(MTPReportID.TouchRawImage, -1, "Touch Raw Image");
+                AddReport(MTPReportID.TouchRawImageStage0, -1, "Touch Raw Image Stage 0");
+                AddReport(MTPReportID.TouchRawImageStage1, -1, "Touch Raw Image Stage 1");
+                AddReport(MTPReportID.TouchRawImageStage2, -1, "Touch Raw Image Stage 2");
+                AddReport(MTPReportID.TouchRawImageStage3, -1, "Touch Raw Image Stage 3");
+                AddReport(MTPReportID.TouchRawImageStage4, -1, "Touch Raw Image Stage 4");
+                AddReport(MTPReportID.TouchRawImageStage5, -1, "Touch Raw Image Stage 5");
+                AddReport(MTPReportID.TouchRawImageStage6, -1, "Touch Raw Image Stage 6");
+                AddReport(MTPReportID.TouchRawImageStage7, -1, "Touch Raw Image Stage 7");
 
-                AddReport(MTPReportID.RID_TOUCH_REPORT_MODE, 2, "Touch Report Mode");
-                AddReport(MTPReportID.RID_CURRENT_POWER_MODE, 2, "Power Mode");
-                AddReport(MTPReportID.RID_SYSTEM_INFO, 0x0C, "System Info");
+                AddReport(MTPReportID.TouchReportMode, 2, "Touch Report Mode");
+                AddReport(MTPReportID.PowerMode, 2, "Power Mode");
+                AddReport(MTPReportID.SysInfo, 0x0C, "System Info");
 
-                AddReport(MTPReportID.RID_SYSTEM_STATUS, 2, "System Status");
-                AddReport(MTPReportID.RID_BASELINE_INFO, 2, "Baseline");
-                AddReport(MTPReportID.RID_FIRMWARE_VERSION, 4, "Firmware Version");
-                AddReport(MTPReportID.RID_CURRENT_SCAN_FREQ, 2, "Scan Frequency");
-			    AddReport(MTPReportID.RID_CALIBRATION_ID, 2, "Calibration ID Report");
-                AddReport(MTPReportID.RID_MBGPIO_RPT_CFG_FILE_PATH, -1, "Configuration File Path"); //Disc_Driver: Get_Cfg_File_Path cmd.
-    			AddReport(MTPReportID.RID_CHIP_RECEIVED_UNKNOWN_COMMAND, 0, "Chip Received Unknown Command");
+                AddReport(MTPReportID.SystemStatus, 2, "System Status");
+                AddReport(MTPReportID.BaseLine, 2, "Baseline");
+                AddReport(MTPReportID.FirmwareVersion, 4, "Firmware Version");
+                AddReport(MTPReportID.ScanFrequency, 2, "Scan Frequency");
+			    AddReport(MTPReportID.CalibIDReport, 2, "Calibration ID Report");
+                AddReport(MTPReportID.CfgFilePath, -1, "Configuration File Path"); //Disc_Driver: Get_Cfg_File_Path cmd.
+    			AddReport(MTPReportID.InvalidCommand, 0, "Chip Received Unknown Command");
 
-                AddCommand(MTPCommandID.CID_ENTER_SENSOR_TUNING_MODE, "Enter Sensor Tuning Mode", 2, MTPReportID.RID_UNKNOWN);
+                AddCommand(MTPCommandID.EnterSensorTuningMode, "Enter Sensor Tuning Mode", 2, MTPReportID.UnknownReport);
                 // Set-command sizes come from the registered report sizes, so every report must be
                 // added before the commands that use it. Any exception, such as a duplicate key,
                 // stops registration at that point and is only logged.
-                AddCommand(MTPCommandID.CID_SET_TOUCH_CONFIG, "Set Touch Configuration", _reports[MTPReportID.RID_TOUCH_CONFIG].SizeInBytes, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_GET_TOUCH_CONFIG, "Get Touch Configuration", 0, MTPReportID.RID_TOUCH_CONFIG);
-                AddCommand(MTPCommandID.CID_SET_CALIBRATION_TABLE, "Set Calibration Table", _reports[MTPReportID.RID_CALIBRATION_TABLE].SizeInBytes, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_GET_CALIBRATION_TABLE, "Get Calibration Table", 0, MTPReportID.RID_CALIBRATION_TABLE);
-                AddCommand(MTPCommandID.CID_SET_PRIVATE_CONFIG, "Set Private Configuration", _reports[MTPReportID.RID_PRIVATE_CONFIG].SizeInBytes, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_GET_PRIVATE_CONFIG, "Get Private Configuration", 0, MTPReportID.RID_PRIVATE_CONFIG);
-                AddCommand(MTPCommandID.CID_SET_LOOKUP_TABLE, "Set Lookup Table", _reports[MTPReportID.RID_LOOKUP_TABLE].SizeInBytes, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_GET_LOOKUP_TABLE, "Get Lookup Table", 2, MTPReportID.RID_LOOKUP_TABLE);
-                AddCommand(MTPCommandID.CID_SET_SCAN_FREQUENCY, "Set Scan Frequency", _reports[MTPReportID.RID_CURRENT_SCAN_FREQ].SizeInBytes, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_GET_SCAN_FREQUENCY, "Get Scan Frequency", 0, MTPReportID.RID_CURRENT_SCAN_FREQ);
-                AddCommand(MTPCommandID.CID_RESET_DEVICE, "Reset Device", 0, MTPReportID.RID_SYSTEM_STATUS);
+                AddCommand(MTPCommandID.SetTouchConfig, "Set Touch Configuration", _reports[MTPReportID.TouchConfig].SizeInBytes, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.GetTouchConfig, "Get Touch Configuration", 0, MTPReportID.TouchConfig);
+                AddCommand(MTPCommandID.SetCalibrationData, "Set Calibration Table", _reports[MTPReportID.CalibrationData].SizeInBytes, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.GetCalibrationData, "Get Calibration Table", 0, MTPReportID.CalibrationData);
+                AddCommand(MTPCommandID.SetPrivateConfig, "Set Private Configuration", _reports[MTPReportID.PrivateConfig].SizeInBytes, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.GetPrivateConfig, "Get Private Configuration", 0, MTPReportID.PrivateConfig);
+                AddCommand(MTPCommandID.SetLookupTable, "Set Lookup Table", _reports[MTPReportID.LookupTable].SizeInBytes, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.GetLookupTable, "Get Lookup Table", 2, MTPReportID.LookupTable);
+                AddCommand(MTPCommandID.SetScanFrequency, "Set Scan Frequency", _reports[MTPReportID.ScanFrequency].SizeInBytes, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.GetScanFrequency, "Get Scan Frequency", 0, MTPReportID.ScanFrequency);
+                AddCommand(MTPCommandID.Reset, "Reset Device", 0, MTPReportID.SystemStatus);
                 
 
-                AddCommand(MTPCommandID.CID_SET_GAIN, "Set Gain", FINGER_TOUCH_EXTENDED_STRUCTURE_SIZE, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_SET_BASELINE, "Set Baseline", 2, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_RESET_BASELINE, "Reset Baseline", 0, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_SET_OFFSET, "Set Offset", FINGER_TOUCH_EXTENDED_STRUCTURE_SIZE, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_SET_PHASE_DELAY, "Set Phase Delay", 6, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_SET_FINGER_TRACKING_THRESHOLD, "Set Finger Tracking Threshold", 2, MTPReportID.RID_UNKNOWN);
+                AddCommand(MTPCommandID.SetGain, "Set Gain", FINGER_TOUCH_EXTENDED_STRUCTURE_SIZE, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.SetBaseline, "Set Baseline", 2, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.ResetBaseline, "Reset Baseline", 0, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.SetOffset, "Set Offset", FINGER_TOUCH_EXTENDED_STRUCTURE_SIZE, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.SetPhaseDelay, "Set Phase Delay", 6, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.SetTrackThreshold, "Set Finger Tracking Threshold", 2, MTPReportID.UnknownReport);
 
-			    AddCommand(MTPCommandID.CID_SET_TOUCH_REPORT_MODE, "Set Touch Report Mode", _reports[MTPReportID.RID_TOUCH_REPORT_MODE].SizeInBytes, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_GET_TOUCH_REPORT_MODE, "Get Touch Report Mode", 0, MTPReportID.RID_TOUCH_REPORT_MODE);
-                AddCommand(MTPCommandID.CID_SET_POWER_MODE, "Set Power Mode", -1, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_GET_POWER_MODE, "Get Power Mode", -1, MTPReportID.RID_CURRENT_POWER_MODE);
-                AddCommand(MTPCommandID.CID_SET_SENSITIVITY, "Set Sensitivity", 2, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_SET_MOVEMENT_THRESHOLD, "Set Movement Threshold", 2, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_SET_FRAME_RATE, "Set Frame Rate", 2, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_SET_SMOOTH_MODE, "Set Smooth Mode", 2, MTPReportID.RID_UNKNOWN);
+			    AddCommand(MTPCommandID.SetTouchReportMode, "Set Touch Report Mode", _reports[MTPReportID.TouchReportMode].SizeInBytes, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.GetTouchReportMode, "Get Touch Report Mode", 0, MTPReportID.TouchReportMode);
+                AddCommand(MTPCommandID.SetPowerMode, "Set Power Mode", -1, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.GetPowerMode, "Get Power Mode", -1, MTPReportID.PowerMode);
+                AddCommand(MTPCommandID.SetSensitivity, "Set Sensitivity", 2, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.SetMoveThreshold, "Set Movement Threshold", 2, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.SetFrameRate, "Set Frame Rate", 2, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.SetSmoothMode, "Set Smooth Mode", 2, MTPReportID.UnknownReport);
 
-                AddCommand(MTPCommandID.CID_GET_FIRMWARE_VERSION, "Get Firmware Version", 0, MTPReportID.RID_FIRMWARE_VERSION);
-                AddCommand(MTPCommandID.CID_GET_SYSTEM_INFO, "Get System Info", 0, MTPReportID.RID_SYSTEM_INFO);
+                AddCommand(MTPCommandID.GetFirmwareVersion, "Get Firmware Version", 0, MTPReportID.FirmwareVersion);
+                AddCommand(MTPCommandID.GetSysInfo, "Get System Info", 0, MTPReportID.SysInfo);
 
-                AddCommand(MTPCommandID.CID_BUTTON_CONTROLLER, "Toggle Reset Pin", 0, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_SET_RAW_IMAGE_STAGE, "Set Raw Image Stage", 2, MTPReportID.RID_UNKNOWN);
-                AddCommand(MTPCommandID.CID_MBGPIO_CMD_GET_CFG_FILE_PATH, "Get Configuration File Path", -1, MTPReportID.RID_MBGPIO_RPT_CFG_FILE_PATH); //Disc_Driver: Get_Cfg_File_Path cmd.
-			    AddCommand(MTPCommandID.CID_MBGPIO_CMD_SET_MBGPIO, "Set MaxBridge GPIO", 4, MTPReportID.RID_UNKNOWN);
+                AddCommand(MTPCommandID.ToggleResetPin, "Toggle Reset Pin", 0, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.SetRawImageStage, "Set Raw Image Stage", 2, MTPReportID.UnknownReport);
+                AddCommand(MTPCommandID.GetCfgFilePath, "Get Configuration File Path", -1, MTPReportID.CfgFilePath); //Disc_Driver: Get_Cfg_File_Path cmd.
+			    AddCommand(MTPCommandID.SetGpio, "Set MaxBridge GPIO", 4, MTPReportID.UnknownReport);
 
             }
             catch(Exception ex)
@@ -1583,7 +1583,7 @@ namespace TouchController
                             // The 6-byte report header is stripped so only the payload is
                             // compared.
                             recvReport.RemoveRange(0, 6); // remove the report header since we're interested in comparing the data part of the report only.
-                            if (writeCmd == MTPCommandID.CID_SET_LOOKUP_TABLE)
+                            if (writeCmd == MTPCommandID.SetLookupTable)
                             {
                                 // The lookup write data starts with the table-type word, which the
                                 // read-back does not contain. This removes it from cmdData itself,
@@ -1625,7 +1625,7 @@ namespace TouchController
             bool bRet = false;
             List<byte> data = touchConfig.Encode();
 
-            if (WriteConfig(MTPCommandID.CID_SET_TOUCH_CONFIG, data, MTPCommandID.CID_GET_TOUCH_CONFIG, null, true))
+            if (WriteConfig(MTPCommandID.SetTouchConfig, data, MTPCommandID.GetTouchConfig, null, true))
             {
                 if (bReset)
                 {
@@ -1644,7 +1644,7 @@ namespace TouchController
             bool bRet = false;
             List<byte> data = privateConfig.Encode();
 
-            if (WriteConfig(MTPCommandID.CID_SET_PRIVATE_CONFIG, data, MTPCommandID.CID_GET_PRIVATE_CONFIG, null, true))
+            if (WriteConfig(MTPCommandID.SetPrivateConfig, data, MTPCommandID.GetPrivateConfig, null, true))
             {
                 if (bReset)
                 {
@@ -1663,7 +1663,7 @@ namespace TouchController
             bool bRet = false;
             List<byte> data = calibrationTable.Encode();
 
-            if (WriteConfig(MTPCommandID.CID_SET_CALIBRATION_TABLE, data, MTPCommandID.CID_GET_CALIBRATION_TABLE, null, true))
+            if (WriteConfig(MTPCommandID.SetCalibrationData, data, MTPCommandID.GetCalibrationData, null, true))
             {
                 if (bReset)
                 {
@@ -1686,7 +1686,7 @@ namespace TouchController
             List<byte> data = new List<byte>(cmdData);
             data.AddRange(lookupTable.Encode());
 
-	        if (WriteConfig(MTPCommandID.CID_SET_LOOKUP_TABLE, data, MTPCommandID.CID_GET_LOOKUP_TABLE, cmdData, true))
+	        if (WriteConfig(MTPCommandID.SetLookupTable, data, MTPCommandID.GetLookupTable, cmdData, true))
 	        {
 		        if (bReset)
 		        {
@@ -1748,7 +1748,7 @@ namespace TouchController
         public virtual bool ReadTouchConfig(TouchConfigBase touchConfig = null)
         {
             bool bRet = false;
-            List<byte> buffer = ReadConfig(MTPCommandID.CID_GET_TOUCH_CONFIG, null);
+            List<byte> buffer = ReadConfig(MTPCommandID.GetTouchConfig, null);
             // The result is decoded into the live Configuration first and then copied out to the
             // caller's object if one was given.
             if (buffer != null && Configuration.TouchConfig.Decode(buffer))
@@ -1869,7 +1869,7 @@ namespace TouchController
         public virtual bool ReadPrivateConfig(PrivateConfigBase privateConfig = null)
         {
             bool bRet = false;
-            List<byte> buffer = ReadConfig(MTPCommandID.CID_GET_PRIVATE_CONFIG, null);
+            List<byte> buffer = ReadConfig(MTPCommandID.GetPrivateConfig, null);
             if (buffer != null && Configuration.PrivateConfig.Decode(buffer))
             {
                 if (privateConfig != null)
@@ -1884,7 +1884,7 @@ namespace TouchController
         public virtual bool ReadCalibrationTable(CalibrationTableBase calibrationTable = null)
         {
             bool bRet = false;
-            List<byte> buffer = ReadConfig(MTPCommandID.CID_GET_CALIBRATION_TABLE, null);
+            List<byte> buffer = ReadConfig(MTPCommandID.GetCalibrationData, null);
             if (buffer != null && Configuration.CalibrationTable.Decode(buffer))
             {
                 if (calibrationTable != null)
@@ -1900,7 +1900,7 @@ namespace TouchController
         {
             bool bRet = false;
             List<byte> cmdData = Configuration.LookupTableX.TableType.ToByteList();
-            List<byte> buffer = ReadConfig(MTPCommandID.CID_GET_LOOKUP_TABLE, cmdData);
+            List<byte> buffer = ReadConfig(MTPCommandID.GetLookupTable, cmdData);
             if (buffer != null && Configuration.LookupTableX.Decode(buffer))
             {
                 if (lookupTableX != null)
@@ -1916,7 +1916,7 @@ namespace TouchController
         {
             bool bRet = false;
             List<byte> cmdData = Configuration.LookupTableY.TableType.ToByteList();
-            List<byte> buffer = ReadConfig(MTPCommandID.CID_GET_LOOKUP_TABLE, cmdData);
+            List<byte> buffer = ReadConfig(MTPCommandID.GetLookupTable, cmdData);
             if (buffer != null && Configuration.LookupTableY.Decode(buffer))
             {
                 if (lookupTableY != null)
@@ -1976,7 +1976,7 @@ namespace TouchController
             // A report mode of 0 selects raw reporting.
             cmdData.Add(0);
 
-            return _device.SendCmd((int)MTPCommandID.CID_SET_TOUCH_REPORT_MODE, cmdData);
+            return _device.SendCmd((int)MTPCommandID.SetTouchReportMode, cmdData);
         }
 
         public virtual bool SwitchToTracking()
@@ -1985,7 +1985,7 @@ namespace TouchController
             // Tracking restores the report mode stored in the touch configuration.
             cmdData.Add((short)Configuration.TouchConfig.TouchRptMode);
 
-            return _device.SendCmd((int)MTPCommandID.CID_SET_TOUCH_REPORT_MODE, cmdData);
+            return _device.SendCmd((int)MTPCommandID.SetTouchReportMode, cmdData);
         }
 
         public virtual bool SendDriverCmd(int cmdID)

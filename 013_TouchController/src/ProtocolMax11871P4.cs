@@ -10,7 +10,7 @@ namespace TouchController
     {
         public ProtocolMax11871P4(Device device) : base(device)
         {
-            this._version = ProtocolVersion.PROTOCOL_VERSION4;
+            this._version = ProtocolVersion.P4;
             _configuration = new ConfigSetMax11871P4();
             _configuration.ConfigChanged += this.ConfigChangedHandler;
         }

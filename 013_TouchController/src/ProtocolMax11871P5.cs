@@ -13,7 +13,7 @@ namespace TouchController
         /// </summary>
         public ProtocolMax11871P5(Device device):base(device)
         {
-            this._version = ProtocolVersion.Max11871P_P5;
+            this._version = ProtocolVersion.P5;
             this._configuration = new ConfigSetMax11871P5();
             this._configuration.ConfigChanged += ConfigChangedHandler;
         }

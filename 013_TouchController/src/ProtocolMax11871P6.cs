@@ -17,7 +17,7 @@ namespace TouchController
         public ProtocolMax11871P6(Device device):base(device)
         {
             // Initialize P6 definitions
-            this._version = ProtocolVersion.Max11871P_P6;
+            this._version = ProtocolVersion.P6;
             
             // Initialize P6 configuration
             this._configuration = new ConfigSetMax11871P6();

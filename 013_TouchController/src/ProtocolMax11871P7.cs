@@ -14,17 +14,17 @@ namespace TouchController
     {
         public ProtocolMax11871P7(Device device) : base(device)
         {
-            this._version = ProtocolVersion.PROTOCOL_VERSION7;
+            this._version = ProtocolVersion.P7;
             _configuration = new ConfigSetMax11871P7();
             _configuration.ConfigChanged += this.ConfigChangedHandler;
 
-            AddOrReplaceReport(new Report(MTPReportID.IMAGE_FACTOR_CHECKSUM, 2, "Image Factor Table Checksum"));
+            AddOrReplaceReport(new Report(MTPReportID.ImageFactorTableChecksum, 2, "Image Factor Table Checksum"));
 
             // A length of -1 marks a download command whose payload length varies from record to
             // record.
-            AddOrReplaceCommand(new Command(MTPCommandID.DOWNLOAD_IMAGE_FACTOR_TABLE, "Download Image Factor Table", -1, MTPReportID.NON));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_IMAGE_FACTOR_CHECKSUM, "Get Image Factor Table Checksum", 0, MTPReportID.IMAGE_FACTOR_CHECKSUM));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET_MODE, "Set Offset Mode", 0, MTPReportID.NON));
+            AddOrReplaceCommand(new Command(MTPCommandID.DownloadImageFactorTable, "Download Image Factor Table", -1, MTPReportID.NoReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetImageFactorTableChecksum, "Get Image Factor Table Checksum", 0, MTPReportID.ImageFactorTableChecksum));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffsetMode, "Set Offset Mode", 0, MTPReportID.NoReport));
         }
 
         public override bool InitSeq()
@@ -193,7 +193,7 @@ namespace TouchController
             ushort result = 0;
             List<byte> report = new List<byte>();
 
-            if (this.TouchDevice.SendCmd((int)MTPCommandID.GET_IMAGE_FACTOR_CHECKSUM, (List<short>)null, report, 2000))
+            if (this.TouchDevice.SendCmd((int)MTPCommandID.GetImageFactorTableChecksum, (List<short>)null, report, 2000))
             {
                 result = this.DecodeImageFactorTableChecksum(report);
             }
@@ -207,8 +207,8 @@ namespace TouchController
 
             try
             {
-                MTPReportID reportId = ProtocolBase.GetReportID(report);
-                if (reportId == MTPReportID.IMAGE_FACTOR_CHECKSUM)
+                MTPReportID reportId = this.GetReportID(report);
+                if (reportId == MTPReportID.ImageFactorTableChecksum)
                 {
                     // The checksum is the 16-bit value at byte 6 of the report, just after the
                     // 6-byte report header.
@@ -240,7 +240,7 @@ namespace TouchController
                 {
                     // The result of each record send is ignored. A lost record is detected only
                     // through the checksum mismatch.
-                    this.TouchDevice.SendCmd((int)MTPCommandID.DOWNLOAD_IMAGE_FACTOR_TABLE, BytesConverter.ToInt16List(record.Data), (List<byte>)null, 2000);
+                    this.TouchDevice.SendCmd((int)MTPCommandID.DownloadImageFactorTable, BytesConverter.ToInt16List(record.Data), (List<byte>)null, 2000);
                     // Each record is followed by a pause before the next one is sent.
                     Thread.Sleep(100);
                 }

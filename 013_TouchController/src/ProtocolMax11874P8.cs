@@ -12,7 +12,7 @@ namespace TouchController
         {
             // This runs after the base constructor, so the configuration set built there is
             // replaced. The handler that was attached to the earlier set stays on that object.
-            this._version = ProtocolVersion.PROTOCOL_VERSION8;
+            this._version = ProtocolVersion.P8;
             _configuration = new ConfigSetMax11874P8();
             _configuration.ConfigChanged += this.ConfigChangedHandler;
         }

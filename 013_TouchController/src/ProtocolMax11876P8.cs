@@ -18,42 +18,42 @@ namespace TouchController
             // The version and configuration set are assigned here, after the base constructor has
             // run, so they replace whatever the base set up. The handler is attached only to this
             // configuration instance.
-            this._version = ProtocolVersion.PROTOCOL_VERSION8;
+            this._version = ProtocolVersion.P8;
             _configuration = new ConfigSetMax11876P8(device.ChipID);
             _configuration.ConfigChanged += this.ConfigChangedHandler;
 
             // The size given to each report is the payload length in bytes. The SET command below
             // reuses that size, so a report and its matching command must stay the same length.
-            AddOrReplaceReport(new Report(MTPReportID.TOUCH_CFG, 130, "Touch Configuration"));
-            AddOrReplaceReport(new Report(MTPReportID.CAL_TABLE, 148, "Calibration Table"));
-            AddOrReplaceReport(new Report(MTPReportID.PRIVATE_CFG, 68, "Private Configuration"));
-            AddOrReplaceReport(new Report(MTPReportID.DRIVE_PHASE_DELAY_0X1AF, 6, "Drive Phase Delay"));
-            AddOrReplaceReport(new Report(MTPReportID.CORRELATOR_SELECT_DELAY_0X1AC, 2, "Correlator Select Delay"));
-            AddOrReplaceReport(new Report(MTPReportID.G_SELECT_0X1AB, 2, "GSelect"));
-            AddOrReplaceReport(new Report(MTPReportID.OFFSET_AMPLITUDE_0X1AE, 4, "Offset Amplitude"));
-            AddOrReplaceReport(new Report(MTPReportID.OFFSET_PHASE_DELAY_0X1AD, 4, "Offset Phase Delay"));
+            AddOrReplaceReport(new Report(MTPReportID.TouchConfig, 130, "Touch Configuration"));
+            AddOrReplaceReport(new Report(MTPReportID.CalibrationData, 148, "Calibration Table"));
+            AddOrReplaceReport(new Report(MTPReportID.PrivateConfig, 68, "Private Configuration"));
+            AddOrReplaceReport(new Report(MTPReportID.DrivePhaseDelay, 6, "Drive Phase Delay"));
+            AddOrReplaceReport(new Report(MTPReportID.CorrelatorSelectDelay, 2, "Correlator Select Delay"));
+            AddOrReplaceReport(new Report(MTPReportID.GSelect, 2, "GSelect"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetAmplitude, 4, "Offset Amplitude"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetPhaseDelay, 4, "Offset Phase Delay"));
 
             // Each SET command takes its payload length from the report registered above. The
             // reports must therefore be added before the commands, or the dictionary lookup
             // throws.
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_TOUCH_CFG, "Set Touch Configuration", this._reports[MTPReportID.TOUCH_CFG].SizeInBytes, MTPReportID.NON));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_PRIVATE_CFG, "Set Private Configuration", this._reports[MTPReportID.PRIVATE_CFG].SizeInBytes, MTPReportID.NON));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_CAL_TABLE, "Set Calibration Table", this._reports[MTPReportID.CAL_TABLE].SizeInBytes, MTPReportID.NON));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_DRIVE_PHASE_DELAY_0XDF, "Set Drive Phase Delay", this._reports[MTPReportID.DRIVE_PHASE_DELAY_0X1AF].SizeInBytes, MTPReportID.NON));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetTouchConfig, "Set Touch Configuration", this._reports[MTPReportID.TouchConfig].SizeInBytes, MTPReportID.NoReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetPrivateConfig, "Set Private Configuration", this._reports[MTPReportID.PrivateConfig].SizeInBytes, MTPReportID.NoReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetCalibrationData, "Set Calibration Table", this._reports[MTPReportID.CalibrationData].SizeInBytes, MTPReportID.NoReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetDrivePhaseDelay, "Set Drive Phase Delay", this._reports[MTPReportID.DrivePhaseDelay].SizeInBytes, MTPReportID.NoReport));
             // GET commands send no payload (length 0) and name the report the device answers with.
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_DRIVE_PHASE_DELAY_0xAF, "Get Drive Phase Delay", 0, MTPReportID.DRIVE_PHASE_DELAY_0X1AF));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_CORRELATOR_SELECT_DELAY_0xEC, "Set Correlator Select Delay", this._reports[MTPReportID.CORRELATOR_SELECT_DELAY_0X1AC].SizeInBytes, MTPReportID.NON));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_CORRELATOR_SELECT_DELAY_0xAC, "Get Correlator Select Delay", 0, MTPReportID.CORRELATOR_SELECT_DELAY_0X1AC));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_G_SELECT_0xEB, "Set GSelect", this._reports[MTPReportID.G_SELECT_0X1AB].SizeInBytes, MTPReportID.NON));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_G_SELECT_0xAB, "Get GSelect", 0, MTPReportID.G_SELECT_0X1AB));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET_PHASE_DELAY_0xED, "Set Offset Phase Delay", this._reports[MTPReportID.OFFSET_PHASE_DELAY_0X1AD].SizeInBytes, MTPReportID.NON));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_OFFSET_PHASE_DELAY_0xAD, "Get Offset Phase Delay", 0, MTPReportID.OFFSET_PHASE_DELAY_0X1AD));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET_AMPLITUDE_0xEE, "Set Offset Amplitude", this._reports[MTPReportID.OFFSET_AMPLITUDE_0X1AE].SizeInBytes, MTPReportID.NON));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_OFFSET_AMPLITUDE_0xAE, "Get Offset Amplitude", 0, MTPReportID.OFFSET_AMPLITUDE_0X1AE));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetDrivePhaseDelay, "Get Drive Phase Delay", 0, MTPReportID.DrivePhaseDelay));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetCorrelatorDelay, "Set Correlator Select Delay", this._reports[MTPReportID.CorrelatorSelectDelay].SizeInBytes, MTPReportID.NoReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetCorrelatorDelay, "Get Correlator Select Delay", 0, MTPReportID.CorrelatorSelectDelay));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetGSelect, "Set GSelect", this._reports[MTPReportID.GSelect].SizeInBytes, MTPReportID.NoReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetGSelect, "Get GSelect", 0, MTPReportID.GSelect));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffsetPhaseDelay, "Set Offset Phase Delay", this._reports[MTPReportID.OffsetPhaseDelay].SizeInBytes, MTPReportID.NoReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetOffsetPhaseDelay, "Get Offset Phase Delay", 0, MTPReportID.OffsetPhaseDelay));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffsetAmplitude, "Set Offset Amplitude", this._reports[MTPReportID.OffsetAmplitude].SizeInBytes, MTPReportID.NoReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetOffsetAmplitude, "Get Offset Amplitude", 0, MTPReportID.OffsetAmplitude));
             // Offset and gain carry a fixed 48-byte payload that is not tied to any report.
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET, "Set Offset", 48, MTPReportID.NON));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_GAIN, "Set Gain", 48, MTPReportID.NON));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET_MODE, "Set Offset Mode", 0, MTPReportID.NON));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffset, "Set Offset", 48, MTPReportID.NoReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetGain, "Set Gain", 48, MTPReportID.NoReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffsetMode, "Set Offset Mode", 0, MTPReportID.NoReport));
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace TouchController
             // In the gesture power modes the button rows are passed through FillSenseMatrix, which
             // is called with a buffer shaped like a frame. To give it that shape, a 10-byte zero
             // header is prefixed before the copied button bytes.
-            if (TouchDevice.PowerMode == PowerMode.POWER_MODE_SLEEP_GEST || TouchDevice.PowerMode == PowerMode.POWER_MODE_NORM_GEST)
+            if (TouchDevice.PowerMode == PowerMode.Sense || TouchDevice.PowerMode == PowerMode.SenseOffset)
             {
                 List<byte> multiLine = new List<byte>();
                 for (int i = 0; i < 10; i++)

@@ -18,13 +18,13 @@ namespace TouchController
         public ProtocolMax11925P11(Device device)
             : base(device)
         {
-            _version = ProtocolVersion.TOUCH_CONTROLLER_PROTOCOL_11;
+            _version = ProtocolVersion.P11;
 
-            if (device.ChipID == ChipID.CHIP_ID_MAX11925P1)
+            if (device.ChipID == ChipID.MAX11925)
             {
                 _configuration = new ConfigSetMax11925P11();
             }
-            else if (device.ChipID == ChipID.CHIP_ID_MAX11925B2)
+            else if (device.ChipID == ChipID.MAX11936)
             {
                 _configuration = new ConfigSetMax11925P11();
             }
@@ -40,96 +40,96 @@ namespace TouchController
 
             _configuration.ConfigChanged += ConfigChangedHandler;
 
-            AddOrReplaceReport(new Report(MTPReportID.DRIVE_PHASE_DELAY_REPORT_ID, 8, "Drive Phase Delay report"));
+            AddOrReplaceReport(new Report(MTPReportID.DrivePhaseDelay, 8, "Drive Phase Delay report"));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.TOUCH_IMAGER_INIT_CMD_ID, "Init Touch Imager", 0));
-            AddOrReplaceCommand(new Command(MTPCommandID.TOUCH_IMAGER_UI_CMD_ID, "Touch Imager Manual Mode", 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.TouchImagerInit, "Init Touch Imager", 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.TouchImagerManualMode, "Touch Imager Manual Mode", 0));
 
-            AddOrReplaceReport(new Report(ReportID.TOUCH_CONFIGURATION_OLD_REPORT_ID, 130, "Touch Configuration"));
-            AddOrReplaceReport(new Report(ReportID.CALIBRATION_TABLE_OLD_REPORT_ID, 148, "Calibration Table"));
-            AddOrReplaceReport(new Report(ReportID.PRIVATE_CONFIGURATION_OLD_REPORT_ID, 68, "Private Configuration"));
+            AddOrReplaceReport(new Report(MTPReportID.TouchConfig, 130, "Touch Configuration"));
+            AddOrReplaceReport(new Report(MTPReportID.CalibrationData, 148, "Calibration Table"));
+            AddOrReplaceReport(new Report(MTPReportID.PrivateConfig, 68, "Private Configuration"));
 
-            AddOrReplaceReport(new Report(MTPReportID.DRIVE_PHASE_DELAY_REPORT_ID, 8, "Drive Phase Delay"));
-            AddOrReplaceReport(new Report(MTPReportID.CORRELATOR_SELECT_REPORT_ID, 8, "Correlator Select Delay"));
-            AddOrReplaceReport(new Report(MTPReportID.G_SELECT_REPORT_ID, 2, "GSelect"));
-            AddOrReplaceReport(new Report(MTPReportID.OFFSET_AMPLITUDE_REPORT_ID, 4, "Offset Amplitude"));
-            AddOrReplaceReport(new Report(MTPReportID.OFFSET_PHASE_DELAY_REPORT_ID, 8, "Offset Phase Delay"));
+            AddOrReplaceReport(new Report(MTPReportID.DrivePhaseDelay, 8, "Drive Phase Delay"));
+            AddOrReplaceReport(new Report(MTPReportID.CorrelatorSelectDelay, 8, "Correlator Select Delay"));
+            AddOrReplaceReport(new Report(MTPReportID.GSelect, 2, "GSelect"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetAmplitude, 4, "Offset Amplitude"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetPhaseDelay, 8, "Offset Phase Delay"));
 
-            AddOrReplaceReport(new Report(MTPReportID.DEFAULT_SCAN_FREQUENCY_INDEX_ID, 2, "Default Scan Frequency Index"));
+            AddOrReplaceReport(new Report(MTPReportID.ActiveFreqIndex, 2, "Default Scan Frequency Index"));
 
-            AddOrReplaceReport(new Report(MTPReportID.DRIVE_OFFSET_TEST_REPORT_ID, -1, "Drive Offset Matrix"));
-            AddOrReplaceReport(new Report(MTPReportID.DRIVE_TEST_REPORT_ID, -1, "Drive Test Matrix"));
-            AddOrReplaceReport(new Report(MTPReportID.SENSE_OFFSET_TEST_REPORT_ID, -1, "Sense Offset Matrix"));
-            AddOrReplaceReport(new Report(MTPReportID.SENSE_TEST_REPORT_ID, -1, "Sense Test Matrix"));
-            AddOrReplaceReport(new Report(MTPReportID.PIXEL_OFFSET_TEST_REPORT_ID, -1, "Pixel Offset Matrix"));
-            AddOrReplaceReport(new Report(MTPReportID.PIXEL_TEST_REPORT_ID, -1, "Pixel Test Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.DriveOffsetReport, -1, "Drive Offset Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.DriveTestReport, -1, "Drive Test Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.SenseOffsetReport, -1, "Sense Offset Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.SenseTestReport, -1, "Sense Test Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.PixelOffsetReport, -1, "Pixel Offset Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.PixelTestReport, -1, "Pixel Test Matrix"));
 
-            AddOrReplaceReport(new Report(MTPReportID.TUNING_CHANNEL_OFFSET_REPORT_ID, -1, "Tuning Channel Offset Report"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNING_DRIVE_PHASE_DELAY_REPORT_ID, -1, "Tuning Drive Phase Delay Report"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNING_CORRELATION_PHASE_DELAY_REPORT_ID, -1, "Tuning Correlation Phase Delay Report"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNING_OFFSET_PHASE_DELAY_REPORT_ID, -1, "Tuning Offset Phase Delay Report"));
+            AddOrReplaceReport(new Report(MTPReportID.ChannelOffsetReport, -1, "Tuning Channel Offset Report"));
+            AddOrReplaceReport(new Report(MTPReportID.DrivePhaseDelayReport, -1, "Tuning Drive Phase Delay Report"));
+            AddOrReplaceReport(new Report(MTPReportID.CorrelationPhaseDelayReport, -1, "Tuning Correlation Phase Delay Report"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetPhaseDelayReport, -1, "Tuning Offset Phase Delay Report"));
 
-            AddOrReplaceReport(new Report(MTPReportID.TUNING_PARAMS_COMPLETE_REPORT_ID, -1, "Set Tuning Params Complete"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNING_CHANNEL_OFFSET_RESULT_REPORT_ID, -1, "Tuning Channel Offset Result"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNING_DRIVE_PHASE_DELAY_RESULT_REPORT_ID, -1, "Tuning Drive Phase Delay Result"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNING_CORRELATION_PHASE_DELAY_RESULT_REPORT_ID, -1, "Tuning Correlation Phase Delay Result"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNING_OFFSET_PHASE_DELAY_RESULT_REPORT_ID, -1, "Tuning Offset Phase Delay Result"));
+            AddOrReplaceReport(new Report(MTPReportID.SetTuningParamsDone, -1, "Set Tuning Params Complete"));
+            AddOrReplaceReport(new Report(MTPReportID.ChannelOffsetResult, -1, "Tuning Channel Offset Result"));
+            AddOrReplaceReport(new Report(MTPReportID.DrivePhaseDelayResult, -1, "Tuning Drive Phase Delay Result"));
+            AddOrReplaceReport(new Report(MTPReportID.CorrelationPhaseDelayResult, -1, "Tuning Correlation Phase Delay Result"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetPhaseDelayResult, -1, "Tuning Offset Phase Delay Result"));
 
             // The set-command payload sizes come from the report sizes, so each report must be
             // registered before the command that uses it.
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_TOUCH_CONFIGURATION_CMD_ID, "Set Touch Configuration", _reports[ReportID.TOUCH_CONFIGURATION_OLD_REPORT_ID].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_PRIVATE_CONFIGURATION_CMD_ID, "Set Private Configuration", _reports[ReportID.PRIVATE_CONFIGURATION_OLD_REPORT_ID].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_CALIBRATION_TABLE_CMD_ID, "Set Calibration Table", _reports[ReportID.CALIBRATION_TABLE_OLD_REPORT_ID].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetTouchConfig, "Set Touch Configuration", _reports[MTPReportID.TouchConfig].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetPrivateConfig, "Set Private Configuration", _reports[MTPReportID.PrivateConfig].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetCalibrationData, "Set Calibration Table", _reports[MTPReportID.CalibrationData].SizeInBytes));
 
             // Each get command names the report its reply arrives on, and that report's size
             // matches the paired set payload.
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_DRIVE_PHASE_DELAY_CMD_ID, "Set Drive Phase Delay", _reports[MTPReportID.DRIVE_PHASE_DELAY_REPORT_ID].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_DRIVE_PHASE_DELAY_CMD_ID, "Get Drive Phase Delay", 0, MTPReportID.DRIVE_PHASE_DELAY_REPORT_ID));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetDrivePhaseDelay, "Set Drive Phase Delay", _reports[MTPReportID.DrivePhaseDelay].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetDrivePhaseDelay, "Get Drive Phase Delay", 0, MTPReportID.DrivePhaseDelay));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_CORRELATOR_SELECT_DELAY_CMD_ID, "Set Correlator Select Delay", _reports[MTPReportID.CORRELATOR_SELECT_REPORT_ID].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_CORRELATOR_SELECT_DELAY_CMD_ID, "Get Correlator Select Delay", 0, MTPReportID.CORRELATOR_SELECT_REPORT_ID));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetCorrelatorDelay, "Set Correlator Select Delay", _reports[MTPReportID.CorrelatorSelectDelay].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetCorrelatorDelay, "Get Correlator Select Delay", 0, MTPReportID.CorrelatorSelectDelay));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_GSELECT_CMD_ID, "Set GSelect", _reports[MTPReportID.G_SELECT_REPORT_ID].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_GSELECT_CMD_ID, "Get GSelect", 0, MTPReportID.G_SELECT_REPORT_ID));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetGSelect, "Set GSelect", _reports[MTPReportID.GSelect].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetGSelect, "Get GSelect", 0, MTPReportID.GSelect));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET_PHASE_DELAY_CMD_ID, "Set Offset Phase Delay", _reports[MTPReportID.OFFSET_PHASE_DELAY_REPORT_ID].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_OFFSET_PHASE_DELAY_CMD_ID, "Get Offset Phase Delay", 0, MTPReportID.OFFSET_PHASE_DELAY_REPORT_ID));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffsetPhaseDelay, "Set Offset Phase Delay", _reports[MTPReportID.OffsetPhaseDelay].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetOffsetPhaseDelay, "Get Offset Phase Delay", 0, MTPReportID.OffsetPhaseDelay));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET_AMPLITUDE_PHASE_DELAY_CMD_ID, "Set Offset Amplitude", _reports[MTPReportID.OFFSET_AMPLITUDE_REPORT_ID].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_OFFSET_AMPLITUDE_PHASE_DELAY_CMD_ID, "Get Offset Amplitude", 0, MTPReportID.OFFSET_AMPLITUDE_REPORT_ID));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffsetAmplitude, "Set Offset Amplitude", _reports[MTPReportID.OffsetAmplitude].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetOffsetAmplitude, "Get Offset Amplitude", 0, MTPReportID.OffsetAmplitude));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET_CMD_ID, "Set Offset", 40));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_GAIN_CMD_ID, "Set Gain", 40));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffset, "Set Offset", 40));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetGain, "Set Gain", 40));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET_MODE_CMD_ID, "Set Offset Mode", 0));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_TEST_CONFIG_CMD_ID, "Set MAX11936 Test Config", 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffsetMode, "Set Offset Mode", 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetFp35ImagerTestConfig, "Set MAX11936 Test Config", 0));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.RESET_DEVICE_CMD_ID, "Reset Device", 0, MTPReportID.DEVICE_RESET_REPORT_ID));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_SCAN_FREQUENCY_INDEX_CMD_ID, "Set Scan Frequency Index", 2));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_DEFAULT_SCAN_FREQUENCY_INDEX_CMD_ID, "Get Default Scan Frequency Index", 0, MTPReportID.DEFAULT_SCAN_FREQUENCY_INDEX_ID));
-            AddOrReplaceCommand(new Command(MTPCommandID.START_SCAN_CMD_ID, "Start Scan", 0));
-            AddOrReplaceCommand(new Command(MTPCommandID.STOP_SCAN_CMD_ID, "Stop Scan", 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.Reset, "Reset Device", 0, MTPReportID.SystemStatus));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetFreqIndex, "Set Scan Frequency Index", 2));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetActiveFreqIndex, "Get Default Scan Frequency Index", 0, MTPReportID.ActiveFreqIndex));
+            AddOrReplaceCommand(new Command(MTPCommandID.StartScan, "Start Scan", 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.StopScan, "Stop Scan", 0));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_RAW_IMAGE_STAGE_CMD_ID, "Set Raw Image Stage", 2));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetRawImageStage, "Set Raw Image Stage", 2));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.DRIVE_OFFSET_TEST_CMD_ID, "Drive Offset Test", 2, MTPReportID.DRIVE_OFFSET_TEST_REPORT_ID));
-            AddOrReplaceCommand(new Command(MTPCommandID.DRIVE_TEST_CMD_ID, "Drive Test", 2, MTPReportID.DRIVE_TEST_REPORT_ID));
-            AddOrReplaceCommand(new Command(MTPCommandID.SENSE_OFFSET_TEST_CMD_ID, "Sense Offset Test", 2, MTPReportID.SENSE_OFFSET_TEST_REPORT_ID));
-            AddOrReplaceCommand(new Command(MTPCommandID.SENSE_TEST_CMD_ID, "Sense Test", 2, MTPReportID.SENSE_TEST_REPORT_ID));
-            AddOrReplaceCommand(new Command(MTPCommandID.PIXEL_OFFSET_TEST_CMD_ID, "Pixel Offset Test", 2, MTPReportID.PIXEL_OFFSET_TEST_REPORT_ID));
-            AddOrReplaceCommand(new Command(MTPCommandID.PIXEL_TEST_CMD_ID, "Pixel Test", 2, MTPReportID.PIXEL_TEST_REPORT_ID));
+            AddOrReplaceCommand(new Command(MTPCommandID.DriveOffsetTest, "Drive Offset Test", 2, MTPReportID.DriveOffsetReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.DriveTest, "Drive Test", 2, MTPReportID.DriveTestReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.SenseOffsetTest, "Sense Offset Test", 2, MTPReportID.SenseOffsetReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.SenseTest, "Sense Test", 2, MTPReportID.SenseTestReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.PixelOffsetTest, "Pixel Offset Test", 2, MTPReportID.PixelOffsetReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.PixelTest, "Pixel Test", 2, MTPReportID.PixelTestReport));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.DRIVE_MODE_CMD_ID, "Drive Mode", 0, MTPReportID.PIXEL_TEST_REPORT_ID));
-            AddOrReplaceCommand(new Command(MTPCommandID.SENSE_MODE_CMD_ID, "Sense Mode", 8, MTPReportID.PIXEL_TEST_REPORT_ID));
+            AddOrReplaceCommand(new Command(MTPCommandID.ImagerDriveMode, "Drive Mode", 0, MTPReportID.PixelTestReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.ImagerSenseMode, "Sense Mode", 8, MTPReportID.PixelTestReport));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNING_CMD_ID, "Tuning Command", -1));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_TUNING_PARAMS_CMD_ID, "Set Tuning Params", 20));
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNE_CHANNEL_OFFSET_CMD_ID, "Tune Channel Offset", 0));
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNE_DRIVE_PHASE_DELAY_CMD_ID, "Tune Drive Phase Delay", 0));
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNE_CORRELATION_PHASE_DELAY_CMD_ID, "Tune Correlation Phase Delay", 0));
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNE_OFFSET_PHASE_DELAY_CMD_ID, "Tune Offset Phase Delay", 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneCmd, "Tuning Command", -1));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneSetParams, "Set Tuning Params", 20));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneChannelOffset, "Tune Channel Offset", 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneDrivePhaseDelay, "Tune Drive Phase Delay", 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneCorrelationPhaseDelay, "Tune Correlation Phase Delay", 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneOffsetPhaseDelay, "Tune Offset Phase Delay", 0));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.SETUP_GAIN_SCAN_CMD_ID, "Setup Gain Scan", 2, MTPReportID.SENSOR_GAIN_TABLE_ID));   
+            AddOrReplaceCommand(new Command(MTPCommandID.SetupGainScan, "Setup Gain Scan", 2, MTPReportID.ScanFrequency));   
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace TouchController
                 if (b)
                 {
                     List<Byte> readData = new List<byte>();
-                    if (TouchDevice.SendCmd((int)MTPCommandID.GET_DEFAULT_SCAN_FREQUENCY_INDEX_CMD_ID, null, readData))
+                    if (TouchDevice.SendCmd((int)MTPCommandID.GetActiveFreqIndex, null, readData))
                     {
                         // Byte 7 of the reply is the number of calibration tables and byte 6 is
                         // the default index. The index must be below the count, so for example an

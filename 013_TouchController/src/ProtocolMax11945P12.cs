@@ -20,9 +20,9 @@ namespace TouchController
         public ProtocolMax11945P12(Device device)
             : base(device)
         {
-            _version = ProtocolVersion.Max11945P12;
+            _version = ProtocolVersion.P12;
             // Infomation
-            if (device.ChipID == ChipID.Max11945P12)
+            if (device.ChipID == ChipID.QTC800T)
             {
                 _configuration = new ConfigSetMax11945P12();
             }
@@ -41,90 +41,90 @@ namespace TouchController
             _configuration.ConfigChanged += this.ConfigChangedHandler;
             // Report
 
-            AddOrReplaceReport(new Report(MTPReportID.SET_DRIVE_PHASE_DELAY, 8, "Drive Phase Delay report"));
+            AddOrReplaceReport(new Report(MTPReportID.DrivePhaseDelay, 8, "Drive Phase Delay report"));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.INIT_TOUCH_IMAGER, "Init Touch Imager"));
-            AddOrReplaceCommand(new Command(MTPCommandID.TOUCH_IMAGER_MANUAL_MODE, "Touch Imager Manual Mode"));
-            AddOrReplaceReport(new Report(MTPReportID.TOUCH_CONFIGURATION, 130, "Touch Configuration"));
-            AddOrReplaceReport(new Report(MTPReportID.CAL_TABLE, 148, "Calibration Table"));
-            AddOrReplaceReport(new Report(MTPReportID.PRIVATE_CONFIGURATION, 68, "Private Configuration"));
+            AddOrReplaceCommand(new Command(MTPCommandID.TouchImagerInit, "Init Touch Imager"));
+            AddOrReplaceCommand(new Command(MTPCommandID.TouchImagerManualMode, "Touch Imager Manual Mode"));
+            AddOrReplaceReport(new Report(MTPReportID.TouchConfig, 130, "Touch Configuration"));
+            AddOrReplaceReport(new Report(MTPReportID.CalibrationData, 148, "Calibration Table"));
+            AddOrReplaceReport(new Report(MTPReportID.PrivateConfig, 68, "Private Configuration"));
 
-            AddOrReplaceReport(new Report(MTPReportID.SET_DRIVE_PHASE_DELAY, 8, "Drive Phase Delay"));
-            AddOrReplaceReport(new Report(MTPReportID.SET_CORRELATOR_SELECT_DELAY, 8, "Correlator Select Delay"));
-            AddOrReplaceReport(new Report(MTPReportID.SET_GSELECT, 2, "GSelect"));
-            AddOrReplaceReport(new Report(MTPReportID.SET_OFFSET_AMPLITUDE, 4, "Offset Amplitude"));
-            AddOrReplaceReport(new Report(MTPReportID.SET_OFFSET_PHASE_DELAY, 8, "Offset Phase Delay"));
+            AddOrReplaceReport(new Report(MTPReportID.DrivePhaseDelay, 8, "Drive Phase Delay"));
+            AddOrReplaceReport(new Report(MTPReportID.CorrelatorSelectDelay, 8, "Correlator Select Delay"));
+            AddOrReplaceReport(new Report(MTPReportID.GSelect, 2, "GSelect"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetAmplitude, 4, "Offset Amplitude"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetPhaseDelay, 8, "Offset Phase Delay"));
 
-            AddOrReplaceReport(new Report(MTPReportID.GET_DEFAULT_SCAN_FREQUENCY_INDEX, 2, "Default Scan Frequency Index"));
+            AddOrReplaceReport(new Report(MTPReportID.ActiveFreqIndex, 2, "Default Scan Frequency Index"));
         
-            AddOrReplaceReport(new Report(MTPReportID.DRIVE_OFFSET_MATRIX, -1, "Drive Offset Matrix"));
-            AddOrReplaceReport(new Report(MTPReportID.DRIVE_TEST_MATRIX, -1, "Drive Test Matrix"));
-            AddOrReplaceReport(new Report(MTPReportID.SENSE_OFFSET_MATRIX, -1, "Sense Offset Matrix"));
-            AddOrReplaceReport(new Report(MTPReportID.SENSE_TEST_MATRIX, -1, "Sense Test Matrix"));
-            AddOrReplaceReport(new Report(MTPReportID.PIXEL_OFFSET_MATRIX, -1, "Pixel Offset Matrix"));
-            AddOrReplaceReport(new Report(MTPReportID.PIXEL_TEST_MATRIX, -1, "Pixel Test Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.DriveOffsetReport, -1, "Drive Offset Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.DriveTestReport, -1, "Drive Test Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.SenseOffsetReport, -1, "Sense Offset Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.SenseTestReport, -1, "Sense Test Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.PixelOffsetReport, -1, "Pixel Offset Matrix"));
+            AddOrReplaceReport(new Report(MTPReportID.PixelTestReport, -1, "Pixel Test Matrix"));
 
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_CHANNEL_OFFSET_REPORT, -1, "Tuning Channel Offset Report"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_DRIVE_PHASE_DELAY_REPORT, -1, "Tuning Drive Phase Delay Report"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_CORRELATOR_PHASE_DELAY_REPORT, -1, "Tuning Correlation Phase Delay Report"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_CORRELATOR_PHASE_DELAY_B_REPORT, -1, "Tuning Correlation Phase Delay Report B"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_OFFSET_PHASE_DELAY_REPORT, -1, "Tuning Offset Phase Delay Report"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_OFFSET_PHASE_DELAY_B_REPORT, -1, "Tuning Offset Phase Delay Report B"));
-            AddOrReplaceReport(new Report(MTPReportID.SET_TUNING_PARAMS_COMPLETE, -1, "Set Tuning Params Complete"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_CHANNEL_OFFSET_RESULT, -1, "Tuning Channel Offset Result"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_DRIVE_PHASE_DELAY_RESULT, -1, "Tuning Drive Phase Delay Result"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_CORRELATOR_PHASE_DELAY_RESULT, -1, "Tuning Correlation Phase Delay Result"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_CORRELATOR_PHASE_DELAY_B_RESULT, -1, "Tuning Correlation Phase Delay Result B"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_OFFSET_PHASE_DELAY_RESULT, -1, "Tuning Offset Phase Delay Result"));
-            AddOrReplaceReport(new Report(MTPReportID.TUNE_OFFSET_SPLIT_PHASE_RESULT, -1, "Tuning Offset Split Phase Result"));
+            AddOrReplaceReport(new Report(MTPReportID.ChannelOffsetReport, -1, "Tuning Channel Offset Report"));
+            AddOrReplaceReport(new Report(MTPReportID.DrivePhaseDelayReport, -1, "Tuning Drive Phase Delay Report"));
+            AddOrReplaceReport(new Report(MTPReportID.CorrelationPhaseDelayReport, -1, "Tuning Correlation Phase Delay Report"));
+            AddOrReplaceReport(new Report(MTPReportID.CorrelationPhaseDelayReportB, -1, "Tuning Correlation Phase Delay Report B"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetPhaseDelayReport, -1, "Tuning Offset Phase Delay Report"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetSplitPhaseReport, -1, "Tuning Offset Phase Delay Report B"));
+            AddOrReplaceReport(new Report(MTPReportID.SetTuningParamsDone, -1, "Set Tuning Params Complete"));
+            AddOrReplaceReport(new Report(MTPReportID.ChannelOffsetResult, -1, "Tuning Channel Offset Result"));
+            AddOrReplaceReport(new Report(MTPReportID.DrivePhaseDelayResult, -1, "Tuning Drive Phase Delay Result"));
+            AddOrReplaceReport(new Report(MTPReportID.CorrelationPhaseDelayResult, -1, "Tuning Correlation Phase Delay Result"));
+            AddOrReplaceReport(new Report(MTPReportID.CorrelationPhaseDelayResultB, -1, "Tuning Correlation Phase Delay Result B"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetPhaseDelayResult, -1, "Tuning Offset Phase Delay Result"));
+            AddOrReplaceReport(new Report(MTPReportID.OffsetSplitPhaseResult, -1, "Tuning Offset Split Phase Result"));
 
-            AddOrReplaceReport(new Report(MTPReportID.HSYNC_TEST_REPORT, 0, "HSYNC Test Report"));
-            AddOrReplaceReport(new Report(MTPReportID.GSM_TEST_REPORT, 2, "GSM Test Report"));
+            AddOrReplaceReport(new Report(MTPReportID.HSyncTestReport, 0, "HSYNC Test Report"));
+            AddOrReplaceReport(new Report(MTPReportID.GSMTestReport, 2, "GSM Test Report"));
             // Command
 
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_TOUCH_CONFIGURATION, "Set Touch Configuration", _reports[MTPReportID.TOUCH_CONFIGURATION].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_PRIVATE_CONFIGURATION, "Set Private Configuration", _reports[MTPReportID.PRIVATE_CONFIGURATION].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_CALIBRATION_TABLE, "Set Calibration Table", _reports[MTPReportID.CAL_TABLE].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_DEFAULT_SCAN_FREQUENCY_INDEX, "Set Drive Phase Delay", _reports[MTPReportID.SET_DRIVE_PHASE_DELAY].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_DEFAULT_SCAN_FREQUENCY_INDEX, "Get Drive Phase Delay", 0, MTPReportID.SET_DRIVE_PHASE_DELAY));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_TX_PHASE_DELAY, "Set Correlator Select Delay", _reports[MTPReportID.SET_CORRELATOR_SELECT_DELAY].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_TX_PHASE_DELAY, "Get Correlator Select Delay", 0, MTPReportID.SET_CORRELATOR_SELECT_DELAY));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_RX_OFFSET, "Set GSelect", _reports[MTPReportID.SET_GSELECT].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_RX_OFFSET, "Get GSelect", 0, MTPReportID.SET_GSELECT));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET_PHASE_DELAY, "Set Offset Phase Delay", _reports[MTPReportID.SET_OFFSET_PHASE_DELAY].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_OFFSET_PHASE_DELAY, "Get Offset Phase Delay", 0, MTPReportID.SET_OFFSET_PHASE_DELAY));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET_AMPLITUDE, "Set Offset Amplitude", _reports[MTPReportID.SET_OFFSET_AMPLITUDE].SizeInBytes));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_OFFSET_AMPLITUDE, "Get Offset Amplitude", 0, MTPReportID.SET_OFFSET_AMPLITUDE));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_THRESHOLD_OFFSET, "Set Offset", 72));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_THRESHOLD_GAIN, "Set Gain", 72));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_OFFSET_MODE, "Set Offset Mode"));
-            AddOrReplaceCommand(new Command(MTPCommandID.RESET_DEVICE, "Reset Device", 0, MTPReportID.SYSTEM_READY));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_SCAN_FREQUENCY_INDEX, "Set Scan Frequency Index", 2));
-            AddOrReplaceCommand(new Command(MTPCommandID.GET_SCAN_FREQUENCY_INDEX, "Get Default Scan Frequency Index", 0, MTPReportID.GET_DEFAULT_SCAN_FREQUENCY_INDEX));
-            AddOrReplaceCommand(new Command(MTPCommandID.START_SCAN, "Start Scan", 0));
-            AddOrReplaceCommand(new Command(MTPCommandID.STOP_SCAN, "Stop Scan"));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_RAW_IMAGE_SRC, "Set Raw Image Stage", 2));
-            AddOrReplaceCommand(new Command(MTPCommandID.DRIVE_OFFSET_TEST, "Drive Offset Test", 2, MTPReportID.DRIVE_OFFSET_MATRIX));
-            AddOrReplaceCommand(new Command(MTPCommandID.DRIVE_TEST, "Drive Test", 2, MTPReportID.DRIVE_TEST_MATRIX));
-            AddOrReplaceCommand(new Command(MTPCommandID.SENSE_OFFSET_TEST, "Sense Offset Test", 2, MTPReportID.SENSE_OFFSET_MATRIX));
-            AddOrReplaceCommand(new Command(MTPCommandID.SENSE_TEST, "Sense Test", 2, MTPReportID.SENSE_TEST_MATRIX));
-            AddOrReplaceCommand(new Command(MTPCommandID.PIXEL_OFFSET_TEST, "Pixel Offset Test", 2, MTPReportID.PIXEL_OFFSET_MATRIX));
-            AddOrReplaceCommand(new Command(MTPCommandID.PIXEL_TEST, "Pixel Test", 2, MTPReportID.PIXEL_TEST_MATRIX));
-            AddOrReplaceCommand(new Command(MTPCommandID.DRIVE_MODE, "Drive Mode", 0, MTPReportID.PIXEL_TEST_MATRIX));
-            AddOrReplaceCommand(new Command(MTPCommandID.SENSE_MODE, "Sense Mode", 8, MTPReportID.PIXEL_TEST_MATRIX));
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNING_COMMAND, "Tuning command", -1));
-            AddOrReplaceCommand(new Command(MTPCommandID.SET_TUNING_PARAMS, "Set Tuning Params", 57));
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNE_CHANNEL_OFFSET, "Tune Channel Offset"));
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNE_DRIVE_PHASE_DELAY, "Tune Drive Phase Delay"));
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNE_CORRELATION_PHASE_DELAY, "Tune Correlation Phase Delay"));
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNE_CORRELATION_PHASE_DELAY_B, "Tune Correlation Phase Delay B"));
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNE_OFFSET_PHASE_DELAY, "Tune Offset Phase Delay"));
-            AddOrReplaceCommand(new Command(MTPCommandID.TUNE_OFFSET_SPLIT_PHASE, "Tune Offset Split Phase"));
-            AddOrReplaceCommand(new Command(MTPCommandID.HSYNC_TEST, "HSYNC Test", 0, MTPReportID.HSYNC_TEST_REPORT));
-            AddOrReplaceCommand(new Command(MTPCommandID.GSM_TEST, "GSM Test", 0, MTPReportID.GSM_TEST_REPORT));
-            AddOrReplaceCommand(new Command(MTPCommandID.HSYNC_TEST_STOP_COMMAND, "HSYNC Test Stop"));
-            AddOrReplaceCommand(new Command(MTPCommandID.GSM_TEST_STOP_COMMAND, "GSM Test Stop"));
-            AddOrReplaceCommand(new Command(MTPCommandID.SETUP_GAIN_SCAN, "Setup Gain Scan", 2, MTPReportID.GET_GAIN_SCAN_RESULT));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetTouchConfig, "Set Touch Configuration", _reports[MTPReportID.TouchConfig].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetPrivateConfig, "Set Private Configuration", _reports[MTPReportID.PrivateConfig].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetCalibrationData, "Set Calibration Table", _reports[MTPReportID.CalibrationData].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetDrivePhaseDelay, "Set Drive Phase Delay", _reports[MTPReportID.DrivePhaseDelay].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetDrivePhaseDelay, "Get Drive Phase Delay", 0, MTPReportID.DrivePhaseDelay));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetCorrelatorDelay, "Set Correlator Select Delay", _reports[MTPReportID.CorrelatorSelectDelay].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetCorrelatorDelay, "Get Correlator Select Delay", 0, MTPReportID.CorrelatorSelectDelay));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetGSelect, "Set GSelect", _reports[MTPReportID.GSelect].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetGSelect, "Get GSelect", 0, MTPReportID.GSelect));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffsetPhaseDelay, "Set Offset Phase Delay", _reports[MTPReportID.OffsetPhaseDelay].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetOffsetPhaseDelay, "Get Offset Phase Delay", 0, MTPReportID.OffsetPhaseDelay));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffsetAmplitude, "Set Offset Amplitude", _reports[MTPReportID.OffsetAmplitude].SizeInBytes));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetOffsetAmplitude, "Get Offset Amplitude", 0, MTPReportID.OffsetAmplitude));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffset, "Set Offset", 72));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetGain, "Set Gain", 72));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetOffsetMode, "Set Offset Mode"));
+            AddOrReplaceCommand(new Command(MTPCommandID.Reset, "Reset Device", 0, MTPReportID.SystemStatus));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetFreqIndex, "Set Scan Frequency Index", 2));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetActiveFreqIndex, "Get Default Scan Frequency Index", 0, MTPReportID.ActiveFreqIndex));
+            AddOrReplaceCommand(new Command(MTPCommandID.StartScan, "Start Scan", 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.StopScan, "Stop Scan"));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetRawImageStage, "Set Raw Image Stage", 2));
+            AddOrReplaceCommand(new Command(MTPCommandID.DriveOffsetTest, "Drive Offset Test", 2, MTPReportID.DriveOffsetReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.DriveTest, "Drive Test", 2, MTPReportID.DriveTestReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.SenseOffsetTest, "Sense Offset Test", 2, MTPReportID.SenseOffsetReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.SenseTest, "Sense Test", 2, MTPReportID.SenseTestReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.PixelOffsetTest, "Pixel Offset Test", 2, MTPReportID.PixelOffsetReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.PixelTest, "Pixel Test", 2, MTPReportID.PixelTestReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.ImagerDriveMode, "Drive Mode", 0, MTPReportID.PixelTestReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.ImagerSenseMode, "Sense Mode", 8, MTPReportID.PixelTestReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneCmd, "Tuning command", -1));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneSetParams, "Set Tuning Params", 57));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneChannelOffset, "Tune Channel Offset"));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneDrivePhaseDelay, "Tune Drive Phase Delay"));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneCorrelationPhaseDelay, "Tune Correlation Phase Delay"));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneCorrelationPhaseDelayB, "Tune Correlation Phase Delay B"));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneOffsetPhaseDelay, "Tune Offset Phase Delay"));
+            AddOrReplaceCommand(new Command(MTPCommandID.TuneOffsetSplitPhase, "Tune Offset Split Phase"));
+            AddOrReplaceCommand(new Command(MTPCommandID.HSyncTest, "HSYNC Test", 0, MTPReportID.HSyncTestReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.GSMTest, "GSM Test", 0, MTPReportID.GSMTestReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.HSyncTestStop, "HSYNC Test Stop"));
+            AddOrReplaceCommand(new Command(MTPCommandID.GSMTestStop, "GSM Test Stop"));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetupGainScan, "Setup Gain Scan", 2, MTPReportID.ScanFrequency));
 
         }
 
@@ -136,7 +136,7 @@ namespace TouchController
                 if (result)
                 {
                     List<byte> data = new List<byte>();
-                    if (TouchDevice.SendCmd((int)MTPCommandID.GET_SCAN_FREQUENCY_INDEX, (List<short>)null, data, 2000))
+                    if (TouchDevice.SendCmd((int)MTPCommandID.GetActiveFreqIndex, (List<short>)null, data, 2000))
                     {  
                         // Byte 7 of the reply gives how many pre-generated configurations the
                         // device holds and byte 6 gives the default one; the default must be below
@@ -547,7 +547,7 @@ namespace TouchController
             if (lookupTable != null)
             {
                 // Any table type other than X is stored as the Y table.
-                if (lookupTable.TableType == LinearizationLookUpTableType.X)
+                if (lookupTable.TableType == (int)TableType.DRIVE_LOOKUP_TABLE_TYPE)
                     Configuration.LookupTableX.Clone(lookupTable);
                 else
                     Configuration.LookupTableY.Clone(lookupTable);
@@ -562,7 +562,7 @@ namespace TouchController
             if (stylusLookupTable != null)
             {
                 // Any stylus table type other than X is stored as the Y table.
-                if (stylusLookupTable.TableType == LinearizationLookUpTableType.X)
+                if (stylusLookupTable.TableType == (int)TableType.DRIVE_LOOKUP_TABLE_TYPE)
                     Configuration.StylusLookupTableX.Clone(stylusLookupTable);
                 else
                     Configuration.StylusLookupTableY.Clone(stylusLookupTable);

@@ -398,7 +398,7 @@ namespace TouchController
         {
             // The reporting mode is remembered so DecodeMTPFrame can choose the report ID and
             // frame type. cmdData must hold at least one element for this command.
-            if (cmdID == (int)MTPCommandID.MTPCMD_RUN_CONFIG_SET_TOUCH_REPORT_MODE)
+            if (cmdID == (int)MTPCommandID.SetTouchReportMode)
             {
                 _touchReportingMode = cmdData[0];
             }
@@ -509,7 +509,7 @@ namespace TouchController
                     frame.ForceSensorList[3].PixelValue = -1;
                     frame.ForceSensorList[4].PixelValue = -1;
 
-                    frame.FrameType = DataFrame.Type.NONE;
+                    frame.FrameType = DataFrame.Type.Unknown;
                     frame.DropFrame = false;
 
                     isValidReport = DataStreamParser.ParseDataPackets(frameCount, br,
@@ -526,13 +526,13 @@ namespace TouchController
                         validFrame = true;
                         if (touchReportingMode == (int)TouchReportingMode.RPT_MODE_UNIVERSAL)
                         {
-                            frame.ReportID = MTPReportID.UniversalTCH;
-                            frame.FrameType = DataFrame.Type.BUTTON_OBJ;//without Force
+                            frame.ReportID = MTPReportID.TouchInfoBasic;
+                            frame.FrameType = DataFrame.Type.Report;//without Force
                         }
                         else
                         {
-                            frame.ReportID = MTPReportID.TormeVanTCH;
-                            frame.FrameType = DataFrame.Type.TOUCH_OBJ;
+                            frame.ReportID = MTPReportID.TouchInfoExtended;
+                            frame.FrameType = DataFrame.Type.Touch;
 
                             //in case data bridge is not attached
                             if (!touchDevice.IsDataBridge && !hasTouch)
@@ -584,6 +584,94 @@ namespace TouchController
             return SaveConfiguration();
         }
         #endregion
+
+        /// <summary>
+        /// Sub-packet and entry IDs of the NORVAVAN configuration. TUAR entries live in the
+        /// Algorithm sub-packet 0xC100 (swap/flip 0x10A-0x10C, Tx/Rx count 0x100/0x101 as
+        /// ConfigParser reads them, chip ID after the firmware version entries 0 and 1); IPP2
+        /// entries live in the TSC sub-packet 0xE100, whose bank list 0x100 holds each bank's
+        /// frequency in entry 0x30108. AKS entries are offsets ORed onto AKS_BASE.
+        /// </summary>
+        public enum ConfigAddress : uint
+        {
+            TUAR_BASE = 0xC100,
+            TUAR_CHIP_ID = 0x0002,
+            TUAR_TX_COUNT = 0x0100,
+            TUAR_RX_COUNT = 0x0101,
+            TUAR_SWAP_XY = 0x010A,
+            TUAR_FLIP_HORIZONTAL = 0x010B,
+            TUAR_FLIP_VERTICAL = 0x010C,
+            TUAR_UID = 0x0200,
+            TUAR_LARGE_CROSS_TOUCH = 0x0201,
+            TUAR_SUPPRESS_MAJOR = 0x0202,
+            TUAR_PRES_MAJOR = 0x0203,
+            TUAR_SUPPRESS_REMOVE = 0x0204,
+            TUAR_POSSIBLE_X = 0x0205,
+            TUAR_POSSIBLE_Y = 0x0206,
+            TUAR_MOTION_L = 0x0207,
+            TUAR_MOTION_H = 0x0208,
+            TUAR_PERSIST_COUNT = 0x0209,
+            TUAR_HISTORY_COUNT = 0x020A,
+            TUAR_JITTER_FILTER = 0x020B,
+            TUAR_FILTER_COEF = 0x020C,
+            TUAR_MAX_TOUCHES = 0x020D,
+            TUAR_TOUCH_SIZE_LIMIT = 0x020E,
+            TUAR_EDGE_CORRECTION_X = 0x020F,
+            TUAR_EDGE_CORRECTION_Y = 0x0210,
+
+            IPP2_MAIN_MODE_FREQ = 0x0300,
+            IPP2_MAIN_MODE_SEL_SCAN_VECT = 0x0301,
+            IPP2_MAIN_MODE_SCAN_CYCLE_LENGTH = 0x0302,
+            IPP2_MAIN_MODE_GAIN_SELECT = 0x0303,
+            IPP2_MAIN_MODE_BUILD_IN_CHANNEL_CAL = 0x0304,
+            IPP2_MAIN_MODE_DRIVE_PHASE_15_8 = 0x0305,
+            IPP2_MAIN_MODE_CORRELATOR_PHASE_15_8 = 0x0306,
+            IPP2_MAIN_MODE_DRIVE_PHASE_7_0 = 0x0307,
+            IPP2_MAIN_MODE_CORRELATOR_PHASE_7_0 = 0x0308,
+            IPP2_MAIN_MODE_OFFSET_PHASE_5_0 = 0x0309,
+            IPP2_MAIN_MODE_OFFSET_PHASE_11_6 = 0x030A,
+            IPP2_MAIN_MODE_SCAN_RESOLUTION = 0x030B,
+
+            AKS_BASE = 0x0400,
+            AKS_MODE2 = 0x00,
+            AKS_SHAP_DISTANCE = 0x01,
+            AKS_PEAK_AREA = 0x02,
+            AKS_DV_RATIO_VERTICAL = 0x03,
+            AKS_DV_RATIO_DIAGONAL = 0x04,
+            AKS_AREA_TOUCH = 0x05,
+            AKS_AREA_TOUCH_MOVE = 0x06,
+
+            IPP2_BASE = 0xE100,
+            IPP2_UID = 0x0000,
+            IPP2_CHIP_ID = 0x0001,
+            IPP2_TX_RESOLUTION = 0x0002,
+            IPP2_RX_RESOLUTION = 0x0003,
+            IPP2_OUTPUT_VALUE_TABLE = 0x0004,
+            IPP2_NOISE_LOW = 0x0005,
+            IPP2_NOISE_MEDIUM = 0x0006,
+            IPP2_NOISE_HIGH = 0x0007,
+            IPP2_THRESHOLD_LOW = 0x0008,
+            IPP2_THRESHOLD_HIGH = 0x0009,
+            IPP2_NLD_RATIO = 0x000A,
+            IPP2_NLD_SLOPE_UPWARD = 0x000B,
+            IPP2_NLD_SLOPE_DOWNWARD = 0x000C,
+            IPP2_BANK = 0x0100,
+            IPP2_PULSE_FREQUENCY_2 = 0x30108,
+            IPP2_BUILD_IN_CHANNEL_CAL_BASE = 0x30200,
+            IPP2_DRIVE_PHASE_15_8_BASE = 0x30201,
+            IPP2_CORRELATOR_PHASE_15_8_BASE = 0x30202,
+            IPP2_OFFSET_PHASE_5_0_BASE = 0x30203,
+        }
+
+        /// <summary>
+        /// Modes sent as the first word of the set-touch-report-mode command; universal frames
+        /// carry buttons, hybrid frames carry touches.
+        /// </summary>
+        public enum TouchReportingMode
+        {
+            RPT_MODE_HYBRID = 0,
+            RPT_MODE_UNIVERSAL = 1,
+        }
     }
 
     /// <summary>
@@ -603,12 +691,12 @@ namespace TouchController
 
         public ProtocolSDTTP2(Device device) : base(device)
         {
-            _version = ProtocolVersion.UniversalTouchReporting;
+            _version = ProtocolVersion.SDTTP2;
             _touchDevice = device;
             ChipID = device.ChipID;
             // Only these four chips are accepted. Any other chip ID throws before a file name is
             // chosen, so CfgFileName is always set for the chips that pass.
-            if (!(device.ChipID == ChipID.SnB_H || device.ChipID == ChipID.QTC800S || device.ChipID == ChipID.QTC800T || device.ChipID == ChipID.QTC801S))
+            if (!(device.ChipID == ChipID.QTC800H || device.ChipID == ChipID.QTC800S || device.ChipID == ChipID.QTC800T || device.ChipID == ChipID.QTC801S))
             {
                 throw new ArgumentException();
             }
@@ -626,24 +714,24 @@ namespace TouchController
                 case ChipID.QTC800T:
                     CfgFileName = Path.Combine(appPath, "QTC800T.dat");
                     break;
-                case ChipID.SnB_H:
+                case ChipID.QTC800H:
                     CfgFileName = Path.Combine(appPath, "QTC800H.dat");
                     break;
             }
 
             _configuration = new ConfigSetSDTTP2();
 
-            AddOrReplaceReport(new Report(MTPReportID.SetStageMask, 4, "Set Stage Mask Report"));
-            AddOrReplaceReport(new Report(MTPReportID.BridgeConfig, -1, "Bridge Configuration"));
-            AddOrReplaceReport(new Report(MTPReportID.RunningLog, -1, "Runtime Command Response"));
-            AddOrReplaceReport(new Report(MTPReportID.PanelRemoval, 2, "Panel Removal"));
+            AddOrReplaceReport(new Report(MTPReportID.TCPStageReport, 4, "Set Stage Mask Report"));
+            AddOrReplaceReport(new Report(MTPReportID.BridgeConfigReport, -1, "Bridge Configuration"));
+            AddOrReplaceReport(new Report(MTPReportID.RuntimeReport, -1, "Runtime Command Response"));
+            AddOrReplaceReport(new Report(MTPReportID.ITBBPanelRemoval, 2, "Panel Removal"));
 
-            AddOrReplaceCommand(new Command(MTPCommandID.MTPCMD_SET_STAGE_MASK, "Set Stage Mask", 4, 0));
-            AddOrReplaceCommand(new Command(MTPCommandID.MTPCMD_RUN_BRIDGE_SET_CONFIG, "Set Bridge Configuration", -1, 0));
-            AddOrReplaceCommand(new Command(MTPCommandID.MTPCMD_RUN_BRIDGE_GET_CONFIG, "Get Bridge Configuration", 0, MTPReportID.BridgeConfig));
-            AddOrReplaceCommand(new Command(MTPCommandID.MTPCMD_RUN_BRIDGE_RUNTIME_CMD, "Send runtime command to bridge", 0, MTPReportID.RunningLog));
-            AddOrReplaceCommand(new Command(MTPCommandID.MTPCMD_CMD_RESET_DEVICE, "Reset Device", 0, MTPReportID.ControlReport));
-            AddOrReplaceCommand(new Command(MTPCommandID.MTPCMD_CMD_RESET_IN_SLAVE_MODE, "Reset iTBB", 0, MTPReportID.ControlReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.TCPStage, "Set Stage Mask", 4, 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.SetBridgeConfig, "Set Bridge Configuration", -1, 0));
+            AddOrReplaceCommand(new Command(MTPCommandID.GetBridgeConfig, "Get Bridge Configuration", 0, MTPReportID.BridgeConfigReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.RuntimeCmd, "Send runtime command to bridge", 0, MTPReportID.RuntimeReport));
+            AddOrReplaceCommand(new Command(MTPCommandID.Reset, "Reset Device", 0, MTPReportID.SystemStatus));
+            AddOrReplaceCommand(new Command(MTPCommandID.Reload, "Reset iTBB", 0, MTPReportID.SystemStatus));
 
             // The handler is attached after the configuration set is created, so the checksum is
             // recomputed on every later change.

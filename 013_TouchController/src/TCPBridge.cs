@@ -62,7 +62,7 @@ namespace TouchController
                 throw new Exception(string.Format("unable to find {0}", adbExe));
             }
 
-            _boardState = STATE.NONE;
+            _boardState = STATE.Unknown;
             // Order matters: WaitAny returns the lowest signalled index, so stop (0) wins over
             // lost connection (1) and reload (2).
             _waitHandles = new WaitHandle[3];
@@ -116,7 +116,7 @@ namespace TouchController
 
         public bool IsBoardConnected {
             get {
-                return BoardState == STATE.CONNECTED;
+                return BoardState == STATE.Ready;
             }
         }
 
@@ -378,14 +378,14 @@ namespace TouchController
                             _commEngine.StartHandshake();
 
                             _bIsDeviecConnectSuccess = true;
-                            BoardState = STATE.CONNECTING;
+                            BoardState = STATE.Init;
                             if (_bIsDeviecConnectSuccess)
                             {
                                 // Clears a lost-connection signal raised during the handshake, so
                                 // the worker does not drop this link right away.
                                 _reloadDeviceEvent.Reset();
                                 _lostConnectionEvent.Reset();
-                                BoardState = STATE.CONNECTED;
+                                BoardState = STATE.Ready;
 
                                 _commEngine.FrameReceived += CommFrameReceived;
                                 // Stops any running stream before starting it again, so streaming
@@ -398,7 +398,7 @@ namespace TouchController
                     catch (Exception)
                     {
                         CloseStream();
-                        BoardState = STATE.DISCONNECTED;
+                        BoardState = STATE.Disconnected;
                     }
                     finally
                     {
@@ -407,7 +407,7 @@ namespace TouchController
                         if (!IsBoardConnected)
                         {
                             CloseStream();
-                            BoardState = STATE.DISCONNECTED;
+                            BoardState = STATE.Disconnected;
                         }
                     }
                 }
@@ -470,14 +470,14 @@ namespace TouchController
                 // Stop was signalled: leave the loop and close the streams below.
                 if (index == 0)
                 {
-                    BoardState = STATE.DISCONNECTED;
+                    BoardState = STATE.Disconnected;
                     break;
                 }
                 else if (index == 1)
                 {
                     // Set to DISCONNECTED before retrying so listeners see the drop even if
                     // ConnectDevice reconnects straight away.
-                    BoardState = STATE.DISCONNECTED;
+                    BoardState = STATE.Disconnected;
                     ConnectDevice();
                 }
                 else if (index == 2) //Reload device
@@ -485,20 +485,20 @@ namespace TouchController
                     // A reload only resets the events and the reported state; the existing streams
                     // and engine are kept.
                     _bIsDeviecConnectSuccess = true;
-                    BoardState = STATE.CONNECTING;
+                    BoardState = STATE.Init;
 
                     if (_bIsDeviecConnectSuccess)
                     {
                         _lostConnectionEvent.Reset();
                         _reloadDeviceEvent.Reset();
-                        BoardState = STATE.CONNECTED;
+                        BoardState = STATE.Ready;
                     }
                     else
                     {
-                        BoardState = STATE.DISCONNECTED;
+                        BoardState = STATE.Disconnected;
                     }
                 }
-                else if (_boardState != STATE.CONNECTED)
+                else if (_boardState != STATE.Ready)
                 {
                     ConnectDevice();
                 }

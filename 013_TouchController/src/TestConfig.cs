@@ -383,9 +383,9 @@ namespace TouchController
 			Description = "Flash firmware and/or configuration";
 			SequenceNumber = 2;
 			AbortProductionOnFail = true;
-		    // This does not notify if FlashingOptions.None equals the field default. The value is
+		    // This does not notify if FlashingOptions.AutomaticUpdate equals the field default. The value is
 		    // unchanged either way.
-		    Options = FlashingOptions.None;
+		    Options = FlashingOptions.AutomaticUpdate;
 		}
 
 		[XmlElement("Options")]

@@ -758,7 +758,7 @@ namespace TouchController
             get
             {
                 UInt16 outBlockAddr;
-                DataBlock dataBlock = _imageFactorTable.GetDataBlock(FlashDataType.ConfigInputOutputFormat, out outBlockAddr);
+                DataBlock dataBlock = _imageFactorTable.GetDataBlock(200, out outBlockAddr);
 
                 if (dataBlock == null)
                 {

@@ -14,7 +14,7 @@ namespace TouchController
     {
         private short _thresholdMovement = 1;
 
-        private SmoothingFilterMode _smoothingFilterMode = SmoothingFilterMode.SMOOTH_AVG_ONLY_A;
+        private SmoothingFilterMode _smoothingFilterMode = SmoothingFilterMode.High;
 
         private byte _trackingThreshold = 42;
 

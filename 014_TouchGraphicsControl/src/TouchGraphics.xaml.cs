@@ -56,7 +56,7 @@ namespace TouchGraphicsControl
                     return _viewModel.Option;
                 }
                 // Pen is the default when no view model exists.
-                return DrawingOption.Pen;
+                return DrawingOption.Points;
             }
             set
             {
@@ -96,7 +96,7 @@ namespace TouchGraphicsControl
 
         private void Device_ChipStateChanged(object sender, StateChangeEventArg e)
         {
-            if ((_viewModel != null) && (e.State == STATE.STREAMING))
+            if ((_viewModel != null) && (e.State == STATE.Play))
             {
                 // The SNR view restarts from the frames of each new stream.
                 SNRView.ViewModel.ClearFrame();
@@ -118,7 +118,7 @@ namespace TouchGraphicsControl
                 _viewModel.ProcessFrame(frame);
                 // This reads TouchDevice, so SetDevice must run before any frame arrives. Only
                 // mutual raw frames go to the SNR view.
-                if (_viewModel.TouchDevice.DataMode == DataMode.MuTual_Raw_Data)
+                if (_viewModel.TouchDevice.DataMode == DataMode.Raw)
                 {
                     SNRView.ViewModel.ProcessFrame(frame);
                 }

@@ -193,7 +193,7 @@ namespace TouchGraphicsControl
 
         void ChipStateChanged(object sender, StateChangeEventArg e)
         {
-            if (e.State == STATE.ONLINE)
+            if (e.State == STATE.Ready)
             {
                 Support.BeginInvoke(() =>
                 {
@@ -465,7 +465,7 @@ namespace TouchGraphicsControl
         {
             get
             {
-                return _touchDevice.DataMode == DataMode.TRACKING;
+                return _touchDevice.DataMode == DataMode.Tracking;
             }
         }
         public RenderTargetBitmap Bitmap
@@ -626,7 +626,7 @@ namespace TouchGraphicsControl
 
         public void ProcessFrame( DataFrame frame )
         {
-            if ( frame.FrameType == DataFrame.Type.TOUCH && !frame.DropFrame )
+            if ( frame.FrameType == DataFrame.Type.Touch && !frame.DropFrame )
             {
                 // Touch frames refresh every 30 ms and raw frames every 60 ms. The period follows
                 // whichever frame type arrived last.
@@ -647,7 +647,7 @@ namespace TouchGraphicsControl
                         // had Z == 0 starts a new gesture. Every trace is then rebuilt from the
                         // gesture lists, and _gestureClear makes the next UpdateScreen paint the
                         // background first.
-                        if ( AutoClearOption && Option == DrawingOption.Line )
+                        if ( AutoClearOption && Option == DrawingOption.Lines )
                         {
                             // The gesture list must be non-empty, so the very first touch after
                             // clearing never triggers a wipe.
@@ -675,7 +675,7 @@ namespace TouchGraphicsControl
                     }
                 }
             }
-            else if ( frame.FrameType == DataFrame.Type.RAW )
+            else if ( frame.FrameType == DataFrame.Type.Raw )
             {
                 // Only report 0x800 and the report for the current raw stage (0x803 + RawStage)
                 // feed the 3D matrix. Other raw reports are dropped before any button or force
@@ -702,7 +702,7 @@ namespace TouchGraphicsControl
                     ButtonList[i].PixelValue = frame.ButtonList[i];
                     // Raw values count as on above the fixed threshold of 150. Other frame types
                     // count any positive value as on.
-                    if (frame.FrameType == DataFrame.Type.RAW)
+                    if (frame.FrameType == DataFrame.Type.Raw)
                         ButtonList[i].IsOn = (ButtonList[i].PixelValue > ButtonThreshold);
                     else
                         ButtonList[i].IsOn = (ButtonList[i].PixelValue > 0);
@@ -729,7 +729,7 @@ namespace TouchGraphicsControl
                 else
                 {
                     // The graph is hidden while the button graph toggle window is the one shown.
-                    if (TouchDevice.ToggleWindowID != ToggleWindowID.BUTTON_GRAPH)
+                    if (TouchDevice.ToggleWindowID != ToggleWindowID.ButtonGraphWindow)
                         ShowButtonGraphData = true;
                     else
                         ShowButtonGraphData = false;
@@ -926,11 +926,11 @@ namespace TouchGraphicsControl
                         else
                             selfCapData[0].Data[i] = (int)Math.Round(tempValue / numOfScan);
                     }
-                    if (TouchDevice.TormeVanFrameType == TormeVanFrameType.TYPE_5013 ||
-                        TouchDevice.TormeVanFrameType == TormeVanFrameType.TYPE_5069 ||
-                        TouchDevice.TormeVanFrameType == TormeVanFrameType.TYPE_2132 ||
-                        TouchDevice.TormeVanFrameType == TormeVanFrameType.TYPE_7078 ||
-                        TouchDevice.TormeVanFrameType == TormeVanFrameType.TYPE_SELF)
+                    if (TouchDevice.TormeVanFrameType == TormeVanFrameType.BaselineOffFrame ||
+                        TouchDevice.TormeVanFrameType == TormeVanFrameType.Hybrid ||
+                        TouchDevice.TormeVanFrameType == TormeVanFrameType.Noise ||
+                        TouchDevice.TormeVanFrameType == TormeVanFrameType.IdleBaseline ||
+                        TouchDevice.TormeVanFrameType == TormeVanFrameType.IdleBaselineUpdate)
                     {
                         //copy data from self cap data to SNR data
                         snrDataList[snrSampleIndex].Clear();
@@ -1062,16 +1062,16 @@ namespace TouchGraphicsControl
             drawingX = drawingX > DrawingPanelWidth ? DrawingPanelWidth : drawingX;
             drawingY = drawingY > DrawingPanelHeight ? DrawingPanelHeight : drawingY;
 
-            if ( _touchDevice.PanelOrigin == Origin.UPPER_RIGHT )
+            if ( _touchDevice.PanelOrigin == Origin.Top_Right )
             {
                 drawingY = DrawingPanelHeight - drawingY;
                 drawingX = DrawingPanelWidth - drawingX;
             }
-            else if ( _touchDevice.PanelOrigin == Origin.LOWER_LEFT )
+            else if ( _touchDevice.PanelOrigin == Origin.Bottom_Left )
             {
                 drawingY = DrawingPanelHeight - drawingY;
             }
-            else if (_touchDevice.PanelOrigin == Origin.LOWER_RIGHT)
+            else if (_touchDevice.PanelOrigin == Origin.Bottom_Right)
             {
                 drawingX = DrawingPanelWidth - drawingX;
             }
@@ -1084,7 +1084,7 @@ namespace TouchGraphicsControl
         /// </summary>
         protected override void OnThreadedTick()
         {
-            if (TouchDevice.DataType == DataMode.TRACKING)
+            if (TouchDevice.DataType == DataMode.Tracking)
             {
                 _viewDispatcher.Invoke( DispatcherPriority.Normal, _updateScreenAction );
             }
@@ -1170,7 +1170,7 @@ namespace TouchGraphicsControl
                         {
                             List<DrawingPoint> pointList = _drawingPointsList[ traceIndex ];
 
-                            if ( Option == DrawingOption.Line || Option == DrawingOption.ModifiedLine )
+                            if ( Option == DrawingOption.Lines || Option == DrawingOption.Trace )
                             {
                                 for ( int pointIndex = 1; pointIndex < pointList.Count; ++pointIndex )
                                 {
@@ -1193,7 +1193,7 @@ namespace TouchGraphicsControl
                                     pointList.RemoveRange( 0, pointList.Count - 1 );
                                 }
                             }
-                            else if ( Option == DrawingOption.Dot )
+                            else if ( Option == DrawingOption.Points )
                             {
                                 for ( int pointIndex = 0; pointIndex < pointList.Count; ++pointIndex )
                                 {
@@ -1210,7 +1210,7 @@ namespace TouchGraphicsControl
                     }
                     finally
                     {
-                        if ( dc != null ) dc.Dispose();
+                        if ( dc != null ) dc.Close();
                     }
                 }
             }
@@ -1246,7 +1246,7 @@ namespace TouchGraphicsControl
                 }
                 finally
                 {
-                    if ( dc != null ) dc.Dispose();
+                    if ( dc != null ) dc.Close();
                 }
 
                 _bitmap.Render( _visual );

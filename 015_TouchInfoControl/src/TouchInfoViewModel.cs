@@ -40,7 +40,7 @@ namespace TouchInfoControl
 
                 touch.ID = i;
                 touch.Name = string.Format("{0}", i + 1);
-                touch.TouchType = TOUCHTYPE.NORMALFINGER;
+                touch.TouchType = TOUCHTYPE.Finger;
                 touch.Touching = false;
                 Color color = (Color)ColorConverter.ConvertFromString(Model.GetColor(i));
                 // Keeps the slot's RGB at alpha 200 of 255, so the color is partly transparent.
@@ -121,7 +121,7 @@ namespace TouchInfoControl
         /// </summary>
         private void ChipStateChanged(object sender, StateChangeEventArg e)
         {
-            if (e.State == STATE.STOPED)
+            if (e.State == STATE.StopPlay)
             {
                 ClearScreen();
             }
@@ -183,7 +183,7 @@ namespace TouchInfoControl
         /// </summary>
         public void ProcessFrame(DataFrame frame)
         {
-            if (frame.FrameType == DataFrame.Type.TOUCH)
+            if (frame.FrameType == DataFrame.Type.Touch)
             {
                 ProcessTouchData(frame);
                 UpdateTouchList();
@@ -270,8 +270,8 @@ namespace TouchInfoControl
                     {
                         // Shape details are shown only for the PV_Q1 and PV_Q2 protocols.
                         // Orientation and axes are added only when HasOrientation is 1.
-                        if (TouchDevice.ProtocolVersion == ProtocolVersion.PV_Q1
-                            || TouchDevice.ProtocolVersion == ProtocolVersion.PV_Q2
+                        if (TouchDevice.ProtocolVersion == ProtocolVersion.SDTTP1
+                            || TouchDevice.ProtocolVersion == ProtocolVersion.SDTTP2
                            )
                         {
                             if (_touchList[i].HasOrientation == 1)
