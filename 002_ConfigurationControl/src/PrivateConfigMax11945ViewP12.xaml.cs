@@ -8,7 +8,7 @@ namespace ConfigurationControl
 #pragma warning restore 0108, 0114
     {
         /// <summary>
-        /// Layout only; the XAML declares just an empty named grid.
+        /// Layout only; the XAML shows the private configuration values in a named grid.
         /// </summary>
         public PrivateConfigMax11945ViewP12()
         {

@@ -11,8 +11,8 @@ namespace TalvoTo
 	{
 		public MessageNotifierControl()
 		{
-			// The control's XAML declares only an empty grid, so no visual content is created
-			// here.
+			// The XAML binds to a MessageNotifierViewModel set as DataContext by the host, so no
+			// visual content is created here.
 			InitializeComponent();
 		}
 	}

@@ -60,7 +60,7 @@ namespace TalvoTo
 
         public ProductionServerViewModel(ProductionServerWindow wnd, Device touchDevice, bool isGoldenPanelCollection, IPAddress serverAddress = null)
         {
-            if (touchDevice == null || (touchDevice.AlravikProject == null && touchDevice.BridgeType != BridgeType.BRIDGE_PRO))
+            if (touchDevice == null || (touchDevice.AlravikProject == null && touchDevice.BridgeType != (int)BridgeID.TormeVan))
             {
                 throw new ArgumentNullException("Touch device or configuration file cannot be null");
             }

@@ -9,7 +9,8 @@ namespace TalvoTo
     public partial class SetupWizardCtrl : UserControl
     {
         /// <summary>
-        /// This control's markup is an empty grid.
+        /// The markup only shows the device and file of the inherited MainViewModel and the wizard
+        /// pages; the ribbon's Wizard tab drives the pages.
         /// </summary>
         public SetupWizardCtrl()
         {

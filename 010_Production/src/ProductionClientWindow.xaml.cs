@@ -87,11 +87,11 @@ namespace Production
 
                 if (Shared.Support.IsALRAVIKFile(alravik))
                 {
-                    touchDevice.BridgeType = EBridgeType.ALRAVIK;
+                    touchDevice.BridgeType = (int)BridgeID.MAXBRIDGE;
                 }
                 else
                 {
-                    touchDevice.BridgeType = EBridgeType.ADP;
+                    touchDevice.BridgeType = (int)BridgeID.TormeVan;
                 }
 
                 this.ViewModel.AlravikFileName = touchDevice.AlravikProject.FileName;

@@ -84,9 +84,9 @@ namespace Production
                     _isGoldenPanelCollection = (values[3] == "0" ? false : true);
 
                     string[] bus = USBID.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-                    // The log subfolder is named after the part after the colon, so each bridge
-                    // logs into its own folder.
-                    SetupLog(bus[1]);
+                    // The log subfolder is named after the part after the colon (the whole ID when
+                    // it has none), so each bridge logs into its own folder.
+                    SetupLog(bus.LastOrDefault());
 
                     Shared.Logger.AddMessage("Starting tormeVan Studio Production {0} {1}...", Shared.FourLevelVersion.GetAppVersionMajMin(), Shared.FourLevelVersion.GetAppProductVersionRev());
                     return;
@@ -212,7 +212,7 @@ namespace Production
         private void CancelBtn_Click(object sender, RoutedEventArgs e)
         {
             this.CreateProductionClientWindow(this._isGoldenPanelCollection);
-            if (_bShowClientWindow)
+            if (_bShowClientWindow && this._productionClientWindow != null)
             {
                 Application.Current.MainWindow.Hide();
                 this._productionClientWindow.Show();
@@ -276,6 +276,7 @@ namespace Production
                 {
                     System.Windows.MessageBox.Show(Application.Current.MainWindow, "Please make sure that there is one and only one ALRAVIK file in the executable folder.", "tormeVan Studio", MessageBoxButton.OK, MessageBoxImage.Information);
                     Application.Current.MainWindow.Close();
+                    return;
                 }
                 else
                 {
@@ -374,11 +375,13 @@ namespace Production
                 this._socketEngine.ConnectionLost += new EventHandler(ConnectionLost);
 
                 // A USB monitor reporting bridge attachments is created only when the server is
-                // not on this host. When the host's first IPv4 address contains ServerIP, no
-                // monitor is created, and GET_USB_ID can then only answer with a known ID.
+                // not on this host. When ServerIP is a loopback address or the host's first IPv4
+                // address, no monitor is created, and GET_USB_ID can then only answer with a known
+                // ID.
                 IPAddress[] addrs = Dns.GetHostAddresses(Dns.GetHostName());
                 IPAddress myIpV4 = addrs.FirstOrDefault(i => i.AddressFamily == AddressFamily.InterNetwork);
-                if (myIpV4.ToString().Contains(ServerIP) == false)
+                IPAddress serverAddress = System.Net.IPAddress.Parse(ServerIP);
+                if (!System.Net.IPAddress.IsLoopback(serverAddress) && !serverAddress.Equals(myIpV4))
                 {
                     this._usbMonitor = new USBMonitor();
                     this._usbMonitor.BridgeAttachEventHandler += this.OnBridgeAttached;

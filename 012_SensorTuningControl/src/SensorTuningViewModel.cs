@@ -195,7 +195,6 @@ namespace SensorTuningControl
             ScanFreqList = GetScanFreqList();
             CurrentScanFreq = 0;
             IsDirty = false;
-            State = StepState.None;
         }
 
         private List<string> GetScanFreqList()
