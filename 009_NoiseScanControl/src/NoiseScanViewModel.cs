@@ -732,7 +732,7 @@ namespace NoiseScanControl
             CurrentFrequency = frequency;
             DataCollector collector = new DataCollector(TouchDevice, false, 0);
             // Get the raw data matrix from the touch device.
-            List<List<List<int>>> sampleMatrix = collector.GetSampleMatrix(SampleCount, _timeout, 300);
+            List<List<List<int>>> sampleMatrix = collector.GetSampleMatrix(SampleCount, _timeout, 300, null);
 
             // P2P is the largest max-minus-min swing of any single node across the frames. For
             // example, a node reading 100, 104 and 98 swings by 6.
