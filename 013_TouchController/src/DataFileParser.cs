@@ -120,7 +120,9 @@ namespace TouchController
                                         packetID = binReader.ReadUInt32();
                                         if(0xA000u == packetID)
                                         {
-                                            if(timeList.Count > 0)
+                                            // Only the configuration packet starts at file
+                                            // position 0; any later packet is a frame.
+                                            if(lastFilePos - CfgPktLen > 0)
                                             {
                                                 // Reported size is the distance from the start of
                                                 // the previous packet to the packet ID just found.
@@ -130,19 +132,22 @@ namespace TouchController
                                                 parserError.Add(string.Format("File Position 0x{0:X4}: Truncated packet (size {1}). Expect packet size {2}", lastFilePos-CfgPktLen, fs.Position-lastFilePos+CfgPktLen-4, CfgPktLen));
                                                 errMsg = string.Format("Corrupted data file: Truncated packet (size {0}). Expect packet size {1}", (fs.Position-lastFilePos+CfgPktLen-4), CfgPktLen);
                                                 // The previous frame was truncated, so its timestamp
-                                                // and position entries are withdrawn. Both lists are
+                                                // and position entries are withdrawn if it was
+                                                // indexed; a discarded frame left none. Both lists are
                                                 // always changed together, which keeps them
                                                 // index-aligned.
-                                                timeList.RemoveAt(timeList.Count - 1);
-                                                framePosList.RemoveAt(framePosList.Count - 1);
+                                                if (framePosList.Count > 0 && framePosList[framePosList.Count - 1].Position == lastFilePos - CfgPktLen)
+                                                {
+                                                    timeList.RemoveAt(timeList.Count - 1);
+                                                    framePosList.RemoveAt(framePosList.Count - 1);
+                                                }
                                             }
                                             else
                                             {
                                                 parserError.Add(string.Format("File Position 0x{0:X4}: Truncated configuration (size {1}). Expect packet size {2}", lastFilePos-CfgPktLen, fs.Position - lastFilePos+CfgPktLen-4, CfgPktLen));
                                                 errMsg = string.Format("Corrupted data file: Truncated configuration (size {0}). Expect packet size {1}", (fs.Position-lastFilePos+CfgPktLen-4), CfgPktLen);
-                                                // No frame has been accepted yet, so the truncated
-                                                // packet was the configuration. It is dropped rather
-                                                // than returned partly filled.
+                                                // The truncated packet was the configuration. It is
+                                                // dropped rather than returned partly filled.
                                                 config = null;
                                             }
                                             // The packet ID has already been consumed at the new

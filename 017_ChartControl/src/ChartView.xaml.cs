@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using System.Windows.Threading;
 using Shared;
 
 namespace ChartControl
@@ -12,7 +13,9 @@ namespace ChartControl
     /// Interaction logic for ChartView.xaml
     /// Draws each DataChannel of DataList as a line, point i at x step i. The x axis spans
     /// DataRange points, or the longest channel when that is longer. The y range only grows while
-    /// data come in, so the lines do not jump; Reset fits it to the data again.
+    /// data come in, so the lines do not jump; Reset fits it to the data again. While visible it
+    /// also redraws every 100 ms, since some writers (the touch graphics in tracking mode) add
+    /// points without flipping UpdateRendering.
     /// </summary>
     public partial class ChartView : UserControl
     {
@@ -30,10 +33,13 @@ namespace ChartControl
 
         private double _yMin = double.MaxValue;
         private double _yMax = double.MinValue;
+        private DispatcherTimer _timer;
 
         public ChartView()
         {
             InitializeComponent();
+            _timer = new DispatcherTimer() { Interval = TimeSpan.FromMilliseconds(100) };
+            _timer.Tick += (sender, e) => Redraw();
         }
 
         public List<DataChannel> DataList
@@ -77,6 +83,19 @@ namespace ChartControl
             _yMin = double.MaxValue;
             _yMax = double.MinValue;
             Redraw();
+        }
+
+        private void UserControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if ((bool)e.NewValue)
+            {
+                Redraw();
+                _timer.Start();
+            }
+            else
+            {
+                _timer.Stop();
+            }
         }
 
         private void PlotArea_SizeChanged(object sender, SizeChangedEventArgs e)
