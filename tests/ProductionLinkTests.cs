@@ -62,7 +62,6 @@ namespace Tests
             _serverSock.Close();
             _listener.Stop();
             Directory.Delete(_dir, true);
-            File.Delete(_dir + "\\log.txt");
         }
 
         Tuple<ProductionNodeCommand, byte[]> NextAtClient()

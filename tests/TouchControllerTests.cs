@@ -26,7 +26,6 @@ namespace Tests
         public void Dispose()
         {
             Directory.Delete(_dir, true);
-            File.Delete(_dir + "\\log.txt");
         }
 
         static List<ConfigSubPacket> SampleConfig()
