@@ -22,6 +22,8 @@ namespace Shared
         public static MTPReportID Int2ReportID(int id)
         {
             MTPReportID reportId = MTPReportID.UnknownReport;
+            // The ID is a 16-bit word; read as Int16, IDs from 0x8000 up (e.g. 0xBADC) come in negative.
+            id &= 0xFFFF;
             // An integer that has no defined enum member maps to UnknownReport.
             if (Enum.IsDefined(typeof(MTPReportID), id))
             {

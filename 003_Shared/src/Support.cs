@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -187,29 +188,82 @@ namespace Shared
 
 		public static void Invoke(Action a)
 		{
-			// Without a WPF Application, as in tests, the action is silently not run.
-			if (Application.Current != null && Application.Current.Dispatcher != null)
+			// Without a WPF Application, as in tests, the action runs on the calling thread.
+			if (HasApplication())
 			{
 				// Blocks until the UI thread has run the action.
-				Application.Current.Dispatcher.Invoke(a);
+				ApplicationInvoke(a);
+			}
+			else
+			{
+				a();
 			}
 		}
 
 		public static void BeginInvoke(Action a)
 		{
-			if (Application.Current != null && Application.Current.Dispatcher != null)
+			if (HasApplication())
 			{
 				// Queues the action and returns at once.
-				Application.Current.Dispatcher.BeginInvoke(a);
+				ApplicationBeginInvoke(a);
+			}
+			else
+			{
+				a();
 			}
 		}
 
 		public static void BeginInvoke(DispatcherPriority priority, Action a)
 		{
-			if (Application.Current!=null && Application.Current.Dispatcher != null)
+			if (HasApplication())
 			{
-				Application.Current.Dispatcher.BeginInvoke(priority, a);
+				ApplicationBeginInvoke(priority, a);
 			}
+			else
+			{
+				a();
+			}
+		}
+
+		/// <summary>
+		/// The WPF calls sit in methods of their own: Application lives in PresentationFramework,
+		/// which Mono lacks, so only these methods fail to load there, and then there is no
+		/// Application.
+		/// </summary>
+		private static bool HasApplication()
+		{
+			try
+			{
+				return ApplicationExists();
+			}
+			catch (FileNotFoundException)
+			{
+				return false;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static bool ApplicationExists()
+		{
+			return Application.Current != null && Application.Current.Dispatcher != null;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void ApplicationInvoke(Action a)
+		{
+			Application.Current.Dispatcher.Invoke(a);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void ApplicationBeginInvoke(Action a)
+		{
+			Application.Current.Dispatcher.BeginInvoke(a);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void ApplicationBeginInvoke(DispatcherPriority priority, Action a)
+		{
+			Application.Current.Dispatcher.BeginInvoke(priority, a);
 		}
 	}
 }
