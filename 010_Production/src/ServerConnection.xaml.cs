@@ -385,6 +385,7 @@ namespace Production
                 {
                     this._usbMonitor = new USBMonitor();
                     this._usbMonitor.BridgeAttachEventHandler += this.OnBridgeAttached;
+                    this._usbMonitor.BridgeRemoveEventHandler += this.OnBridgeRemoved;
                 }
                 else
                 {
