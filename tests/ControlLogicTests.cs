@@ -4,9 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using AlgorithmTuningControl;
 using FlashControl;
 using SensorTuningControl;
 using Shared;
+using TalvoTo;
 using TouchController;
 using Xunit;
 
@@ -116,6 +118,72 @@ namespace Tests
                 device.StopBoard();
                 Directory.Delete(dir, true);
             }
+        }
+    }
+
+    // The stand-in bridge plays one board per process: tests that start it share one collection.
+    [Collection("Bridge stand-in")]
+    public class DeviceWindowTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        readonly Device _device;
+
+        public DeviceWindowTests()
+        {
+            Directory.CreateDirectory(_dir);
+            _device = new Device(null, _dir, _dir);
+        }
+
+        public void Dispose()
+        {
+            _device.StopBoard();
+            Directory.Delete(_dir, true);
+        }
+
+        void StartChip()
+        {
+            _device.StartBoard();
+            for (int i = 0; i < 100 && !_device.IsDeviceReady; i++)
+                Thread.Sleep(100);
+            Assert.True(_device.IsDeviceReady);
+        }
+
+        [Fact]
+        public void NewProjectWizardFinishesOnlyWithADeviceConfigurationOrAChosenTemplate()
+        {
+            var vm = new WizardViewModel { TouchDevice = _device };
+            Assert.False(vm.EnableInfoPageNextButton);
+            Assert.False(vm.EnableInfoPageFinishButton);
+
+            StartChip();
+            Assert.False(vm.EnableInfoPageNextButton);
+            Assert.True(vm.EnableInfoPageFinishButton);
+
+            vm.CreateFromTemplateFile = true;
+            Assert.False(vm.EnableInfoPageNextButton);
+            Assert.False(vm.EnableInfoPageFinishButton);
+        }
+
+        [Fact]
+        public void TunableAlgorithmEntryIsEditableAndItsEditMakesTheTuningDirty()
+        {
+            // A touch-fusion configuration file, with its parameter metadata, as a project saves it.
+            string json = Path.Combine(_dir, "tf.json");
+            File.WriteAllText(json, "{ \"49408\" : { \"1\" : { \"type\" : \"uint32\", \"tunable\" : true, \"value\" : 7 }," +
+                " \"2\" : { \"type\" : \"uint32\", \"value\" : 3 } } }");
+            List<ConfigSubPacket> config = ConfigParser.LoadJSONFile(json);
+            ConfigParser.BuildMetaSubPacket(config);
+            byte[] data;
+            ConfigParser.EncodeConfig(out data, config, 0xA000);
+            StartChip();
+            _device.CurrentUser = (User)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(User));
+            Assert.Equal(0, _device.SetTFConfig(data, data.Length));
+
+            var vm = new AlgorithmTuningViewModel { TouchDevice = _device };
+            Assert.Equal(new[] { true, false }, vm.Parameters.Select(e => e.IsEditable));
+            Assert.False(vm.IsDirty);
+            vm.Parameters[0].Value = "8";
+            Assert.True(vm.IsDirty);
         }
     }
 }

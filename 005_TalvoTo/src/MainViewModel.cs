@@ -3076,6 +3076,7 @@ namespace TalvoTo
                     ShowTouchGraphicsControl();
                     ShowCmdLogControl(false);
                     _sensorTuningControl.Init();
+                    _sensorTuningControl.LoadOptions();
                 }
             }
 
@@ -5191,6 +5192,7 @@ namespace TalvoTo
             if (_sensorTuningControl != null && _sensorTuningWindow.IsOpen)
             {
                 _sensorTuningControl.Init();
+                _sensorTuningControl.LoadOptions();
             }
 
             if (_gainScanControl != null && _gainScanWindow.IsOpen)

@@ -8,6 +8,9 @@ using TouchController;
 using Shared;
 using System.IO;
 
+// The tests drive the view model below directly.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace TalvoTo
 {
     class WizardViewModel : ViewModel

@@ -509,6 +509,7 @@ namespace TouchController
 					OnPropertyChanged("AlravikProject");
 					OnPropertyChanged("PanelOrigin");
 					OnPropertyChanged("IsSwapXY");
+					OnPropertyChanged("ShowBinGeneratorButton");
 				}
 			}
 		}

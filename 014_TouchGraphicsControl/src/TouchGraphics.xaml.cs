@@ -96,7 +96,7 @@ namespace TouchGraphicsControl
 
         private void Device_ChipStateChanged(object sender, StateChangeEventArg e)
         {
-            if ((_viewModel != null) && (e.State == STATE.Play))
+            if ((_viewModel != null) && (e.State == STATE.Ready))
             {
                 // The SNR view restarts from the frames of each new stream.
                 SNRView.ViewModel.ClearFrame();

@@ -121,7 +121,7 @@ namespace TouchInfoControl
         /// </summary>
         private void ChipStateChanged(object sender, StateChangeEventArg e)
         {
-            if (e.State == STATE.StopPlay)
+            if (e.State == STATE.Disconnected)
             {
                 ClearScreen();
             }

@@ -5,6 +5,9 @@ using System.Threading;
 using Shared;
 using TouchController;
 
+// The tests drive the view model below directly.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace AlgorithmTuningControl
 {
     /// <summary>
@@ -138,10 +141,12 @@ namespace AlgorithmTuningControl
         }
 
         /// <summary>
-        /// Any entry, nested ones included, that turns modified makes the view model dirty.
+        /// Any entry, nested ones included, that turns modified makes the view model dirty. As in
+        /// the configuration editor, the internal user may edit every entry, others the tunable ones.
         /// </summary>
         private void WatchEntry(ConfigEntry entry)
         {
+            entry.IsEditable = _touchDevice.CurrentUser.IsInternal || entry.IsTunable;
             entry.ParamDirty += (sender, e) =>
             {
                 if (((ConfigEntry)sender).IsModified)
