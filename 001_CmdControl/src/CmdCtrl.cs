@@ -29,7 +29,7 @@ namespace CmdControl {
 
             _debugVM0 = new DebugCtrlViewModel();
             Debug0.DataContext = _debugVM0;
-            // Restores the panel text the finalizer saved on the previous run.
+            // Restores the panel text saved at shutdown on the previous run.
             _debugVM0.Cmd = Properties.Settings.Default.Cmd0;
 
             _debugVM1 = new DebugCtrlViewModel();
@@ -59,12 +59,17 @@ namespace CmdControl {
             _debugVM7 = new DebugCtrlViewModel();
             Debug7.DataContext = _debugVM7;
             _debugVM7.Cmd = Properties.Settings.Default.Cmd7;
+
+            Dispatcher.ShutdownStarted += (s, e) => SaveCmds();
         }
         /// <summary>
         /// Writes all eight panel texts back to user settings and saves them, so the constructor
         /// restores them next time.
         /// </summary>
         ~CmdCtrl() {
+            SaveCmds();
+        }
+        private void SaveCmds() {
             Properties.Settings.Default.Cmd0 = _debugVM0.Cmd;
             Properties.Settings.Default.Cmd1 = _debugVM1.Cmd;
             Properties.Settings.Default.Cmd2 = _debugVM2.Cmd;
