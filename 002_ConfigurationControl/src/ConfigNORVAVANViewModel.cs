@@ -125,7 +125,7 @@ namespace ConfigurationControl
                 if (!TouchDevice.CurrentUser.ConfigPermission.Exists(o => o == 0xFF))
                 {
                     if (!TouchDevice.CurrentUser.ConfigPermission.Exists(o => o == entry.Permission)
-                        && root.Name != "Meta Information")
+                        && root.Name.TrimEnd('*') != "Meta Information")
                     {
                         continue;
                     }
@@ -311,6 +311,13 @@ namespace ConfigurationControl
                 IsExecuting = false;
             };
 
+            bw.RunWorkerCompleted += (o, e) =>
+            {
+                IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Read configuration failed: {0}", e.Error.Message);
+            };
+
             Logger.AddMessage("Read configuration...");
             bw.RunWorkerAsync();
         }
@@ -328,9 +335,11 @@ namespace ConfigurationControl
                     ClearModifiedFlag();
                 }
             };
-            bw.RunWorkerCompleted += delegate
+            bw.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Write configuration failed: {0}", e.Error.Message);
             };
             Logger.AddMessage("Write configuration...");
             bw.RunWorkerAsync();
