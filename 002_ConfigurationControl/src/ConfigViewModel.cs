@@ -645,9 +645,11 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 // RunWorkerCompleted always runs, even when DoWork threw, so IsExecuting is reset
-                // either way. An exception only reaches e.Error, which this handler does not look
-                // at.
+                // either way. An exception only reaches e.Error, which this handler reports
+                // through the logger.
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Read configuration failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Read configuration...");
@@ -672,6 +674,8 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Write configuration failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Write configuration...");
@@ -732,6 +736,8 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Read touch configuration failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Read touch configuration...");
@@ -754,6 +760,8 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Write touch configuration failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Write touch configuration...");
@@ -800,6 +808,8 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Read private configuration failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Read private configuration...");
@@ -823,6 +833,8 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Write private configuration failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Write private configuration...");
@@ -873,6 +885,8 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Read calibration table failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Read calibration table...");
@@ -900,6 +914,8 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Write calibration table failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Write calibration table...");
@@ -951,6 +967,8 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Read lookup tableX failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Read lookup tableX...");
@@ -976,6 +994,8 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Write lookup tableX failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Write lookup tableX...");
@@ -1026,6 +1046,8 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Read lookup tableY failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Read lookup tableY...");
@@ -1051,6 +1073,8 @@ namespace ConfigurationControl
             _worker.RunWorkerCompleted += (o, e) =>
             {
                 IsExecuting = false;
+                if (e.Error != null)
+                    Logger.AddError("Write lookup tableY failed: {0}", e.Error.Message);
             };
 
             Logger.AddMessage("Write lookup tableY...");
