@@ -25,9 +25,10 @@ namespace ConfigurationControl
 
             int value;
 
-            // The key is blocked when the text before the key is applied fails to parse as hex.
-            // For example, "1F" passes and "1G" blocks.
-            e.Handled = !int.TryParse(t.Text, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out value);
+            // Apart from Back and Delete, the key is blocked when the non-empty text before the key is
+            // applied fails to parse as hex. For example, "1F" passes and "1G" blocks.
+            e.Handled = t.Text.Length > 0 && e.Key != Key.Back && e.Key != Key.Delete
+                && !int.TryParse(t.Text, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out value);
         }
     }
 }
