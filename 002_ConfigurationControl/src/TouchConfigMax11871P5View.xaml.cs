@@ -15,8 +15,8 @@ namespace ConfigurationControl
         }
 
         /// <summary>
-        /// This tests the text as it was before the key is applied. While that text does not parse
-        /// as hex, such as with a 0x prefix, the key is swallowed.
+        /// This tests the text as it was before the key is applied. While that text is not empty and
+        /// does not parse as hex, such as with a 0x prefix, keys other than Back and Delete are swallowed.
         /// </summary>
         private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
@@ -25,7 +25,7 @@ namespace ConfigurationControl
                 return;
 
             int intTest;
-            e.Handled = !Int32.TryParse(
+            e.Handled = textBox.Text.Length != 0 && e.Key != Key.Back && e.Key != Key.Delete && !Int32.TryParse(
                             textBox.Text,
                             System.Globalization.NumberStyles.HexNumber,
                             System.Globalization.CultureInfo.CurrentCulture,
