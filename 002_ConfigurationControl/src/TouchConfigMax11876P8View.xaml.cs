@@ -22,9 +22,10 @@ namespace ConfigurationControl
             TextBox textBox = sender as TextBox;
             if (textBox == null) return;
             int i;
-            // Any key is swallowed while that text is not hex fitting an int, e.g. "G1" or nine
-            // digits.
-            e.Handled = !int.TryParse(textBox.Text, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out i);
+            // Any key but Backspace or Delete is swallowed while that text is not empty and not hex
+            // fitting an int, e.g. "G1" or nine digits.
+            e.Handled = e.Key != Key.Back && e.Key != Key.Delete && textBox.Text.Length > 0
+                && !int.TryParse(textBox.Text, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out i);
         }
     }
 }
