@@ -24,9 +24,10 @@ namespace ConfigurationControl
             TextBox textBox = sender as TextBox;
             if (textBox == null) return;
             int i;
-            // A key is swallowed while that text is not hex that fits an int: "1A2B" passes, "G1"
-            // blocks.
-            e.Handled = !int.TryParse(textBox.Text, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out i);
+            // Apart from Backspace and Delete, a key is swallowed while that text is non-empty and
+            // not hex that fits an int: "1A2B" passes, "G1" blocks.
+            e.Handled = e.Key != Key.Back && e.Key != Key.Delete && textBox.Text.Length > 0
+                && !int.TryParse(textBox.Text, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out i);
         }
     }
 }
