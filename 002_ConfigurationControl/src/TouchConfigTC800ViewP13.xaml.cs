@@ -18,9 +18,10 @@ namespace ConfigurationControl
                 return;
 
             int value;
-            // The check runs on the text before the pressed key is applied, so every key is
-            // blocked while that text is not hex.
-            e.Handled = !int.TryParse(textBox.Text, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out value);
+            // The check runs on the text before the pressed key is applied, so while non-empty
+            // text is not hex only Backspace and Delete get through.
+            e.Handled = textBox.Text.Length > 0 && e.Key != Key.Back && e.Key != Key.Delete
+                && !int.TryParse(textBox.Text, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out value);
         }
     }
 }
