@@ -61,9 +61,9 @@ namespace ConfigurationControl
                     strHexNumbers = strHexNumbers.Remove(strHexNumbers.Length - 1);
                 }
 
-                // Every comma, tab or space splits, so two separators in a row give an empty
-                // entry, which is rejected below.
-                string[] strNumbers = strHexNumbers.Split(new char[] { ',', '\t', ' ' });
+                // Every comma, tab or space splits, and two separators in a row give no extra
+                // entry, so "1, 2" yields two entries.
+                string[] strNumbers = strHexNumbers.Split(new char[] { ',', '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 short number = 0;
                 // Each entry must parse as a short (-32768 to 32767); nothing is written until
                 // every entry and the count have passed.
