@@ -51,9 +51,8 @@ namespace ConfigurationControl
                     str = str.Remove(str.Length - 1);
                 }
 
-                // Every separator splits. Two adjacent separators leave an empty entry, which
-                // rejects the whole paste.
-                var strArray = str.Split(new char[] { ',', '\t', ' ' });
+                // Every separator splits. Empty entries between adjacent separators are dropped.
+                var strArray = str.Split(new char[] { ',', '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
                 short n = 0;
                 foreach (var s in strArray)
