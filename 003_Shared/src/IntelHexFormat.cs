@@ -91,7 +91,10 @@ namespace Shared
 					if (!string.IsNullOrWhiteSpace(datastr))
 					{
 						var rec = new IntelHexRecord();
-						rec.Parse(datastr, ref extLinStr);
+						if (!rec.Parse(datastr, ref extLinStr))
+						{
+							throw new FormatException("Invalid hex record: " + datastr);
+						}
 						this.Records.Add(rec);
 
 						if (rec.IsData)
@@ -103,7 +106,7 @@ namespace Shared
 			}
 			catch (Exception e)
 			{
-				// A duplicate address or a short line throws; the error is logged, loading stops,
+				// A duplicate address, a short line or a record Parse rejects throws; the error is logged, loading stops,
 				// and the records read so far are kept.
 				Logger.AddError("Failed to parse hex file: {0}", e.Message);
 			}
