@@ -65,7 +65,7 @@ namespace Shared
             {
                 lock (_syncObject)
                 {
-                    return new List<String>(_recordStringList);
+                    return _recordStringList == null ? new List<String>() : new List<String>(_recordStringList);
                 }
             }
         }
