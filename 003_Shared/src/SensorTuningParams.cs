@@ -550,6 +550,7 @@ namespace Shared
             UpperLeft = p.UpperLeft;
             UpperRight = p.UpperRight;
             BottomLeft = p.BottomLeft;
+            BottomRight = p.BottomRight;
         }
     }
 }
