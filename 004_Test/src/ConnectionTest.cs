@@ -666,12 +666,14 @@ namespace Test
                 {
                     if (TouchDevice.IsDeviceReady)
                     {
-                        // A phone that is already ready is judged without waiting: NORVAVAN protocol
-                        // needs an NORVAVAN cfg or JSON project file, any other protocol must not use
-                        // one, and the project chip ID must equal the device chip ID.
-                        if ((TouchDevice.IsNORVAVANProtocol && (!Shared.Support.IsNORVAVANCfgFile(TouchDevice.AlravikProject.FileName)&& !Shared.Support.IsJSONFile(TouchDevice.AlravikProject.FileName))) ||
+                        // A phone that is already ready is judged without waiting. With a project
+                        // loaded, NORVAVAN protocol needs an NORVAVAN cfg or JSON project file, any
+                        // other protocol must not use one, and the project chip ID must equal the
+                        // device chip ID; without a project the test passes.
+                        if (TouchDevice.AlravikProject != null &&
+                            ((TouchDevice.IsNORVAVANProtocol && (!Shared.Support.IsNORVAVANCfgFile(TouchDevice.AlravikProject.FileName)&& !Shared.Support.IsJSONFile(TouchDevice.AlravikProject.FileName))) ||
                             (!TouchDevice.IsNORVAVANProtocol && (Shared.Support.IsNORVAVANCfgFile(TouchDevice.AlravikProject.FileName)|| Shared.Support.IsJSONFile(TouchDevice.AlravikProject.FileName))) ||
-                            (TouchDevice.AlravikProject.ChipID != TouchDevice.ChipID))
+                            (TouchDevice.AlravikProject.ChipID != TouchDevice.ChipID)))
                         {
                             State = TestState.Failed;
                             TestResult = "Failed. Incompatible device and configuration file.";
