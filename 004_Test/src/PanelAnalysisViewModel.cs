@@ -1424,7 +1424,7 @@ namespace Test
 
             // The std filter needs _driveUniformityAvgAll, which GetStdMatrix leaves null when
             // fewer than two matrices are loaded.
-            if (_enableDriveStdFilter)
+            if (_enableDriveStdFilter && _driveUniformityAvgAll != null)
             {
                 List<List<double>> minMatrix = new List<List<double>>();
                 List<List<double>> maxMatrix = new List<List<double>>();
@@ -1472,7 +1472,7 @@ namespace Test
                 FilterSamples(ref _senseSamples, ref _selectedSenseSamples, _senseButtonRangeMin, _senseButtonRangeMax, true);
             }
 
-            if (_enableSenseStdFilter)
+            if (_enableSenseStdFilter && _senseUniformityAvgAll != null)
             {
                 List<List<double>> minMatrix = new List<List<double>>();
                 List<List<double>> maxMatrix = new List<List<double>>();
@@ -1517,7 +1517,7 @@ namespace Test
                 FilterSamples(ref _pixelSamples, ref _selectedPixelSamples, _pixelButtonRangeMin, _pixelButtonRangeMax, true);
             }
 
-            if (_enablePixelStdFilter)
+            if (_enablePixelStdFilter && _pixelDiffAvgAll != null)
             {
                 List<List<double>> minMatrix = new List<List<double>>();
                 List<List<double>> maxMatrix = new List<List<double>>();
@@ -2455,6 +2455,11 @@ namespace Test
 
         private void FilterDriveStdSamples()
         {
+            if (_driveUniformityAvgAll == null)
+            {
+                return;
+            }
+
             List<List<double>> minMatrix = new List<List<double>>();
             List<List<double>> maxMatrix = new List<List<double>>();
             XMatrix.Resize<double>(minMatrix, _driveUniformityAvgAll.Count, _driveUniformityAvgAll[0].Count, 0);
@@ -2502,6 +2507,11 @@ namespace Test
 
         private void FilterSenseStdSamples()
         {
+            if (_senseUniformityAvgAll == null)
+            {
+                return;
+            }
+
             List<List<double>> minMatrix = new List<List<double>>();
             List<List<double>> maxMatrix = new List<List<double>>();
             XMatrix.Resize<double>(minMatrix, _senseUniformityAvgAll.Count, _senseUniformityAvgAll[0].Count, 0);
@@ -2548,6 +2558,11 @@ namespace Test
 
         private void FilterPixelStdSamples()
         {
+            if (_pixelDiffAvgAll == null)
+            {
+                return;
+            }
+
             List<List<double>> minMatrix = new List<List<double>>();
             List<List<double>> maxMatrix = new List<List<double>>();
             XMatrix.Resize<double>(minMatrix, _pixelDiffAvgAll.Count, _pixelDiffAvgAll[0].Count, 0);
