@@ -540,6 +540,7 @@ namespace Test
         /// </summary>
         public void UnitTest()
         {
+            BadPixCount = 0;
             AvgButtonList = new List<TestPixel>();
 
             if (!TouchDevice.IsNORVAVANProtocol)
