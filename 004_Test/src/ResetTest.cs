@@ -99,6 +99,7 @@ namespace Test
                     if ((TouchDevice.ProtocolVersion < ProtocolVersion.TouchImager) && ((TouchDevice.ChipStatusReport & (byte)ChipStatusReportCode.CSR_RESET) == 0))
                     {
                         string message = string.Format("Incorrect reset bit");
+                        BinCode.Add(TouchDevice.ProductionConfig.BinResetFail);
                         throw new Exception(message);
                     }
                     State = TestState.Passed;
