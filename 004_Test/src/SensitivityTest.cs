@@ -415,9 +415,9 @@ namespace Test
                 return;
             }
 
-            // The handle array is built once and reused. Its shape depends on whether Check or
-            // GainScan runs first on this instance, and the two read the indices differently.
-            if (_waitHandles == null)
+            // The handle array is reused, and rebuilt when it lacks the shape this method reads;
+            // Check and GainScan read the indices differently.
+            if (_waitHandles == null || _waitHandles.Length != 4)
             {
                 _waitHandles = new WaitHandle[4];
                 _waitHandles[0] = _stopEvent;
@@ -485,7 +485,7 @@ namespace Test
         {
             // GainScan waits only on stop and USB loss, without a timeout; the scan runs until
             // StopTest or a worker failure sets _stopEvent.
-            if (_waitHandles == null)
+            if (_waitHandles == null || _waitHandles.Length != 2)
             {
                 _waitHandles = new WaitHandle[2];
                 _waitHandles[0] = _stopEvent;
