@@ -1411,12 +1411,16 @@ namespace TalvoTo
         }
 
         /// <summary>
-        /// Shutting down still raises Closing, so the unsaved-changes prompt and the device
-        /// shutdown steps still run.
+        /// Closing the window raises Closing, so the unsaved-changes prompt and the device
+        /// shutdown steps still run, and answering No keeps the application open.
         /// </summary>
         private void AppExitBtn_Click(object sender, ExecuteRoutedEventArgs e)
         {
-            Application.Current.Shutdown();
+            Close();
+            if (!IsVisible)
+            {
+                Application.Current.Shutdown();
+            }
         }
 
         #region File Commands
