@@ -158,10 +158,9 @@ namespace TalvoTo
                 // The extra spaces are part of the header text.
                 logLine.Append("Chip Serial Number, Panel ID, Fab Name, Sequence,  Processed On,  Firmware, Status,  Comment");
 
-                // OpenShorts headers are added even in FPC mode, but CreateSummaryLog writes no
-                // OpenShorts values in that mode. In FPC mode the later columns are therefore
-                // shifted against their headers.
-                if (_productionTest.OpenShortsStep.Enabled == true)
+                // OpenShorts headers are skipped in FPC mode, the same as the OpenShorts values in
+                // CreateSummaryLog.
+                if (_productionTest.OpenShortsStep.Enabled == true && OpenShortsTest.Criteria.FPCMode == false)
                 {
                     if (_productionTest.TouchDevice.ChipID != Shared.ChipID.QTC800H)
                     {
@@ -285,8 +284,8 @@ namespace TalvoTo
                     TestResultString
                     ));
 
-                // No OpenShorts values are written in FPC mode, even though CreateColumnName still
-                // adds their headers.
+                // No OpenShorts values are written in FPC mode, and CreateColumnName adds no
+                // headers for them either.
                 if (_productionTest.OpenShortsStep.Enabled == true && OpenShortsTest.Criteria.FPCMode == false)
                 {
                     if (_productionTest.TouchDevice.ChipID != Shared.ChipID.QTC800H)
