@@ -25,8 +25,8 @@ namespace TalvoTo
         }
 
         /// <summary>
-        /// One-shot check, AutoReset off; it restarts itself only while the chip still answers, so
-        /// polling stops after the first lost connection.
+        /// One-shot check, AutoReset off; it restarts itself only while the chip still answers and
+        /// no run is under way, so polling stops after the first lost connection or when a run starts.
         /// </summary>
         private void CheckingSPITimer_Elapsed(object sender, ElapsedEventArgs e)
         {
@@ -41,7 +41,7 @@ namespace TalvoTo
                     // CurrentStep is ResumeStep.
                     TouchDevice_PanelRemoved(this, null);
                 }
-                else
+                else if (CurrentStep == ResumeStep)
                 {
                     _checkingSPITimer.Start();
                 }
@@ -315,6 +315,10 @@ namespace TalvoTo
                 }
                 do
                 {
+                    if (_checkingSPITimer != null)
+                    {
+                        _checkingSPITimer.Stop();
+                    }
                     ResetAllSteps();
                     if (TestStepStageChanged != null)
                         TestStepStageChanged(this, null);
