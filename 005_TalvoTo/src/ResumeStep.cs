@@ -262,15 +262,15 @@ namespace TalvoTo
             // A horizontal flip reverses the items inside each inner list.
             if (TouchDevice.ProductionConfig.Globals.FlipHorizontal)
             {
-                foreach (List<TestPixel> aColumn in _driveMatrix)
+                foreach (List<TestPixel> aColumn in _driveMatrix ?? new List<List<TestPixel>>())
                 {
                     aColumn.Reverse();
                 }
-                foreach (List<TestPixel> aColumn in _senseMatrix)
+                foreach (List<TestPixel> aColumn in _senseMatrix ?? new List<List<TestPixel>>())
                 {
                     aColumn.Reverse();
                 }
-                foreach (List<TestPixel> aColumn in _pixelMatrix)
+                foreach (List<TestPixel> aColumn in _pixelMatrix ?? new List<List<TestPixel>>())
                 {
                     aColumn.Reverse();
                 }
@@ -278,9 +278,9 @@ namespace TalvoTo
             // A vertical flip reverses the order of the inner lists.
             if (TouchDevice.ProductionConfig.Globals.FlipVertical)
             {
-                _driveMatrix.Reverse();
-                _senseMatrix.Reverse();
-                _pixelMatrix.Reverse();
+                if (_driveMatrix != null) { _driveMatrix.Reverse(); }
+                if (_senseMatrix != null) { _senseMatrix.Reverse(); }
+                if (_pixelMatrix != null) { _pixelMatrix.Reverse(); }
             }
 
             OnPropertyChanged("DriveMatrix");
