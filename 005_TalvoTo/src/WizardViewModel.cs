@@ -146,6 +146,7 @@ namespace TalvoTo
                 _createFromTemplateFile = value;
                 OnPropertyChanged("CreateFromTemplateFile");
                 OnPropertyChanged("EnableInfoPageNextButton");
+                OnPropertyChanged("EnableInfoPageFinishButton");
             }
         }
 
@@ -254,6 +255,7 @@ namespace TalvoTo
                 Template = file;
                 OnPropertyChanged("ALRAVIK");
                 OnPropertyChanged("EnableInfoPageNextButton");
+                OnPropertyChanged("EnableInfoPageFinishButton");
             }
         }
 
