@@ -76,7 +76,7 @@ namespace LcdTuningControl
                 {
                     // IsModified is cleared only when the value goes clean. Setting it to true
                     // leaves the per-entry marks untouched.
-                    if (_bDirty == false)
+                    if (_bDirty == false && firstLastSensorRxWidth != null)
                     {
                         // Clear is modified
                         txEntry.IsModified = false;
@@ -435,18 +435,22 @@ namespace LcdTuningControl
                 if (txSensorPositionTableEntry.Items.Count > 0)
                 {
                     tmp = 2 * (float.Parse(txSensorPositionTableEntry.Items[0].Value) + float.Parse(txSensorOffsetEntry.Value)) / 1000;
-                    tmp = (float)Math.Round(tmp, 2);
-                    bytes = BitConverter.GetBytes(tmp);
-                    // When the Tx table is empty, neither Tx width row is created in this pass.
-                    firstLastSensorTxWidth = new ConfigEntry(0x05FFFFFF, 0xC100, bytes);
-                    firstLastSensorTxWidth.Name = "First / last sensor width Tx";
-                    firstLastSensorTxWidth.Group = "Panel Config";
-                    // The middle Tx width starts from the same bytes as the first/last width. The
-                    // stored data keeps no separate middle width for Tx.
-                    touchSensorTxWidth = new ConfigEntry(0x05FFFFFF, 0xC100, bytes);
-                    touchSensorTxWidth.Name = "Measured sensor width (middle) Tx";
-                    touchSensorTxWidth.Group = "Panel Config";
                 }
+                else
+                {
+                    tmp = float.Parse(txSensorPitchEntry.Value);
+                }
+                tmp = (float)Math.Round(tmp, 2);
+                bytes = BitConverter.GetBytes(tmp);
+                // When the Tx table is empty, both Tx width rows start from the stored Tx sensor pitch.
+                firstLastSensorTxWidth = new ConfigEntry(0x05FFFFFF, 0xC100, bytes);
+                firstLastSensorTxWidth.Name = "First / last sensor width Tx";
+                firstLastSensorTxWidth.Group = "Panel Config";
+                // The middle Tx width starts from the same bytes as the first/last width. The
+                // stored data keeps no separate middle width for Tx.
+                touchSensorTxWidth = new ConfigEntry(0x05FFFFFF, 0xC100, bytes);
+                touchSensorTxWidth.Name = "Measured sensor width (middle) Tx";
+                touchSensorTxWidth.Group = "Panel Config";
                 // The middle Rx width is the stored Rx sensor pitch. EntryChanged copies it
                 // straight back.
                 tmp = float.Parse(rxSensorPitchEntry.Value);
