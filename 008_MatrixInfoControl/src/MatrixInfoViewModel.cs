@@ -998,9 +998,17 @@ namespace MatrixInfoControl
                 // Bgra32 is 32 bits per pixel, so the stride is Width*4 bytes. For width 500 that
                 // gives (500*32+7)/8 = 2000.
                 this._stride = (this.Width * format.BitsPerPixel + 7) / 8;
-                // All flat buffers are reallocated only when the image byte size changes. This
-                // relies on any change in grid or strip size also changing Width or Height.
-                if (this._pixelData.Length != this._stride * this.Height)
+                // All flat buffers are reallocated when the image byte size or any grid or strip
+                // size no longer matches the current buffers.
+                if (this._pixelData.Length != this._stride * this.Height ||
+                    this._rawData.Length != rows * cols ||
+                    this._normalizedValue.Length != rows * cols ||
+                    this._vSelfCapData.Length != this._vSelfCapDataWidth * this._vSelfCapDataHeight ||
+                    this._hSelfCapData.Length != this._hSelfCapDataWidth * this._hSelfCapDataHeight ||
+                    this._buttonData.Length != this._numOfButtonScan * this._numOfButton ||
+                    this._selfCapTxButton.Length != this._selfCapTxButtonHeight * this._selfCapTxButtonWidth ||
+                    this._selfCapRxButton.Length != this._selfCapRxButtonHeight * this._selfCapRxButtonWidth ||
+                    this._buttonNoise.Length != this._buttonNoiseHeight * this._buttonNoiseWidth)
                 {
                     this._pixelData = new byte[this._stride * this.Height];
                     this._rawData = new int[rows * cols];
