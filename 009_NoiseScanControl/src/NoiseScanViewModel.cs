@@ -642,8 +642,8 @@ namespace NoiseScanControl
                 CreateNoiseDataList("Peak-Peak");
 
                 // Both ends are included. The loop variable builds up by adding FrequencyStep
-                // repeatedly.
-                for (double freq = StartFrequency; freq <= StopFrequency; freq += FrequencyStep)
+                // repeatedly, rounded to one decimal like the sweep settings.
+                for (double freq = StartFrequency; freq <= StopFrequency; freq = Math.Round(freq + FrequencyStep, 1))
                 {
                     ProcessFrequency(freq);
                 }
