@@ -78,13 +78,15 @@ namespace NoiseScanControl
 
 		/// <summary>
 		/// Writes the pending edits first to the project file and then to the device, and each
-		/// target asks for its own confirmation. If the first write is accepted, it clears the
-		/// pending flags, so the device write then copies nothing unless it is asked separately.
+		/// target asks for its own confirmation. Both writes use the edits that were pending when
+		/// the button was clicked.
 		/// </summary>
 		private void SaveButtonClick(object sender, RoutedEventArgs e)
 		{
 			if (_viewModel != null)
 			{
+				bool bPendingOperatingMode = _bHasNewOperatingMode;
+				bool bPendingProductionFreq = _bHasNewProductionFreq;
 				if (_viewModel.TouchDevice.AlravikProject != null)
 				{
 					String str = String.Format("tormeVan Studio will save changes to {0}, do you want to proceed?", _viewModel.TouchDevice.AlravikProject.FileName);
@@ -105,9 +107,11 @@ namespace NoiseScanControl
 						_bHasNewOperatingMode = false;
 						_bHasNewProductionFreq = false;
 						NewProductionFreq.Text = string.Empty;
-						// Shown as current even when no new production frequency was entered, in
-						// which case the value is -1.
-						_viewModel.CurrentProductionFreq = _newProdcutionFreq;
+						// Shown as current only when a new production frequency was entered.
+						if (bPendingProductionFreq)
+						{
+							_viewModel.CurrentProductionFreq = _newProdcutionFreq;
+						}
 						SaveButton.IsEnabled = false;
 					}
 				}
@@ -117,11 +121,11 @@ namespace NoiseScanControl
 					String str = String.Format("tormeVan Studio will save changes to device, do you want to proceed?");
 					if (MessageBox.Show(str, "tormeVan Studio", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
 					{
-						if (_bHasNewOperatingMode)
+						if (bPendingOperatingMode)
 						{
 							CopyOperatingModes(_viewModel.TouchDevice.Configuration, _viewModel.Configuration);
 						}
-						if (_bHasNewProductionFreq)
+						if (bPendingProductionFreq)
 						{
 							TouchController.ConfigParser.SetProductionFreq(_viewModel.TouchDevice.Configuration, _newProdcutionFreq);
 						}
@@ -133,7 +137,10 @@ namespace NoiseScanControl
 						_bHasNewOperatingMode = false;
 						_bHasNewProductionFreq = false;
 						NewProductionFreq.Text = string.Empty;
-						_viewModel.CurrentProductionFreq = _newProdcutionFreq;
+						if (bPendingProductionFreq)
+						{
+							_viewModel.CurrentProductionFreq = _newProdcutionFreq;
+						}
 						SaveButton.IsEnabled = false;
 					}
 				}
