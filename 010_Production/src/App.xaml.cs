@@ -46,6 +46,7 @@ namespace Production
         private void Current_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
             this.LogUnHandledException(e.Exception);
+            e.Handled = true;
             Current.Shutdown();
         }
 
