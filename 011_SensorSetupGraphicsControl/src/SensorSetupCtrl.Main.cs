@@ -534,8 +534,8 @@ namespace SensorSetupGraphicsControl
                         CopyTouchConfiguration(_touchDevice.Configuration);
                         ConfigParser.SetTouchConfig(_touchDevice.Configuration);
                         // The device write runs on a worker thread. IsDirty is cleared as soon as
-                        // it starts, not when it finishes, and exceptions thrown inside DoWork do
-                        // not reach the catch below.
+                        // it starts and set again if the write fails; exceptions thrown inside
+                        // DoWork are reported from RunWorkerCompleted, not the catch below.
                         BackgroundWorker worker = new BackgroundWorker();
                         worker.DoWork += (o, v) =>
                         {
@@ -546,6 +546,16 @@ namespace SensorSetupGraphicsControl
                             else
                             {
                                 _touchDevice.WriteTouchConfig(_touchDevice.Configuration.TouchConfig);
+                            }
+                        };
+                        worker.RunWorkerCompleted += (o, v) =>
+                        {
+                            if (v.Error != null)
+                            {
+                                string writeError = string.Format("Save pin mapping failed: {0}", v.Error.Message);
+                                Support.ShowErrorMessageBox(writeError);
+                                Logger.AddError(writeError);
+                                IsDirty = true;
                             }
                         };
                         worker.RunWorkerAsync();
