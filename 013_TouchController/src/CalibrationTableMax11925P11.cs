@@ -540,10 +540,11 @@ namespace TouchController
                     SelfCapOffsetPhaseDelay1 = temp.SelfCapOffsetPhaseDelay1;
 
                     // The source list is indexed by this list's count, so the source must hold at
-                    // least as many entries. Elements are shared by reference and not copied.
+                    // least as many entries. Values are copied into this list's own elements.
                     for (int i = 0; i < SelfChannelOffset.Count; i++)
                     {
-                        SelfChannelOffset[i] = temp.SelfChannelOffset[i];
+                        SelfChannelOffset[i].Channel = temp.SelfChannelOffset[i].Channel;
+                        SelfChannelOffset[i].Number = temp.SelfChannelOffset[i].Number;
                     }
 
                     MutualCapGSelect = temp.MutualCapGSelect;
