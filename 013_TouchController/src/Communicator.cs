@@ -78,9 +78,11 @@ namespace TouchController
 		#region public functions
 		public void Start()
 		{
-			// Signals any running thread to stop first; Reset below clears the signal only if that
-			// thread has already consumed it.
+			// Signals any running thread to stop first and waits for it to finish; Reset below
+			// clears the signal if that thread had already ended.
 			Stop();
+			if (_connectionThread != null && _connectionThread != Thread.CurrentThread)
+				_connectionThread.Join();
 
 			_connectionThread = new Thread(ConnectionThreadFunc);
 			_connectionThread.IsBackground = true;
@@ -116,6 +118,21 @@ namespace TouchController
 		{
 			try
 			{
+				if (_socketEngine != null)
+				{
+					_socketEngine.ConnectionLost -= new EventHandler(ConnectionLost);
+					_socketEngine.MessageReceived -= new EventHandler<SocketMessageArg>(ServerMessageReceived);
+					_socketEngine.Stop();
+					_socketEngine = null;
+				}
+				if (_tcpClient != null)
+				{
+					if (_tcpClient.Client != null)
+						_tcpClient.Client.Close();
+					_tcpClient.Close();
+					_tcpClient = null;
+				}
+
 				// On failure IsConnected stays false, so the thread loop retries about every 50 ms
 				// until it connects or is stopped.
 				if (_tcpConnection.Connect(out _tcpClient))
