@@ -2637,7 +2637,7 @@ namespace TouchController
                     ConfigEntry entry = new ConfigEntry(eID, sub.uID, inBuf, out innerRet, false, 255, false);
                     if (ParseResult.Error == innerRet)
                     {
-                        return ret;
+                        return innerRet;
                     }
                     if (ParseResult.Success != innerRet)
                     {
