@@ -7,6 +7,10 @@ namespace TouchController
     [XmlRoot("Configuration")] //this name defines the root XML element name when serializing an instance of this class
     public class ConfigSetMax11876P8 : ConfigSetBase
     {
+        public ConfigSetMax11876P8() : this(ChipID.MAX11876)
+        {
+        }
+
         /// <summary>
         /// One class serves several chip IDs; simulatedChip only picks the Tx/Rx limits, and the
         /// defaults apply when it is omitted.
