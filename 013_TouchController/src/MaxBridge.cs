@@ -221,7 +221,7 @@ namespace TouchController
             IntPtr pErrMsg = Marshal.GetFunctionPointerForDelegate(ErrorCallbackDeleget);
 
             Max_Initialize(0x5001, 0x0B6A, boardID, busType, busAddr, busFreq,
-                useArduino, pErrMsg, IntPtr.Zero, pFrameData);					// For our boards: prod = 0x5001, vendor = 0x0B6A,
+                useArduino, pErrMsg, pTouchData, pFrameData);					// For our boards: prod = 0x5001, vendor = 0x0B6A,
         }
 
         /// <summary>
@@ -387,6 +387,12 @@ namespace TouchController
                 }
 
                 //***** A status report: forward it when ready and signal a device reload
+                // A frame shorter than the 6-byte report header cannot be matched and is dropped.
+                if (_frameData.Bytes.Count < 6)
+                {
+                    Logger.AddError(string.Format("Corrupted frame from chip: {0} bytes", _frameData.Bytes.Count));
+                    return;
+                }
                 int reportID = _frameData.Bytes[2] + (_frameData.Bytes[3] << 8);
                 // A status report is treated as such only while no command is waiting for a reply.
                 // While a command waits, it goes through the matching logic below instead.
@@ -459,9 +465,10 @@ namespace TouchController
                         _touchInput = (TOUCHINPUT)Marshal.PtrToStructure(
                         pTouchData + i * Marshal.SizeOf(_touchInput), typeof(TOUCHINPUT));
 
-                        // dwID is used directly as the slot index, so it must be below 20, the
-                        // size of the Touches array. A larger ID throws IndexOutOfRangeException
-                        // inside the callback.
+                        // dwID is used directly as the slot index, so a record whose ID is not
+                        // below 20, the size of the Touches array, is skipped.
+                        if (_touchInput.dwID >= _touchData.Touches.Length)
+                            continue;
                         _touchData.Touches[_touchInput.dwID].X = _touchInput.x;
                         _touchData.Touches[_touchInput.dwID].Y = _touchInput.y;
 
@@ -833,6 +840,9 @@ namespace TouchController
                     else
                         ret = -1;
                 }
+
+                _waitedReportID = 0;
+                _waitedReport = null;
             }
 
             return ret;
