@@ -127,6 +127,16 @@ namespace TouchController
             Table = tempList;
         }
 
+        private void HookTable()
+        {
+            foreach (PixelGain pixelGain in Table)
+            {
+                pixelGain.PropertyChanged += (o, e) => {
+                    UpdateText();
+                };
+            }
+        }
+
         /// <summary>
         /// Plain-text view of the grid, one line per row with comma-separated values. Not
         /// serialized, because Table is what goes into the XML.
@@ -143,19 +153,23 @@ namespace TouchController
                 {
                     BuildTextTable(true);
                     InitTable();
+                    HookTable();
                 }
                 else
                 {
                     List<List<int>> temp = XMatrix.GetIntMatrix(value, ',');
-                    // Only the row count and the length of the first row are checked; shorter
-                    // later rows throw in InitTable, and longer ones are cut off.
-                    if (temp != null && temp.Count == TableTxCount && temp[0].Count == TableRxCount)
+                    // The row count and the length of every row are checked.
+                    if (temp != null && temp.Count == TableTxCount && temp.TrueForAll(row => row != null && row.Count == TableRxCount))
+                    {
                         InitTable(temp);
+                        HookTable();
+                    }
                     else
                     {
                         string msg = string.Format("Lookup table must be [ {0} X {1} ]!", TableTxCount, TableRxCount);
                         // On a bad shape the current table is kept, and the user is shown the
-                        // required size.
+                        // required size. Every row is checked, so a row of the wrong length also
+                        // ends here.
                         Support.ShowErrorMessageBox(msg);
                     }
                 }
