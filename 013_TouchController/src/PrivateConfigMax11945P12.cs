@@ -582,12 +582,11 @@ namespace TouchController
                 writer.Write(HoverLiftPeakThreshold7);
                 writer.Write(HoverLiftPeakThreshold8);
                 writer.Write(HoverLiftPeakThreshold9);
-                // ThresholdNoiseMinimum, ThresholdNoiseMaximum, ThresholdEdgeMaximum and
-                // DeBouncingThreshold are read from members not declared here, while Clone and
-                // Clear set NoiseThresholdMinimum, NoiseThresholdMaximum and DebounceThreshold of
-                // this class.
-                writer.Write(ThresholdNoiseMinimum);
-                writer.Write(ThresholdNoiseMaximum);
+                // The noise thresholds are the ones the device read fills, written as 16-bit values.
+                // ThresholdEdgeMaximum and DeBouncingThreshold are base-type members, which the
+                // device read fills and Clone and Clear set through the base type.
+                writer.Write((short)NoiseThresholdMinimum);
+                writer.Write((short)NoiseThresholdMaximum);
                 writer.Write(ThresholdMaximum);
                 writer.Write(ThresholdEdgeMaximum);
                 writer.Write(DeBouncingThreshold);
