@@ -7,6 +7,7 @@ using System.Windows;
 using Newtonsoft.Json;
 using Shared;
 using Newtonsoft.Json.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Diagnostics;
 
@@ -431,10 +432,34 @@ namespace TouchController
             using (MemoryStream memStream = new MemoryStream())
             {
                 BinaryFormatter bin = new BinaryFormatter();
+                bin.Binder = new ProductionTypeBinder();
                 memStream.Write(array, 0, array.Length);
                 memStream.Seek(0, SeekOrigin.Begin);
 
                 return bin.Deserialize(memStream);
+            }
+        }
+
+        private sealed class ProductionTypeBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(string.Format("{0}, {1}", typeName, assemblyName));
+                if (type == null || !IsAllowed(type))
+                    throw new SerializationException("Unexpected type in message: " + typeName);
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                    return IsAllowed(type.GetElementType());
+                bool isSharedType = type.Assembly == typeof(TestResultInfo).Assembly || type.Assembly == typeof(TestPixel).Assembly;
+                if (type.IsGenericType)
+                    return (type.GetGenericTypeDefinition() == typeof(List<>) || isSharedType)
+                        && type.GetGenericArguments().All(IsAllowed);
+                return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)
+                    || type == typeof(DateTime) || isSharedType;
             }
         }
 
