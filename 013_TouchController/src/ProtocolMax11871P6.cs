@@ -237,9 +237,9 @@ namespace TouchController
             {
                 if (bReset)
                 {
-                    // When bReset is true, the reload result replaces the checksum result, so a
-                    // failed checksum can still return true.
-                    bRet = TouchDevice.ReloadDevice();
+                    // When bReset is true, the device is always reloaded, and the result is true
+                    // only when both the checksum and the reload succeed.
+                    bRet = TouchDevice.ReloadDevice() && bRet;
                 }
             }
             return bRet;
