@@ -258,12 +258,11 @@ namespace TouchController
             }
             finally
             {
-                // When bReset is set, the reload result replaces the checksum result. A mismatch
-                // can then still return true if the reload succeeds, and an exception's failure is
-                // overwritten the same way.
+                // When bReset is set, the device is reloaded. The result is then true only when
+                // both the checksum check and the reload succeed.
                 if (bReset)
                 {
-                    result = this.TouchDevice.ReloadDevice();
+                    result = this.TouchDevice.ReloadDevice() && result;
                 }
             }
 
