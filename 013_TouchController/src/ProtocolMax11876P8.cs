@@ -159,7 +159,7 @@ namespace TouchController
                 {
                     if (btnList[idx].Number != -1)
                     {
-                        values.Add(image[offset] | (image[offset + 1] << 8));
+                        values.Add((short)(image[offset] | (image[offset + 1] << 8)));
                         offset += 2;
                     }
                 }
