@@ -1031,8 +1031,8 @@ namespace TouchController
             stream.WriteInt32(privateConfig.HoverLiftPeakThreshold7);
             stream.WriteInt32(privateConfig.HoverLiftPeakThreshold8);
             stream.WriteInt32(privateConfig.HoverLiftPeakThreshold9);
-            stream.WriteInt32(privateConfig.ThresholdNoiseMinimum);
-            stream.WriteInt32(privateConfig.ThresholdNoiseMaximum);
+            stream.WriteInt32(privateConfig.NoiseThresholdMinimum);
+            stream.WriteInt32(privateConfig.NoiseThresholdMaximum);
             stream.WriteInt32(privateConfig.ThresholdMaximum);
             stream.WriteInt32(privateConfig.DeBouncingThreshold);
             stream.WriteInt32(privateConfig.DeBouncingFrames);
