@@ -158,6 +158,10 @@ namespace TouchController
             {
                 if (_socketStream != null && _socketStream.CanWrite)
                 {
+                    // The previous background write must finish before the next one starts, so
+                    // frames go out whole and in order.
+                    _writeDone.WaitOne();
+                    _writeDone.Reset();
                     lock (_sync)
                     {
                         // The wait state is set under _sync before the write starts.
@@ -181,6 +185,7 @@ namespace TouchController
                                 }
                                 catch { }
                             }
+                            _writeDone.Set();
                         };
                         worker.RunWorkerAsync();
                     }
@@ -323,6 +328,7 @@ namespace TouchController
         private string _strAwaiting = string.Empty;
         private string _returnString = string.Empty;
         private AutoResetEvent _completionEvent = new AutoResetEvent(false);
+        private ManualResetEvent _writeDone = new ManualResetEvent(true);
 
         #endregion
     }
