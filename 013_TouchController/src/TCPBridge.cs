@@ -148,7 +148,12 @@ namespace TouchController
         public void Start()
         {
             // Stops the engine and any old worker first, so only one worker thread runs.
+            Thread oldThread = _workerThread;
             Stop();
+            if (oldThread != null && oldThread != Thread.CurrentThread)
+            {
+                oldThread.Join();
+            }
 
             _workerThread = new Thread(ThreadFunc);
             _workerThread.IsBackground = true;
@@ -172,12 +177,10 @@ namespace TouchController
 
             if (_workerThread != null && _workerThread.IsAlive)
             {
-                // Waits at most one second; if the worker is still busy it keeps running after
-                // this reference is dropped.
+                // Waits at most one second; if the worker is still busy, Start waits for it
+                // before the stop signal is cleared.
                 _workerThread.Join(1000);
             }
-
-            _workerThread = null;
         }
 
         public void Reconnect()
@@ -484,7 +487,7 @@ namespace TouchController
                 {
                     // A reload only resets the events and the reported state; the existing streams
                     // and engine are kept.
-                    _bIsDeviecConnectSuccess = true;
+                    _bIsDeviecConnectSuccess = IsBoardConnected;
                     BoardState = STATE.Init;
 
                     if (_bIsDeviecConnectSuccess)
@@ -597,12 +600,15 @@ namespace TouchController
 					RedirectStandardError = true,
 					Arguments = cmd
 				})) {
+                    var output = p.StandardOutput.ReadToEndAsync();
+                    p.StandardError.ReadToEndAsync();
                     // Returns -1 on timeout and leaves answer unchanged.
                     if (!p.WaitForExit(5000)) {
+                        try { p.Kill(); } catch (Exception) { }
                         return -1;
                     }
 
-                    using (StreamReader sr = p.StandardOutput) {
+                    using (StringReader sr = new StringReader(output.Result)) {
                         while (sr.Peek() > -1) {
                             string s = sr.ReadLine();
                             s = s.Trim();
