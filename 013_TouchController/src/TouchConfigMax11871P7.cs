@@ -387,7 +387,7 @@ namespace TouchController
                 bw.Write(Range.Y);
 
                 // There is a bit-level mask in a shared byte with ThresholdMovement1 and MtoFramesApplied
-                var val = (byte)((ThresholdMovement1 << 4) | MtoFramesApplied);
+                var val = (byte)(((ThresholdMovement1 & 0x0F) << 4) | (MtoFramesApplied & 0x0F));
                 bw.Write(val);
 
                 bw.Write(ThresholdMovement0);
