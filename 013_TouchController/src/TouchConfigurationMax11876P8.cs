@@ -657,11 +657,11 @@ namespace TouchController
 			writer.Write(Range.Y);
 
 			// This must mirror the decode packing exactly. ThresholdMovement1 goes in the high
-			// nibble and MtoFramesApplied in the low one. Values above 15 are not masked, so their
-			// high bits overlap the other field. For example, MtoFramesApplied 100 (0x64) with
-			// ThresholdMovement1 1 encodes as 0x74.
+			// nibble and MtoFramesApplied in the low one. Only the low 4 bits of MtoFramesApplied
+			// are kept, so they never overlap the other field. For example, MtoFramesApplied 100
+			// (0x64) with ThresholdMovement1 1 encodes as 0x14.
 			var threshold = ThresholdMovement1;
-			threshold = (byte)(threshold << 4 | MtoFramesApplied);
+			threshold = (byte)(threshold << 4 | (MtoFramesApplied & 15));
 			writer.Write(threshold);
 			writer.Write(ThresholdMovement0);
 
