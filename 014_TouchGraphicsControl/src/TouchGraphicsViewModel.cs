@@ -543,9 +543,9 @@ namespace TouchGraphicsControl
             // The 3D view height is derived from the new height. Example: height 650 gives 650 /
             // 1.3 + 50 = 550.
             int tempHeight = (int)(height / 1.3 + 50);
-            // Width follows from the current ThreeDHeight at a 32:23 aspect, not from the new
-            // height. Example: ThreeDHeight 230 gives 230 / (23/32) = 320.
-            int tempWidth = (int)(ThreeDHeight / (double)((double)23 / (double)32));
+            // Width follows from the new 3D height at a 32:23 aspect. Example: a height of 230
+            // gives 230 / (23/32) = 320.
+            int tempWidth = (int)(tempHeight / (double)((double)23 / (double)32));
             // When the 32:23 width would overflow the available width, the width is clamped and
             // the height is recomputed from it at 23/32. Example: width 300 gives height 215.
             if (tempWidth > width)
@@ -808,12 +808,12 @@ namespace TouchGraphicsControl
                         SelfCapTxData = new System.Collections.Generic.List<ChartControl.DataChannel>();
                         InitSelfCapData(SelfCapTxData);
                     }
-                    // The SNR ring is rebuilt whenever the sample count setting changes. The
-                    // sample index is not reset here and carries over by modulo in
-                    // CopySelfCapData.
+                    // The SNR ring is rebuilt whenever the sample count setting changes, and the
+                    // sample index restarts at 0.
                     if(SelfCapTxSNRDataList == null || SelfCapTxSNRDataList.Count != TouchDevice.SNRSampleCount)
                     {
                         SelfCapTxSNRDataList = new List<List<int>>();
+                        _selfCapTxSNRDataIndex = 0;
                         for (int i = 0; i < TouchDevice.SNRSampleCount; ++i)
                         {
                             List<int> snrOneSampleList = new List<int>();
@@ -844,6 +844,7 @@ namespace TouchGraphicsControl
                     if(SelfCapRxSNRDataList == null || SelfCapRxSNRDataList.Count != TouchDevice.SNRSampleCount)
                     {
                         SelfCapRxSNRDataList = new List<List<int>>();
+                        _selfCapRxSNRDataIndex = 0;
                         for (int i = 0; i < TouchDevice.SNRSampleCount; ++i)
                         {
                             List<int> snrOneSampleList = new List<int>();
