@@ -66,32 +66,29 @@ namespace WPF3DChart
                 return;
             }
 
-            int dMin = (row > col) ? col: row;
-            int dMax = (row > col) ? row : col;
-
             if (width > height)
             {
                 // Step is the spacing between grid points, so n points span n - 1 gaps across the
-                // canvas. The longer grid dimension always goes on the longer canvas side.
-                _wStep = (double)width / (dMax - 1);
-                _hStep = (double)height / (dMin - 1);
+                // canvas. Columns run along the width and rows along the height.
+                _wStep = (double)width / (col - 1);
+                _hStep = (double)height / (row - 1);
             }
             else
             {
-                _wStep = (double)width / (dMin - 1);
-                _hStep = (double)height / (dMax - 1);
+                _wStep = (double)width / (col - 1);
+                _hStep = (double)height / (row - 1);
             }
 
             if (width > height)
             {
                 // Side is the bar footprint, so n bars fill the side exactly with no gap.
-                _wSide = (double)width / dMax;
-                _hSide = (double)height / dMin;
+                _wSide = (double)width / col;
+                _hSide = (double)height / row;
             }
             else
             {
-                _wSide = (double)width / dMin;
-                _hSide = (double)height / dMax;
+                _wSide = (double)width / col;
+                _hSide = (double)height / row;
             }
 
             // Offsets that move the canvas centre to the origin before scaling.
