@@ -16,7 +16,7 @@ namespace ConfigurationControl
 
         /// <summary>
         /// Tests the text as it is before this key is applied, as a hex int, so "1A" gives 26; when
-        /// it does not parse, the key is marked handled and dropped.
+        /// it is not empty and does not parse, any key but Back and Delete is marked handled and dropped.
         /// </summary>
         private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
@@ -27,7 +27,8 @@ namespace ConfigurationControl
             }
 
             int intNum;
-            e.Handled = !int.TryParse(textBox.Text, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out intNum);
+            e.Handled = textBox.Text.Length > 0 && e.Key != Key.Back && e.Key != Key.Delete
+                && !int.TryParse(textBox.Text, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out intNum);
         }
     }
 }
