@@ -576,8 +576,8 @@ namespace TouchController
                 udfb.Write(HoverLiftPeakThreshold7);
                 udfb.Write(HoverLiftPeakThreshold8);
                 udfb.Write(HoverLiftPeakThreshold9);
-                udfb.Write(ThresholdNoiseMinimum);
-                udfb.Write(ThresholdNoiseMaximum);
+                udfb.Write((short)NoiseThresholdMinimum);
+                udfb.Write((short)NoiseThresholdMaximum);
                 udfb.Write(ThresholdMaximum);
                 udfb.Write(ThresholdEdgeMaximum);
                 udfb.Write(DeBouncingThreshold);

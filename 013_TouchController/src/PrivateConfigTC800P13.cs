@@ -41,8 +41,8 @@ namespace TouchController
 
         /// <summary>
         /// These int fields sit beside similar short fields in the base class. Encode takes the
-        /// noise minimum and maximum from the base ThresholdNoise values and the debounce threshold
-        /// from DeBouncingThreshold, not from these.
+        /// noise minimum and maximum from these, and the debounce threshold from the base
+        /// DeBouncingThreshold.
         /// </summary>
         int _noiseThresholdMinimum;
         int _noiseThresholdMaximum;
@@ -594,10 +594,10 @@ namespace TouchController
                 writer.Write(HoverLiftPeakThreshold7);
                 writer.Write(HoverLiftPeakThreshold8);
                 writer.Write(HoverLiftPeakThreshold9);
-                // Noise minimum and maximum come from the base short values, not from
-                // NoiseThresholdMinimum and NoiseThresholdMaximum.
-                writer.Write(ThresholdNoiseMinimum);
-                writer.Write(ThresholdNoiseMaximum);
+                // Noise minimum and maximum come from NoiseThresholdMinimum and
+                // NoiseThresholdMaximum, which the device read fills, written as 16-bit values.
+                writer.Write((short)NoiseThresholdMinimum);
+                writer.Write((short)NoiseThresholdMaximum);
                 writer.Write(ThresholdMaximum);
                 writer.Write(ThresholdEdgeMaximum);
                 // The debounce threshold here is the base DeBouncingThreshold. DebounceThreshold

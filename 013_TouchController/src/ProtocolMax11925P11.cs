@@ -964,8 +964,8 @@ namespace TouchController
             bbWriter.WriteInt32(privateConfig.HoverLiftPeakThreshold8);
             bbWriter.WriteInt32(privateConfig.HoverLiftPeakThreshold9);
 
-            bbWriter.WriteInt32(privateConfig.ThresholdNoiseMinimum);
-            bbWriter.WriteInt32(privateConfig.ThresholdNoiseMaximum);
+            bbWriter.WriteInt32(privateConfig.NoiseThresholdMinimum);
+            bbWriter.WriteInt32(privateConfig.NoiseThresholdMaximum);
             bbWriter.WriteInt32(privateConfig.ThresholdMaximum);
 
             bbWriter.WriteInt32(privateConfig.DeBouncingThreshold);

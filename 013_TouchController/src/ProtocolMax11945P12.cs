@@ -880,8 +880,8 @@ namespace TouchController
             bufferWriter.WriteInt32(privateConfig.HoverLiftPeakThreshold7);
             bufferWriter.WriteInt32(privateConfig.HoverLiftPeakThreshold8);
             bufferWriter.WriteInt32(privateConfig.HoverLiftPeakThreshold9);
-            bufferWriter.WriteInt32(privateConfig.ThresholdNoiseMinimum);
-            bufferWriter.WriteInt32(privateConfig.ThresholdNoiseMaximum);
+            bufferWriter.WriteInt32(privateConfig.NoiseThresholdMinimum);
+            bufferWriter.WriteInt32(privateConfig.NoiseThresholdMaximum);
             bufferWriter.WriteInt32(privateConfig.ThresholdMaximum);
             bufferWriter.WriteInt32(privateConfig.DeBouncingThreshold);
             bufferWriter.WriteInt32(privateConfig.DeBouncingFrames);
