@@ -545,9 +545,9 @@ namespace TouchController
                 {
                     var temp = XMatrix.GetDoubleMatrix(value, ',');
                     // A new matrix replaces the current one only when the current one is empty or
-                    // both dimensions match. This locks the shape after the first load.
+                    // every row matches its shape. This locks the shape after the first load.
                     if ((ScaleMatrix.Count == 0) ||
-                        (temp.Count == ScaleMatrix.Count && temp[0].Count == ScaleMatrix[0].Count))
+                        (temp.Count == ScaleMatrix.Count && temp.TrueForAll(row => row.Count == ScaleMatrix[0].Count)))
                     {                        
                         ScaleMatrix = temp;
                         _scaleMatrixText = value;
