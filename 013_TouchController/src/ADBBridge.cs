@@ -276,9 +276,11 @@ namespace TouchController
                 {
                     // When adb does not exit within 5 s, the method returns -1 and any output is
                     // dropped. Blank lines are skipped, and each kept line ends with CRLF.
+                    var output = process.StandardOutput.ReadToEndAsync();
+                    process.StandardError.ReadToEndAsync();
                     if (process.WaitForExit(5000))
                     {
-                        using (StreamReader reader = process.StandardOutput)
+                        using (StringReader reader = new StringReader(output.Result))
                         {
                             while (reader.Peek() > -1)
                             {
@@ -293,6 +295,7 @@ namespace TouchController
                     }
                     else
                     {
+                        try { process.Kill(); } catch (Exception) { }
                         ret = -1;
                     }
                 }
