@@ -149,6 +149,7 @@ namespace TalvoTo
             }
             
             LogUnHandledException(e.Exception);
+            e.Handled = true;
             Application.Current.Shutdown();
         }
 
