@@ -79,7 +79,14 @@ namespace TalvoTo
             // down.
             Application.Current.MainWindow.ShowInTaskbar = false;
             Application.Current.MainWindow.WindowState = WindowState.Minimized;
-            Application.Current.Shutdown();
+            // Closing the main window runs its unsaved-changes prompt and shutdown steps; answering
+            // No keeps the application open.
+            Window mainWindow = Application.Current.MainWindow;
+            mainWindow.Close();
+            if (PresentationSource.FromVisual(mainWindow) == null)
+            {
+                Application.Current.Shutdown();
+            }
         }
 
         private void ReturnButton_Click(object sender, RoutedEventArgs e)

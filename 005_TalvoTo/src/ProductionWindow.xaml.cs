@@ -98,7 +98,14 @@ namespace TalvoTo
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
-            Application.Current.Shutdown();
+            // Closing the main window runs its unsaved-changes prompt and shutdown steps; answering
+            // No keeps the application open.
+            Window mainWindow = Application.Current.MainWindow;
+            mainWindow.Close();
+            if (PresentationSource.FromVisual(mainWindow) == null)
+            {
+                Application.Current.Shutdown();
+            }
         }
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
