@@ -159,7 +159,10 @@ namespace Tests
             Assert.False(vm.EnableInfoPageNextButton);
             Assert.True(vm.EnableInfoPageFinishButton);
 
+            var raised = new List<string>();
+            vm.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
             vm.CreateFromTemplateFile = true;
+            Assert.Contains("EnableInfoPageFinishButton", raised);
             Assert.False(vm.EnableInfoPageNextButton);
             Assert.False(vm.EnableInfoPageFinishButton);
         }

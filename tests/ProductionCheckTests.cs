@@ -183,6 +183,8 @@ namespace Tests
             var fail = run("5,5\n5,0");
             Assert.Equal(TestState.Failed, fail.State);
             Assert.Equal(1, fail.BadPixCount);
+            fail.UnitTest();
+            Assert.Equal(1, fail.BadPixCount);
             Assert.Equal(1, fail.DiffMatrix[1][1].Hightlight);
             Assert.Equal(0, fail.DiffMatrix[0][1].Hightlight);
             Assert.Equal(1, fail.PixelAvgMatrix[1][1].Hightlight);

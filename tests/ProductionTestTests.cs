@@ -107,6 +107,8 @@ namespace Tests
         {
             ProductionConfig production = OpenDevice(false);
             production.BinCodeMaxBridgeFail = 7;
+            // Flipped matrices: the steps not run leave theirs empty.
+            production.Globals.FlipHorizontal = true;
             var test = new ProductionTest();
             test.LoadProductionSteps(_device, true);
             _device.SetBridgeUSBID("1");
@@ -150,6 +152,10 @@ namespace Tests
                 Directory.GetFiles(log.ProductionLogFolder).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
             Assert.Equal(new[] { ",0,1,2,", "0,10,11,12,TX1", "1,20,21,22,TX0", ",RX2,RX0,RX1,", "" },
                 File.ReadAllLines(Path.Combine(log.ProductionLogFolder, string.Format(name, "Sense"))));
+
+            // In FPC mode the summary line holds no open/short values, so its header names none.
+            openShorts.Criteria.Enabled = openShorts.Criteria.FPCMode = true;
+            Assert.DoesNotContain("OpenShorts", new ProductionLog(test, DateTime.Now, false).CreateColumnName());
         }
     }
 }

@@ -70,6 +70,12 @@ namespace Tests
             file.GetHex(flash, out int first, out int last);
             Assert.Equal(0x100, first);
             Assert.Equal(0x10F, last);
+
+            // A record with a bad type is not added half-read.
+            file = new IntelHexFile();
+            file.LoadFromXml(":020000040000FA\n:100100ZZ214601360121470136007EFE09D2190140\n:00000001FF\n");
+            file.GetHex(new byte[0x10000], out first, out last);
+            Assert.Equal(-1, first);
         }
 
         [Fact]

@@ -68,10 +68,12 @@ namespace Tests
             return lines.ToArray();
         }
 
-        [Fact]
-        public void ProjectPackageSavesAndOpensTheSameConfiguration()
+        [Theory]
+        [InlineData(ChipID.MAX11871, ProtocolVersion.P7)]
+        [InlineData(ChipID.MAX11876, ProtocolVersion.P8)]
+        public void ProjectPackageSavesAndOpensTheSameConfiguration(ChipID chip, ProtocolVersion protocol)
         {
-            var project = new AlravikProject(ChipID.MAX11871, ProtocolVersion.P7);
+            var project = new AlravikProject(chip, protocol);
             var touch = project.Configuration.TouchConfig;
             touch.TxCount = 16;
             touch.RxCount = 10;
@@ -88,8 +90,8 @@ namespace Tests
 
             var opened = new AlravikProject();
             Assert.True(opened.OpenAlravik(file));
-            Assert.Equal(ChipID.MAX11871, opened.ChipID);
-            Assert.Equal(ProtocolVersion.P7, opened.ProtocolVersion);
+            Assert.Equal(chip, opened.ChipID);
+            Assert.Equal(protocol, opened.ProtocolVersion);
             Assert.Equal(touch.Encode(), opened.Configuration.TouchConfig.Encode());
             Assert.Equal(project.Configuration.CalibrationTable.Encode(), opened.Configuration.CalibrationTable.Encode());
             Assert.Equal("Fab 7", opened.Production.Globals.FabName);
@@ -131,6 +133,13 @@ namespace Tests
             var maps = checksum.Entries[2].Items;
             Assert.Equal(decoded.Select(s => s.uID.ToString()), maps.Select(m => m.Items[0].Value));
             Assert.Equal(decoded.Select(s => s.hash), maps.Select(m => m.Items[1].GetBuf()));
+
+            // A child entry of the array whose header gives less than its own 8 bytes.
+            byte[] cut = (byte[])buf.Clone();
+            byte[] child = { 0, 0, 0, 2, 12, 0, 0, 0, 0xFB, 0xFF, 0xFF, 0xFF };
+            int at = Enumerable.Range(0, cut.Length - child.Length).First(i => cut.Skip(i).Take(child.Length).SequenceEqual(child));
+            cut[at + 4] = 4;
+            Assert.Equal(ParseResult.Error, ConfigParser.DecodeConfig(cut, out decoded, out checksum));
 
             buf[0] ^= 0xFF;
             Assert.Equal(ParseResult.Error, ConfigParser.DecodeConfig(buf, out decoded, out checksum));
@@ -298,6 +307,7 @@ namespace Tests
             sent.RxCount = 11;
             sent.Range.X = 2047;
             sent.Sensitivity = 250;
+            ((TouchConfigMax11871P7)sent).ThresholdMovement1 = 3;
             byte[] data = sent.Encode().ToArray();
             Assert.True(data.Length > 40);
 
@@ -329,6 +339,9 @@ namespace Tests
                 }
             };
 
+            // A frame too short for a report header is dropped.
+            receive(new byte[] { 0, 0x11, 0x02 });
+
             // Message 1 (length 0xFFFF: more follow) in two packets, then message 2 with the rest.
             byte[] head = { 0x02, 0x01, 0xFF, 0xFF };
             byte[] msg1 = head.Concat(data.Take(40)).ToArray();
@@ -347,6 +360,7 @@ namespace Tests
             Assert.Equal(data, received.Encode());
             Assert.Equal(18, received.TxCount);
             Assert.Equal(2047, received.Range.X);
+            Assert.Equal(3, ((TouchConfigMax11871P7)received).ThresholdMovement1);
         }
     }
 }
