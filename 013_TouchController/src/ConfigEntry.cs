@@ -29,29 +29,29 @@ namespace TouchController
         /// Builds a container entry around an existing child list; mBuf stays null, so GetBuf
         /// always serializes the children.
         /// </summary>
-        public ConfigEntry(uint typeAndID, uint subPacketID, List<ConfigEntry> list, bool isTuanle = false, int permission = 255, bool arrayElement = false)
+        public ConfigEntry(uint typeAndID, uint subPacketID, List<ConfigEntry> list, bool isTunable = false, int permission = 255, bool arrayElement = false)
         {
             mEntryList = list;
             mTypeAndID = typeAndID;
             this.SubPacketID = subPacketID;
             mBuf = null;
             this.IsArrayElement = arrayElement;
-            ConfigParser.GetEntryInfo(this, isTuanle, permission);
+            ConfigParser.GetEntryInfo(this, isTunable, permission);
         }
 
         /// <summary>
         /// Parses from a raw value block and discards the parse result; use the overload with the
         /// out parameter to learn whether nested blocks were malformed.
         /// </summary>
-        public ConfigEntry(uint typeAndID, uint subPacketID, byte[] buf, bool isTuanle = false, int permission = 255, bool arrayElement = false)
+        public ConfigEntry(uint typeAndID, uint subPacketID, byte[] buf, bool isTunable = false, int permission = 255, bool arrayElement = false)
         {
             ParseResult result;
-            InitFromBuf(typeAndID, subPacketID, buf, out result, isTuanle, permission, arrayElement);
+            InitFromBuf(typeAndID, subPacketID, buf, out result, isTunable, permission, arrayElement);
         }
 
-        public ConfigEntry(uint typeAndID, uint subPacketID, byte[] buf, out ParseResult result, bool isTuanle = false, int permission = 255, bool arrayElement = false)
+        public ConfigEntry(uint typeAndID, uint subPacketID, byte[] buf, out ParseResult result, bool isTunable = false, int permission = 255, bool arrayElement = false)
         {
-            InitFromBuf(typeAndID, subPacketID, buf, out result, isTuanle, permission, arrayElement );
+            InitFromBuf(typeAndID, subPacketID, buf, out result, isTunable, permission, arrayElement );
         }
 
         public ConfigEntry Clone()
@@ -65,7 +65,7 @@ namespace TouchController
         /// becomes Error on a bad child header and stops parsing there, while other non-success
         /// results are kept but parsing continues.
         /// </summary>
-        private void InitFromBuf(uint typeAndID, uint subPacketID, byte[] buf, out ParseResult result, bool isTuanle = false, int permission = 255, bool arrayElement = false)
+        private void InitFromBuf(uint typeAndID, uint subPacketID, byte[] buf, out ParseResult result, bool isTunable = false, int permission = 255, bool arrayElement = false)
         {
             result = ParseResult.Success;
             mTypeAndID = typeAndID;
@@ -73,7 +73,7 @@ namespace TouchController
             this.SubPacketID = subPacketID;
             this.IsArrayElement = arrayElement;
 
-            ConfigParser.GetEntryInfo(this, isTuanle, permission);
+            ConfigParser.GetEntryInfo(this, isTunable, permission);
 
             // init list of nested groups if this entry containes any.
             if ((typeAndID >> 24) == 8 || (typeAndID >> 24) == 9)

@@ -1984,7 +1984,7 @@ namespace TouchController
         /// gets the given permission and tunable flag, and entries that are not array elements take
         /// their decimal id as name.
         /// </summary>
-        public static void GetEntryInfo(ConfigEntry entry, bool isTuanle = false, int permission = 255)
+        public static void GetEntryInfo(ConfigEntry entry, bool isTunable = false, int permission = 255)
         {
             ParamInfo item;
             UInt32 id = entry.GetID();
@@ -2022,7 +2022,7 @@ namespace TouchController
             {
                 entry.Group = string.Empty;
                 entry.Permission = permission;
-                entry.IsTunable = isTuanle;
+                entry.IsTunable = isTunable;
                 entry.Description = string.Empty;
 
                 if (!entry.IsArrayElement)
