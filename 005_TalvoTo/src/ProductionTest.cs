@@ -503,7 +503,7 @@ namespace TalvoTo
             }
         }
 
-        //Issue 29, a step could be skipped for HSync Test if reset fails.
+        // A step could be skipped for HSync Test if reset fails.
         private void ResetAllSteps()
         {
             // Always overwritten inside the loop; an empty step list leaves only ResumeStep reset.
