@@ -545,13 +545,13 @@ namespace TouchGraphicsControl
             int tempHeight = (int)(height / 1.3 + 50);
             // Width follows from the new 3D height at a 32:23 aspect. Example: a height of 230
             // gives 230 / (23/32) = 320.
-            int tempWidth = (int)(tempHeight / (double)((double)23 / (double)32));
+            int tempWidth = (int)(tempHeight / (23.0 / 32));
             // When the 32:23 width would overflow the available width, the width is clamped and
             // the height is recomputed from it at 23/32. Example: width 300 gives height 215.
             if (tempWidth > width)
             {
                 ThreeDWidth = width;
-                ThreeDHeight = (int)(ThreeDWidth * (double)((double)23 / (double)32));
+                ThreeDHeight = (int)(ThreeDWidth * (23.0 / 32));
             }
             else
             {
