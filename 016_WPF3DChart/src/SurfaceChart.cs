@@ -66,30 +66,14 @@ namespace WPF3DChart
                 return;
             }
 
-            if (width > height)
-            {
-                // Step is the spacing between grid points, so n points span n - 1 gaps across the
-                // canvas. Columns run along the width and rows along the height.
-                _wStep = (double)width / (col - 1);
-                _hStep = (double)height / (row - 1);
-            }
-            else
-            {
-                _wStep = (double)width / (col - 1);
-                _hStep = (double)height / (row - 1);
-            }
+            // Step is the spacing between grid points, so n points span n - 1 gaps across the
+            // canvas. Columns run along the width and rows along the height.
+            _wStep = (double)width / (col - 1);
+            _hStep = (double)height / (row - 1);
 
-            if (width > height)
-            {
-                // Side is the bar footprint, so n bars fill the side exactly with no gap.
-                _wSide = (double)width / col;
-                _hSide = (double)height / row;
-            }
-            else
-            {
-                _wSide = (double)width / col;
-                _hSide = (double)height / row;
-            }
+            // Side is the bar footprint, so n bars fill the side exactly with no gap.
+            _wSide = (double)width / col;
+            _hSide = (double)height / row;
 
             // Offsets that move the canvas centre to the origin before scaling.
             _cY = height * -0.5;
