@@ -280,7 +280,7 @@ namespace TalvoTo
                         // configuration, which becomes the packet passed to StartBinaryRecording.
                         mainViewModel.ResizeDrawingCmd.Execute(null);  // Perform a triggered resize
                         mainViewModel.TouchDevice.EnableFrameType(stageWindow.Stage, false);
-                        ConfigParser.EncodeConfig(out configFrames, mainViewModel.TouchDevice.Configuration.ConfigList, 0xA000);
+                        ConfigParser.EncodeConfig(out configFrames, mainViewModel.TouchDevice.Configuration.ConfigList, Const.PACKET_ID);
                         Logger.StartBinaryRecording(ConfigParser.ConfigToPacket(configFrames), GetDVRMin());
                     }
                     else

@@ -316,7 +316,7 @@ namespace TouchController
         {
             try
             {
-                ConfigSubPacket metaConfig = GetConfigSubpacket(config, 0x6174656d);
+                ConfigSubPacket metaConfig = GetConfigSubpacket(config, Const.META_ID);
                 uint major = UInt32.Parse(GetConfigEntry(metaConfig, 6).Value);
                 uint minor = UInt32.Parse(GetConfigEntry(metaConfig, 7).Value);
 
@@ -2212,7 +2212,7 @@ namespace TouchController
             //find the meta data sub packet
             foreach (ConfigSubPacket item in config)
             {
-                if (0x6174656d == item.uID)
+                if (Const.META_ID == item.uID)
                 {
                     metaSubPacket = item;
                     break;
@@ -2224,7 +2224,7 @@ namespace TouchController
             {
                 metaSubPacket = new ConfigSubPacket();
                 config.Insert(0, metaSubPacket);
-                metaSubPacket.uID = 0x6174656d;
+                metaSubPacket.uID = Const.META_ID;
                 metaSubPacket.Entries = new List<ConfigEntry>();
                 // Ids 6 and 7 are the config version pair that ExtractConfigVersion reads.
                 ConfigEntry majorEntry = new ConfigEntry((uint)(1u << 24), metaSubPacket.uID, BitConverter.GetBytes((uint)0), false, 255, false);
@@ -2273,7 +2273,7 @@ namespace TouchController
             CreateMetaSubConfig(config);
             for (int i=0; i < config.Count; i++ )
             {
-                if (config[i].uID == 0x6174656d)
+                if (config[i].uID == Const.META_ID)
                 {
                     List<ConfigEntry> subPacketMetaDataList = new List<ConfigEntry>();
                     ConfigEntry wrapper = new ConfigEntry((uint)((8u << 24) | 0xffffff), config[i].uID, subPacketMetaDataList, false, 255, false);
@@ -2287,16 +2287,16 @@ namespace TouchController
                         uint paramId = (uint)(map.Key & 0xffffffff);
                         uint subPacketId = (uint)(map.Key >> 32);
                         List<ConfigEntry> subWrapper = new List<ConfigEntry>();
-                        ConfigEntry configWrapper = new ConfigEntry(wrapperId++ | (8u << 24), 0x6174656d, subWrapper, false, 255, false);
+                        ConfigEntry configWrapper = new ConfigEntry(wrapperId++ | (8u << 24), Const.META_ID, subWrapper, false, 255, false);
                         
                         //subpacket id
                         byte[] buf = BitConverter.GetBytes(subPacketId);
-                        ConfigEntry data = new ConfigEntry((uint)(1u << 24), 0x6174656d, buf, false, 255, false);
+                        ConfigEntry data = new ConfigEntry((uint)(1u << 24), Const.META_ID, buf, false, 255, false);
                         configWrapper.Items.Add(data);
 
                         //param id
                         buf = BitConverter.GetBytes(paramId);
-                        data = new ConfigEntry((uint)((1u << 24) | 1), 0x6174656d, buf, false, 255, false);
+                        data = new ConfigEntry((uint)((1u << 24) | 1), Const.META_ID, buf, false, 255, false);
                         configWrapper.Items.Add(data);
 
                         //group string
@@ -2305,30 +2305,30 @@ namespace TouchController
                             // Group, name and description are already XOR-ed when they reach the
                             // table; here they are stored as UTF-8 bytes.
                             buf = Encoding.UTF8.GetBytes(map.Value.Group);
-                            data = new ConfigEntry(2u, 0x6174656d, buf, false, 255, false);
+                            data = new ConfigEntry(2u, Const.META_ID, buf, false, 255, false);
                             configWrapper.Items.Add(data);
                         }
 
                         //encoded name string
                         buf = Encoding.UTF8.GetBytes(map.Value.EncodedName);
-                        data = new ConfigEntry(3u, 0x6174656d, buf, false, 255, false);
+                        data = new ConfigEntry(3u, Const.META_ID, buf, false, 255, false);
                         configWrapper.Items.Add(data);
 
                         //tuning entry
                         buf = BitConverter.GetBytes(map.Value.Tunable);
-                        data = new ConfigEntry((uint)((6u << 24) | 4), 0x6174656d, buf, false, 255, false);
+                        data = new ConfigEntry((uint)((6u << 24) | 4), Const.META_ID, buf, false, 255, false);
                         configWrapper.Items.Add(data);
 
                         //security level entry
                         buf = BitConverter.GetBytes(map.Value.Permission);
-                        data = new ConfigEntry((uint)((2u << 24) | 5), 0x6174656d, buf, false, 255, false);
+                        data = new ConfigEntry((uint)((2u << 24) | 5), Const.META_ID, buf, false, 255, false);
                         configWrapper.Items.Add(data);
 
                         //description string
                         if (!String.IsNullOrEmpty(map.Value.Description))
                         {
                             buf = Encoding.UTF8.GetBytes(map.Value.Description);
-                            data = new ConfigEntry(6u, 0x6174656d, buf, false, 255, false);
+                            data = new ConfigEntry(6u, Const.META_ID, buf, false, 255, false);
                             configWrapper.Items.Add(data);
                         }
                         subPacketMetaDataList.Add(configWrapper);
@@ -2466,7 +2466,7 @@ namespace TouchController
         {
             for (int i = 0; i < config.Count; i++)
             {
-                if (config[i].uID == 0x6174656d)
+                if (config[i].uID == Const.META_ID)
                 {
                     foreach (ConfigEntry subPacketMetaData in config[i].entries)
                     {
@@ -2763,7 +2763,7 @@ namespace TouchController
                         using (BinaryReader br = new BinaryReader(mIn))
                         {
                             /* Packet header */
-                            bw.Write(0xa000);
+                            bw.Write(Const.PACKET_ID);
                             bw.Write(0);
                             bw.Write(packetSize);
 
@@ -2782,7 +2782,7 @@ namespace TouchController
                             while (mIn.Length > mIn.Position)
                             {
                                 br.ReadUInt32();
-                                bw.Write(0x50676643);
+                                bw.Write(Const.PACKET_ALT_ID);
                                 bw.Write(br.ReadUInt32());
                                 int blobLength = br.ReadInt32();
                                 bw.Write(blobLength);

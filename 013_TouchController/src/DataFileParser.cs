@@ -53,10 +53,10 @@ namespace TouchController
 
                         uint CfgMagicNumber = binReader.ReadUInt32();
 
-                        if (0xA000u != packetID)
+                        if (Const.PACKET_ID != packetID)
                         {
-                            parserError.Add(string.Format("File Position 0x0000: Invalid packet ID((0x{0:X8}). Expect packet ID 0x{1:X4}", packetID, 0xA000u));
-                            throw new Exception(string.Format("Invalid packet ID. Expect Packet ID 0x{0:X4}", 0xA000u));
+                            parserError.Add(string.Format("File Position 0x0000: Invalid packet ID((0x{0:X8}). Expect packet ID 0x{1:X4}", packetID, Const.PACKET_ID));
+                            throw new Exception(string.Format("Invalid packet ID. Expect Packet ID 0x{0:X4}", Const.PACKET_ID));
                         }
                         if (CfgID == 0x53676643u)
                         {
@@ -96,14 +96,14 @@ namespace TouchController
                         while (fs.Length > fs.Position)
                         {
                             packetID = binReader.ReadUInt32();
-                            if (0xA000u != packetID)
+                            if (Const.PACKET_ID != packetID)
                             {
                                 if(!parseError)
                                 {
                                     continue;
                                 }
-                                parserError.Add(string.Format("File Position 0x{0:X4}: Invalid packet ID(0x{1:X8}). Expect packet ID 0x{2:X4}", fs.Position - 4, packetID, 0xA000u));
-                                errMsg = string.Format("Corrupted data file: Invalid packet ID. Expect packet ID 0x{0:X4}", 0xA000u);
+                                parserError.Add(string.Format("File Position 0x{0:X4}: Invalid packet ID(0x{1:X8}). Expect packet ID 0x{2:X4}", fs.Position - 4, packetID, Const.PACKET_ID));
+                                errMsg = string.Format("Corrupted data file: Invalid packet ID. Expect packet ID 0x{0:X4}", Const.PACKET_ID);
                                 bool resynced = false;
                                 // search for potential configure data
                                 if(CfgPktLen>0)
@@ -118,7 +118,7 @@ namespace TouchController
                                     while (fs.Position <= lastFilePos)
                                     {
                                         packetID = binReader.ReadUInt32();
-                                        if(0xA000u == packetID)
+                                        if(Const.PACKET_ID == packetID)
                                         {
                                             // Only the configuration packet starts at file
                                             // position 0; any later packet is a frame.

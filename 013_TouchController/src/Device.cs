@@ -4851,8 +4851,8 @@ namespace TouchController
 
             byte[] bytes1;
             byte[] bytes2;
-            ConfigParser.EncodeConfig(out bytes1, packet1List, 0xA000u);
-            ConfigParser.EncodeConfig(out bytes2, packet2List, 0xA000u);
+            ConfigParser.EncodeConfig(out bytes1, packet1List, Const.PACKET_ID);
+            ConfigParser.EncodeConfig(out bytes2, packet2List, Const.PACKET_ID);
             for (int i = 0; i < bytes1.Length; ++i)
             {
                 if (bytes1[i] != bytes2[i])
@@ -4884,9 +4884,9 @@ namespace TouchController
                 else
                 {
                     byte[] bytes1;
-					ConfigParser.EncodeConfig(out bytes1, myConfig.ConfigList, 0xA000u);
+					ConfigParser.EncodeConfig(out bytes1, myConfig.ConfigList, Const.PACKET_ID);
                     byte[] bytes2;
-					ConfigParser.EncodeConfig(out bytes2, theirConfig.ConfigList, 0xA000u);
+					ConfigParser.EncodeConfig(out bytes2, theirConfig.ConfigList, Const.PACKET_ID);
 
                     if (bytes1.Length != bytes2.Length)
                     {
