@@ -56,13 +56,7 @@ namespace TouchController
         public override void Init()
         {
             InitTable();
-
-            foreach (PixelGain pixelGain in Table)
-            {
-				pixelGain.PropertyChanged += (o, e) => {
-                    UpdateText();
-                };
-            }
+            HookTable();
         }
 
         private short _tableType = 0;
