@@ -365,12 +365,14 @@ namespace TouchController
                         {
                             if (reader != null && reader.Peek() > -1)
                             {
+                                this._waitedReport = null;
                                 return ret;
                             }
                         }
 
                         if (!process.WaitForExit(1000))
                         {
+                            this._waitedReport = null;
                             return ret;
                         }
 
@@ -389,6 +391,9 @@ namespace TouchController
                                 ret = -1;
                             }
                         }
+
+                        // The wait is over, so later reports are raised again and not copied.
+                        this._waitedReport = null;
                     }
                 }
             }
@@ -514,9 +519,9 @@ namespace TouchController
                 }
                 else if (index == 2)
                 {
-                    // The flag is set just before it is tested, so the reload event always leads
-                    // to CONNECTED_AND_IDLE and clears any pending lost and reload signals.
-                    this._bIsInitSuccess = true;
+                    // The reload event leads to CONNECTED_AND_IDLE and clears any pending lost and
+                    // reload signals once a read thread runs; before any connect it disconnects.
+                    this._bIsInitSuccess = this._readThread != null;
                     this.BoardState = STATE.Init;
                     if (this._bIsInitSuccess)
                     {
@@ -644,10 +649,11 @@ namespace TouchController
                             // A TF_PARSERREADY report fills any pending wait, whatever ID was
                             // requested. Replies that go to a waiter are not raised as
                             // FrameReceived.
-                            if ((id == (int)MTPReportID.Ack || id == this._waitedReportID) && this._waitedReport != null)
+                            List<byte> waitedReport = this._waitedReport;
+                            if ((id == (int)MTPReportID.Ack || id == this._waitedReportID) && waitedReport != null)
                             {
-                                this._waitedReport.Clear();
-                                this._waitedReport.AddRange(this._frameData.Bytes);
+                                waitedReport.Clear();
+                                waitedReport.AddRange(this._frameData.Bytes);
                                 this._waitForReportEvent.Set();
                             }
                             else if (this._boardState == STATE.Ready)
@@ -657,7 +663,7 @@ namespace TouchController
 
                             // A device-detected report sets the reload event only when no command
                             // is waiting. The connection thread then moves the state back to idle.
-                            if (Report.Int2ReportID(id) == MTPReportID.SystemStatus && this._waitedReport == null)
+                            if (Report.Int2ReportID(id) == MTPReportID.SystemStatus && waitedReport == null)
                             {
                                 this._reloadDeviceEvent.Set();
                             }
@@ -1065,14 +1071,14 @@ namespace TouchController
                         process.StartInfo.RedirectStandardError = true;
                         process.Start();
 
-                        process.StandardInput.WriteLine("adb root");
+                        process.StandardInput.WriteLine(string.Format("\"{0}\" root", this._adbExe));
                         Thread.Sleep(100);
-                        process.StandardInput.WriteLine("adb remount");
+                        process.StandardInput.WriteLine(string.Format("\"{0}\" remount", this._adbExe));
                         // The commands are run through cmd so that root, remount, push and mount
                         // happen in one shell session. Only a stderr line saying "failed to copy"
                         // is treated as failure.
-                        process.StandardInput.WriteLine(string.Format("adb push {0}  {1}", this._cfgPath, this._deviceCfgPath));
-                        process.StandardInput.WriteLine("adb mount");
+                        process.StandardInput.WriteLine(string.Format("\"{2}\" push \"{0}\" \"{1}\"", this._cfgPath, this._deviceCfgPath, this._adbExe));
+                        process.StandardInput.WriteLine(string.Format("\"{0}\" mount", this._adbExe));
 
                         using (StreamReader reader = process.StandardError)
                         {
@@ -1156,7 +1162,7 @@ namespace TouchController
                 process.StartInfo.RedirectStandardError = true;
                 process.Start();
 
-                process.StandardInput.WriteLine(string.Format("adb pull {0} {1}", this._deviceCfgPath, this._cfgPath));
+                process.StandardInput.WriteLine(string.Format("\"{2}\" pull \"{0}\" \"{1}\"", this._deviceCfgPath, this._cfgPath, this._adbExe));
             }
 
             // The file is polled every 500 ms. If it appears on any poll, the method returns true
