@@ -291,6 +291,14 @@ namespace Tests
             var stepped = Collect(dev, f => true, 1, () => dev.DataBridgeFrameIndex = 2);
             Assert.Equal(102u, Assert.Single(stepped).FrameCount);
             Assert.Equal(2, dev.DataBridgeFrameIndex);
+
+            // A CSV capture plays from the line after the shown one as well.
+            string csv = Path.Combine(_dir, "capture.csv");
+            File.WriteAllText(csv, "Time, FrameCount, UInt16, [0-0], [1-0], [0-1], [1-1], \r\n" + string.Concat(
+                new[] { 5, 6, 7 }.Select(n => "12/13/2024 10:00:00'" + (250 + n) + ", " + n + ", False, 1, 2, 3, 4, \r\n")));
+            Assert.Equal(5u, Assert.Single(Collect(dev, f => true, 1, () => dev.OpenDataBridge(csv))).FrameCount);
+            played = Collect(dev, f => true, 3, () => dev.PlayDataFile(1));
+            Assert.Equal(new uint[] { 6, 7, 5 }, played.Select(f => f.FrameCount));
         }
     }
 }

@@ -546,6 +546,10 @@ namespace TouchController
                           BoardState = STATE.Play;
                           if (_isCsvFile)
                           {
+                              // Playback starts from the frame after the shown one, wrapping to
+                              // frame 0 after the last.
+                              this._currentFrameIndex += 1;
+                              this._currentFrameIndex = this._currentFrameIndex % this._timeList.Count;
                               using (Stream fs = File.OpenRead(this._file))
                               {
                                   if (_framePosList[this._currentFrameIndex].Position != fs.Position)
@@ -560,10 +564,6 @@ namespace TouchController
                                   // order.
                                   using (StreamReader sr = new StreamReader(fs))
                                   {
-                                      // Playback starts from the frame after the shown one,
-                                      // wrapping to frame 0 after the last.
-                                      this._currentFrameIndex += 1;
-                                      this._currentFrameIndex = this._currentFrameIndex % this._timeList.Count;
                                       while (this._currentFrameIndex < _timeList.Count && !this._stopPlay)
                                       {
                                           //most time of this loop is consume in frame reading, so we must calculate the delay here as well
