@@ -104,6 +104,9 @@ namespace Tests
             var project = new AlravikProject(ChipID.MAX11871, ProtocolVersion.P7);
             string good = Path.Combine(_dir, "good.alravik");
             project.SaveAlravikAs(good);
+            // A package that cannot be created fails the save and keeps the project's file.
+            Assert.ThrowsAny<Exception>(() => project.SaveAlravikAs(Path.Combine(_dir, "none", "other.alravik")));
+            Assert.Equal(good, project.FileName);
             project.CloseAlravik();
             byte[] bytes = File.ReadAllBytes(good);
             string bad = Path.Combine(_dir, "bad.alravik");
@@ -237,6 +240,13 @@ namespace Tests
             Assert.Equal(lines[1], line);
             byte[] frame = DataFileParser.ParseRawFrame(line, tx, rx);
             Assert.Equal(new byte[] { 0, 0, 0, 0x08, 6, 0, 0, 0, 5, 0, 100, 0, 200, 0, 0x2C, 1, 0xFC, 0xFF }, frame);
+
+            // Loaded whole, a line whose time does not parse is dropped with its packet.
+            File.WriteAllText(file, string.Join("\r\n", lines[0], lines[1], "no time, 7, False, 1, 2, 3, 4, ", lines[2]) + "\r\n");
+            var packets = new List<List<byte[]>>();
+            Assert.True(DataFileParser.LoadCSVDataFile_org(file, ref tx, ref rx, ref rangeX, ref rangeY, ref packets, ref times, out err));
+            Assert.Equal(2, times.Count);
+            Assert.Equal(2, packets.Sum(b => b.Count));
         }
 
         static void Entry(BinaryWriter bw, uint id, byte[] data)

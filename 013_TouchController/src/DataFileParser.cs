@@ -503,13 +503,12 @@ namespace TouchController
                             l[idx++] = (byte)(wAmp & 0x00FF);
                             l[idx++] = (byte)((wAmp >> 8) & 0x00FF);
                         }
-                        pktList.Add(l);
-
                         string s = nTime;
                         string[] ss = s.Split('\'');
                         DateTime dt = DateTime.Parse(ss[0]);
                         dt = dt.AddMilliseconds(double.Parse(ss[1]));
                         timeList.Add(dt.Ticks / 10);
+                        pktList.Add(l);
 
                         // Packets are grouped 100 per batch. The last, partial batch is added in
                         // finally.
@@ -684,13 +683,12 @@ namespace TouchController
                             p[frmIdx++] = (byte)((f >> 8) & 0x00FF);
                         }
 
-                        pktList.Add(p);
-
                         string s = c[0].Trim();
                         string[] ss = s.Split('\'');
                         DateTime dt = DateTime.Parse(ss[0]);
                         dt = dt.AddMilliseconds(double.Parse(ss[1]));
                         timeList.Add(dt.Ticks / 10);
+                        pktList.Add(p);
 
                         if (pktList.Count >= 100)
                         {
