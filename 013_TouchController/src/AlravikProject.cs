@@ -2243,10 +2243,15 @@ namespace TouchController
                     this.SaveProduction(this.ProductionXml, package);
                     this.SaveSensorTuning(this.SensorTuningXml, package);
                 }
+                else
+                {
+                    throw new ArgumentNullException("package");
+                }
             }
             catch (Exception e)
             {
                 Logger.AddError("Failed to save alravik: {0}", e.Message);
+                throw;
             }
         }
 
