@@ -740,9 +740,9 @@ namespace TouchController
                         // Bit 7  => 1 Contact detected 0  No Contact
                         touch.TouchStatus = ((uint)(buffer[6] >> 4) & 0x0f);
 
-                        // The same Touch instance is stored in every slot written here, so all of
-                        // them show the last finger decoded. The touch ID indexes TouchList
-                        // directly and must be within its size.
+                        // Touch is a value type, so each slot written here keeps its own copy of
+                        // the finger decoded. The touch ID indexes TouchList directly and must be
+                        // within its size.
                         frame.TouchList[touch.ID] = touch;
                     }
                     
@@ -1583,16 +1583,17 @@ namespace TouchController
                             // The 6-byte report header is stripped so only the payload is
                             // compared.
                             recvReport.RemoveRange(0, 6); // remove the report header since we're interested in comparing the data part of the report only.
+                            List<byte> written = cmdData;
                             if (writeCmd == MTPCommandID.SetLookupTable)
                             {
                                 // The lookup write data starts with the table-type word, which the
-                                // read-back does not contain. This removes it from cmdData itself,
-                                // so a retry sends data without the type word.
-                                cmdData.RemoveRange(0, 2);  // remove the report header since we're interested in comparing the data part of the report only.
+                                // read-back does not contain. It is left out of a copy, so a retry
+                                // still sends the type word.
+                                written = cmdData.GetRange(2, cmdData.Count - 2);
                             }
                             // The write counts as successful only if the read-back payload is
                             // byte-for-byte equal.
-                            bRet = XMatrix.IsIdentical<byte>(cmdData, recvReport);
+                            bRet = XMatrix.IsIdentical<byte>(written, recvReport);
                         }
                     }
                     else
