@@ -468,12 +468,12 @@ namespace TouchController
             }
 
             bool b = false;
+            // The event is cleared before sending so that an earlier ready signal cannot end the
+            // wait and a quick one is not lost. If the device does not signal ready within
+            // 10000 ms, the save reports false even though the block was sent.
+            TouchDevice.SystemReadyEvent.Reset();
             if (SaveConfiguration())
             {
-                // The event is cleared before waiting so that an earlier ready signal cannot end
-                // the wait. If the device does not signal ready within 10000 ms, the save reports
-                // false even though the block was sent.
-                TouchDevice.SystemReadyEvent.Reset();
                 b = TouchDevice.SystemReadyEvent.WaitOne(10000);
             }
             return b;
