@@ -1063,7 +1063,7 @@ namespace TouchGraphicsControl
             drawingX = drawingX > DrawingPanelWidth ? DrawingPanelWidth : drawingX;
             drawingY = drawingY > DrawingPanelHeight ? DrawingPanelHeight : drawingY;
 
-            if ( _touchDevice.PanelOrigin == Origin.Top_Right )
+            if ( _touchDevice.PanelOrigin == Origin.Bottom_Right )
             {
                 drawingY = DrawingPanelHeight - drawingY;
                 drawingX = DrawingPanelWidth - drawingX;
@@ -1072,7 +1072,7 @@ namespace TouchGraphicsControl
             {
                 drawingY = DrawingPanelHeight - drawingY;
             }
-            else if (_touchDevice.PanelOrigin == Origin.Bottom_Right)
+            else if (_touchDevice.PanelOrigin == Origin.Top_Right)
             {
                 drawingX = DrawingPanelWidth - drawingX;
             }
