@@ -499,9 +499,9 @@ namespace TalvoTo
 
                 buffer = File.ReadAllBytes(fileName);
             }
-            catch
+            catch (Exception e)
             {
-
+                Logger.AddError("Failed to copy {0} to the log folder: {1}", alravik.FileName, e.Message);
             }
 
             return buffer;
@@ -621,6 +621,10 @@ namespace TalvoTo
                 {
                     // open the .alravik file then send to loader.
                     _alravik = GetALRAVIK(AlravikProject);
+                    if (_alravik == null)
+                    {
+                        return;
+                    }
                 }
 
                 BuildProductionNodeList();
