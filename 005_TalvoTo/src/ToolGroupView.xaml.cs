@@ -78,13 +78,13 @@ namespace TalvoTo
                 if (mainViewModel !=null)
                 {
                     // Production recordings end here with no file name. No save dialog is shown,
-                    // and the method returns before the defer flag and the record button are
-                    // updated.
+                    // and the method returns before the defer flag is updated.
                     if (Logger.RecordType == Record_Type.ProductionCommunication ||
                         Logger.RecordType == Record_Type.Production)
                     {
                         Logger.StopRecording(null);
                         mainViewModel.IsRecording = false;
+                        mainViewModel.UpdateRecordingButton();
                         return;
                     }
                     // Save data file
