@@ -64,7 +64,7 @@ namespace Tests
         public void HexFileKeepsTheRecordsBeforeABadOne()
         {
             var file = new IntelHexFile();
-            file.LoadFromXml(":020000040000FA\n:10010000214601360121470136007EFE09D2190140\n:1001100021\n");
+            Assert.ThrowsAny<Exception>(() => file.LoadFromXml(":020000040000FA\n:10010000214601360121470136007EFE09D2190140\n:1001100021\n"));
 
             var flash = new byte[0x10000];
             file.GetHex(flash, out int first, out int last);
@@ -73,7 +73,7 @@ namespace Tests
 
             // A record with a bad type is not added half-read.
             file = new IntelHexFile();
-            file.LoadFromXml(":020000040000FA\n:100100ZZ214601360121470136007EFE09D2190140\n:00000001FF\n");
+            Assert.Throws<FormatException>(() => file.LoadFromXml(":020000040000FA\n:100100ZZ214601360121470136007EFE09D2190140\n:00000001FF\n"));
             file.GetHex(new byte[0x10000], out first, out last);
             Assert.Equal(-1, first);
         }

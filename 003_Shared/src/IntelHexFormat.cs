@@ -107,8 +107,9 @@ namespace Shared
 			catch (Exception e)
 			{
 				// A duplicate address, a short line or a record Parse rejects throws; the error is logged, loading stops,
-				// and the records read so far are kept.
+				// the records read so far are kept, and the caller gets the error.
 				Logger.AddError("Failed to parse hex file: {0}", e.Message);
+				throw;
 			}
 			finally
 			{
