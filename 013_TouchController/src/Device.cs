@@ -3009,8 +3009,8 @@ namespace TouchController
         /// <summary>
         /// Enters drive or sense mode through a DataCollector, with a 4000 ms limit and 3 as its
         /// last argument. The collector's failure mask is returned; 300 is the starting value. Any
-        /// other mode throws. AlravikProject must be non-null, because its Production settings are
-        /// read directly.
+        /// other mode throws. Without an AlravikProject no calibration ID report is used and no raw
+        /// frames are discarded.
         /// </summary>
         public uint EnterDriveSenseMode(PowerMode mode, uint key1 = 0, uint key2 = 0)
         {
@@ -3018,7 +3018,7 @@ namespace TouchController
             if (mode == PowerMode.Drive || mode == PowerMode.Sense)
             {
                 bool hasCalibIDReport = (AlravikProject != null) && AlravikProject.Production.Globals.UseCalibIDReport;
-                var dataCollector = new DataCollector(this, hasCalibIDReport, AlravikProject.Production.Globals.DiscardFirstNRawFrames);
+                var dataCollector = new DataCollector(this, hasCalibIDReport, (AlravikProject != null) ? AlravikProject.Production.Globals.DiscardFirstNRawFrames : 0);
                 Action cmd = ()=> 
                 {
                     SwitchPowerMode(mode, key1, key2);
